@@ -1,0 +1,5 @@
+using Gluon.Model;
+
+namespace ToolboxNfc.Model
+{
+}

@@ -1,0 +1,44 @@
+using System;
+using Android.Content;
+using Android.Runtime;
+using Android.Text;
+using Android.Util;
+using Android.Views.InputMethods;
+using Android.Webkit;
+
+namespace Velravo.WebApp
+{
+    public class CustomWebView : WebView
+    {
+        protected CustomWebView(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer)
+        {
+        }
+
+        public CustomWebView(Context context) : base(context)
+        {
+        }
+
+        public CustomWebView(Context context, IAttributeSet attrs) : base(context, attrs)
+        {
+        }
+
+        public CustomWebView(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr)
+        {
+        }
+
+        public CustomWebView(Context context, IAttributeSet attrs, int defStyleAttr, int defStyleRes) : base(context, attrs, defStyleAttr, defStyleRes)
+        {
+        }
+
+        /// <summary>
+        /// Every editor in this web view reports itself as a password field. The keyboard therefore
+        /// treats typed text as a password, which usually turns off suggestions and learning.
+        /// </summary>
+        public override IInputConnection OnCreateInputConnection(EditorInfo outAttrs)
+        {
+            var connection = base.OnCreateInputConnection(outAttrs);
+            outAttrs.InputType = InputTypes.TextVariationPassword;
+            return connection;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Velravo.WebApp
+{
+    public class GraphQLClientOptions
+    {
+        public string EndPoint { get; set; } = default!;
+    }
+}

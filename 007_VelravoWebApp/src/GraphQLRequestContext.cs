@@ -1,0 +1,17 @@
+using System;
+
+namespace Velravo.WebApp
+{
+    /// <summary>
+    /// Passed as the GraphQL UserContext so resolvers can reach request-scoped services.
+    /// </summary>
+    public class GraphQLRequestContext
+    {
+        public GraphQLRequestContext(IServiceProvider requestServices)
+        {
+            RequestServices = requestServices;
+        }
+
+        public IServiceProvider RequestServices { get; }
+    }
+}

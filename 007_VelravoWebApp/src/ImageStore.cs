@@ -1,0 +1,9 @@
+namespace Velravo.WebApp
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    public class ImageStore
+    {
+    }
+}
