@@ -21,7 +21,7 @@ namespace Gluon
 
 		public abstract string QuoteColumnName(string columnName);
 
-		public abstract string GetParameterName(int index, string baseName);
+		public abstract string GetParameterName(int index, string baseName = "p");
 
 		public abstract string GetLastRowIdClause(string tableName, string columnName);
 

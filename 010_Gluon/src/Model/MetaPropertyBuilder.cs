@@ -95,10 +95,10 @@ namespace Gluon.Model
 			{
 				BackendName = backendName,
 				Flags =
-					(isRequired ? MetaPropertyFlags.Required : MetaPropertyFlags.None) |
-					(isBackendGenerated ? MetaPropertyFlags.BackendGenerated : MetaPropertyFlags.None) |
-					(isBackendGeneratedOnly ? MetaPropertyFlags.BackendGeneratedOnly : MetaPropertyFlags.None) |
-					(isPrimaryKey ? MetaPropertyFlags.PrimaryKey : MetaPropertyFlags.None),
+					(isRequired ? MetaPropertyFlags.IsRequired : MetaPropertyFlags.None) |
+					(isBackendGenerated ? MetaPropertyFlags.IsBackendGeneratedOnInsert : MetaPropertyFlags.None) |
+					(isBackendGeneratedOnly ? MetaPropertyFlags.IsBackendGeneratedOnly : MetaPropertyFlags.None) |
+					(isPrimaryKey ? MetaPropertyFlags.IsPrimaryKey : MetaPropertyFlags.None),
 				Adapter = adapter ?? options.GetPropertyAdapter(Property.PropertyType)
 			};
 

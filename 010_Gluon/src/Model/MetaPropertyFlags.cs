@@ -8,6 +8,8 @@ namespace Gluon.Model
     [Flags]
     public enum MetaPropertyFlags
     {
+        None = 0,
+
         /// <summary>
         /// This property is a primary key.
         /// </summary>

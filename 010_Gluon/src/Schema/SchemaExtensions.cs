@@ -165,7 +165,7 @@ namespace Gluon.Schema
         }
 
         /// <summary>Returns the constraint descriptor of the specified category and name or null there isn't such constraint in this table.</summary>
-        /// <remarks>When <paramref name="category"/> is set to <see cref="SchemaConstraintCategory.None"/>,
+        /// <remarks>When <paramref name="category"/> is set to <see cref="SchemaConstraintCategory.Any"/>,
         /// this method ignores constraint category while searching.</remarks>
         /// <exception cref="ArgumentNullException"><paramref name="name"/> is null.</exception>
         public static SchemaConstraint GetConstraint(this SchemaTable table, SchemaConstraintCategory category, string name)
@@ -173,9 +173,9 @@ namespace Gluon.Schema
             if (name == null)
                 throw new ArgumentNullException("name");
 
-            // SchemaConstraintCategory.None acts as a wildcard; two constraints with the same name
+            // SchemaConstraintCategory.Any acts as a wildcard; two constraints with the same name
             // in different categories then make SingleOrDefault throw.
-            return table.Constraints.SingleOrDefault(x => x.Name == name && (category == SchemaConstraintCategory.None || x.Category == category));
+            return table.Constraints.SingleOrDefault(x => x.Name == name && (category == SchemaConstraintCategory.Any || x.Category == category));
         }
 
         /// <summary>Returns the column descriptor of the specified name or null there isn't such column in this view.</summary>

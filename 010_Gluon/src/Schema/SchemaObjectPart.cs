@@ -7,7 +7,7 @@ namespace Gluon.Schema
     {
         /// <summary>Initializes a new instance.</summary>
         /// <exception cref="ArgumentNullException"><paramref name="name"/> is null.</exception>
-        protected SchemaObjectPart(string name, string definition)
+        protected SchemaObjectPart(string name, string definition = null)
             : base(definition)
         {
             // Null is rejected, but an empty part name is accepted.

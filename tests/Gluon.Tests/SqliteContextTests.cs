@@ -1,0 +1,115 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Gluon;
+using Gluon.Model;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace Gluon.Tests
+{
+	public class Note
+	{
+		public long? Id { get; set; }
+		public string Text { get; set; }
+		public bool Done { get; set; }
+	}
+
+	public class NotesModel : ModelBuilder
+	{
+		public NotesModel ConfigureEntities()
+		{
+			ConfigureEntity<Note>(b =>
+			{
+				b.BackendName("notes").PrimaryKey(x => x.Id);
+				b.Property(x => x.Id).BackendName("id").BackendGenerated();
+				b.Property(x => x.Text).BackendName("text");
+				b.Property(x => x.Done).BackendName("done");
+			});
+			return this;
+		}
+	}
+
+	public class SqliteContextTests : IDisposable
+	{
+		readonly string path = Path.Combine(Path.GetTempPath(), "gluon-" + Guid.NewGuid() + ".db");
+		readonly ServiceProvider services;
+		readonly IServiceScope scope;
+		readonly DatabaseContext db;
+
+		public SqliteContextTests()
+		{
+			services = new ServiceCollection()
+				.AddDatabaseContext(o => o.AddModel<NotesModel>(m => m.ConfigureEntities()).UseSqlite("Filename=" + path))
+				.BuildServiceProvider();
+			scope = services.CreateScope();
+			db = scope.ServiceProvider.GetRequiredService<DatabaseContext>();
+			db.ExecuteNonQueryAsync("CREATE TABLE notes (id INTEGER PRIMARY KEY AUTOINCREMENT, text TEXT, done INTEGER NOT NULL)").Wait();
+		}
+
+		public void Dispose()
+		{
+			scope.Dispose();
+			services.Dispose();
+			Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+			File.Delete(path);
+		}
+
+		[Fact]
+		public async Task InsertReadsBackGeneratedKeyThenLoadUpdateDelete()
+		{
+			var first = new Note { Text = "a" };
+			var second = new Note { Text = "b" };
+			await db.InsertAsync(first);
+			await db.InsertAsync(second);
+			Assert.Equal(1, first.Id);
+			Assert.Equal(2, second.Id);
+
+			second.Text = "changed";
+			second.Done = true;
+			Assert.Equal(1, await db.UpdateAsync(second));
+			var loaded = await db.LoadAsync<Note>(2L);
+			Assert.Equal("changed", loaded.Text);
+			Assert.True(loaded.Done);
+
+			Assert.Equal(1, await db.DeleteAsync(first));
+			Assert.Null(await db.LoadAsync<Note>(1L));
+		}
+
+		[Fact]
+		public async Task RawSqlTakesPositionalParameters()
+		{
+			Assert.Equal(2, await db.ExecuteNonQueryAsync("INSERT INTO notes (text, done) VALUES ({0}, {1}), ({2}, {1})", "it's", true, "x"));
+
+			var notes = (await db.ExecuteQueryAsync<Note>("SELECT * FROM notes WHERE done = {0} AND text = {1}", true, "it's")).ToList();
+			Assert.Equal("it's", Assert.Single(notes).Text);
+			Assert.Equal(1L, await db.ExecuteScalarAsync("SELECT COUNT(*) FROM notes WHERE ({0} IS NULL OR text = {0})", "x"));
+			Assert.Equal(new[] { "it's", "x" }, await db.ExecuteQueryAsync<string>("SELECT text FROM notes ORDER BY text"));
+		}
+
+		[Fact]
+		public async Task TransactionCommitsOrRollsBack()
+		{
+			db.BeginTransaction();
+			await db.InsertAsync(new Note { Text = "kept" });
+			db.Commit();
+
+			db.BeginTransaction();
+			await db.InsertAsync(new Note { Text = "dropped" });
+			db.Rollback();
+
+			Assert.Equal(new[] { "kept" }, await db.ExecuteQueryAsync<string>("SELECT text FROM notes"));
+		}
+
+		[Fact]
+		public async Task LinqWhereOnEquality()
+		{
+			await db.InsertAsync(new Note { Text = "a" });
+			await db.InsertAsync(new Note { Text = "b" });
+
+			var found = db.Query<Note>().Where(x => x.Text == "b").ToList();
+			Assert.Equal(2, Assert.Single(found).Id);
+		}
+	}
+}
