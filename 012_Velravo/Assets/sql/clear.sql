@@ -1,0 +1,3 @@
+DELETE FROM commands;
+DELETE FROM device_configuration;
+DELETE FROM device_configuration_shared;
