@@ -2,6 +2,7 @@ using Gluon;
 using GraphQL;
 using GraphQL.DataLoader;
 using GraphQL.Execution;
+using GraphQL.NewtonsoftJson;
 using GraphQL.Types;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
@@ -15,6 +16,9 @@ namespace Velravo.WebApp
         where TSchema : class, ISchema
     {
         private readonly TSchema schema;
+
+        // Exception details go into the serialized result sent to the client.
+        private static readonly GraphQLSerializer serializer = new GraphQLSerializer(new ErrorInfoProvider(new ErrorInfoProviderOptions { ExposeExceptionDetails = true }));
 
         public GraphQLService(TSchema schema)
         {
@@ -35,11 +39,9 @@ namespace Velravo.WebApp
             {
                 options.Schema = schema;
                 options.Query = query;
-                options.Inputs = variables?.ToInputs();
+                options.Variables = variables != null ? serializer.ReadNode<Inputs>(variables) : null;
                 options.UserContext = new GraphQLRequestContext(req.RequestServices);
                 options.Listeners.Add(listener);
-                // Exception details go into the serialized result sent to the client.
-                options.ExposeExceptions = true;
             });
 
             if (result.Errors?.Count > 0)
@@ -50,9 +52,8 @@ namespace Velravo.WebApp
                 }
             }
 
-            // The whole execution result is serialized with Newtonsoft defaults, not the
-            // camel-case settings used elsewhere.
-            return JsonConvert.SerializeObject(result);
+            // The GraphQL serializer writes the result as {"data": ...} and {"errors": [...]}.
+            return serializer.Serialize(result);
         }
 
         public class GraphQLHandler : DispatchAction

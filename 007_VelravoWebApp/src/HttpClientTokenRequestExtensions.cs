@@ -2,6 +2,7 @@ using System;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Threading;
+using IdentityModel;
 using IdentityModel.Client;
 
 namespace Velravo.WebApp

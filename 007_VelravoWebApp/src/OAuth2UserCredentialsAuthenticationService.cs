@@ -101,5 +101,15 @@ namespace Velravo.WebApp
                 return null;
             }
         }
+
+        /// <summary>
+        /// The password grant has no sign-up of its own: like every other failure, it is logged
+        /// and returned as null.
+        /// </summary>
+        protected override Task<SigninResult> SignupWithArgsAsync(SigninArguments args)
+        {
+            Logger.LogWarning("Signup is not supported by signin method {SigninMethod}", args.Method);
+            return Task.FromResult<SigninResult>(null);
+        }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.CodeDom.Compiler;
 using System.Linq.Expressions;
-using Gluon.Association;
 using Gluon.Model;
 
 namespace Velravo.WebApp.Model
