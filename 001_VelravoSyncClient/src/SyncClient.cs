@@ -249,7 +249,7 @@ namespace Velravo.Sync.Client
                 using var scope = serviceProvider.CreateScope();
 
                 var db = scope.ServiceProvider.GetRequiredService<DatabaseContextAccessor>()?.Db;
-                var transaction = db.Connection.BeginTransaction();
+                var transaction = db.BeginTransaction();
                 try
                 {
                     var syncDelegate = scope.ServiceProvider.GetRequiredService<TDelegate>();
@@ -298,12 +298,13 @@ namespace Velravo.Sync.Client
                         {
                             // The row takes the new message's id, so a later server response must
                             // carry that id to be matched.
+                            await db.DeleteAsync(existing);
                             existing.Id = message.ClientOperationId ?? Guid.NewGuid().ToString();
                             existing.ClientSyncVersion = clientSyncVersion;
                             existing.ClientPayload = message.ClientPayload;
                             existing.Stamp = stamp;
 
-                            await db.UpdateAsync(existing);
+                            await db.InsertAsync(existing);
                         }
 
                         operationsCount++;
@@ -312,7 +313,7 @@ namespace Velravo.Sync.Client
                     var pending = await db.ExecuteScalarAsync(@"
                             SELECT COUNT(*) FROM sync_operations WHERE status IN ({0}, {1})",
                         "ACTIVE",
-                        "PENDING") as int?;
+                        "PENDING") as long?;
 
                     // When nothing is queued or in flight, the check row is reactivated so the
                     // next pass still asks the server for updates.
@@ -329,7 +330,7 @@ namespace Velravo.Sync.Client
                         logger.LogDebug("Added check message {Id}", operation.Id);
                     }
 
-                    transaction.Commit();
+                    db.Commit();
                     // Nulling the transaction after commit stops the finally block from rolling
                     // back a committed transaction; any exception before this rolls everything
                     // back.
@@ -337,7 +338,7 @@ namespace Velravo.Sync.Client
                 }
                 finally
                 {
-                    transaction?.Rollback();
+                    if (transaction != null) db.Rollback();
                 }
 
                 // Called even when no messages arrived, so a reactivated check row is sent without
@@ -487,7 +488,7 @@ namespace Velravo.Sync.Client
             }
 
             var db = scope.ServiceProvider.GetRequiredService<DatabaseContextAccessor>().Db;
-            var transaction = db.Connection.BeginTransaction();
+            var transaction = db.BeginTransaction();
             try
             {
                 // Ordering by server version first makes server changes apply in the order the
@@ -496,12 +497,12 @@ namespace Velravo.Sync.Client
                             SELECT * FROM sync_operations
                             WHERE status IN ({0}, {1}, {2}, {3}, {4})
                             ORDER BY server_sync_version, client_sync_version, id",
+                    cancellationToken,
                     "ACTIVE",
                     "SYNC",
                     "PENDING",
                     "PENDING:DONE",
-                    "PENDING:ERROR-CONFLICT",
-                    cancellationToken)).ToList();
+                    "PENDING:ERROR-CONFLICT")).ToList();
 
                 var syncOperationsResponseMessages = new Lazy<List<SyncMessage>>();
 
@@ -609,12 +610,12 @@ namespace Velravo.Sync.Client
                     await syncDelegate.PropagateSyncOperations(syncOperationsResponseMessages.Value);
                 }
 
-                transaction.Commit();
+                db.Commit();
                 transaction = null;
             }
             finally
             {
-                transaction?.Rollback();
+                if (transaction != null) db.Rollback();
             }
         }
 
@@ -730,7 +731,7 @@ namespace Velravo.Sync.Client
         {
             using var scope = serviceProvider.CreateScope();
             var db = scope.ServiceProvider.GetRequiredService<DatabaseContextAccessor>()?.Db;
-            var transaction = db.Connection.BeginTransaction();
+            var transaction = db.BeginTransaction();
             try
             {
                 if (message.Status != "SYNC" &&
@@ -813,12 +814,12 @@ namespace Velravo.Sync.Client
 
                 await db.UpdateAsync(operation);
 
-                transaction.Commit();
+                db.Commit();
                 transaction = null;
             }
             finally
             {
-                transaction?.Rollback();
+                if (transaction != null) db.Rollback();
             }
 
             // Wakes SyncLoop to act on the reply; also runs after the early returns above, whose

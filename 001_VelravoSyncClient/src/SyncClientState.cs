@@ -10,12 +10,16 @@ namespace Velravo.Sync.Client
         {
             Idle,
             Synching,
+            Default = Idle,
+            InProgress = Synching,
             
             ClientSent,
             ClientReceived,
+            ClientDone,
 
             ClientErrorConflict,
             ClientErrorTimeout,
+            ClientConflict = ClientErrorConflict,
 
             ServerReceived,
             ServerSynched,
