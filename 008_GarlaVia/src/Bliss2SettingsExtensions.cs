@@ -59,7 +59,7 @@ namespace GarlaVia
 				},
 				FutureProgram = null,
 				ManualTimer = null,
-				PowerSupplySet = Bliss2PowerSupply.BatteryAndCommonSupply,
+				PowerSupplySet = Bliss2PowerSupply.Auto,
 				ThermalInertia = 20,
 				TemperatureOffset = 0,
 				Brightness = new Bliss2Brightness()

@@ -183,7 +183,7 @@ namespace GarlaVia
 
             // Emits 24 words, one per hour. A word holds the active set point; at an hour where a
             // new point starts, its minute is added above bit 10.
-            var seqEnum = setpoints.SetPoints.GetEnumerator();
+            var seqEnum = setpoints.SetPoints.AsEnumerable().GetEnumerator();
             bool hasNext = seqEnum.MoveNext();
             // Current is read even if MoveNext found an empty sequence.
             int nextHour = seqEnum.Current.Hour;

@@ -157,8 +157,8 @@ namespace GarlaVia
 
             // The tag must equal "1261" exactly for the 1261 step interpretation; a null tag or
             // any other value uses the default.
-            data.ClockEvents = TimerStep.GetClockEvents(steps, is1261: tag == "1261").ToArray();
-            data.PulseEvents = TimerStep.GetPulseEvents(steps, is1261: tag == "1261").ToArray();
+            data.ClockEvents = TimerStep.GetClockEvents(steps, ignoreChannel: tag == "1261").ToArray();
+            data.PulseEvents = TimerStep.GetPulseEvents(steps, ignoreChannel: tag == "1261").ToArray();
 
             return data;
         }

@@ -186,10 +186,9 @@ namespace GarlaVia
                 }
             }
 
-            // The multiply happens in int and the result is then cast to sbyte, so the bytes wrap:
-            // byte 0xFD gives 2530, which becomes -30, but byte 13 gives 130, which wraps to -126.
-            data.OffsetDawn = (sbyte)(config[20] * 10);
-            data.OffsetDusk = (sbyte)(config[21] * 10);
+            // The byte is a signed count of 10 minutes: 0xFD gives -30 and 13 gives 130.
+            data.OffsetDawn = ((sbyte)config[20]) * 10;
+            data.OffsetDusk = ((sbyte)config[21]) * 10;
 
             var forNoff = BitUtils.GetInt16(config, 24);
             if (forNoff == -5) { data.NightForcedOff = null; }

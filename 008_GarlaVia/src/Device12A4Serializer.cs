@@ -255,8 +255,8 @@ namespace GarlaVia
                 steps.Add(TimerStep.FromConfig(config, 22 + i * 4));
             }
 
-            data.AstroEvents = TimerStep.GetAstroPwmEvents(steps, is12AX: true).ToArray();
-            data.PwmEvents = TimerStep.GetPwmEvents(steps, is12AX: true).ToArray();
+            data.AstroEvents = TimerStep.GetAstroPwmEvents(steps, ignoreChannel: true).ToArray();
+            data.PwmEvents = TimerStep.GetPwmEvents(steps, ignoreChannel: true).ToArray();
 
             if(data.LocationType == CoordinateType.LatLng)
             {

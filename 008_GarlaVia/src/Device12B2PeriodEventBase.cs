@@ -69,8 +69,8 @@ namespace GarlaVia
 
         protected override void SerializePeriod(byte[] buffer, int offset)
         {
-            // Only the flags byte at offset + 1 is written; the model byte at offset keeps
-            // whatever the buffer already holds.
+            // The model byte at offset, then the flags byte at offset + 1.
+            buffer[offset] = (byte)Model;
             buffer[offset + 1] = SerializeWeekDays(WeekDays);
         }
 

@@ -172,7 +172,7 @@ namespace GarlaVia
             if (country == COORDINATES_VALUE)
             {
                 data.LocationType = CoordinateType.LatLng;
-                data.Longitude = config[s + 2];
+                data.Longitude = (sbyte) config[s + 2];
                 data.Latitude = BitUtils.GetInt16(config, s + 3, true);
             }
             else
@@ -319,12 +319,11 @@ namespace GarlaVia
             else
             {
                 res[1] = 0x02;
-                // Only the first four characters are used, and a PIN shorter than four characters
+                // The four digits are packed two per byte in BCD, so "1234" gives 0x12 0x34. Only
+                // the first four characters are used, and a PIN shorter than four characters
                 // throws.
-                for (int x = 0; x < 4; ++x)
-                {
-                    res[2 + x] = BitUtils.ToBcdByte(pin[x]);
-                }
+                res[2] = BitUtils.ToBcdByte(int.Parse(pin.Substring(0, 2)));
+                res[3] = BitUtils.ToBcdByte(int.Parse(pin.Substring(2, 2)));
             }
 
             return res;
@@ -561,7 +560,7 @@ namespace GarlaVia
         {
             var res = base.GetParams();
 
-            if (Type == EventType.Off)
+            if (Type == GarlaVia.EventType.Off)
             {
                 // A correction takes precedence over a pulse when the function is chosen. IsValid
                 // rejects having both.
@@ -569,7 +568,7 @@ namespace GarlaVia
             }
             else
             {
-                res.Function = (byte) (AstroCorrection.HasValue ? Device12B2Function.AstroOnCorr : (PulseDuration.HasValue ? Device12B2Function.AstroOnPulse : Device12B2Function.AstroOn));
+                res.Function = (byte) (AstroCorrection.HasValue ? Device12B2Function.SunriseCorrection : (PulseDuration.HasValue ? Device12B2Function.AstroOnPulse : Device12B2Function.AstroOn));
             }
 
             res.MinAstro = (sbyte) (Offset ?? 0);
@@ -657,7 +656,7 @@ namespace GarlaVia
         {
             var res = base.GetParams();
 
-            res.Function = (byte) (Type == EventType.Off ? Device12B2Function.Off : Device12B2Function.On);
+            res.Function = (byte) (Type == GarlaVia.EventType.Off ? Device12B2Function.Off : Device12B2Function.On);
             res.HourStart = (byte) Time.Hours;
             res.MinuteStart = (byte) Time.Minutes;
 

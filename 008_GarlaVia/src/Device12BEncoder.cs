@@ -57,9 +57,8 @@ namespace GarlaVia
 
             header[0] = (byte)source;
             header[1] = (byte)(pin == null ? 0 : 1);
-            // The 4-byte PIN write at offset 2 is partly overwritten by the 2-byte length at
-            // offset 4, so only the first two PIN bytes stay in the header.
-            BitUtils.PutInt32(pin == null ? 0 : int.Parse(pin), header, 2, true);
+            // The PIN takes the two bytes at offset 2, before the 2-byte length at offset 4.
+            BitUtils.PutInt16(pin == null ? 0 : int.Parse(pin), header, 2, true);
             BitUtils.PutInt16(payload.Length, header, 4, true);
             counter.CopyTo(header, 6);
             BitUtils.PutUInt32(Device12B2Encoder.Crc32(payload), header, 10, true);

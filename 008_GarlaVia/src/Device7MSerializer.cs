@@ -96,7 +96,7 @@ namespace GarlaVia
             buffer[28] = TariffSelector(readings.ActiveTariffs);
             // unused one byte
 
-            int noBytes = 12;
+            int noBytes = readings.Counters.Length;
             for (int i = 0; i < noBytes; i++)
             {
                 // Stores each counter scaled by 1000 and rounded, so 12.3456 becomes 12346. A

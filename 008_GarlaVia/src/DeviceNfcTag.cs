@@ -66,7 +66,7 @@ public class DeviceNfcTag
             Value = "7051";
             return;
         }
-        if (Encoding.ASCII.GetString(info.Skip(12).Take(4).ToArray()).Equals("12.B2"))
+        if (Encoding.ASCII.GetString(info.Skip(12).Take(5).ToArray()).Equals("12.B2"))
         {
             Value = "12B2";
             return;

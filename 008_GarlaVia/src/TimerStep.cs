@@ -25,7 +25,7 @@ public class TimerStep
 
     public TimerStep(AstroEvent ev)
     {
-        Type = ev.Type == EventType.ON ? TimerStepType.AstroOn : TimerStepType.AstroOff;
+        Type = ev.Type == EventType.On ? TimerStepType.AstroOn : TimerStepType.AstroOff;
         // When no channel is given it defaults to A; PWM events below default to B.
         Channel = ev.Channel ?? Channel.A;
         Days = SetDaysFlags(ev.WeekDays);
@@ -34,7 +34,7 @@ public class TimerStep
 
     public TimerStep(ClockEvent ev)
     {
-        Type = ev.Type == EventType.ON ? TimerStepType.On : TimerStepType.Off;
+        Type = ev.Type == EventType.On ? TimerStepType.On : TimerStepType.Off;
         Channel = ev.Channel ?? Channel.A;
         Days = SetDaysFlags(ev.WeekDays);
         // Minutes are counted from midnight and must fit in 12 bits for GetData.
@@ -61,7 +61,7 @@ public class TimerStep
 
     public TimerStep(AstroPwmEvent ev)
     {
-        Type = ev.Type == EventType.ON ? TimerStepType.AstroPwmOn : TimerStepType.AstroPwmOff;
+        Type = ev.Type == EventType.On ? TimerStepType.AstroPwmOn : TimerStepType.AstroPwmOff;
         Channel = ev.Channel ?? Channel.A;
         Days = SetDaysFlags(ev.WeekDays);
         Pwm = ev.Pwm;
@@ -74,7 +74,7 @@ public class TimerStep
                where s.Type == TimerStepType.On || s.Type == TimerStepType.Off
                select new ClockEvent
                {
-                   Type = s.Type == TimerStepType.On ? EventType.ON : EventType.OFF,
+                   Type = s.Type == TimerStepType.On ? EventType.On : EventType.Off,
                    Channel = ignoreChannel ? null : (Channel?)s.Channel,
                    Time = TimeSpan.FromMinutes(s.Minutes),
                    WeekDays = FromDaysFlags(s.Days)
@@ -100,7 +100,7 @@ public class TimerStep
                where s.Type == TimerStepType.AstroOn || s.Type == TimerStepType.AstroOff
                select new AstroEvent
                {
-                   Type = s.Type == TimerStepType.AstroOn ? EventType.ON : EventType.OFF,
+                   Type = s.Type == TimerStepType.AstroOn ? EventType.On : EventType.Off,
                    Channel = ignoreChannel ? null : (Channel?)s.Channel,
                    Offset = s.Offset,
                    WeekDays = FromDaysFlags(s.Days)
@@ -115,7 +115,7 @@ public class TimerStep
                where s.Type == TimerStepType.AstroOn || s.Type == TimerStepType.AstroOff
                select new AstroPwmEvent
                {
-                   Type = s.Type == TimerStepType.AstroOn ? EventType.ON : EventType.OFF,
+                   Type = s.Type == TimerStepType.AstroOn ? EventType.On : EventType.Off,
                    Channel = ignoreChannel ? null : (Channel?)s.Channel,
                    Pwm = s.Pwm,
                    Offset = s.Offset,

@@ -130,6 +130,9 @@ namespace GarlaVia
         // 12BD Commands
         UpdateAstro = 0x80,
         UpdateProgram = 0x84,
+
+        // Server-stored configuration, never sent to a device
+        Configuration = 0x00,
     }
 
     /// <summary>
@@ -283,6 +286,8 @@ namespace GarlaVia
         UCm = 4,
         W = 5,
         Wm = 6,
+        IV = 7,
+        IIIpIII = 8,
     }
 
     [JsonConverter(typeof(StringEnumConverter))]

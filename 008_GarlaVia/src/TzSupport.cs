@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using TimeZoneNames;
+using NodaTime;
 
 namespace GarlaVia
 {
@@ -119,14 +119,19 @@ namespace GarlaVia
                     return false;
                 });
 
-            // Abbreviations come from the TimeZoneNames data in English, not from the platform.
-            TimeZoneValues abbreviations = TZNames.GetAbbreviationsForTimeZone(tz.Id, "en");
+            // Abbreviations come from the tzdb data (NodaTime), not from the platform: over the
+            // year from date, the interval without savings names standard time, the one with
+            // savings daylight time.
+            Instant from = Instant.FromDateTimeUtc(DateTime.SpecifyKind(date.Value, DateTimeKind.Utc));
+            var intervals = DateTimeZoneProviders.Tzdb[tz.Id].GetZoneIntervals(from, from + Duration.FromDays(366)).ToList();
+            string standardName = intervals.FirstOrDefault(x => x.Savings == Offset.Zero)?.Name;
+            string daylightName = intervals.FirstOrDefault(x => x.Savings != Offset.Zero)?.Name;
 
             // A zone with no qualifying rule gets only the standard part, e.g. base offset +09:00
             // gives the abbreviation followed by "-9".
             if (activeAdjustmentRule == null)
             {
-                return abbreviations.Standard + ComputePosixOffset(tz.BaseUtcOffset.Negate());
+                return standardName + ComputePosixOffset(tz.BaseUtcOffset.Negate());
             }
 
             // e.g. US/Eastern
@@ -142,8 +147,8 @@ namespace GarlaVia
             // 2. Daylight time zone name and offset.
             // 3. Start date, start time, and end time.
             // 4. End date and time.
-            return abbreviations.Standard + ComputePosixOffset(standardOffset) +
-                    abbreviations.Daylight + ComputePosixOffset(daylightOffset) +
+            return standardName + ComputePosixOffset(standardOffset) +
+                    daylightName + ComputePosixOffset(daylightOffset) +
                     "," + start +
                     "," + end;
         }
