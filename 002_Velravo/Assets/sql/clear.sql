@@ -1,0 +1,16 @@
+DELETE FROM devices;
+DELETE FROM users_houses;
+DELETE FROM users_shares;
+DELETE FROM sync_operations;
+DELETE FROM configuration;
+DELETE FROM device_buttons;
+DELETE FROM keys;
+DELETE FROM virtual_buttons;
+DELETE FROM plants;
+DELETE FROM plant_settings;
+DELETE FROM plants_shared;
+DELETE FROM plants_users;
+DELETE FROM remotes;
+DELETE FROM rooms;
+DELETE FROM rooms_remotes;
+DELETE FROM scenarios;
