@@ -149,6 +149,9 @@ namespace GarlaVia
         SetUTCTime = (1 << 5),
         SetPulseLedOperationMode = (1 << 6),
         SaveNfcInstallationSetting = (1 << 7),
+        // Steps of the installation that the app handles itself; they are never sent as they are.
+        CalculateInstallationValue = (1 << 8),
+        ActivateInstalledDevice = (1 << 9),
     }
 
     [Flags]

@@ -463,8 +463,8 @@ namespace ToolboxNfc
             {
                 string url = (string)Deserialize(req)["url"];
                 var platformService = req.RequestServices.GetRequiredService<IToolboxNfcPlatformService>();
-                await platformService.CheckResourceExists(url);
-                await Ok(res, null);
+                var exists = await platformService.CheckResourceExists(url);
+                await Ok(res, ApiResponse.Ok(exists));
             }
         }
 

@@ -43,6 +43,7 @@ namespace ToolboxNfc
             services.AddScoped<ApiService.SendPasswordRecoveryEmailHandler>();
             services.AddScoped<ApiService.NfcReadHandler>();
             services.AddScoped<ApiService.NfcWriteHandler>();
+            services.AddScoped<ApiService.ShareConfigurationHandler>();
             services.AddScoped<ApiService.OpenExternalUrl>();
             services.AddScoped<ApiService.CheckResourceExists>();
             services.AddScoped<ApiService.OpenDeleteUserExternalPage>();

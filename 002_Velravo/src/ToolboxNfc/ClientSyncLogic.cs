@@ -6,7 +6,6 @@ using AutoMapper;
 using Velravo.Sync;
 using Velravo.Sync.Client;
 using Velravo.WebApp;
-using Velravo.WebApp.Sync;
 using Gluon;
 using Microsoft.Extensions.Logging;
 
@@ -84,7 +83,7 @@ namespace ToolboxNfc
             SyncMessage message)
         {
             // Every message is reported as processed, so none stays pending.
-            return Task.FromResult(SyncMessageProcessing.Processed);
+            return Task.FromResult(SyncMessageProcessing.Process);
         }
 
         public override Task<Guid> GetClientId()

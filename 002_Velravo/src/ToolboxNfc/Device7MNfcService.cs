@@ -1,4 +1,3 @@
-using Velravo.Nfc.Model;
 using GarlaVia;
 using Microsoft.Extensions.Logging;
 using System;
@@ -91,7 +90,7 @@ namespace ToolboxNfc
 
                 await WaitPreWriteCommandExecuted();
 
-                if (deviceData.Data.Settings.DeviceNfcCommand == (int)Device7MNfcCommand.InstallRequest)
+                if (deviceData.Data.Settings.DeviceNfcCommand == (int)Device7MNfcCommand.SaveNfcInstallationSetting)
                 {
                     // The check runs after the wait, so the installation byte reflects the device
                     // state following the update request.
@@ -154,9 +153,9 @@ namespace ToolboxNfc
                 if (!alreadyInstalled)
                 {
                     var originalCommand = deviceData.Data.Settings.DeviceNfcCommand;
-                    // The command is swapped to InstallRequest only for the first write and
+                    // The command is swapped to SaveNfcInstallationSetting only for the first write and
                     // restored afterwards, so the second write carries the caller's command.
-                    deviceData.Data.Settings.DeviceNfcCommand = (int)Device7MNfcCommand.InstallRequest;
+                    deviceData.Data.Settings.DeviceNfcCommand = (int)Device7MNfcCommand.SaveNfcInstallationSetting;
 
                     var installResult = await InternalWrite(command, serializer, deviceData);
 
@@ -232,7 +231,7 @@ namespace ToolboxNfc
         }
 
         /// <summary>
-        /// Parses the payload again and forces UpdateDeviceData, so the caller's command in the
+        /// Parses the payload again and forces UpdateReadings, so the caller's command in the
         /// payload is not sent here.
         /// </summary>
         private async Task<NfcResult> SendUpdateDataCommand(Command command, DeviceNfcSerializer serializer)
@@ -244,9 +243,9 @@ namespace ToolboxNfc
                 return NfcResult.InvalidPayload;
             }
 
-            deviceData.Data.Settings.DeviceNfcCommand = (int)Device7MNfcCommand.UpdateDeviceData;
+            deviceData.Data.Settings.DeviceNfcCommand = (int)Device7MNfcCommand.UpdateReadings;
 
-            var data = serializer.Serialize(deviceData);
+            var data = serializer.Serialize(deviceData, null, null);
 
             if (await nfcService.WriteData(data, 816) == null)
             {

@@ -1,4 +1,3 @@
-using Velravo.Nfc.Model;
 using GarlaVia;
 using Microsoft.Extensions.Logging;
 using System;
@@ -179,7 +178,7 @@ namespace ToolboxNfc
             byte[] data = null;
             try
             {
-                data = serializer.Serialize(deviceData, NfcCommand.SyncTime, pin);
+                data = serializer.Serialize(deviceData, NfcCommand.UpdateCalendar, pin);
             }
             catch (InvalidOperationException)
             {

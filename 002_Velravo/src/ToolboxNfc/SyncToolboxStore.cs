@@ -1,7 +1,6 @@
 using System;
 using AutoMapper;
 using Velravo.WebApp;
-using Velravo.WebApp.Sync;
 using Gluon;
 using Microsoft.Extensions.Logging;
 

@@ -4,10 +4,7 @@ using System;
 using Velravo.Sync.Client;
 using Velravo.WebApp;
 using Velravo.WebApp.Model;
-using Velravo.WebApp.GraphQLClient;
 using ToolboxNfc.Model;
-using ToolboxNfc.Model.Command;
-using ToolboxNfc.Model.DataObject;
 using Gluon;
 
 namespace ToolboxNfc

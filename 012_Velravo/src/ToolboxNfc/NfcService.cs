@@ -10,7 +10,6 @@ using Microsoft.Extensions.Logging;
 using Org.Json;
 using System;
 using System.Threading.Tasks;
-using ToolboxNfc.Model.Command;
 
 
 namespace ToolboxNfc
@@ -80,7 +79,7 @@ namespace ToolboxNfc
         {
             // The web view flag is cleared before stopping, whether or not the session is active.
             var activity = activityAccessor.MainActivity;
-            var webView = activity.FindViewById<CustomWebView>(Resource.Id.Web_View);
+            var webView = activity.FindViewById<CustomWebView>(Resource.Id.webview);
             activity.RunOnUiThread(() =>
             {
                 webView.EvaluateJavascript("window.storeCommit('setNfcRunning', false)", null);

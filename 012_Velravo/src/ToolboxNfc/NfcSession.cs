@@ -12,7 +12,6 @@ using ToolboxNfc.Model;
 using Velravo.WebApp;
 using Microsoft.Extensions.Logging;
 using Java.Lang;
-using ToolboxNfc.Model.Command;
 using GarlaVia;
 
 namespace ToolboxNfc

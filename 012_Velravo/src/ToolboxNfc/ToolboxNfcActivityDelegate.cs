@@ -62,7 +62,7 @@ namespace ToolboxNfc
                 // already have created the session that this tag is handed to.
                 var nfcService = (NfcService)mainActivity.ServiceProvider.GetRequiredService<INfcService>();
                 nfcService.SetTag(tag);
-                var webView = mainActivity.FindViewById<CustomWebView>(Resource.Id.Web_View);
+                var webView = mainActivity.FindViewById<CustomWebView>(Resource.Id.webview);
                 // EvaluateJavascript has to run on the UI thread.
                 mainActivity.RunOnUiThread(() =>
                 {

@@ -7,7 +7,6 @@ using System;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Velravo.WebApp;
-using Velravo.WebApp.GraphQLClient;
 using Velravo.WebApp.Model;
 using ToolboxNfc.Model;
 using Gluon;

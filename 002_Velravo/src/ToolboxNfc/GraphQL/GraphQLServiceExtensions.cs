@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Net.Http;
 using GraphQL;
-using GraphQL.Http;
 using GraphQL.Types;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -154,10 +153,8 @@ namespace ToolboxNfc.GraphQL
     {
         public static IServiceCollection AddToolboxGraphQL(this IServiceCollection services)
         {
-            // Every graph type the schema reaches must be registered below: GetRequiredService
-            // throws for an unregistered type, and the cast fails for any service that is not a
-            // GraphType.
-            services.AddSingleton<IDependencyResolver>(x => new FuncDependencyResolver(type => (GraphType)x.GetRequiredService(type)));
+            // Every graph type the schema reaches must be registered below: the schema resolves
+            // them from the service provider.
             services.AddSingleton<IDocumentExecuter, DocumentExecuter>();
 
             services.AddSingleton<global::GraphQL.DataLoader.IDataLoaderContextAccessor, global::GraphQL.DataLoader.DataLoaderContextAccessor>();

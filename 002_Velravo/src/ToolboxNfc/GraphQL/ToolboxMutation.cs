@@ -1,3 +1,4 @@
+using GraphQL;
 using GraphQL.Types;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
@@ -10,8 +11,7 @@ namespace ToolboxNfc.GraphQL
     {
         public ToolboxMutation()
         {
-            Field<DeviceConfigurationType, DeviceConfiguration>()
-                .Name("saveConfiguration")
+            Field<DeviceConfigurationType, DeviceConfiguration>("saveConfiguration")
                 .Argument<NonNullGraphType<DeviceConfigurationInputType>>("configuration", null)
                 .ResolveAsync(async context =>
                 {
@@ -21,8 +21,7 @@ namespace ToolboxNfc.GraphQL
                     return result;
                 });
 
-            Field<DeviceConfigurationSharedType, DeviceConfigurationShared>()
-                .Name("shareConfiguration")
+            Field<DeviceConfigurationSharedType, DeviceConfigurationShared>("shareConfiguration")
                 .Argument<NonNullGraphType<DeviceConfigurationSharedInputType>>("configuration", null)
                 .ResolveAsync(async context =>
                 {
@@ -33,8 +32,7 @@ namespace ToolboxNfc.GraphQL
                     return result;
                 });
 
-            Field<BooleanGraphType, bool>()
-                .Name("deleteSavedConfiguration")
+            Field<BooleanGraphType, bool>("deleteSavedConfiguration")
                 .Argument<NonNullGraphType<DeviceConfigurationDeleteType>>("configuration", null)
                 .ResolveAsync(async context =>
                 {
@@ -44,8 +42,7 @@ namespace ToolboxNfc.GraphQL
                     return result;
                 });
 
-            Field<BooleanGraphType, bool>()
-                .Name("deleteSharedConfiguration")
+            Field<BooleanGraphType, bool>("deleteSharedConfiguration")
                 .Argument<NonNullGraphType<DeviceConfigurationSharedDeleteType>>("configuration", null)
                 .ResolveAsync(async context =>
                 {

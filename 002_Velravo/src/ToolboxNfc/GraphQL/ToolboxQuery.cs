@@ -1,4 +1,5 @@
 using GarlaVia;
+using GraphQL;
 using GraphQL.Types;
 using Microsoft.Extensions.DependencyInjection;
 using System;
@@ -12,8 +13,7 @@ namespace ToolboxNfc.GraphQL
     {
         public ToolboxQuery()
         {
-            Field<CommandType, Command>()
-                .Name("command")
+            Field<CommandType, Command>("command")
                 .Argument<NonNullGraphType<IdGraphType>>("id", "Id of the requested command.")
                 .ResolveAsync(context =>
                 {
@@ -22,8 +22,7 @@ namespace ToolboxNfc.GraphQL
                     return store.GetCommand(id, context.CancellationToken);
                 });
 
-            Field<AllDeviceConfigurationsType, AllDeviceConfigurations>()
-                .Name("configurations")
+            Field<AllDeviceConfigurationsType, AllDeviceConfigurations>("configurations")
                 .ResolveAsync(async context =>
                 {
                     var store = ((GraphQLRequestContext)context.UserContext).RequestServices.GetRequiredService<GraphQLToolboxStore>();
@@ -46,8 +45,7 @@ namespace ToolboxNfc.GraphQL
                     return result;
                 });
 
-            Field<NonNullGraphType<ListGraphType<NonNullGraphType<CityInfoType>>>, IEnumerable<CityInfo>>()
-                .Name("wellKnownCities")
+            Field<NonNullGraphType<ListGraphType<NonNullGraphType<CityInfoType>>>, IEnumerable<CityInfo>>("wellKnownCities")
                 .Resolve(context =>
                 {
                     return DeviceGeoUtilities.WellKnownCities;

@@ -1,5 +1,7 @@
+using System;
 using GraphQL;
 using GraphQL.Types;
+using Microsoft.Extensions.DependencyInjection;
 using ToolboxNfc.Model;
 using Velravo.WebApp;
 
@@ -7,10 +9,10 @@ namespace ToolboxNfc.GraphQL
 {
     public class ToolboxSchema : Schema
     {
-        public ToolboxSchema(IDependencyResolver resolver) : base(resolver)
+        public ToolboxSchema(IServiceProvider resolver) : base(resolver)
         {
-            Query = resolver.Resolve<ToolboxQuery>();
-            Mutation = resolver.Resolve<ToolboxMutation>();
+            Query = resolver.GetRequiredService<ToolboxQuery>();
+            Mutation = resolver.GetRequiredService<ToolboxMutation>();
         }
     }
 }

@@ -67,7 +67,7 @@ public class AndroidAssetsFileProvider : IFileProvider {
     public bool Exists { get; }
 
     public IEnumerator<IFileInfo> GetEnumerator() => CreateEnumerable().GetEnumerator();
-    IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 
     private IEnumerable<IFileInfo> CreateEnumerable() {
       foreach (var subpath in subpaths)
@@ -89,7 +89,8 @@ public class AndroidAssetsFileProvider : IFileProvider {
 
     public bool Exists { get; }
     public long Length { get; }
-    public string PhysicalPath => subpath;
+    // Assets have no path on disk; a non-null path would be opened as a file instead of the asset.
+    public string PhysicalPath => null;
     public string Name => Path.GetFileName(subpath);
     public DateTimeOffset LastModified => DateTimeOffset.MinValue;
     public bool IsDirectory { get; }

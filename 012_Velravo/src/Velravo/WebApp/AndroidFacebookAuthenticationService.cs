@@ -23,7 +23,7 @@ namespace Velravo.WebApp
     /// <item><description>Requires <see cref="AndroidActivityAccessor"/>.</description></item>
     /// </list>
     /// </remarks>
-    public class AndroidFacebookAuthenticationService : OAuth2AuthenticationServiceBase
+    public class AndroidFacebookAuthenticationService : OAuth2AuthenticationServiceBase, IAuthenticationService
     {
         private readonly AndroidFacebookAuthenticationServiceOptions options;
 
@@ -90,6 +90,15 @@ namespace Velravo.WebApp
                 scope.Split(' '));
 
             return tcs.Task;
+        }
+
+        /// <summary>
+        /// The provider has no sign-up of its own: it is logged and returned as null.
+        /// </summary>
+        protected override Task<SigninResult> SignupWithArgsAsync(SigninArguments args)
+        {
+            Logger.LogWarning("Signup is not supported by signin method {SigninMethod}", args.Method);
+            return Task.FromResult<SigninResult>(null);
         }
 
         /// <summary>

@@ -23,7 +23,7 @@ namespace Velravo.WebApp
     /// <item><description>Requires <see cref="AndroidActivityAccessor"/>.</description></item>
     /// </list>
     /// </remarks>
-    public class AndroidGoogleAuthenticationService : OAuth2AuthenticationServiceBase
+    public class AndroidGoogleAuthenticationService : OAuth2AuthenticationServiceBase, IAuthenticationService
     {
         private readonly AndroidGoogleAuthenticationServiceOptions options;
 
@@ -168,6 +168,15 @@ namespace Velravo.WebApp
             // This runs after the catch, so even an unexpected exception still releases the
             // waiting caller.
             tcs.SetResult(signinResult);
+        }
+
+        /// <summary>
+        /// The provider has no sign-up of its own: it is logged and returned as null.
+        /// </summary>
+        protected override Task<SigninResult> SignupWithArgsAsync(SigninArguments args)
+        {
+            Logger.LogWarning("Signup is not supported by signin method {SigninMethod}", args.Method);
+            return Task.FromResult<SigninResult>(null);
         }
 
         /// <summary>

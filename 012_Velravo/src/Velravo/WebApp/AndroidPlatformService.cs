@@ -14,7 +14,6 @@ using Android.Webkit;
 using Android.Widget;
 using AndroidX.Core.Content.PM;
 using Velravo.Sync.Client;
-using Velravo.WebApp.Shared;
 
 namespace Velravo.WebApp
 {
@@ -96,7 +95,7 @@ namespace Velravo.WebApp
             {
                 // Runs without waiting, so the database may not be cleared yet when this method
                 // returns.
-                Task.Run(async () => { await Velravo.WebApp.Shared.Database.ClearDatabase(null, DatabasePath, clearScript); });
+                Task.Run(async () => { await Database.ClearDatabase(null, DatabasePath, clearScript); });
             }
         }
 
@@ -123,7 +122,7 @@ namespace Velravo.WebApp
             { 
                 string databasePath = DatabasePath;
 
-                await Velravo.WebApp.Shared.Database.EnsureDatabaseExists(
+                await Database.EnsureDatabaseExists(
                     null,
                     databasePath,
                     upgrades.Select(x => new DatabaseScript
@@ -157,7 +156,7 @@ namespace Velravo.WebApp
                 {
                     // Dereferences clientState without a check, so the state passed in must be a
                     // SyncClientState.
-                    activity.SendPlatformState(state: null, isSynchronizing: clientState.SyncState == SyncClientState.State.InProgress);
+                    activity.SendPlatformState(data: null, isSynched: clientState.SyncState == SyncClientState.State.InProgress);
                 });
             }
         }
@@ -170,6 +169,91 @@ namespace Velravo.WebApp
                 activity.RunOnUiThread(() =>
                 {
                     activity.SendPlatformUpdate(token);
+                });
+            }
+        }
+
+        public void SendSyncForecast(object forecast)
+        {
+            StoreCommit("setSyncForecast", forecast);
+        }
+
+        public void StoreCommit(string mutation, object data)
+        {
+            EvaluateJavascript($"window.storeCommit('{mutation}', {SerializeStoreData(data)})");
+        }
+
+        public void StoreAction(string action, object data)
+        {
+            EvaluateJavascript($"window.storeAction('{action}', {SerializeStoreData(data)})");
+        }
+
+        public Task RunOnUiThread(Action action)
+        {
+            return RunOnUiThread(() =>
+            {
+                action();
+                return 0;
+            });
+        }
+
+        /// <summary>
+        /// The task ends with the function's result, or with its exception, once the UI thread has
+        /// run it.
+        /// </summary>
+        public Task<T> RunOnUiThread<T>(Func<T> function)
+        {
+            var tcs = new TaskCompletionSource<T>();
+            activityAccessor.MainActivity.RunOnUiThread(() =>
+            {
+                try
+                {
+                    tcs.SetResult(function());
+                }
+                catch (Exception ex)
+                {
+                    tcs.SetException(ex);
+                }
+            });
+            return tcs.Task;
+        }
+
+        public void SetKeepScreenOn(bool keepOn)
+        {
+            var activity = activityAccessor.MainActivity;
+            activity?.RunOnUiThread(() => activity.SetKeepScreenOn(keepOn));
+        }
+
+        public void SetPreference(string key, string value)
+        {
+            Xamarin.Essentials.Preferences.Set(key, value);
+        }
+
+        public string GetPreference(string key)
+        {
+            return Xamarin.Essentials.Preferences.Get(key, null);
+        }
+
+        /// <summary>
+        /// Camel-cased JSON, so the page's store gets its own field names; null is the JavaScript
+        /// literal null.
+        /// </summary>
+        static string SerializeStoreData(object data)
+        {
+            return data == null ? "null" : Newtonsoft.Json.JsonConvert.SerializeObject(data, new Newtonsoft.Json.JsonSerializerSettings
+            {
+                ContractResolver = new Newtonsoft.Json.Serialization.CamelCasePropertyNamesContractResolver()
+            });
+        }
+
+        void EvaluateJavascript(string script)
+        {
+            var activity = activityAccessor.MainActivity;
+            if (activity != null)
+            {
+                activity.RunOnUiThread(() =>
+                {
+                    activity.FindViewById<CustomWebView>(Resource.Id.webview).EvaluateJavascript(script, null);
                 });
             }
         }

@@ -310,7 +310,7 @@ namespace Velravo.WebApp {
       // only exceptions thrown synchronously are caught.
       if (intent!.GetParcelableExtra(NfcAdapter.ExtraTag) is Tag tag) {
         try {
-          _ = activityDelegate!.ExecuteNfcAction(tag);
+          activityDelegate!.ExecuteNfcAction(tag);
         }
         catch(Exception ex) {
           Android.Util.Log.Error("WEBAPP", ex.Message);

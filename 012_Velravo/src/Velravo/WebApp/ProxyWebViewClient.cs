@@ -6,7 +6,6 @@ using Android.Provider;
 using Android.Runtime;
 using Android.Webkit;
 using Android.Widget;
-using Velravo.WebApp.Shared;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;

@@ -14,6 +14,15 @@ namespace Velravo.WebApp {
 		static Resource() {
 			global::Android.Runtime.ResourceIdManager.UpdateIdValues();
 		}
+		
+		public partial class Style {
+			
+			static Style() {
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			
+			private Style() {}
+		}
 	}
 }
 #pragma warning restore 1591

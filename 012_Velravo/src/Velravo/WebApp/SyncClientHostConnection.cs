@@ -3,7 +3,6 @@ using Android.Hardware;
 using Android.OS;
 using Android.Util;
 using Velravo.Sync.Client;
-using Velravo.Sync.Client.Configuration;
 using System;
 
 namespace Velravo.WebApp

@@ -1,0 +1,87 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+
+namespace ToolboxNfc.Tests
+{
+    /// <summary>
+    /// The ToolboxNfc head started on the Android stand-in by the runner (AndroidHost ToolboxNfc), in
+    /// its own process and data folder; lines go to its standard input, its output is collected.
+    /// </summary>
+    public sealed class AppHost : IDisposable
+    {
+        private readonly Process process;
+        private readonly List<string> output = new List<string>();
+        private readonly string dataDir = Path.Combine(Path.GetTempPath(), "toolboxnfc-tests-" + Guid.NewGuid().ToString("N"));
+
+        public AppHost()
+        {
+            var start = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                WorkingDirectory = AppContext.BaseDirectory,
+            };
+            start.ArgumentList.Add("exec");
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "AndroidHost.dll"));
+            start.ArgumentList.Add("ToolboxNfc");
+            start.Environment["ANDROIDHOST_DATA"] = dataDir;
+            process = Process.Start(start);
+            process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) { output.Add(e.Data); Monitor.PulseAll(output); } };
+            process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (output) { output.Add(e.Data); Monitor.PulseAll(output); } };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+        }
+
+        public string Output
+        {
+            get { lock (output) return string.Join("\n", output); }
+        }
+
+        public void Send(string line)
+        {
+            process.StandardInput.WriteLine(line);
+            process.StandardInput.Flush();
+        }
+
+        /// <summary>Sends the line and waits until the output holds the text (as many times as given).</summary>
+        public string Expect(string line, string text, int count = 1)
+        {
+            Send(line);
+            return WaitFor(text, count);
+        }
+
+        public string WaitFor(string text, int count = 1)
+        {
+            var until = DateTime.UtcNow.AddSeconds(60);
+            lock (output)
+            {
+                while (Occurrences(string.Join("\n", output), text) < count)
+                {
+                    if (DateTime.UtcNow > until || process.HasExited && !Monitor.Wait(output, 500))
+                        throw new TimeoutException($"No \"{text}\" in the output:\n{string.Join("\n", output)}");
+                    Monitor.Wait(output, 500);
+                }
+                return string.Join("\n", output);
+            }
+        }
+
+        private static int Occurrences(string s, string text) => (s.Length - s.Replace(text, "").Length) / text.Length;
+
+        public void Dispose()
+        {
+            if (!process.HasExited)
+            {
+                try { Send("quit"); } catch (IOException) { }
+                if (!process.WaitForExit(10000))
+                    process.Kill(true);
+            }
+            process.Dispose();
+            try { Directory.Delete(dataDir, true); } catch (IOException) { }
+        }
+    }
+}
