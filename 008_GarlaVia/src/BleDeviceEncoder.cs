@@ -27,7 +27,7 @@ namespace GarlaVia {
             return (TEncoder)new TEncoder().Init(device, masterKey, null);
         }
 
-        public static BleDeviceEncoder CreateWithKey(IDevice device, IKey key, IKeyStore keyStore) {
+        public static BleDeviceEncoder CreateWithKey(IDevice device, IKey key, IKeyStore keyStore = null) {
             if (device == null) {
                 throw new ArgumentNullException("device");
             }

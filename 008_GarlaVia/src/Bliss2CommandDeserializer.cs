@@ -75,8 +75,9 @@ namespace GarlaVia
                 // in the class summary.
                 result.Address = new Bliss2Address((Bliss2DeviceType)0x80, cmd.Slice(4, 3));
 
-                // The decoded span runs from offset 7 to 4 bytes before the end.
-                DecodeCommand(result, cmd.Slice(7, cmd.Length - 4 - 8));
+                // The decoded span runs from offset 7 (after length, nonce and address) to the
+                // 8 bytes of IV and signature at the end.
+                DecodeCommand(result, cmd.Slice(7, cmd.Length - 7 - 8));
                 return result;
             }
             catch (Exception ex)
@@ -93,13 +94,13 @@ namespace GarlaVia
         /// <exception cref="System.IO.InvalidDataException">Unable to decode command payload</exception>
         private void DecodeCommand(DeserializedCommand result, Span<byte> payload)
         {
-            // Byte 0x20 marks a model prefix two bytes long; its value becomes the address device
-            // type and gateway firmware 24 is required.
+            // Byte 0x20 marks a model prefix two bytes long; its second byte becomes the address
+            // device type and gateway firmware 24 is required.
             if (payload[0] == 0x20)
             {
                 result.ModelSpecified = true;
                 result.SetMinGwFwVersion(24);
-                result.Address = new Bliss2Address((Bliss2DeviceType)payload[0], result.Address.Address);
+                result.Address = new Bliss2Address((Bliss2DeviceType)payload[1], result.Address.Address);
                 payload = payload.Slice(2);
             }
 
@@ -276,11 +277,11 @@ namespace GarlaVia
             return DateTimeOffset.FromUnixTimeSeconds(epoch).DateTime;
         }
 
-        private DateTime DecodeBcd(Span<byte> payload)
+        internal static DateTime DecodeBcd(Span<byte> payload)
         {
-            // Bytes are day, month and year in that order; the year byte is used as is, and
-            // minutes come from index 5, past the 5-byte slice.
-            return new DateTime(payload[2], payload[1], payload[0], payload[4], payload[5], 0, DateTimeKind.Unspecified);
+            // BCD bytes are day, month, two-digit year, hour and minute in that order.
+            return new DateTime(2000 + BitUtils.FromBcdByte(payload[2]), BitUtils.FromBcdByte(payload[1]), BitUtils.FromBcdByte(payload[0]),
+                BitUtils.FromBcdByte(payload[3]), BitUtils.FromBcdByte(payload[4]), 0, DateTimeKind.Unspecified);
         }
 
         private string DecodeString(Span<byte> payload)
@@ -288,7 +289,7 @@ namespace GarlaVia
             return Encoding.UTF8.GetString(payload.ToArray());
         }
 
-        private Bliss2PrimaryModeParameters DecodePrimaryMode(Span<byte> payload)
+        internal static Bliss2PrimaryModeParameters DecodePrimaryMode(Span<byte> payload)
         {
             return new Bliss2PrimaryModeParameters
             {
@@ -297,7 +298,7 @@ namespace GarlaVia
             };
         }
 
-        private Bliss2AutomaticScheduleDay[] DecodeScheduleDays(Span<byte> payload)
+        internal static Bliss2AutomaticScheduleDay[] DecodeScheduleDays(Span<byte> payload)
         {
             var result = new Dictionary<int, Bliss2AutomaticScheduleSetPoint[]>();
 

@@ -19,12 +19,12 @@ namespace GarlaVia
             Formatting = Formatting.None,
         };
 
-        public static string Serialize(BlissHouse house)
+        public static string Serialize(this BlissHouse house)
         {
             return JsonConvert.SerializeObject(house, jsonSerializerSettings);
         }
 
-        public static string Serialize(IEnumerable<BlissHouse> houses)
+        public static string Serialize(this IEnumerable<BlissHouse> houses)
         {
             return JsonConvert.SerializeObject(houses, jsonSerializerSettings);
         }

@@ -25,7 +25,7 @@ namespace GarlaVia
 			return settings;
 		}
 		
-		public static GatewayValues Deserialize(string json)
+		public static GatewayValues Deserialize(this string json)
 		{
 			if (json == null) return null;
 

@@ -75,8 +75,8 @@ namespace GarlaVia
             // One count query per button; the count is written onto each returned object.
             foreach (var x in buttons)
             {
-                x.DeviceCount = await db.ExecuteNonQueryAsync(@"
-                            SELECT count(*) FROM keys WHERE device_button_handle = {0}", x.Handle);
+                x.DeviceCount = Convert.ToInt32(await db.ExecuteScalarAsync(@"
+                            SELECT count(*) FROM keys WHERE device_button_handle = {0}", x.Handle));
             }
             return buttons;
         }
@@ -146,8 +146,8 @@ namespace GarlaVia
                 plantHandle)).ToList();
             foreach (var x in buttons)
             {
-                x.DeviceCount = await db.ExecuteNonQueryAsync(@"
-                            SELECT count(*) FROM keys WHERE virtual_button_handle = {0}", x.Handle);
+                x.DeviceCount = Convert.ToInt32(await db.ExecuteScalarAsync(@"
+                            SELECT count(*) FROM keys WHERE virtual_button_handle = {0}", x.Handle));
             }
             return buttons;
         }
@@ -219,8 +219,8 @@ namespace GarlaVia
             // default.
             foreach (var x in devices.Where(x => DeviceInfo.IsFinderButtonTag(x.Tag)))
             {
-                x.DeviceCount = await db.ExecuteNonQueryAsync(@"
-                            SELECT count(*) FROM keys WHERE device_button_handle = {0}", x.Handle);
+                x.DeviceCount = Convert.ToInt32(await db.ExecuteScalarAsync(@"
+                            SELECT count(*) FROM keys WHERE device_button_handle = {0}", x.Handle));
             }
             return devices.ToList();
         }
@@ -239,8 +239,7 @@ namespace GarlaVia
 
         public async Task<bool> HasMasterKey(string deviceHandle)
         {
-            // True when the device has a key at index 0; see LoadKeyByDevice for how the type is
-            // used.
+            // True when the device has a master key at index 0.
             return await LoadKeyByDevice(deviceHandle, KeyType.Master) != null;
         }
 
@@ -327,9 +326,8 @@ namespace GarlaVia
             if (type == null)
                 throw new ArgumentNullException(nameof(type));
 
-            // Filters by index in memory after loading every key of the device; the type argument
-            // is checked but does not narrow the query.
-            var device = (await db.ExecuteQueryAsync<Key>(@"SELECT * FROM keys WHERE device_handle = {0}", deviceHandle)).Where(w => w.Index == index).FirstOrDefault();
+            // Filters by type and index in memory after loading every key of the device.
+            var device = (await db.ExecuteQueryAsync<Key>(@"SELECT * FROM keys WHERE device_handle = {0}", deviceHandle)).Where(w => w.Type == type && w.Index == index).FirstOrDefault();
 
             return device;
         }
@@ -569,7 +567,7 @@ namespace GarlaVia
                 throw new ArgumentNullException(nameof(plantHandle));
 
             var plant = (await db.ExecuteQueryAsync<PlantSettings>(@"
-                    SELECT * FROM plants_settings WHERE plant_handle = {0}", plantHandle)).FirstOrDefault();
+                    SELECT * FROM plant_settings WHERE plant_handle = {0}", plantHandle)).FirstOrDefault();
 
             return plant;
         }
@@ -603,7 +601,7 @@ namespace GarlaVia
         public async Task<PlantShared> LoadPlantShared(int id)
         {
             var instance = (await db.ExecuteQueryAsync<PlantShared>(@"
-                    SELECT * FROM plant_shared WHERE id = {0}", id)).FirstOrDefault();
+                    SELECT * FROM plants_shared WHERE _id = {0}", id)).FirstOrDefault();
 
             return instance;
         }
@@ -611,7 +609,7 @@ namespace GarlaVia
         public async Task<PlantShared> LoadPlantShared(string handle)
         {
             var instance = (await db.ExecuteQueryAsync<PlantShared>(@"
-                    SELECT * FROM plant_shared WHERE handle = {0}", handle)).FirstOrDefault();
+                    SELECT * FROM plants_shared WHERE handle = {0}", handle)).FirstOrDefault();
 
             return instance;
         }
@@ -647,7 +645,7 @@ namespace GarlaVia
         public async Task<IList<PlantShared>> ListPlantsShared(int userId, string plantHandle = null)
         {
             var items = await db.ExecuteQueryAsync<PlantShared>(@"
-                    SELECT * FROM plant_shared
+                    SELECT * FROM plants_shared
                      WHERE user_id = {0}
                        AND (plant_handle IS NULL OR plant_handle = {1})
                      ORDER BY shared_on", userId, plantHandle);

@@ -219,7 +219,7 @@ namespace GarlaVia.Mobile {
                 var result = await device.ReadCharacteristic(characteristic, offset: (ushort)resultData.Count);
                 data = result.Data;
 
-                if (result.Status != BluetoothStatus.Success) {
+                if (result.Status != BluetoothDeviceOperationStatus.Success) {
                     this.Logger.LogError("Characteristic read failed. Read status: {Status}", result.Status);
                     return null;
                 }

@@ -66,7 +66,7 @@ namespace GarlaVia.Mobile
       device.SetDefaultService(this.UuidDevice);
 
       // Writes a configuration through the same header-plus-chunks path as any other command.
-      var payload = this.serializer.Serialize(data, null, true, false, null);
+      var payload = this.serializer.Serialize(data, null, true);
       this.Logger.LogDebug("Synching time for device 12B2 {HwAddr}", device.ScanDevice.HwAddress);
 
       await this.SendCommand(
@@ -427,7 +427,7 @@ namespace GarlaVia.Mobile
       var headerPacket = encoder.Encode12B2Header(
         payload,
         counter,
-        Device12B2Source.Local,
+        Device12B2Source.AppBle,
         pin,
         skipSignature);
 
@@ -557,7 +557,7 @@ namespace GarlaVia.Mobile
       byte[] data = encoder.Encode12B2Header(
         payload,
         counter,
-        Device12B2Source.Local,
+        Device12B2Source.AppBle,
         pin,
         skipSignature: false);
 

@@ -332,5 +332,18 @@ namespace GarlaVia.Mobile
         {
             return await ReadConfiguration(device);
         }
+
+        /// <summary>
+        /// The data class follows the scanned tag (see DorririaDeviceData.Create).
+        /// </summary>
+        protected override TDeviceData CreateConfigurationData(IBluetoothDevice device)
+        {
+            return (TDeviceData)DorririaDeviceData.Create(device.ScanDevice.ToDevice());
+        }
+
+        public Task<bool> WriteConfiguration(IBluetoothDevice device, IDeviceData deviceData, IKey key, IKeyStore keyStore)
+        {
+            return base.WriteConfiguration(device, deviceData as TDeviceData, key, keyStore);
+        }
     }
 }

@@ -352,7 +352,7 @@ namespace GarlaVia.Mobile
         public Task<CommandResult> SendPairActuator(IBluetoothDevice device, byte[] secret, Bliss2Address actuatorAddress, ActuatorSettings settings)
         {
             GatewayEncoder enc = CreateEncoder(device, secret);
-            Bliss2Address blissSerialAddress = Bliss2Address.Parse(settings.BlissSerialNumber ?? "00:00:00", Bliss2DeviceType.Bliss);
+            Bliss2Address blissSerialAddress = Bliss2Address.Parse(settings.BlissSerialNumber ?? "00:00:00", Bliss2DeviceType.Thermostat);
 
             var command = new ActuatorCommandSerializer(device.ScanDevice.FirmwareVersion)
                 .CreateAddDeviceCommand(actuatorAddress, settings.Mode,  blissSerialAddress);
@@ -423,13 +423,13 @@ namespace GarlaVia.Mobile
             if (encoder != null) b = encoder.EncodeGatewayWrite(b);
 
             Logger.LogTrace("Writing initial configuration packet: {Data}", BitUtils.EncodeHexString(b, " "));
-            await device.WriteCharacteristic(uuid, b);
+            await device.WriteCharacteristic(uuid, b, false);
 
             b = new byte[size];
             Array.Copy(data, b, b.Length);
             await Task.Delay(50);
             Logger.LogTrace("Writing final configuration packet: {Data}", BitUtils.EncodeHexString(b, " "));
-            await device.WriteCharacteristic(uuid, b);
+            await device.WriteCharacteristic(uuid, b, false);
 
             return true;
         }
@@ -443,7 +443,7 @@ namespace GarlaVia.Mobile
             if(encoder != null) b = encoder.EncodeGatewayWrite(b);
 
             Logger.LogTrace("Writing initial configuration packet: {Data}", BitUtils.EncodeHexString(b, " "));
-            await device.WriteCharacteristic(uuid, b);
+            await device.WriteCharacteristic(uuid, b, false);
             await Task.Delay(writeDelayMs);
 
             int i = 0;
@@ -452,7 +452,7 @@ namespace GarlaVia.Mobile
                 b = new byte[20];
                 Array.Copy(data, i, b, 0, 20);
                 Logger.LogTrace("Writing configuration packet: {Data}", BitUtils.EncodeHexString(b, " "));
-                await device.WriteCharacteristic(uuid, b);
+                await device.WriteCharacteristic(uuid, b, false);
                 await Task.Delay(writeDelayMs);
                 i += 20;
             }
@@ -472,7 +472,7 @@ namespace GarlaVia.Mobile
             if (appendTrailing0) b[b.Length - 1] = 0;
 
             Logger.LogTrace("Writing final configuration packet: {Data}", BitUtils.EncodeHexString(b, " "));
-            await device.WriteCharacteristic(uuid, b);
+            await device.WriteCharacteristic(uuid, b, false);
 
             return await CheckWithPredicate(device, uuid, buffer => buffer != null && buffer.Length != 0 && buffer[0] == 2, buffer => buffer != null && buffer.Length != 0 && buffer[0] >= 2, checkDelayMs);
         }
@@ -547,7 +547,7 @@ namespace GarlaVia.Mobile
             buffer = encoder.EncodeGatewayWrite(buffer, counter.Data);
 
             Logger.LogTrace("Writing configuration packet 1: {Data}", BitUtils.EncodeHexString(buffer, " "));
-            if ((await device.WriteCharacteristic(GatewayData.UuidFirmwareUpgrade, buffer)).IsFailure) return false;
+            if ((await device.WriteCharacteristic(GatewayData.UuidFirmwareUpgrade, buffer, false)).IsFailure) return false;
             await Task.Delay(writeDelayMs);
 
             counter = await device.ReadCharacteristic(GatewayData.UuidCounter);
@@ -559,7 +559,7 @@ namespace GarlaVia.Mobile
             buffer = encoder.EncodeGatewayWrite(buffer, counter.Data);
 
             Logger.LogTrace("Writing configuration packet 2: {Data}", BitUtils.EncodeHexString(buffer, " "));
-            if ((await device.WriteCharacteristic(GatewayData.UuidFirmwareUpgrade, buffer)).IsFailure) return false;
+            if ((await device.WriteCharacteristic(GatewayData.UuidFirmwareUpgrade, buffer, false)).IsFailure) return false;
 
             if (!await CheckWithPredicate(device, GatewayData.UuidFirmwareUpgrade, data => data != null && data.Length >= 4 && data[3] == 0xFE, data => data != null && data.Length >= 4 && ((data[3] >= 1 && data[3] <= 9) || data[3] == 0xFE))) return false;
 
@@ -578,7 +578,7 @@ namespace GarlaVia.Mobile
                 buffer[buffer.Length - 1] = BitUtils.Checksum8(buffer, 0, buffer.Length - 1);
 
                 Logger.LogTrace("Writing data packet {Id}: {Data}", packId, BitUtils.EncodeHexString(buffer, " "));
-                if ((await device.WriteCharacteristic(GatewayData.UuidFirmwareUpgrade, buffer)).IsFailure)
+                if ((await device.WriteCharacteristic(GatewayData.UuidFirmwareUpgrade, buffer, false)).IsFailure)
                     return false;
                 await Task.Delay(writeDelayMs);
                 
@@ -595,7 +595,7 @@ namespace GarlaVia.Mobile
                 buffer[buffer.Length - 1] = BitUtils.Checksum8(buffer, 0, buffer.Length - 1);
 
                 Logger.LogTrace("Writing data packet {Id}: {Data}", packId, BitUtils.EncodeHexString(buffer, " "));
-                if ((await device.WriteCharacteristic(GatewayData.UuidFirmwareUpgrade, buffer)).IsFailure)
+                if ((await device.WriteCharacteristic(GatewayData.UuidFirmwareUpgrade, buffer, false)).IsFailure)
                     return false;
             }
 

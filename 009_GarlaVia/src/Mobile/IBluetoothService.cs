@@ -1,4 +1,3 @@
-using GarlaVia.BluetoothServiceStateManager;
 using System;
 using System.Threading;
 using System.Threading.Tasks;

@@ -18,6 +18,7 @@ namespace GarlaVia.Mobile.Model {
             builder.Property(e => e.Data).BackendName("data");
             builder.Property(e => e.LastSave).BackendName("last_save");
             builder.Property(e => e.IsCloud).BackendName("is_cloud");
+            builder.Property(x => x.DeviceCount).Ignore(true);
         }
     }
 }

@@ -1,6 +1,5 @@
 using GarlaVia;
 using GarlaVia.Mobile;
-using GarlaVia.Mobile.Infrastructure;
 using System;
 using Newtonsoft.Json.Linq;
 using Gluon.Model;

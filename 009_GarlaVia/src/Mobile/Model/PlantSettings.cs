@@ -1,5 +1,4 @@
 using GarlaVia.Mobile.Model;
-using GarlaVia.Mobile.Infrastructure;
 using Gluon.Model;
 
 namespace GarlaVia.Mobile.Model

@@ -1,5 +1,4 @@
 using GarlaVia.Mobile.Model;
-using GarlaVia.Mobile.Infrastructure;
 using System;
 using Gluon.Model;
 

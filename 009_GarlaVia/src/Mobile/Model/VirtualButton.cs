@@ -80,6 +80,7 @@ namespace GarlaVia.Mobile.Model {
             builder.Property(e => e.Counter).BackendName("counter");
             builder.Property(e => e.LastSave).BackendName("last_save");
             builder.Property(e => e.IsCloud).BackendName("is_cloud");
+            builder.Property(x => x.DeviceCount).Ignore(true);
         }
     }
 }
