@@ -9,6 +9,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Velravo.WebApp;
+using IPlatformService = Velravo.WebApp.IPlatformService;
 using Newtonsoft.Json.Linq;
 using Device = Bliss2.Model.Device;
 
@@ -60,7 +61,7 @@ namespace Bliss2
 			// path.
 			bool.TryParse((string)parameters?["addViaMqtt"], out var addViaMqtt);
 
-			ActuatorSettings settings = settingsJson.Deserialize();
+			ActuatorSettings settings = ActuatorSettings.Deserialize(settingsJson);
 			try
 			{
 				switch (step)
@@ -276,7 +277,7 @@ namespace Bliss2
 				mqttAddCts = new CancellationTokenSource();
 				mqttAddCts.CancelAfter(attemptDelay);
 
-				var actuatorAddUpdate = await apiService.AddActuator(name, Guid.Parse(gatewayHandle), Bliss2Address.Parse(serialNumber, Bliss2DeviceType.MANUFACTURA), settings, CancellationTokenSource.CreateLinkedTokenSource(cts.Token, mqttAddCts.Token).Token);
+				var actuatorAddUpdate = await apiService.AddActuator(name, Guid.Parse(gatewayHandle), Bliss2Address.Parse(serialNumber, Bliss2DeviceType.Actuator), settings, CancellationTokenSource.CreateLinkedTokenSource(cts.Token, mqttAddCts.Token).Token);
 				if (actuatorAddUpdate == null)
 				{
 					return ApiResponse.Error("ERROR-ACT-MQTT");
@@ -320,7 +321,7 @@ namespace Bliss2
 					return ApiResponse.Error("ERROR-BLE");
 				}
 				var gatewayChannel = new DeviceGatewayChannel(await bluetoothServiceAccessor.GetBluetoothService(), logger);
-				var actuatorAddress = Bliss2Address.Parse(serialNumber, Bliss2DeviceType.TRAMPA);
+				var actuatorAddress = Bliss2Address.Parse(serialNumber, Bliss2DeviceType.Actuator);
 				// The BLE command order matters. Acquisition is opened first, then pairing, name
 				// and optional humidity are sent, and acquisition is closed last. The actuator's
 				// state is read only after that.
@@ -347,7 +348,7 @@ namespace Bliss2
 				}
 				// Humidity thresholds are sent only in the two humidity modes. Other modes skip
 				// this step.
-				if (settings.Mode == ActuatorMode.ActiveHumidity || settings.Mode == ActuatorMode.PassiveHumidity)
+				if (settings.Mode == ActuatorMode.Humidifier || settings.Mode == ActuatorMode.Dehumidifier)
 				{
 					result = await gatewayChannel.SendActuatorHumidityChange(gwDevice, secret, actuatorAddress, settings);
 					if (result != DeviceGatewayChannel.CommandResult.Success)
@@ -399,7 +400,7 @@ namespace Bliss2
 				logger.LogWarning("Actuator {Handle} not found to send new name", actuatorHandle);
 				return ApiResponse.Error("INVALID-ACTUATOR");
 			}
-			var actuatorAddress = Bliss2Address.Parse(actuator.SerialNumber, Bliss2DeviceType.TRAMPA);
+			var actuatorAddress = Bliss2Address.Parse(actuator.SerialNumber, Bliss2DeviceType.Actuator);
 
 			// Leemos los datos de la pasarela de la base de datos local
 			var gateway = await LoadDevice(actuator.GatewayHandle);
@@ -460,7 +461,7 @@ namespace Bliss2
 				logger.LogWarning("Actuator {Handle} not found to send humidity parameters", actuatorHandle);
 				return ApiResponse.Error("INVALID-ACTUATOR");
 			}
-			var actuatorAddress = Bliss2Address.Parse(actuator.SerialNumber, Bliss2DeviceType.TRAMPA);
+			var actuatorAddress = Bliss2Address.Parse(actuator.SerialNumber, Bliss2DeviceType.Actuator);
 
 			// Leemos los datos de la pasarela de la base de datos local
 			var gateway = await LoadDevice(actuator.GatewayHandle);
@@ -509,13 +510,13 @@ namespace Bliss2
 			var error = "";
 			switch (result)
 			{
-				case DeviceGatewayChannel.CommandResult.InvalidSignature:
+				case DeviceGatewayChannel.CommandResult.WrongSignature:
 					error = isActuatorRecipient ? "ERROR-ACT-WRONG-SIGNATURE" : "ERROR-GW-WRONG-SIGNATURE";
 					break;
-				case DeviceGatewayChannel.CommandResult.CommunicationErrorInBluetooth:
+				case DeviceGatewayChannel.CommandResult.ErrorBle:
 					error = "ERROR-BLE";
 					break;
-				case DeviceGatewayChannel.CommandResult.CommunicationErrorInSubgigahertz:
+				case DeviceGatewayChannel.CommandResult.ErrorSubghz:
 					error = "ERROR-SUBGHZ";
 					break;
 			}
@@ -555,10 +556,10 @@ namespace Bliss2
 		/// </summary>
 		private async Task<ApiResponse> UpdateFirmware(string serialNumber, string gatewayHandle, string downloadUrl, int firmwareVersion, IServiceProvider serviceProvider, CancellationToken cancellationToken)
 		{
-			var actuatorAddress = Bliss2Address.Parse(serialNumber, Bliss2DeviceType.TRAMPA);
+			var actuatorAddress = Bliss2Address.Parse(serialNumber, Bliss2DeviceType.Actuator);
 			var progress = serviceProvider.GetRequiredService<IProgress<ProgressState>>();
 
-			progress.Report("FIRMWARE-UPDATE");
+			progress.Report("FIRMWARE-UPDATE", 0);
 			var apiResponse = await finderApiService.DownloadFirmwareUpdate(downloadUrl);
 			if (apiResponse.IsError)
 			{

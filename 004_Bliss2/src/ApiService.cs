@@ -1,7 +1,7 @@
 using Bliss2.Model;
 using Velravo.Sync.Client;
-using Velravo.Sync.Shared;
 using Velravo.WebApp;
+using IPlatformService = Velravo.WebApp.IPlatformService;
 using GarlaVia;
 using GarlaVia.Mobile;
 using GraphQL;
@@ -487,7 +487,7 @@ namespace Bliss2 {
 				logger.LogWarning(ex, "Unexpected exception while retrieving network reachability");
 				// On failure, false is returned as the default value, so the front end always
 				// receives a boolean.
-				return ApiResponse.Error<bool>(defaultReturnValue: false);
+				return ApiResponse.Error<bool>(errorData: false);
 			}
 		}
 
@@ -968,18 +968,18 @@ namespace Bliss2 {
 					logger.LogDebug("Adding bliss2 device to gateway {GwHandle} via MQTT", gatewayHandle);
 					var chan = await client.Connection.StreamAsChannelCoreAsync<Bliss2AddUpdate>("AddBliss2", new object[] { gatewayHandle }, cancellationToken);
 					// TryRead runs before WaitToReadAsync, so an item already buffered is handled
-					// without waiting. Only Assigned or Timedout ends the loop with that update.
+					// without waiting. Only Completed or Error ends the loop with that update.
 					// Any other status only reports progress under "BLISS2-SETUP".
 					while (true) {
 						if (chan.TryRead(out var response)) {
-							if (response.CurrentStatus == Bliss2AddUpdate.Status.Assigned || response.CurrentStatus == Bliss2AddUpdate.Status.Timedout) {
+							if (response.CurrentStatus == Bliss2AddUpdate.Status.Completed || response.CurrentStatus == Bliss2AddUpdate.Status.Error) {
 								return response;
 							} else {
 								progress.Report("BLISS2-SETUP", response.Percentage);
 							}
 						}
 
-						// A completed stream with no final status falls through to a Timedout
+						// A completed stream with no final status falls through to an Error
 						// result. Cancellation returns Canceled instead, so callers can tell the
 						// two apart.
 						if (!await chan.WaitToReadAsync(cancellationToken)) {
@@ -994,7 +994,7 @@ namespace Bliss2 {
 				logger.LogWarning(ex, $"Unexpected exception while adding bliss2 via MQTT");
 			}
 
-			return new Bliss2AddUpdate { CurrentStatus = Bliss2AddUpdate.Status.Timedout };
+			return new Bliss2AddUpdate { CurrentStatus = Bliss2AddUpdate.Status.Error };
 		}
 
 		public async Task<ApiResponse> UpdateGatewayFirmware(ApiServiceGatewayFirmwareUpdateRequest args, CancellationToken cancellationToken) {
@@ -1005,18 +1005,18 @@ namespace Bliss2 {
 				if (client.Connection != null) {
 					logger.LogDebug("Requesting firmware update for gateway {GwHandle}.", args.GatewayHandle);
 					var chan = await client.Connection.StreamAsChannelCoreAsync("UpdateGatewayFirmware", typeof(GatewayUpdate), new object[] { args.GatewayHandle, args.DownloadUrl }, cancellationToken);
-					// If the stream ends without a Done state, or there is no connection, the
+					// If the stream ends without a Connected state, or there is no connection, the
 					// method falls through to Error.
 					while (await chan.WaitToReadAsync(cancellationToken)) {
 						while (chan.TryRead(out var item)) {
 							var update = item as GatewayUpdate;
 							logger.LogTrace("Received gateway firmware update state: {0}", update);
 							progress.Report("GW-FIRMWARE-UPDATE", update.Percentage, update.State.ToString());
-							// The flag is sticky. Once any update reports Rebooting, a later Done
-							// counts as success. Done without an earlier Rebooting throws, the
+							// The flag is sticky. Once any update reports Rebooting, a later Connected
+							// counts as success. Connected without an earlier Rebooting throws, the
 							// catch below logs it, and the method returns Error.
 							isRebooting |= (update.State == GatewayUpdateState.Rebooting);
-							if (update.State == GatewayUpdateState.Done) {
+							if (update.State == GatewayUpdateState.Connected) {
 								if (isRebooting) {
 									logger.LogTrace("Firmware updated successfully");
 									return ApiResponse.Ok();
@@ -1044,7 +1044,7 @@ namespace Bliss2 {
 				return ApiResponse.Ok(enabled);
 			} catch (Exception ex) {
 				logger.LogWarning(ex, $"Unexpected exception while enabling bluetooth");
-				return ApiResponse.Error<bool>(defaultReturnValue: false);
+				return ApiResponse.Error<bool>(errorData: false);
 			}
 		}
 

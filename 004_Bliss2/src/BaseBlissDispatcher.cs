@@ -9,6 +9,7 @@ using Microsoft.Extensions.Logging;
 using Velravo.WebApp;
 
 using Models = Bliss2.Model;
+using ScanDevice = GarlaVia.ScanDevice;
 
 namespace Bliss2
 {
@@ -172,7 +173,7 @@ namespace Bliss2
         /// </summary>
         /// <param name="serialNumber">Device serial number</param>
         /// <returns>The device</returns>
-        protected async Task<(Models.Device, Models.Device)> LoadGatewayAndBliss2(string hwAddress, string serialNumber)
+        protected async Task<(Models.Device, Models.Device)> LoadGatewayAndBliss2(string hwAddress, string serialNumber = null)
         {
             // Each lookup uses its own DI scope so the store is resolved and released per call
             // rather than held by this long-lived dispatcher.

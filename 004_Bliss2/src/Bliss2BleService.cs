@@ -9,6 +9,7 @@ using Microsoft.Extensions.Logging;
 using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
 using Velravo.WebApp;
+using IPlatformService = Velravo.WebApp.IPlatformService;
 using Microsoft.Extensions.DependencyInjection;
 using Gluon.Extensions;
 using Bliss2.Model;
@@ -320,7 +321,7 @@ namespace Bliss2
                             // FOR EVERY DEVICE DO
                             foreach (var bliss in devices)
                             {
-                                var blissAddress = Bliss2Address.Parse(bliss.SerialNumber, Bliss2DeviceType.FinderBliss2);
+                                var blissAddress = Bliss2Address.Parse(bliss.SerialNumber, Bliss2DeviceType.Thermostat);
 
                                 // GET BLISS2 DATA
                                 logger.LogDebug("Retrieving data for bliss {BlissHandle} via BLE", bliss.Handle);
@@ -341,9 +342,9 @@ namespace Bliss2
                                 if (updateBleTime && Math.Abs((data.Timestamp - DateTime.UtcNow).TotalMilliseconds) > options.MaxGatewayClockError)
                                 {
                                     logger.LogTrace("Found out-of-sync gateway while reading bliss data: sending date and time command: difference is {Delta} seconds.", Math.Abs((data.Timestamp - DateTime.UtcNow).TotalSeconds));
-                                    // Address 0 of the FinderBliss2 type is used to set the date
+                                    // Address 0 of the Thermostat type is used to set the date
                                     // and time on the gateway itself.
-                                    await deviceGatewayChannel.SendDateTime(bleDevice, secret, new Bliss2Address(Bliss2DeviceType.FinderBliss2, 0), DateTime.UtcNow);
+                                    await deviceGatewayChannel.SendDateTime(bleDevice, secret, new Bliss2Address(Bliss2DeviceType.Thermostat, 0), DateTime.UtcNow);
                                     updateBleTime = false;
                                 }
 
@@ -415,12 +416,12 @@ namespace Bliss2
 
                                             // Each command gets its own timeout, linked to the
                                             // pass token.
-                                            var gatewayCommandTimeoutToken = CancellationTokenSource.CreateLinkedTokenSource(new CancellationTokenSource(options.MaxGatewayConnectionWait).Token, cancellationToken);
+                                            var gatewayCommandTimeoutToken = CancellationTokenSource.CreateLinkedTokenSource(new CancellationTokenSource(options.MaxCommandWait).Token, cancellationToken);
                                             var result = await deviceGatewayChannel.SendCommand(bleDevice, secret, command, gatewayCommandTimeoutToken.Token);
-                                            if (result != DeviceGatewayChannel.CommandResult.Ok)
+                                            if (result != DeviceGatewayChannel.CommandResult.Success)
                                             {
-                                                logger.LogError("Error while sending BLE command to {address}: ", blissAddress, result);
-                                                if (result == DeviceGatewayChannel.CommandResult.SubGhzError)
+                                                logger.LogError("Error while sending BLE command to {address}: {result}", blissAddress, result);
+                                                if (result == DeviceGatewayChannel.CommandResult.ErrorSubghz)
                                                     bliss.Status = "ERROR-SUBGHZ";
                                                 else
                                                     bliss.Status = "ERROR-BLE";
@@ -500,18 +501,18 @@ namespace Bliss2
                                     {
                                         logger.LogDebug("actuator {Actuator} name to {Name}.", bliss.SerialNumber, bliss.Name);
                                         var err = await deviceGatewayChannel.SendActuatorName(bleDevice, secret, blissAddress, bliss.Name);
-                                        if(err != DeviceGatewayChannel.CommandResult.Ok)
+                                        if(err != DeviceGatewayChannel.CommandResult.Success)
                                             logger.LogWarning("Error while alinging actuator {Actuator} name to {Name}.", bliss.SerialNumber, bliss.Name);
                                     }
 
 
                                     // UPDATE BLE TIMESTAMP IF IT IS OUT-OF-SYNC
-                                    if (updateBleTime && Math.Abs((data.Timestamp - DateTime.Now).TotalMilliseconds) > options.MaxGatewayClockError)
+                                    if (updateBleTime && Math.Abs((data.Timestamp - DateTime.UtcNow).TotalMilliseconds) > options.MaxGatewayClockError)
                                     {
                                         logger.LogTrace("Found out-of-sync gateway while reading actuator data: sending date and time command: difference is {Delta} seconds.", Math.Abs((data.Timestamp - DateTime.UtcNow).TotalSeconds));
                                         // Even for actuators, the clock is set through the
-                                        // FinderBliss2 address 0.
-                                        await deviceGatewayChannel.SendDateTime(bleDevice, secret, new Bliss2Address(Bliss2DeviceType.FinderBliss2, 0), DateTime.UtcNow);
+                                        // Thermostat address 0.
+                                        await deviceGatewayChannel.SendDateTime(bleDevice, secret, new Bliss2Address(Bliss2DeviceType.Thermostat, 0), DateTime.UtcNow);
                                         updateBleTime = false;
                                     }
 

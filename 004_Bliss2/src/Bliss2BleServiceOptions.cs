@@ -1,13 +1,10 @@
 using System.Linq;
 
-using Bliss2.Device;
 using Bliss2.Model;
 
 using Velravo.WebApp;
 
 using Microsoft.Extensions.DependencyInjection;
-
-using device = Bliss2.Device;
 
 namespace Bliss2
 {

@@ -1,3 +1,4 @@
+using GraphQL;
 using GraphQL.Types;
 using System;
 using Bliss2.Model;
@@ -17,8 +18,7 @@ namespace Bliss2
         public Bliss2Mutation()
         {
             // Updates one device. When alreadySynched is omitted, it is read as false.
-            Field<DeviceType, Device>("default")
-                .Name("updateDevice")
+            Field<DeviceType, Device>("updateDevice")
                 .Argument<NonNullGraphType<DeviceInputType>>("device", null)
                 .Argument<BooleanGraphType>("alreadySynched", null)
                 .ResolveAsync(async context =>
@@ -56,8 +56,7 @@ namespace Bliss2
             });
 
             // Deletes a device by handle and returns whatever string the store yields.
-            Field<StringGraphType, string>("default")
-                .Name("deleteDevice")
+            Field<StringGraphType, string>("deleteDevice")
                 .Argument<NonNullGraphType<StringGraphType>>("deviceHandle", null)
                 .ResolveAsync(async context =>
             {
@@ -84,8 +83,7 @@ namespace Bliss2
 
             // The order is reversed here: the house is registered remotely first and stored
             // locally second. No Sync follows.
-            Field<StringGraphType, string>("default")
-                .Name("createHouse")
+            Field<StringGraphType, string>("createHouse")
                 .Argument<NonNullGraphType<HouseCreateType>>("house", null)
                 .ResolveAsync(async context =>
             {
@@ -117,8 +115,7 @@ namespace Bliss2
 
             // Replaces the user's houses from a serialized string. The format of that string is
             // left to the store.
-            Field<StringGraphType, string>("default")
-                .Name("updateHouses")
+            Field<StringGraphType, string>("updateHouses")
                 .Argument<NonNullGraphType<StringGraphType>>("userHouses", null)
                 .ResolveAsync(async context =>
             {
@@ -144,8 +141,7 @@ namespace Bliss2
             });
 
             // Mirrors updateHouses for shares. It syncs afterwards and does not wake the BLE loop.
-            Field<StringGraphType, string>("default")
-                .Name("updateShares")
+            Field<StringGraphType, string>("updateShares")
                 .Argument<NonNullGraphType<StringGraphType>>("userShares", null)
                 .ResolveAsync(async context =>
             {

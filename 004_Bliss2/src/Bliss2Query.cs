@@ -1,3 +1,4 @@
+using GraphQL;
 using GraphQL.Types;
 using System.Collections.Generic;
 using Bliss2.Model;
@@ -18,8 +19,7 @@ namespace Bliss2
         /// </summary>
         public Bliss2Query()
         {
-            Field<ListGraphType<DeviceType>, IList<Device>>("default")
-                .Name("devices")
+            Field<ListGraphType<DeviceType>, IList<Device>>("devices")
                 .ResolveAsync(context =>
             {
                 var store = (context.UserContext as GraphQLRequestContext).RequestServices.GetRequiredService<Bliss2Store>();
@@ -28,8 +28,7 @@ namespace Bliss2
 
             // The handle is declared as an ID but read as a string. A device that is not found
             // comes back as a null field.
-            Field<DeviceType, Device>("default")
-                .Name("device")
+            Field<DeviceType, Device>("device")
                 .Argument<NonNullGraphType<IdGraphType>>("handle", null)
                 .ResolveAsync(context =>
                 {
@@ -40,16 +39,14 @@ namespace Bliss2
 
             // Houses and shares are returned as raw strings rather than typed objects. This
             // matches the string inputs of the update mutations.
-            Field<StringGraphType, string>("default")
-                .Name("houses")
+            Field<StringGraphType, string>("houses")
                 .ResolveAsync(context =>
             {
                 var store = (context.UserContext as GraphQLRequestContext).RequestServices.GetRequiredService<Bliss2Store>();
                 return store.GetHouses(context.CancellationToken);
             });
 
-            Field<StringGraphType, string>("default")
-                .Name("shares")
+            Field<StringGraphType, string>("shares")
                 .ResolveAsync(context =>
             {
                 var store = (context.UserContext as GraphQLRequestContext).RequestServices.GetRequiredService<Bliss2Store>();
@@ -58,8 +55,7 @@ namespace Bliss2
             
             // This field is synchronous, the only one here that uses Resolve instead of
             // ResolveAsync.
-            Field<BooleanGraphType, bool>("default")
-                .Name("isBackgroundLocationUserInformationNeeded")
+            Field<BooleanGraphType, bool>("isBackgroundLocationUserInformationNeeded")
                 .Resolve(context =>
             {
                 var store = (context.UserContext as GraphQLRequestContext).RequestServices.GetRequiredService<Bliss2Store>();

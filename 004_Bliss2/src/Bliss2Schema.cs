@@ -1,4 +1,6 @@
+using System;
 using GraphQL;
+using Microsoft.Extensions.DependencyInjection;
 using Bliss2.Model;
 using GarlaVia;
 
@@ -9,12 +11,12 @@ namespace Bliss2
     /// </summary>
     public class Bliss2Schema : GraphQL.Types.Schema
     {
-        public Bliss2Schema(IDependencyResolver resolver)
+        public Bliss2Schema(IServiceProvider resolver)
           : base(resolver)
         {
             // Both roots come from the resolver, so they must be registered with it.
-            Query = resolver.Resolve<Bliss2Query>();
-            Mutation = resolver.Resolve<Bliss2Mutation>();
+            Query = resolver.GetRequiredService<Bliss2Query>();
+            Mutation = resolver.GetRequiredService<Bliss2Mutation>();
         }
     }
 }

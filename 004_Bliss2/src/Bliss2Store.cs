@@ -45,7 +45,7 @@ namespace Bliss2
             {
                 // The transaction field is overwritten on every Lock, so with dontBeginTransaction
                 // it may still hold the previous, already finished transaction.
-                transaction = db.Connection.BeginTransaction();
+                transaction = db.BeginTransaction();
             }
         }
 
@@ -53,21 +53,21 @@ namespace Bliss2
         /// Commits or rolls back the current transaction, if any, then frees the lock for the next
         /// caller.
         /// </summary>
-        public void Release(bool isRollback)
+        public void Release(bool isRollback = false)
         {
             if (isRollback)
             {
-                transaction?.Rollback();
+                if (transaction != null) db.Rollback();
             }
             else
             {
-                transaction?.Commit();
+                if (transaction != null) db.Commit();
             }
 
             semaphore.Release();
         }
 
-        public async Task<IList<Model.Device>> GetDevices(CancellationToken cancellationToken, string role, bool includeDeleted = false)
+        public async Task<IList<Model.Device>> GetDevices(CancellationToken cancellationToken = default, string role = null, bool includeDeleted = false)
         {
             var fetchUserId = await authenticationService.GetUserIdAsync();
             // A null role matches every role, and includeDeleted true also returns rows that are
@@ -921,13 +921,13 @@ namespace Bliss2
 
             // Only these columns are written, so fields such as the name or role edited elsewhere
             // are not overwritten.
-            await db.UpdateAsync(device, cancellationToken,
+            await db.UpdateAsync(device, cancellationToken, new[] {
                 "settings",
                 "measures",
                 "status",
                 "last_update",
                 "sync_version",
-                "channel");
+                "channel" });
 
             return repeat;
         }

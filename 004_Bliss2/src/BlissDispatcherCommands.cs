@@ -1,4 +1,5 @@
 using Velravo.WebApp;
+using IPlatformService = Velravo.WebApp.IPlatformService;
 using GarlaVia;
 using GarlaVia.Mobile;
 using Microsoft.Extensions.DependencyInjection;

@@ -10,6 +10,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Velravo.WebApp;
+using IPlatformService = Velravo.WebApp.IPlatformService;
 
 namespace Bliss2
 {
@@ -169,14 +170,14 @@ namespace Bliss2
         }
 
         /// <summary>
-        /// Only gateways with the ConfigurationMode flag are listed. A repeat advertisement from a
+        /// Only gateways with the Clicked flag (configuration mode) are listed. A repeat advertisement from a
         /// known address updates its flags instead of adding a duplicate, and the whole list is
         /// re-sent on each hit.
         /// </summary>
         private void HandleScanResult(ScanDevice device)
         {
             FinderGatewayFlags deviceFlags = (FinderGatewayFlags)device.Flags;
-            if (device.Tag == "GATEWAY" && deviceFlags.HasFlag(FinderGatewayFlags.ConfigurationMode))
+            if (device.Tag == "GATEWAY" && deviceFlags.HasFlag(FinderGatewayFlags.Clicked))
             {
                 ScanDevice? existing = deviceScanResults.Find(x => x.Address == device.Address);
                 if (existing != null)
@@ -189,7 +190,7 @@ namespace Bliss2
                 }
                 platformService.SendPlatformState((
                     "gateway-scan",
-                    deviceScanResults.Select(x => (x.Address, new object[] { }, (x.Flags & (int)FinderGatewayFlags.ValidConfiguration) != 0)).ToArray()
+                    deviceScanResults.Select(x => (x.Address, new object[] { }, (x.Flags & (int)FinderGatewayFlags.MqttConnected) != 0)).ToArray()
                 ));
             }
         }
@@ -321,8 +322,8 @@ namespace Bliss2
                     mqttAddCts.CancelAfter(2 * 60 * 1000);  // 2 minutes
                     // The linked token ends the wait on whichever comes first: the two-minute
                     // limit, the "gateway-verify-mqtt" step, or a new setup or exit.
-                    var update = await apiService.AddBliss2(Guid.Parse(gateway.Handle), cts: CancellationTokenSource.CreateLinkedTokenSource(cts.Token, mqttAddCts.Token).Token);
-                    if (update != null && update.CurrentStatus == Bliss2AddUpdate.Status.Done)
+                    var update = await apiService.AddBliss2(Guid.Parse(gateway.Handle), cancellationToken: CancellationTokenSource.CreateLinkedTokenSource(cts.Token, mqttAddCts.Token).Token);
+                    if (update != null && update.CurrentStatus == Bliss2AddUpdate.Status.Completed)
                     {
                         platformService.SendPlatformState(("bliss-scan", update.Address.ToString()));
                         setupBliss2Data = JsonConvert.DeserializeObject<Bliss2Data>(update.Data)!;
@@ -362,9 +363,9 @@ namespace Bliss2
             byte[] secret = Convert.FromBase64String(gateway.Secret);
 
             var sendAddDeviceResult = await deviceGatewayChannel.SendAddDevice(device, secret);
-            if (sendAddDeviceResult != DeviceGatewayChannel.CommandResult.Ok)
+            if (sendAddDeviceResult != DeviceGatewayChannel.CommandResult.Success)
             {
-                if (sendAddDeviceResult == DeviceGatewayChannel.CommandResult.Unsigned)
+                if (sendAddDeviceResult == DeviceGatewayChannel.CommandResult.WrongSignature)
                 {
                     res.SetHandled(ApiResponse.Error("GATEWAY-ERROR:SIGNATURE"));
                     res.SetComplete();
@@ -439,7 +440,7 @@ namespace Bliss2
             int progressDelta = (100 - 8 - 14) / commands.Count();
             foreach (byte[] command in commands)
             {
-                if (await this.deviceGatewayChannel.SendCommand(device, secret, command, CancellationToken.None) != DeviceGatewayChannel.CommandResult.Ok)
+                if (await this.deviceGatewayChannel.SendCommand(device, secret, command, CancellationToken.None) != DeviceGatewayChannel.CommandResult.Success)
                 {
                     res.SetHandled(ApiResponse.Error("GATEWAY-ERROR:BLE"));
                     res.SetComplete();
@@ -456,9 +457,9 @@ namespace Bliss2
             // The time zone command is sent only if the date-time command succeeded, because ||
             // stops early.
             bool sendFailed = await this.deviceGatewayChannel.SendCommand(device, secret,
-                new Bliss2CommandSerializer(gwFirmwareVersion).CreateSetDateTimeCommand(blissDeviceAddress, DateTime.UtcNow), CancellationToken.None) != DeviceGatewayChannel.CommandResult.Ok
+                new Bliss2CommandSerializer(gwFirmwareVersion).CreateSetDateTimeCommand(blissDeviceAddress, DateTime.UtcNow), CancellationToken.None) != DeviceGatewayChannel.CommandResult.Success
             || await this.deviceGatewayChannel.SendCommand(device, secret,
-                new Bliss2CommandSerializer(gwFirmwareVersion).CreateSetTimeZoneCommand(blissDeviceAddress, timezone!), CancellationToken.None) != DeviceGatewayChannel.CommandResult.Ok;
+                new Bliss2CommandSerializer(gwFirmwareVersion).CreateSetTimeZoneCommand(blissDeviceAddress, timezone!), CancellationToken.None) != DeviceGatewayChannel.CommandResult.Success;
 
             if (sendFailed)
             {
@@ -522,7 +523,7 @@ namespace Bliss2
                 }
                 byte[] secretGw = Convert.FromBase64String(gateway.Secret);
                 //Connect to gw via GATT and set bliss name.
-                var deviceName = Bliss2Address.Parse(bliss2SerialNumber, Bliss2DeviceType.BlissRx);
+                var deviceName = Bliss2Address.Parse(bliss2SerialNumber, Bliss2DeviceType.Thermostat);
                 // The result of naming is not checked; a failure still returns Ok.
                 await deviceGatewayChannel.SendName(setupDevice, secretGw, deviceName, bliss2Name);
             }

@@ -43,7 +43,7 @@ namespace Bliss2
 		/// keeps its last value. A non-null state of another type fails on the cast result being
 		/// null.
 		/// </summary>
-		public void SendSyncState(object state)
+		public void PushSyncClientState(object state)
 		{
             // The null check below tests state, not the cast result, so null clears the
             // interface's sync state.

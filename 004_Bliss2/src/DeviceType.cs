@@ -128,9 +128,8 @@ namespace Bliss2
     {
         public static IServiceCollection AddGraphQLPartsQuery(this IServiceCollection services)
         {
-            // The resolver looks up graph types from the service provider, so every type used by
+            // The schema looks up graph types from the service provider, so every type used by
             // the schema must be registered here or resolution fails.
-            services.AddSingleton<IDependencyResolver>(s => new FuncDependencyResolver(s.GetRequiredService));
             services.AddSingleton<IDocumentExecuter, GraphQL.DocumentExecuter>();
             services.AddSingleton<IDataLoaderContextAccessor, DataLoaderContextAccessor>();
             services.AddSingleton<DataLoaderDocumentListener>();

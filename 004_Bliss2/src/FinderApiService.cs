@@ -10,7 +10,7 @@ namespace Bliss2
     /// Uses the shared ApiService behaviour and only supplies its own options type for dependency
     /// injection.
     /// </summary>
-    public class FinderApiService : ApiService
+    public class FinderApiService : GarlaVia.ApiService
     {
         public FinderApiService(CommonDatabase db, IHttpClientFactory httpClientFactory, IOptions<FinderApiServiceOptions> options) : base(db, httpClientFactory, options)
         {
@@ -20,7 +20,7 @@ namespace Bliss2
     /// <summary>
     /// Gives this app's settings their own type so they bind apart from other ApiServiceOptions.
     /// </summary>
-    public class FinderApiServiceOptions : ApiServiceOptions
+    public class FinderApiServiceOptions : GarlaVia.ApiServiceOptions
     {
         public FinderApiServiceOptions()
         {

@@ -150,6 +150,15 @@ namespace Velravo.WebApp
             await SaveSigninResultAsync(null);
         }
 
+        /// <summary>
+        /// Whether the provider of the sign-in method needs the platform's tracking
+        /// authorization; an unknown method needs none.
+        /// </summary>
+        public bool TrackingAuthorizationNeeded(string method)
+        {
+            return GetAuthenticator(method)?.TrackingPermissionNeeded == true;
+        }
+
         public async Task<string> GetUserIdAsync()
         {
             var signin = await LoadSigninResultAsync();

@@ -6,6 +6,11 @@ namespace Velravo.WebApp
     {
         string AuthenticationMethod { get; }
 
+        /// <summary>
+        /// Whether this sign-in method needs the platform's tracking authorization.
+        /// </summary>
+        bool TrackingPermissionNeeded => false;
+
         Task<SigninResult> SigninAsync(SigninArguments args);
         Task<SigninResult> SignupAsync(SigninArguments args);
 

@@ -40,6 +40,37 @@ namespace Velravo.WebApp
         [JsonIgnore]
         public bool IsExpired => ExpiresAtUtc < DateTime.UtcNow.AddSeconds(-60);
 
+        /// <summary>
+        /// The sign-in server could not be reached; set by Unreachable.
+        /// </summary>
+        [JsonIgnore]
+        public bool IsUnreachable { get; set; }
+
+        /// <summary>
+        /// The refresh of this (expired) sign-in failed only because the server could not be
+        /// reached, so the session may be kept.
+        /// </summary>
+        [JsonIgnore]
+        public bool RefreshFailedServerUnreachable { get; set; }
+
+        public static SigninResult Unreachable()
+        {
+            return new SigninResult { IsUnreachable = true };
+        }
+
+        /// <summary>
+        /// Returns the last sign-in, marked as not refreshed for want of the server.
+        /// </summary>
+        public static SigninResult Unreachable(SigninResult lastSigninResult)
+        {
+            if (lastSigninResult == null)
+                return Unreachable();
+
+            lastSigninResult.IsUnreachable = true;
+            lastSigninResult.RefreshFailedServerUnreachable = true;
+            return lastSigninResult;
+        }
+
         private string fullName;
     }
 }

@@ -119,7 +119,7 @@ namespace Bliss2.Sync
                 catch (Exception ex)
                 {
                     logger.LogWarning(ex, $"Error while applying sync payload from server.");
-                    store.Release(abort: true);
+                    store.Release(isRollback: true);
                 }
             }
 

@@ -12,6 +12,30 @@ namespace Velravo.WebApp
         Enter, Exit        
     }
 
+    /// <summary>
+    /// A circular region around a house, handed to IGeofencingService.SetAlerts.
+    /// </summary>
+    public class GeofenceData
+    {
+        public string Handle { get; set; }
+        public string Name { get; set; }
+        public double Lat { get; set; }
+        public double Lng { get; set; }
+        public double Range { get; set; }
+        public bool IsEnabled { get; set; }
+    }
+
+    /// <summary>
+    /// A crossing of the region of the house Handle, at the location Lat, Lng.
+    /// </summary>
+    public class AlertTriggeredEventArgs : EventArgs
+    {
+        public string Handle { get; set; }
+        public AlertTriggeredEventType Type { get; set; }
+        public double Lat { get; set; }
+        public double Lng { get; set; }
+    }
+
     public interface IBluetoothServiceAccessor
     {
         Task<IBluetoothService> GetBluetoothService();
