@@ -151,19 +151,19 @@ namespace GarlaVia.Android
                 device.OperationCompletionSource = null;
 
                 completion.TrySetResult(new BluetoothDeviceOperationResult(uuid,
-                    status == global::Android.Bluetooth.GattStatus.Success ? BluetoothDeviceOperationStatus.Success : BluetoothDeviceOperationStatus.Error,
+                    status == global::Android.Bluetooth.GattStatus.Success ? BluetoothDeviceOperationStatus.Success : BluetoothDeviceOperationStatus.Failure,
                     data));
             }
         }
 
-        internal bool ReadCharacteristic(BluetoothServiceDevice device, Guid serviceGuid, Guid characteristicGuid)
+        internal bool ReadCharacteristic(BluetoothServiceDevice device, Guid serviceGuid, Guid characteristicGuid, ushort offset)
         {
-            return service.ReadCharacteristic(device.ScanDevice.HwAddress, serviceGuid, characteristicGuid);
+            return service.ReadCharacteristic(device.ScanDevice.HwAddress, serviceGuid, characteristicGuid, offset);
         }
 
-        internal bool WriteCharacteristic(BluetoothServiceDevice device, Guid serviceGuid, Guid characteristicGuid, byte[] data)
+        internal bool WriteCharacteristic(BluetoothServiceDevice device, Guid serviceGuid, Guid characteristicGuid, byte[] data, bool isStreamWrite)
         {
-            return service.WriteCharacteristic(device.ScanDevice.HwAddress, serviceGuid, characteristicGuid, data);
+            return service.WriteCharacteristic(device.ScanDevice.HwAddress, serviceGuid, characteristicGuid, data, isStreamWrite);
         }
 
         /// <summary>

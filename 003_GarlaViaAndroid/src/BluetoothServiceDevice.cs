@@ -69,7 +69,7 @@ namespace GarlaVia.Android
             this.defaultService = service;
         }
 
-        public Task<BluetoothDeviceOperationResult> ReadCharacteristic(Guid characteristic, Guid? service)
+        public Task<BluetoothDeviceOperationResult> ReadCharacteristic(Guid characteristic, Guid? service = null, ushort offset = 0)
         {
             if (OperationCompletionSource != null)
                 throw new InvalidOperationException("An operation is already in progress");
@@ -82,12 +82,12 @@ namespace GarlaVia.Android
 
             // If the request cannot be queued, the task completes at once with Error instead of
             // waiting for a broadcast.
-            if (!binder.ReadCharacteristic(this, service.Value, characteristic))
-                OperationCompletionSource.SetResult(new BluetoothDeviceOperationResult(characteristic, BluetoothDeviceOperationStatus.Error, null));
+            if (!binder.ReadCharacteristic(this, service.Value, characteristic, offset))
+                OperationCompletionSource.SetResult(new BluetoothDeviceOperationResult(characteristic, BluetoothDeviceOperationStatus.Failure, null));
             return OperationCompletionSource.Task;
         }
 
-        public Task<BluetoothDeviceOperationResult> WriteCharacteristic(Guid characteristic, byte[] data, Guid? service = null)
+        public Task<BluetoothDeviceOperationResult> WriteCharacteristic(Guid characteristic, byte[] data, bool isStreamWrite, Guid? service = null)
         {
             if (OperationCompletionSource != null)
                 throw new InvalidOperationException("An operation is already in progress");
@@ -96,8 +96,8 @@ namespace GarlaVia.Android
 
             OperationCompletionSource = new TaskCompletionSource<BluetoothDeviceOperationResult>();
 
-            if (!binder.WriteCharacteristic(this, service.Value, characteristic, data))
-                OperationCompletionSource.SetResult(new BluetoothDeviceOperationResult(characteristic, BluetoothDeviceOperationStatus.Error, null));
+            if (!binder.WriteCharacteristic(this, service.Value, characteristic, data, isStreamWrite))
+                OperationCompletionSource.SetResult(new BluetoothDeviceOperationResult(characteristic, BluetoothDeviceOperationStatus.Failure, null));
             return OperationCompletionSource.Task;
         }
 

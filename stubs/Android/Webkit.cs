@@ -1,7 +1,7 @@
 // Stands in for Android.Webkit of Mono.Android: a WebView with no page engine. Each request the page
 // makes (a line of the runner, or LoadUrl) goes to its WebViewClient on a background thread, as Android
 // does; a request the client leaves is fetched from the network. Each answer and each script given to
-// EvaluateJavascript is printed.
+// EvaluateJavascript is printed. A host the run maps ($ANDROIDHOST_HOSTS) is fetched from where it points.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -204,7 +204,7 @@ namespace Android.Webkit
                         break;
                     }
                     using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = CookieManager.Instance.Cookies });
-                    using var answer = await http.GetAsync(url);
+                    using var answer = await http.GetAsync(Mapped(url));
                     var location = answer.Headers.Location;
                     if (isForMainFrame && (int)answer.StatusCode / 100 == 3 && location != null)
                     {
@@ -229,6 +229,19 @@ namespace Android.Webkit
                 ActivityThread.Print(ex is HttpRequestException ? $"= net::ERR_FAILED {url}: {ex.Message}" : $"= error {url}{System.Environment.NewLine}{ex}");
             }
         });
+
+        /// <summary>
+        /// Hosts the run sends elsewhere, as a hosts file would: $ANDROIDHOST_HOSTS holds
+        /// "host=http://address:port" pairs, comma separated (stubs/AndroidHost's launch settings give one).
+        /// </summary>
+        private static readonly Dictionary<string, string> hosts = (System.Environment.GetEnvironmentVariable("ANDROIDHOST_HOSTS") ?? "")
+            .Split(',', StringSplitOptions.RemoveEmptyEntries).Select(x => x.Split('=', 2)).ToDictionary(x => x[0].Trim(), x => x[1].Trim(), StringComparer.OrdinalIgnoreCase);
+
+        private static string Mapped(string url)
+        {
+            var uri = new System.Uri(url);
+            return hosts.TryGetValue(uri.Host, out var to) ? new System.Uri(new System.Uri(to), uri.PathAndQuery).ToString() : url;
+        }
 
         private static void Print(string url, int status, string mimeType, string encoding, Stream data)
         {

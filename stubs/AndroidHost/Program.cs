@@ -1,7 +1,12 @@
 // The runner: does the Android host's part for one app head and no more. It loads the head, creates its
 // [Application] class and starts its MainLauncher activity, then reads lines from standard input:
 //   http://localhost/...   a request of the page, sent through the WebView's client (requests run concurrently)
+//   http(s)://<other>/...  the user loads that page in the top WebView (e.g. presses "sign in": the page's
+//                          URL with the form's fields appended); redirects are followed as a browser does
+//   nfc <file>             a tag comes near the phone: the tag file (see stubs/Android/Nfc.cs) is its memory
+//   ble <file>             a BLE peripheral comes in range: the peripheral file (see stubs/Android/Bluetooth.cs)
 //   back | pause | resume  the back key; the app going to the background and coming back
+//   boot                   the phone has started (the BOOT_COMPLETED broadcast)
 //   quit                   ends the run (so does the end of the input, once the requests have completed)
 // Intents to the app's own activities, services and receivers run in process; other intents are printed.
 using System;
@@ -79,8 +84,34 @@ namespace AndroidHost
                     Run(() => request.SetResult(system.Request(url)));
                     lock (requests) requests.Add(request.Task.Unwrap());
                 }
+                else if (line.StartsWith("nfc "))
+                {
+                    try
+                    {
+                        var tag = Android.Nfc.Tag.Load(line.Substring(4).Trim());
+                        Run(() => Android.Nfc.NfcAdapter.Instance.Discover(tag));
+                    }
+                    catch (Exception e)
+                    {
+                        ActivityThread.Print($"nfc: {e.Message}");
+                    }
+                }
+                else if (line.StartsWith("ble "))
+                {
+                    try
+                    {
+                        var peripheral = Android.Bluetooth.Peripheral.Load(line.Substring(4).Trim());
+                        Run(() => Android.Bluetooth.BluetoothAdapter.DefaultAdapter.Discover(peripheral));
+                    }
+                    catch (Exception e) when (e is IOException || e is JsonException || e is FormatException || e is InvalidOperationException)
+                    {
+                        ActivityThread.Print($"ble: {e.Message}");
+                    }
+                }
                 else if (line == "back")
                     Run(() => system.Top?.OnBackPressed());
+                else if (line == "boot")
+                    Run(() => ActivityThread.Application.SendBroadcast(new Intent(Intent.ActionBootCompleted)));
                 else if (line == "pause")
                     Run(system.Background);
                 else if (line == "resume")
@@ -219,7 +250,8 @@ namespace AndroidHost
                 ActivityThread.Print($"= no WebView for {url}");
                 return Task.CompletedTask;
             }
-            return webView.Request(url);
+            // A URL off localhost is the user in the page (a link followed, a form sent): a page load.
+            return webView.Request(url, Android.Net.Uri.Parse(url).Host != "localhost");
         }
 
         public void Background()

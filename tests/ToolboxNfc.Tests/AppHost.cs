@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.Json;
 using System.Threading;
 
 namespace ToolboxNfc.Tests
@@ -30,12 +31,22 @@ namespace ToolboxNfc.Tests
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "AndroidHost.dll"));
             start.ArgumentList.Add("ToolboxNfc");
             start.Environment["ANDROIDHOST_DATA"] = dataDir;
+            // The runner's launch settings, as `dotnet run` applies them (the hosts its WebView maps).
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "Velravo.slnx")))
+                dir = dir.Parent;
+            using (var settings = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir.FullName, "stubs", "AndroidHost", "Properties", "launchSettings.json"))))
+                foreach (var variable in settings.RootElement.GetProperty("profiles").GetProperty("AndroidHost").GetProperty("environmentVariables").EnumerateObject())
+                    start.Environment[variable.Name] = variable.Value.GetString();
             process = Process.Start(start);
             process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) { output.Add(e.Data); Monitor.PulseAll(output); } };
             process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (output) { output.Add(e.Data); Monitor.PulseAll(output); } };
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
         }
+
+        /// <summary>The app's data folder, where a run gives the sign-in SDKs' accounts.</summary>
+        public string DataDir => dataDir;
 
         public string Output
         {

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Velravo.WebApp;
 using GarlaVia.Mobile;
+using ScanDevice = GarlaVia.ScanDevice;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
@@ -394,7 +395,7 @@ namespace Bliss2
                      .SetKeepScreenOn(isEntering);
 
             await mainActivity!.ServiceProvider.GetRequiredService<Bliss2BleService>()
-                .SetEnabled(enabled: !isEntering, useBondedDevices: true);
+                .SetEnabled(enabled: !isEntering, disconnectDevices: true);
         }
 
         #endregion  ------ BLISS 2 ------
@@ -448,7 +449,7 @@ namespace Bliss2
             string? url = (string?)body?["downloadUrl"];
             int firmwareVersion = (int)body?["firmwareVersion"]!;
 
-            var address = GarlaVia.Bliss2Address.Parse(serialNumber!, GarlaVia.Bliss2DeviceType.Gateway);
+            var address = GarlaVia.Bliss2Address.Parse(serialNumber!, GarlaVia.Bliss2DeviceType.Thermostat);
 
             var progress = mainActivity!.ServiceProvider.GetRequiredService<IProgress<ProgressState>>();
 

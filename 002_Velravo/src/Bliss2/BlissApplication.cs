@@ -100,8 +100,8 @@ namespace Bliss2
             
             services.Configure<SyncClientOptions>(options => {
                 options.EndPoint = configuration["SyncClient:EndPoint"];
-                options.ClientPlatform = $"{DeviceInfo.Platform}/{DeviceInfo.VersionString}";
-                options.ClientModel = DeviceInfo.Manufacturer + "/" + DeviceInfo.Model;
+                options.ClientPlatform = $"{Xamarin.Essentials.DeviceInfo.Platform}/{Xamarin.Essentials.DeviceInfo.VersionString}";
+                options.ClientModel = Xamarin.Essentials.DeviceInfo.Manufacturer + "/" + Xamarin.Essentials.DeviceInfo.Model;
                 // Uses the long version code so the build number is correct even when it exceeds
                 // the int range of the older field.
                 options.ClientBuild = PackageInfoCompat.GetLongVersionCode(Application.Context.PackageManager.GetPackageInfo(Application.Context.PackageName, 0)).ToString();
@@ -122,6 +122,10 @@ namespace Bliss2
                 });
                 
                 options.AddModel<SyncClientModel>(model => {
+                    model.ConfigureEntities();
+                });
+
+                options.AddModel<GarlaVia.Mobile.Model.GarlaViaModel>(model => {
                     model.ConfigureEntities();
                 });
 

@@ -108,6 +108,8 @@ namespace ToolboxNfc
             string state = intent?.Data?.GetQueryParameter("state");
             string scope = intent?.Data?.GetQueryParameter("scope");
 
+            // The web view detaches once the activity finishes: that is no abort any more.
+            web_view.ViewDetachedFromWindow -= Web_view_ViewDetachedFromWindow;
             authService.NotifySignIn(new AndroidFinderSignInResponse()
             {
                 Code = code,

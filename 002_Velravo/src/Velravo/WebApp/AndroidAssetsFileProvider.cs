@@ -141,9 +141,9 @@ namespace Velravo.WebApp
             public bool IsDirectory { get; }
 
             /// <summary>
-            /// This is the asset-relative path, not a file system path.
+            /// An asset has no file system path (readers open it through CreateReadStream).
             /// </summary>
-            public string PhysicalPath => subpath;
+            public string PhysicalPath => null;
 
             public string Name => Path.GetFileName(subpath);
 

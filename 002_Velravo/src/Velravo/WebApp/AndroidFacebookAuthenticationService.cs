@@ -83,6 +83,15 @@ namespace Velravo.WebApp
             return facebookSigninTask.Task;
         }
 
+        /// <summary>
+        /// The provider has no sign-up of its own: it is logged and returned as null.
+        /// </summary>
+        protected override Task<SigninResult> SignupWithArgsAsync(SigninArguments args)
+        {
+            Logger.LogWarning("Signup is not supported by signin method {SigninMethod}", args.Method);
+            return Task.FromResult<SigninResult>(null);
+        }
+
         protected override async Task<SigninResult> SigninWithRefreshTokenAsync(SigninResult signinResult)
         {
             HttpClient httpClient = HttpClientFactory.CreateClient();

@@ -10,7 +10,6 @@ using AndroidX.Core.Content;
 using AndroidX.Core.View;
 using AndroidX.Fragment.App;
 using Velravo.Sync.Client;
-using Velravo.WebApp.Shared;
 using GarlaVia.Android;
 using Gluon;
 using IdentityModel;
@@ -397,7 +396,7 @@ namespace Velravo.WebApp
         private void OnSyncClientStateChanged(object sender, SyncClientState state)
         {
             var pls = this.ServiceProvider.GetRequiredService<IPlatformService>();
-            pls.SendSyncState(state);
+            pls.PushSyncClientState(state);
         }
 
         protected override void OnPause()

@@ -118,7 +118,7 @@ namespace Velravo.WebApp
                 // A forced connect is attempted only when the refresh gave back a signed-in user.
                 if (signinResult?.UserId != null)
                 {
-                    await SyncClient.Connect(force: true);
+                    await SyncClient.Connect(syncOnConnect: true);
                 }
 
                 await SyncClient.Start(stoppingToken);

@@ -200,8 +200,8 @@ namespace Velravo.WebApp {
     }
 
     private Task HandleNfcDisable(DispatchRequest req, DispatchResponse res) {
-      nfc!.Enabled = false;
-      RunOnUiThread(OnNfcPause);
+      // Switched off before Enabled is cleared: OnPause does nothing once it is.
+      RunOnUiThread(() => { OnNfcPause(); nfc!.Enabled = false; });
       res.SetHandled(mimeType: "application/json", encoding: "utf-8");
       return Task.CompletedTask;
     }

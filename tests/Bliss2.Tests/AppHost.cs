@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+
+namespace Bliss2.Tests
+{
+    /// <summary>
+    /// The Bliss2 head started on the Android stand-in by the runner (AndroidHost Bliss2), in its own
+    /// process and data folder; lines go to its standard input, its output is collected. A data folder
+    /// handed in outlives the run, so a second run finds what the first stored.
+    /// </summary>
+    public sealed class AppHost : IDisposable
+    {
+        private readonly Process process;
+        private readonly List<string> output = new List<string>();
+        private readonly string dataDir;
+        private readonly bool ownsData;
+
+        public AppHost(string dataDir = null)
+        {
+            ownsData = dataDir == null;
+            this.dataDir = dataDir ?? NewDataDir();
+            var start = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                WorkingDirectory = AppContext.BaseDirectory,
+            };
+            start.ArgumentList.Add("exec");
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "AndroidHost.dll"));
+            start.ArgumentList.Add("Bliss2");
+            start.Environment["ANDROIDHOST_DATA"] = this.dataDir;
+            process = Process.Start(start);
+            process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) { output.Add(e.Data); Monitor.PulseAll(output); } };
+            process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (output) { output.Add(e.Data); Monitor.PulseAll(output); } };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+        }
+
+        public static string NewDataDir() => Path.Combine(Path.GetTempPath(), "bliss2-tests-" + Guid.NewGuid().ToString("N"));
+
+        public void Send(string line)
+        {
+            process.StandardInput.WriteLine(line);
+            process.StandardInput.Flush();
+        }
+
+        /// <summary>Sends the line and waits until the output holds the text (as many times as given).</summary>
+        public string Expect(string line, string text, int count = 1)
+        {
+            Send(line);
+            return WaitFor(text, count);
+        }
+
+        public string WaitFor(string text, int count = 1)
+        {
+            var until = DateTime.UtcNow.AddSeconds(60);
+            lock (output)
+            {
+                while (Occurrences(string.Join("\n", output), text) < count)
+                {
+                    if (DateTime.UtcNow > until || process.HasExited && !Monitor.Wait(output, 500))
+                        throw new TimeoutException($"No \"{text}\" in the output:\n{string.Join("\n", output)}");
+                    Monitor.Wait(output, 500);
+                }
+                return string.Join("\n", output);
+            }
+        }
+
+        private static int Occurrences(string s, string text) => (s.Length - s.Replace(text, "").Length) / text.Length;
+
+        public void Dispose()
+        {
+            if (!process.HasExited)
+            {
+                try { Send("quit"); } catch (IOException) { }
+                if (!process.WaitForExit(10000))
+                    process.Kill(true);
+            }
+            process.Dispose();
+            if (ownsData)
+                try { Directory.Delete(dataDir, true); } catch (IOException) { }
+        }
+    }
+}
