@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Xunit;
+using Velravo.Tests;
 
 namespace Bliss2.Tests
 {
@@ -17,7 +18,7 @@ namespace Bliss2.Tests
         /// <summary>The app is up once the activity's home URL has been served.</summary>
         static AppHost Start(string dataDir = null, string home = "http://localhost/?platform=android")
         {
-            var app = new AppHost(dataDir);
+            var app = new AppHost("Bliss2", dataDir);
             app.WaitFor("= 200 text/html " + home);
             return app;
         }
@@ -25,7 +26,7 @@ namespace Bliss2.Tests
         [Fact]
         public void ServesPageAndLastHouseAsHome()
         {
-            var data = AppHost.NewDataDir();
+            var data = AppHost.NewDataDir("Bliss2");
             try
             {
                 using (var app = Start(data))

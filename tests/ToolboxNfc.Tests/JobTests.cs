@@ -1,5 +1,6 @@
 using System;
 using Xunit;
+using Velravo.Tests;
 
 namespace ToolboxNfc.Tests
 {
@@ -15,7 +16,7 @@ namespace ToolboxNfc.Tests
         /// <summary>The app is up once MainActivity.OnResume has told the page to check its state.</summary>
         static AppHost Start()
         {
-            var app = new AppHost();
+            var app = new AppHost("ToolboxNfc");
             app.WaitFor("window.storeCommit('setDoResumeCheck', true)");
             return app;
         }

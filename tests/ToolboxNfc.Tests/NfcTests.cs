@@ -6,6 +6,7 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using GarlaVia;
 using Xunit;
+using Velravo.Tests;
 
 namespace ToolboxNfc.Tests
 {
@@ -41,7 +42,7 @@ namespace ToolboxNfc.Tests
 
         static AppHost Start()
         {
-            var app = new AppHost();
+            var app = new AppHost("ToolboxNfc");
             app.WaitFor("window.storeCommit('setDoResumeCheck', true)");
             app.Expect(Command + "nfc/enable", "= 200 application/json " + Command + "nfc/enable");
             return app;

@@ -8,6 +8,7 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
+using Velravo.Tests;
 
 namespace ToolboxNfc.Tests
 {
@@ -23,7 +24,7 @@ namespace ToolboxNfc.Tests
 
         static AppHost Start()
         {
-            var app = new AppHost();
+            var app = new AppHost("ToolboxNfc");
             app.WaitFor("window.storeCommit('setDoResumeCheck', true)");
             return app;
         }

@@ -2,14 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Text.Json;
 using System.Threading;
 
-namespace Bliss2.Tests
+namespace Velravo.Tests
 {
     /// <summary>
-    /// The Bliss2 head started on the Android stand-in by the runner (AndroidHost Bliss2), in its own
-    /// process and data folder; lines go to its standard input, its output is collected. A data folder
-    /// handed in outlives the run, so a second run finds what the first stored.
+    /// An app head started on the Android stand-in by the runner (AndroidHost ToolboxNfc|Bliss2), in
+    /// its own process and data folder; lines go to its standard input, its output is collected. A data
+    /// folder handed in outlives the run, so a second run finds what the first stored.
     /// </summary>
     public sealed class AppHost : IDisposable
     {
@@ -18,10 +20,10 @@ namespace Bliss2.Tests
         private readonly string dataDir;
         private readonly bool ownsData;
 
-        public AppHost(string dataDir = null)
+        public AppHost(string app, string dataDir = null)
         {
             ownsData = dataDir == null;
-            this.dataDir = dataDir ?? NewDataDir();
+            this.dataDir = dataDir ?? NewDataDir(app);
             var start = new ProcessStartInfo("dotnet")
             {
                 RedirectStandardInput = true,
@@ -31,8 +33,15 @@ namespace Bliss2.Tests
             };
             start.ArgumentList.Add("exec");
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "AndroidHost.dll"));
-            start.ArgumentList.Add("Bliss2");
+            start.ArgumentList.Add(app);
             start.Environment["ANDROIDHOST_DATA"] = this.dataDir;
+            // The runner's launch settings, as `dotnet run` applies them (the hosts its WebView maps).
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "Velravo.slnx")))
+                dir = dir.Parent;
+            using (var settings = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir.FullName, "stubs", "AndroidHost", "Properties", "launchSettings.json"))))
+                foreach (var variable in settings.RootElement.GetProperty("profiles").GetProperty("AndroidHost").GetProperty("environmentVariables").EnumerateObject())
+                    start.Environment[variable.Name] = variable.Value.GetString();
             process = Process.Start(start);
             process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) { output.Add(e.Data); Monitor.PulseAll(output); } };
             process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (output) { output.Add(e.Data); Monitor.PulseAll(output); } };
@@ -40,7 +49,15 @@ namespace Bliss2.Tests
             process.BeginErrorReadLine();
         }
 
-        public static string NewDataDir() => Path.Combine(Path.GetTempPath(), "bliss2-tests-" + Guid.NewGuid().ToString("N"));
+        public static string NewDataDir(string app) => Path.Combine(Path.GetTempPath(), app.ToLowerInvariant() + "-tests-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>The app's data folder, where a run gives the sign-in SDKs' accounts.</summary>
+        public string DataDir => dataDir;
+
+        public string Output
+        {
+            get { lock (output) return string.Join("\n", output); }
+        }
 
         public void Send(string line)
         {
