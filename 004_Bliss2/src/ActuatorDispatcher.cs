@@ -61,7 +61,7 @@ namespace Bliss2
 			// path.
 			bool.TryParse((string)parameters?["addViaMqtt"], out var addViaMqtt);
 
-			ActuatorSettings settings = ActuatorSettings.Deserialize(settingsJson);
+			ActuatorSettings settings = ActuatorSettingsExtensions.Deserialize(settingsJson);
 			try
 			{
 				switch (step)

@@ -507,7 +507,7 @@ namespace Bliss2
 
 
                                     // UPDATE BLE TIMESTAMP IF IT IS OUT-OF-SYNC
-                                    if (updateBleTime && Math.Abs((data.Timestamp - DateTime.UtcNow).TotalMilliseconds) > options.MaxGatewayClockError)
+                                    if (updateBleTime && Math.Abs((data.Timestamp - DateTime.Now).TotalMilliseconds) > options.MaxGatewayClockError)
                                     {
                                         logger.LogTrace("Found out-of-sync gateway while reading actuator data: sending date and time command: difference is {Delta} seconds.", Math.Abs((data.Timestamp - DateTime.UtcNow).TotalSeconds));
                                         // Even for actuators, the clock is set through the

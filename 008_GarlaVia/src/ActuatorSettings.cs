@@ -13,11 +13,6 @@ namespace GarlaVia
         public string BlissSerialNumber { get; set; }
         public ActuatorHumiditySettings? Humidity { get; set; }
 
-        public static ActuatorSettings Deserialize(string json)
-        {
-            return ActuatorSettingsExtensions.Deserialize(json);
-        }
-
         public bool IsValid(ILogger logger = null)
         {
             var isInvalid = false;

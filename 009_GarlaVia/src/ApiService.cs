@@ -8,12 +8,11 @@ using Microsoft.Extensions.Options;
 namespace GarlaVia
 {
     /// <summary>
-    /// Endpoints of the GarlaVia REST API.
+    /// Endpoint of the GarlaVia REST API.
     /// </summary>
     public class ApiServiceOptions
     {
         public string EndPoint { get; set; }
-        public string TestEndPoint { get; set; }
     }
 
     /// <summary>
@@ -89,7 +88,7 @@ namespace GarlaVia
 
         public async Task PostToTestServer(Measure measure)
         {
-            var client = await CreateHttpClient(options.TestEndPoint ?? options.EndPoint);
+            var client = await CreateHttpClient(options.EndPoint);
             var response = await client.PostJsonAsync(new Uri("_api/habitat/measures", UriKind.Relative), measure);
             response.EnsureSuccessStatusCode();
         }
