@@ -28,7 +28,6 @@ namespace Android.App
             void FinishActivity(Activity activity);
             bool BindService(Context from, Intent service, IServiceConnection connection);
             void UnbindService(Context from, IServiceConnection connection);
-            ComponentName StartService(Context from, Intent service);
             /// <summary>Delivers to the app's own receivers; false when none of them takes it.</summary>
             bool SendBroadcast(Context from, Intent intent);
         }
@@ -64,7 +63,6 @@ namespace Android.App
     public enum Result
     {
         Canceled = 0,
-        FirstUser = 1,
         Ok = -1,
     }
 
@@ -119,7 +117,6 @@ namespace Android.App
         public Intent Intent { get; set; }
         public Window Window { get; }
         public bool IsFinishing { get; private set; }
-        public bool IsDestroyed { get; private set; }
         internal Result ResultCode { get; private set; } = Result.Canceled;
         internal Intent ResultData { get; private set; }
         /// <summary>The activity that started this one for a result, and its request code.</summary>
@@ -129,7 +126,6 @@ namespace Android.App
 
         protected virtual void OnCreate(Bundle savedInstanceState) { Application?.Dispatch(c => c.OnActivityCreated(this, savedInstanceState)); }
         protected virtual void OnStart() { Application?.Dispatch(c => c.OnActivityStarted(this)); }
-        protected virtual void OnRestart() { }
         protected virtual void OnResume() { Application?.Dispatch(c => c.OnActivityResumed(this)); }
         protected virtual void OnPause() { Application?.Dispatch(c => c.OnActivityPaused(this)); }
         protected virtual void OnStop() { Application?.Dispatch(c => c.OnActivityStopped(this)); }
@@ -145,7 +141,6 @@ namespace Android.App
             OnCreate(null);
         }
         internal void PerformStart() => OnStart();
-        internal void PerformRestart() => OnRestart();
         internal void PerformResume()
         {
             OnResume();
@@ -161,7 +156,6 @@ namespace Android.App
         internal void PerformStop() => OnStop();
         internal void PerformDestroy()
         {
-            IsDestroyed = true;
             contentView?.DispatchDetachedFromWindow();
             OnDestroy();
         }
@@ -209,34 +203,13 @@ namespace Android.App
         public abstract IBinder OnBind(Intent intent);
         public virtual bool OnUnbind(Intent intent) => false;
         public virtual void OnDestroy() { }
-        [return: GeneratedEnum]
-        public virtual StartCommandResult OnStartCommand(Intent intent, [GeneratedEnum] StartCommandFlags flags, int startId) => StartCommandResult.Sticky;
-        public void StopSelf() { }
-    }
-
-    public enum StartCommandResult
-    {
-        NotSticky = 2,
-        RedeliverIntent = 3,
-        Sticky = 1,
-        StickyCompatibility = 0,
-    }
-
-    [Flags]
-    public enum StartCommandFlags
-    {
-        Redelivery = 1,
-        Retry = 2,
     }
 
     [Flags]
     public enum PendingIntentFlags
     {
-        CancelCurrent = 0x10000000,
         Immutable = 0x4000000,
         Mutable = 0x2000000,
-        NoCreate = 0x20000000,
-        OneShot = 0x40000000,
         UpdateCurrent = 0x8000000,
     }
 
@@ -261,9 +234,6 @@ namespace Android.App
         public static PendingIntent GetBroadcast(Context context, int requestCode, Intent intent, [GeneratedEnum] PendingIntentFlags flags) =>
             new PendingIntent(context, intent, (c, i) => { c.SendBroadcast(i); return true; });
 
-        public static PendingIntent GetService(Context context, int requestCode, Intent intent, [GeneratedEnum] PendingIntentFlags flags) =>
-            new PendingIntent(context, intent, (c, i) => { c.StartService(i); return true; });
-
         /// <summary>Sends the intent with the extras of <paramref name="fillIn"/> added.</summary>
         internal void Send(Intent fillIn) => send(context, new Intent(Intent).PutExtras(fillIn));
     }
@@ -272,11 +242,6 @@ namespace Android.App
     public sealed class ApplicationAttribute : Attribute
     {
         public bool Debuggable { get; set; }
-        public string Label { get; set; }
-        public string Icon { get; set; }
-        public string Name { get; set; }
-        public string Theme { get; set; }
-        public bool AllowBackup { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -286,22 +251,17 @@ namespace Android.App
         public string Theme { get; set; }
         public bool MainLauncher { get; set; }
         public string Icon { get; set; }
-        public string Name { get; set; }
         public bool Exported { get; set; }
         public bool NoHistory { get; set; }
         public LaunchMode LaunchMode { get; set; }
         public ScreenOrientation ScreenOrientation { get; set; }
         public SoftInput WindowSoftInputMode { get; set; }
-        public ConfigChanges ConfigurationChanges { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class ServiceAttribute : Attribute
     {
         public string Name { get; set; }
-        public bool Enabled { get; set; }
-        public bool Exported { get; set; }
-        public string Permission { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -312,9 +272,5 @@ namespace Android.App
         public string[] Categories { get; set; }
         public string DataScheme { get; set; }
         public string DataHost { get; set; }
-        public string DataPath { get; set; }
-        public string DataPathPrefix { get; set; }
-        public string DataMimeType { get; set; }
-        public int Priority { get; set; }
     }
 }

@@ -28,8 +28,6 @@ namespace Android.Bluetooth
     public enum GattStatus
     {
         Success = 0,
-        ReadNotPermitted = 2,
-        WriteNotPermitted = 3,
         Failure = 257,
     }
 
@@ -44,7 +42,6 @@ namespace Android.Bluetooth
     public enum BluetoothTransports
     {
         Auto = 0,
-        Bredr = 1,
         Le = 2,
     }
 
@@ -106,9 +103,7 @@ namespace Android.Bluetooth
     public enum State
     {
         Off = 10,
-        TurningOn = 11,
         On = 12,
-        TurningOff = 13,
     }
 
     public class BluetoothDevice : Java.Lang.Object, Android.OS.IParcelable
@@ -340,7 +335,6 @@ namespace Android.Bluetooth.LE
 
     public enum ScanMode
     {
-        Opportunistic = -1,
         LowPower = 0,
         Balanced = 1,
         LowLatency = 2,
@@ -349,14 +343,11 @@ namespace Android.Bluetooth.LE
     public enum ScanCallbackType
     {
         AllMatches = 1,
-        FirstMatch = 2,
-        MatchLost = 4,
     }
 
     public enum ScanFailure
     {
         AlreadyStarted = 1,
-        ApplicationRegistrationFailed = 2,
         InternalError = 3,
         FeatureUnsupported = 4,
     }
@@ -427,16 +418,12 @@ namespace Android.Bluetooth.LE
 
     public enum AdvertiseTx
     {
-        PowerUltraLow = 0,
-        PowerLow = 1,
-        PowerMedium = 2,
         PowerHigh = 3,
     }
 
     public enum AdvertiseFailure
     {
         DataTooLarge = 1,
-        TooManyAdvertisers = 2,
         AlreadyStarted = 3,
         InternalError = 4,
         FeatureUnsupported = 5,
@@ -444,15 +431,12 @@ namespace Android.Bluetooth.LE
 
     public class AdvertiseSettings : Java.Lang.Object
     {
-        public int Timeout { get; private set; }
-
         public class Builder : Java.Lang.Object
         {
             private readonly AdvertiseSettings settings = new AdvertiseSettings();
             public Builder SetAdvertiseMode([GeneratedEnum] AdvertiseMode advertiseMode) => this;
             public Builder SetTxPowerLevel([GeneratedEnum] AdvertiseTx txPowerLevel) => this;
             public Builder SetConnectable(bool connectable) => this;
-            public Builder SetTimeout(int timeoutMillis) { settings.Timeout = timeoutMillis; return this; }
             public AdvertiseSettings Build() => settings;
         }
     }

@@ -20,10 +20,7 @@ namespace Android.Content
     {
         public const string WifiService = "wifi";
         public const string BluetoothService = "bluetooth";
-        public const string ConnectivityService = "connectivity";
-        public const string LocationService = "location";
         public const string NfcService = "nfc";
-        public const string LayoutInflaterService = "layout_inflater";
 
         private static readonly List<(BroadcastReceiver receiver, IntentFilter filter)> receivers = new List<(BroadcastReceiver, IntentFilter)>();
         private static readonly Dictionary<string, Java.Lang.Object> systemServices = new Dictionary<string, Java.Lang.Object>();
@@ -35,7 +32,6 @@ namespace Android.Content
         public string PackageName => ActivityThread.PackageName;
         public ContentResolver ContentResolver => ContentResolver.Instance;
         public Java.IO.File FilesDir => Folder("files");
-        public Java.IO.File CacheDir => Folder("cache");
 
         private static Java.IO.File Folder(string name)
         {
@@ -77,14 +73,6 @@ namespace Android.Content
         }
 
         public void StartActivity(Type type) => StartActivity(new Intent(this, type));
-
-        public ComponentName StartService(Intent service)
-        {
-            if (ActivityThread.Host != null)
-                return ActivityThread.Host.StartService(this, service);
-            ActivityThread.Print($"intent: {service}");
-            return null;
-        }
 
         public bool BindService(Intent service, IServiceConnection conn, [GeneratedEnum] Bind flags) =>
             ActivityThread.Host?.BindService(this, service, conn) ?? false;
@@ -142,8 +130,6 @@ namespace Android.Content
         public bool Enabled { get; set; }
         public bool Exported { get; set; }
         public string Name { get; set; }
-        public string Label { get; set; }
-        public string Permission { get; set; }
     }
 
     public interface IServiceConnection
@@ -171,17 +157,11 @@ namespace Android.Content
     public enum Bind
     {
         AutoCreate = 1,
-        DebugUnbind = 2,
-        NotForeground = 4,
     }
 
     [Flags]
     public enum ActivityFlags
     {
-        ClearTask = 0x8000,
-        ClearTop = 0x4000000,
-        NewTask = 0x10000000,
-        NoHistory = 0x40000000,
         SingleTop = 0x20000000,
     }
 
@@ -242,15 +222,11 @@ namespace Android.Content
         public Intent SetType(string type) { Type = type; return this; }
         public Intent SetAction(string action) { Action = action; return this; }
         public Intent AddFlags(ActivityFlags flags) { Flags |= flags; return this; }
-        public Intent SetFlags(ActivityFlags flags) { Flags = flags; return this; }
         public Intent AddCategory(string category) { categories.Add(category); return this; }
 
         public Intent PutExtra(string name, string value) => Put(name, value);
         public Intent PutExtra(string name, string[] value) => Put(name, value);
-        public Intent PutExtra(string name, bool value) => Put(name, value);
         public Intent PutExtra(string name, int value) => Put(name, value);
-        public Intent PutExtra(string name, long value) => Put(name, value);
-        public Intent PutExtra(string name, double value) => Put(name, value);
         public Intent PutExtra(string name, byte[] value) => Put(name, value);
         public Intent PutExtra(string name, IParcelable value) => Put(name, value);
         public Intent PutExtra(string name, IParcelable[] value) => Put(name, value);
@@ -270,12 +246,8 @@ namespace Android.Content
             return this;
         }
 
-        public bool HasExtra(string name) => extras.ContainsKey(name);
         public string GetStringExtra(string name) => extras.TryGetValue(name, out var v) ? v as string : null;
-        public string[] GetStringArrayExtra(string name) => extras.TryGetValue(name, out var v) ? v as string[] : null;
-        public bool GetBooleanExtra(string name, bool defaultValue) => extras.TryGetValue(name, out var v) && v is bool b ? b : defaultValue;
         public int GetIntExtra(string name, int defaultValue) => extras.TryGetValue(name, out var v) && v is int i ? i : defaultValue;
-        public long GetLongExtra(string name, long defaultValue) => extras.TryGetValue(name, out var v) && v is long l ? l : defaultValue;
         public byte[] GetByteArrayExtra(string name) => extras.TryGetValue(name, out var v) ? v as byte[] : null;
         public IParcelable GetParcelableExtra(string name) => extras.TryGetValue(name, out var v) ? v as IParcelable : null;
         public Java.IO.ISerializable GetSerializableExtra(string name) => extras.TryGetValue(name, out var v) ? v as Java.IO.ISerializable : null;
@@ -305,7 +277,6 @@ namespace Android.Content
         public IntentFilter(string action) { actions.Add(action); }
 
         public void AddAction(string action) => actions.Add(action);
-        public bool HasAction(string action) => actions.Contains(action);
         internal bool Matches(Intent intent) => intent.Action != null && actions.Contains(intent.Action);
     }
 
@@ -348,50 +319,18 @@ namespace Android.Content.PM
 
     public enum ScreenOrientation
     {
-        Unspecified = -1,
-        Landscape = 0,
         Portrait = 1,
-        User = 2,
-        Behind = 3,
-        Sensor = 4,
-        Nosensor = 5,
-        SensorLandscape = 6,
         SensorPortrait = 7,
-        FullSensor = 10,
     }
 
     public enum LaunchMode
     {
-        Multiple = 0,
         SingleTop = 1,
-        SingleTask = 2,
-        SingleInstance = 3,
-    }
-
-    [Flags]
-    public enum ConfigChanges
-    {
-        Keyboard = 0x10,
-        KeyboardHidden = 0x20,
-        Orientation = 0x80,
-        ScreenLayout = 0x100,
-        UiMode = 0x200,
-        ScreenSize = 0x400,
-        SmallestScreenSize = 0x800,
-    }
-
-    [Flags]
-    public enum PackageInfoFlags
-    {
-        Activities = 1,
-        Services = 4,
     }
 
     public class PackageInfo : Java.Lang.Object
     {
-        public string PackageName { get; set; }
         public string VersionName { get; set; }
-        public int VersionCode { get; set; }
         public long LongVersionCode { get; set; }
     }
 
@@ -399,20 +338,14 @@ namespace Android.Content.PM
     public class PackageManager : Java.Lang.Object
     {
         public const string FeatureNfc = "android.hardware.nfc";
-        public const string FeatureBluetoothLe = "android.hardware.bluetooth_le";
-        public const string FeatureCamera = "android.hardware.camera";
 
         internal static readonly PackageManager Instance = new PackageManager();
 
-        public PackageInfo GetPackageInfo(string packageName, [GeneratedEnum] PackageInfoFlags flags) => new PackageInfo
+        public PackageInfo GetPackageInfo(string packageName, int flags) => new PackageInfo
         {
-            PackageName = packageName,
             VersionName = ActivityThread.VersionName,
-            VersionCode = (int)ActivityThread.VersionCode,
             LongVersionCode = ActivityThread.VersionCode,
         };
-
-        public PackageInfo GetPackageInfo(string packageName, int flags) => GetPackageInfo(packageName, (PackageInfoFlags)flags);
 
         public bool HasSystemFeature(string name) => true;
     }

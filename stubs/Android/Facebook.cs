@@ -95,6 +95,5 @@ namespace Xamarin.Facebook.Login
             activity.StartActivityForResult(intent, RequestCode);
         }
 
-        public void LogOut() { }
     }
 }

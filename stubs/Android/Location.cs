@@ -54,7 +54,6 @@ namespace Android.Gms.Location
     {
         public const int GeofenceTransitionEnter = 1;
         public const int GeofenceTransitionExit = 2;
-        public const int GeofenceTransitionDwell = 4;
         public const long NeverExpire = -1;
     }
 
@@ -90,7 +89,6 @@ namespace Android.Gms.Location
     {
         public const int InitialTriggerEnter = 1;
         public const int InitialTriggerExit = 2;
-        public const int InitialTriggerDwell = 4;
 
         private GeofencingRequest(IList<IGeofence> geofences, int initialTrigger)
         {
@@ -147,8 +145,6 @@ namespace Android.Gms.Location
     {
         internal const string Extra = "com.google.android.location.intent.extra.geofencing_event";
 
-        public bool HasError => false;
-        public int GeofenceTransition { get; internal set; }
         public IList<IGeofence> TriggeringGeofences { get; internal set; } = new List<IGeofence>();
         public Android.Locations.Location TriggeringLocation { get; internal set; }
 

@@ -65,7 +65,6 @@ namespace Android.Net
 
         public static Uri Parse(string uriString) => new Uri(uriString ?? throw new ArgumentNullException(nameof(uriString)));
 
-        public static Uri FromFile(Java.IO.File file) => new Uri("file://" + file.AbsolutePath);
 
         /// <summary>The first value of the parameter, decoded ('+' is a space); null when it is missing.</summary>
         public string GetQueryParameter(string key)
@@ -122,7 +121,6 @@ namespace Android.Net.Wifi
     public class ScanResult : Java.Lang.Object, IParcelable
     {
         public string Ssid { get; set; }
-        public string Bssid { get; set; }
         public string OperatorFriendlyName { get; set; }
         public string Capabilities { get; set; }
         public int Frequency { get; set; }

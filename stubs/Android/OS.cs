@@ -11,8 +11,6 @@ namespace Android.Runtime
     public enum JniHandleOwnership
     {
         DoNotTransfer = 0,
-        TransferLocalRef = 1,
-        TransferGlobalRef = 2,
     }
 
     [AttributeUsage(AttributeTargets.Parameter | AttributeTargets.ReturnValue | AttributeTargets.Property)]
@@ -53,18 +51,13 @@ namespace Android.OS
 
     public enum BuildVersionCodes
     {
-        Lollipop = 21,
         LollipopMr1 = 22,
-        M = 23,
         N = 24,
-        NMr1 = 25,
         O = 26,
-        OMr1 = 27,
         P = 28,
         Q = 29,
         R = 30,
         S = 31,
-        SV2 = 32,
         Tiramisu = 33,
     }
 
@@ -84,10 +77,7 @@ namespace Android.OS
     public static class Environment
     {
         public static string DirectoryDcim => "DCIM";
-        public static string DirectoryPictures => "Pictures";
-        public static string DirectoryDownloads => "Download";
 
-        public static Java.IO.File ExternalStorageDirectory => Folder("external");
 
         public static Java.IO.File GetExternalStoragePublicDirectory(string type) => Folder(System.IO.Path.Combine("external", type));
 
@@ -216,8 +206,9 @@ namespace Android.Util
 
         private static int Write(char priority, string tag, string msg)
         {
+            // Through the runner's output, so a log line never splits a printed reply.
             var line = $"{priority}/{tag}: {msg}";
-            Console.Error.WriteLine(line);
+            Android.App.ActivityThread.Print(line);
             return line.Length;
         }
     }
@@ -225,7 +216,5 @@ namespace Android.Util
     public class DisplayMetrics : Java.Lang.Object
     {
         public float Density { get; set; } = 1f;
-        public int WidthPixels { get; set; } = 1080;
-        public int HeightPixels { get; set; } = 1920;
     }
 }

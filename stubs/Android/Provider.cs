@@ -23,9 +23,6 @@ namespace Android.Provider
     {
         public const string ActionLocationSourceSettings = "android.settings.LOCATION_SOURCE_SETTINGS";
         public const string ActionManageWriteSettings = "android.settings.action.MANAGE_WRITE_SETTINGS";
-        public const string ActionNfcSettings = "android.settings.NFC_SETTINGS";
-        public const string ActionWirelessSettings = "android.settings.WIRELESS_SETTINGS";
-        public const string ActionBluetoothSettings = "android.settings.BLUETOOTH_SETTINGS";
 
         public static class System
         {

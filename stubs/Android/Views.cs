@@ -28,21 +28,14 @@ namespace Android.Views
     [Flags]
     public enum SoftInput
     {
-        StateUnspecified = 0,
         StateHidden = 2,
-        StateAlwaysHidden = 3,
         AdjustResize = 0x10,
-        AdjustPan = 0x20,
     }
 
     [Flags]
     public enum WindowManagerFlags
     {
         KeepScreenOn = 0x80,
-        Fullscreen = 0x400,
-        LayoutNoLimits = 0x200,
-        TranslucentStatus = 0x4000000,
-        DrawsSystemBarBackgrounds = unchecked((int)0x80000000),
     }
 
     public class View : Java.Lang.Object
@@ -114,8 +107,6 @@ namespace Android.Views
         public ViewGroup(Context context, IAttributeSet attrs, int defStyleAttr, int defStyleRes) : base(context, attrs, defStyleAttr, defStyleRes) { }
         protected ViewGroup(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
-        public int ChildCount => children.Count;
-        public View GetChildAt(int index) => index >= 0 && index < children.Count ? children[index] : null;
 
         public virtual void AddView(View child)
         {
@@ -265,10 +256,7 @@ namespace Android.Text
     public enum InputTypes
     {
         Null = 0,
-        ClassText = 1,
-        ClassNumber = 2,
         TextVariationPassword = 0x80,
-        TextVariationVisiblePassword = 0x90,
     }
 }
 

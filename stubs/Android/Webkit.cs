@@ -106,11 +106,7 @@ namespace Android.Webkit
         public bool AllowContentAccess { get; set; } = true;
         public bool AllowFileAccess { get; set; }
         public bool AllowFileAccessFromFileURLs { get; set; }
-        public bool AllowUniversalAccessFromFileURLs { get; set; }
         public bool SaveFormData { get; set; } = true;
-        public bool DomStorageEnabled { get; set; }
-        public bool DatabaseEnabled { get; set; }
-        public string UserAgentString { get; set; } = "AndroidHost WebView";
     }
 
     /// <summary>The cookies of the WebViews' own network fetches.</summary>
@@ -157,14 +153,11 @@ namespace Android.Webkit
 
         public WebSettings Settings { get; } = new WebSettings();
         public WebViewClient WebViewClient => client;
-        public WebChromeClient WebChromeClient { get; private set; }
         public string Url { get; private set; }
 
         public void SetWebViewClient(WebViewClient client) { this.client = client ?? new WebViewClient(); }
-        public void SetWebChromeClient(WebChromeClient client) { WebChromeClient = client; }
         public void ClearFormData() { }
         public void ClearHistory() { }
-        public void ClearCache(bool includeDiskFiles) { }
 
         public virtual IInputConnection OnCreateInputConnection(EditorInfo outAttrs) => null;
 

@@ -209,7 +209,7 @@ namespace AndroidHost
 
     /// <summary>
     /// What the system does for the app, all on the main thread: the activity stack with its lifecycle,
-    /// bound and started services, broadcasts to the app's receivers.
+    /// bound services, broadcasts to the app's receivers.
     /// </summary>
     internal sealed class SystemHost : ActivityThread.IHost
     {
@@ -218,7 +218,6 @@ namespace AndroidHost
         private readonly Dictionary<Type, Service> services = new Dictionary<Type, Service>();
         private readonly Dictionary<IServiceConnection, (Service service, Intent intent)> connections = new Dictionary<IServiceConnection, (Service, Intent)>();
         private readonly Dictionary<Service, IBinder> binders = new Dictionary<Service, IBinder>();
-        private int startId;
 
         public SystemHost(Assembly app)
         {
@@ -262,7 +261,6 @@ namespace AndroidHost
 
         public void Foreground()
         {
-            Top?.PerformRestart();
             Top?.PerformStart();
             Top?.PerformResume();
         }
@@ -325,7 +323,6 @@ namespace AndroidHost
             {
                 if (activity.RequestCode >= 0 && activity.Caller == Top)
                     Top.PerformActivityResult(activity.RequestCode, activity.ResultCode, activity.ResultData);
-                Top.PerformRestart();
                 Top.PerformStart();
                 Top.PerformResume();
             }
@@ -366,18 +363,6 @@ namespace AndroidHost
             services.Remove(bound.service.GetType());
             bound.service.OnDestroy();
         });
-
-        public ComponentName StartService(Context from, Intent service)
-        {
-            var type = ServiceType(service);
-            if (type == null)
-            {
-                ActivityThread.Print($"intent: {service}");
-                return null;
-            }
-            Looper.MainLooper.Post(() => CreateService(type).OnStartCommand(service, 0, ++startId));
-            return new ComponentName(from, type);
-        }
 
         public bool SendBroadcast(Context from, Intent intent)
         {
