@@ -369,7 +369,8 @@ app.MapMethods("/device-configurations", getPost, async (HttpRequest req) =>
 });
 
 // Shared configurations, by mobile token: the sharer sends the recipient's sharing code ("code"),
-// the recipient sends its own code when it marks its copy deleted. Both see the entry.
+// the recipient sends its own code when it marks its copy deleted. Both see the entry, the recipient
+// until the sharer deletes it.
 app.MapMethods("/device-configurations-shared", getPost, async (HttpRequest req) =>
 {
     var f = await Fields(req);
@@ -385,7 +386,7 @@ app.MapMethods("/device-configurations-shared", getPost, async (HttpRequest req)
         {
             return Results.Json(new Dictionary<string, object>
             {
-                ["device_configurations_shared"] = sharedConfigurations.Where(x => x.UserId == user.Id || x.RecipientId == user.Id).Select(x =>
+                ["device_configurations_shared"] = sharedConfigurations.Where(x => x.UserId == user.Id || x.RecipientId == user.Id && !x.IsUserDeleted).Select(x =>
                 {
                     var by = users.Single(u => u.Id == x.UserId);
                     var to = users.Single(u => u.Id == x.RecipientId);

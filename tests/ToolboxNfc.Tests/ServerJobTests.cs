@@ -16,7 +16,7 @@ namespace ToolboxNfc.Tests
     /// The T2, T3 and T5 jobs of the ToolboxNfc app through the runner, against the server stand-in
     /// (stubs/Server) where the head's settings point.
     /// </summary>
-    public class ServerJobTests : IClassFixture<ServerJobTests.ServerStandIn>
+    public class ServerJobTests : IClassFixture<ServerStandIn>
     {
         const string Command = "http://localhost/_command/v1/";
 
@@ -163,6 +163,21 @@ namespace ToolboxNfc.Tests
         }
 
         [Fact]
+        public void ShareDeletedBeforeARefreshStaysDeleted()
+        {
+            using var app = Start();
+            var configuration = JsonSerializer.Serialize("{\"timezone\":\"Europe\",\"locationType\":\"ZipCode\",\"country\":\"Italy\",\"zipCode\":\"20\",\"offsetDawn\":-20,\"offsetDusk\":150}");
+            var name = "Condivisa " + Guid.NewGuid().ToString("N");
+            Signin(app, new { method = "user-credentials", username = "anna@example.com", password = "anna-pass" });
+
+            var id = Graph(app, $"mutation {{ shareConfiguration(configuration: {{deviceTag: \"1281\", name: \"{name}\", configuration: {configuration}, sharedToToken: \"MARCO2\"}}) {{ id }} }}")["shareConfiguration"]["id"];
+            Assert.True((bool)Graph(app, $"mutation {{ deleteSharedConfiguration(configuration: {{id: {id}, sharedByToken: \"ANNA01\"}}) }}")["deleteSharedConfiguration"]);
+            Assert.Null(Configurations(app, name).shared);
+            Signin(app, new { method = "user-credentials", username = "marco@example.com", password = "marco-pass" });
+            Assert.Null(Configurations(app, name).shared);
+        }
+
+        [Fact]
         public void SyncUrlsResourcesAndSharing()
         {
             using var app = Start();
@@ -175,43 +190,6 @@ namespace ToolboxNfc.Tests
             Assert.False((bool)Call(app, Command + "check-resource" + D(new { url = "webapp/missing.js" }))["data"]);
             url = Command + "configuration/share" + D(new { id = 1 });
             app.Expect(url, "= 200 application/octet-stream " + url);
-        }
-
-        /// <summary>
-        /// The server stand-in, started from its build as the README starts it; when one already listens
-        /// where its settings say (started by hand), this one stops at once and that one serves.
-        /// </summary>
-        public sealed class ServerStandIn : IDisposable
-        {
-            private readonly Process process;
-
-            public ServerStandIn()
-            {
-                var output = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
-                var root = new DirectoryInfo(output);
-                while (!File.Exists(Path.Combine(root.FullName, "Velravo.slnx")))
-                    root = root.Parent;
-                var dll = Path.Combine(root.FullName, "stubs", "Server", "bin", Path.GetFileName(Path.GetDirectoryName(output)), Path.GetFileName(output), "Server.dll");
-                var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.GetDirectoryName(dll) };
-                start.ArgumentList.Add("exec");
-                start.ArgumentList.Add(dll);
-                var listening = new ManualResetEventSlim();
-                process = new Process { StartInfo = start, EnableRaisingEvents = true };
-                process.OutputDataReceived += (_, e) => { if (e.Data?.Contains("Now listening on") == true) listening.Set(); };
-                process.ErrorDataReceived += (_, e) => { };
-                process.Exited += (_, _) => listening.Set();
-                process.Start();
-                process.BeginOutputReadLine();
-                process.BeginErrorReadLine();
-                listening.Wait(TimeSpan.FromSeconds(60));
-            }
-
-            public void Dispose()
-            {
-                if (!process.HasExited)
-                    process.Kill(true);
-                process.Dispose();
-            }
         }
     }
 }

@@ -136,7 +136,8 @@ namespace ToolboxNfc.GraphQL
         {
             var error = false;
 
-            var userSharingCode = (await compService.GetUserInfo()).SharingCode;
+            var userInfo = await compService.GetUserInfo();
+            var userSharingCode = userInfo.SharingCode;
 
             await TryRetrieveConfigurations();
 
@@ -146,6 +147,7 @@ namespace ToolboxNfc.GraphQL
                 var maxId = (long)await db.ExecuteScalarAsync("SELECT COALESCE(MAX(id),0) FROM device_configuration_shared");
                 configuration.Id = (int)maxId + 1;
 
+                configuration.UserId = userInfo.Id;
                 configuration.SharedByToken = userSharingCode;
                 configuration.Stamp = DateTime.Now.ToString("o");
                 configuration.Status = ConfigurationStatus.Pending;
