@@ -96,12 +96,12 @@ namespace Android.Content
         }
 
         /// <summary>
-        /// Delivers on the main thread, to the receivers registered here and to the app's own receivers;
-        /// an intent that none takes is printed.
+        /// Delivers on the main thread once the call has returned (as Android does), to the receivers
+        /// registered here and to the app's own receivers; an intent that none takes is printed.
         /// </summary>
         public virtual void SendBroadcast(Intent intent)
         {
-            ActivityThread.PostToMain(() =>
+            Looper.MainLooper.Post(() =>
             {
                 BroadcastReceiver[] registered;
                 lock (receivers)

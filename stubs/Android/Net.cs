@@ -1,9 +1,15 @@
 // Stands in for Android.Net and Android.Net.Wifi of Mono.Android: URIs, and a Wi-Fi with no networks in
-// range until a run gives them (WifiManager.ScanResults).
+// range until a run gives them (the runner's line `wifi <file>`). The file lists the networks in range,
+// as a scan reports them:
+//   [ { "ssid": "Home", "capabilities": "[WPA2-PSK-CCMP][ESS]", "frequency": 2412, "level": -48 } ]
+// A scan reports them (ScanResults and the SCAN_RESULTS broadcast); joining one of them connects to it
+// (ConnectionInfo and the STATE_CHANGE broadcast).
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.Json;
 using Android.App;
 using Android.Content;
 using Android.OS;
@@ -144,7 +150,7 @@ namespace Android.Net.Wifi
 
     /// <summary>
     /// A Wi-Fi radio: a scan reports the networks in ScanResults (none unless a run puts some there);
-    /// joining a configured network connects to it and sends the network-state broadcast.
+    /// joining a configured network in range connects to it and sends the network-state broadcast.
     /// </summary>
     public class WifiManager : Java.Lang.Object
     {
@@ -171,6 +177,16 @@ namespace Android.Net.Wifi
             return true;
         }
 
+        /// <summary>The networks in the file come in range, in place of those before: a scan completes with them.</summary>
+        public void InRange(string file)
+        {
+            var networks = JsonSerializer.Deserialize<List<ScanResult>>(File.ReadAllText(file), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            ScanResults.Clear();
+            foreach (var network in networks)
+                ScanResults.Add(network);
+            StartScan();
+        }
+
         public int AddNetwork(WifiConfiguration config)
         {
             config.NetworkId = configured.Count;
@@ -188,10 +204,10 @@ namespace Android.Net.Wifi
         {
             var config = configured.FirstOrDefault(x => x.NetworkId == netId);
             if (config == null) return false;
-            if (attemptConnect)
+            var scan = ScanResults.FirstOrDefault(x => x.Ssid?.Trim('"') == config.Ssid?.Trim('"'));
+            if (attemptConnect && scan != null)
             {
-                var scan = ScanResults.FirstOrDefault(x => x.Ssid?.Trim('"') == config.Ssid?.Trim('"'));
-                ConnectionInfo = new WifiInfo { SSID = config.Ssid, NetworkId = netId, Frequency = scan?.Frequency ?? 0, Rssi = scan?.Level ?? 0 };
+                ConnectionInfo = new WifiInfo { SSID = config.Ssid, NetworkId = netId, Frequency = scan.Frequency, Rssi = scan.Level };
                 Application.Context.SendBroadcast(new Intent(NetworkStateChangedAction).PutExtra(ExtraNetworkInfo, new NetworkInfo { IsConnected = true }));
             }
             return true;

@@ -5,6 +5,7 @@
 //                          URL with the form's fields appended); redirects are followed as a browser does
 //   nfc <file>             a tag comes near the phone: the tag file (see stubs/Android/Nfc.cs) is its memory
 //   ble <file>             a BLE peripheral comes in range: the peripheral file (see stubs/Android/Bluetooth.cs)
+//   wifi <file>            Wi-Fi networks come in range: the networks file (see stubs/Android/Net.cs)
 //   back | pause | resume  the back key; the app going to the background and coming back
 //   boot                   the phone has started (the BOOT_COMPLETED broadcast)
 //   quit                   ends the run (so does the end of the input, once the requests have completed)
@@ -107,6 +108,21 @@ namespace AndroidHost
                     {
                         ActivityThread.Print($"ble: {e.Message}");
                     }
+                }
+                else if (line.StartsWith("wifi "))
+                {
+                    var file = line.Substring(5).Trim();
+                    Run(() =>
+                    {
+                        try
+                        {
+                            ((Android.Net.Wifi.WifiManager)ActivityThread.Application.GetSystemService(Context.WifiService)).InRange(file);
+                        }
+                        catch (Exception e) when (e is IOException || e is JsonException)
+                        {
+                            ActivityThread.Print($"wifi: {e.Message}");
+                        }
+                    });
                 }
                 else if (line == "back")
                     Run(() => system.Top?.OnBackPressed());

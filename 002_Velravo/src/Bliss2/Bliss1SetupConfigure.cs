@@ -3,16 +3,19 @@ using System;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Android.Util;
+using Microsoft.Extensions.Options;
 
 namespace Bliss2
 {
     public class Bliss1SetupConfigure
     {
         private readonly IHttpClientFactory httpClientFactory;
+        private readonly string endPoint;
 
-        public Bliss1SetupConfigure(IHttpClientFactory httpClientFactory)
+        public Bliss1SetupConfigure(IHttpClientFactory httpClientFactory, IOptions<Bliss1SetupOptions> options)
         {
             this.httpClientFactory = httpClientFactory ?? throw new ArgumentNullException(nameof(httpClientFactory));
+            this.endPoint = options.Value.EndPoint;
         }
 
         public async Task<bool> Execute(JObject settings)
@@ -29,13 +32,13 @@ namespace Bliss2
 
             // SSID and password are escaped so characters such as & or = cannot split the query;
             // host and port are inserted unescaped.
-            var url = $"http://192.168.4.1/form?SSI={Uri.EscapeDataString(ssid)}&PWD={Uri.EscapeDataString(password)}&HOST={host}&PORT={port}";
+            var url = $"{endPoint}/form?SSI={Uri.EscapeDataString(ssid)}&PWD={Uri.EscapeDataString(password)}&HOST={host}&PORT={port}";
             
             try
             {
                 // The logged URL repeats the request but replaces the password so it does not
                 // reach the device log.
-                Log.Debug("BLISS2", $"Configuring Bliss at " + $"http://192.168.4.1/form?SSI={Uri.EscapeDataString(ssid)}&PWD=(REDACTED)&HOST={host}&PORT={port}");
+                Log.Debug("BLISS2", $"Configuring Bliss at " + $"{endPoint}/form?SSI={Uri.EscapeDataString(ssid)}&PWD=(REDACTED)&HOST={host}&PORT={port}");
                 await client.GetStringAsync(url);
             }
             catch (Exception ex)

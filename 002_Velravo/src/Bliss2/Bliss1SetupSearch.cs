@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Threading;
 using Android.Util;
+using Microsoft.Extensions.Options;
 
 namespace Bliss2
 {
@@ -15,11 +16,13 @@ namespace Bliss2
     public class Bliss1SetupSearch
     {
         private readonly IHttpClientFactory httpClientFactory;
+        private readonly string endPoint;
         private bool isPaused;
 
-        public Bliss1SetupSearch(IHttpClientFactory httpClientFactory)
+        public Bliss1SetupSearch(IHttpClientFactory httpClientFactory, IOptions<Bliss1SetupOptions> options)
         {
             this.httpClientFactory = httpClientFactory ?? throw new ArgumentNullException(nameof(httpClientFactory));
+            this.endPoint = options.Value.EndPoint;
         }
  
         public Task<string> Start(CancellationToken cancellationToken, TimeSpan? timeout = default)
@@ -61,8 +64,8 @@ namespace Bliss2
                         await Task.Delay(timeout);
                     }
                     else {
-                        Log.Debug("BLISS2", $"Looking for Bliss at http://192.168.4.1");
-                        body = await client.GetStringAsync($"http://192.168.4.1");                       
+                        Log.Debug("BLISS2", $"Looking for Bliss at {endPoint}");
+                        body = await client.GetStringAsync(endPoint);                       
                     }
                 }
                 catch (Exception ex)
@@ -91,5 +94,14 @@ namespace Bliss2
             // Null is returned only when cancelled before a match.
             return null;
         }
+    }
+
+    /// <summary>
+    /// Bound from configuration by the host: the address of the thermostat's own web form, which
+    /// the search polls and the configuration sends to.
+    /// </summary>
+    public class Bliss1SetupOptions
+    {
+        public string EndPoint { get; set; }
     }
 }

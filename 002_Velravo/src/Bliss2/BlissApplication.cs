@@ -111,6 +111,7 @@ namespace Bliss2
             services.Configure<GraphQLClientOptions>(configuration.GetSection("GraphQLClient"));
             services.Configure<OAuth2UserCredentialsAuthenticationServiceOptions>(configuration.GetSection("AuthenticationService"));
             services.Configure<FinderApiServiceOptions>(configuration.GetSection("FinderApiService"));
+            services.Configure<Bliss1SetupOptions>(configuration.GetSection("Bliss1Setup"));
 
             services.AddDatabaseContext(options => {
                 options.AddModel<Bliss2Model>(model => {
