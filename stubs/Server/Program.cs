@@ -1,7 +1,8 @@
 // Stand-in for the backend servers the apps call: the sign-in (OpenID) server with its login,
-// register and Apple pages, and the account and device-configuration REST APIs. Everything is
-// kept in memory and answered from it; users come from users.json (a registered user is added in
-// memory only).
+// register and Apple pages, the account and device-configuration REST APIs, and Bliss2's REST API
+// and sync hub (Bliss2Data.cs, SyncHub.cs). Everything is kept in memory and answered from it;
+// users come from users.json (a registered user is added in memory only), what a Bliss2 user holds
+// at start from devices.json.
 //
 // Token forms:
 // - access, refresh and id tokens, authorization codes, mobile tokens and login tokens are random
@@ -26,8 +27,10 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 
 var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
+builder.Services.AddSignalR();
 var app = builder.Build();
 
 var settings = app.Configuration.GetSection("Server");
@@ -49,6 +52,9 @@ var loginTokens = new Dictionary<string, Grant>();
 var configurations = new List<Configuration>();
 var sharedConfigurations = new List<SharedConfiguration>();
 var getPost = new[] { "GET", "POST" };
+Bliss2Data.TokenUser = TokenUser;
+Bliss2Data.Load(Path.Combine(app.Environment.ContentRootPath, settings["DevicesFile"] ?? "devices.json"));
+SyncHub.Map(app);
 
 // OpenID discovery: IdentityModel wants the issuer to equal the authority the app is set to.
 app.MapGet("/.well-known/openid-configuration", (HttpRequest req) =>
@@ -480,9 +486,14 @@ User BearerUser(HttpRequest req)
         return null;
     }
 
+    return TokenUser(header.Substring(7).Trim());
+}
+
+User TokenUser(string token)
+{
     lock (gate)
     {
-        return accessTokens.TryGetValue(header.Substring(7).Trim(), out var grant) && grant.ExpiresAtUtc > DateTime.UtcNow ? grant.User : null;
+        return accessTokens.TryGetValue(token, out var grant) && grant.ExpiresAtUtc > DateTime.UtcNow ? grant.User : null;
     }
 }
 

@@ -1,0 +1,164 @@
+// Stand-in for the Bliss2 sync hub (ASP.NET Core SignalR at /_hub/sync), which the app's SyncClient
+// (001) and ApiService (004) call. It answers from what Bliss2Data holds for the signed-in user:
+// - InitRequest(InitMessage): the client names itself; kept for the connection.
+// - SyncRequest(SyncMessage): an upload ("ALL", 004's SyncPayload) is merged into the user's records,
+//   field by field: what the app sends replaces what is held, the rest stays. The caller gets a
+//   "SyncRequest" with its own clientOperationId: SYNC with the user's full records when it sent
+//   something or is behind the server's sync version, else DONE. The user's other connections get
+//   an upload's result as a SYNC on the check row (the all-zero id).
+// - SyncForecast(): {status, devicesCount} of the user's devices.
+// The user comes from the Bearer token (the access_token query on websockets); a request without a
+// valid one gets 401. Other parts of the hub live in SyncHub.*.cs.
+
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.SignalR;
+
+partial class SyncHub : Hub
+{
+    public static void Map(WebApplication app)
+    {
+        app.Use(async (context, next) =>
+        {
+            if (context.Request.Path.StartsWithSegments("/_hub/sync") && Bliss2Data.UserOf(context) == null)
+            {
+                context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+                return;
+            }
+            await next();
+        });
+        app.MapHub<SyncHub>("/_hub/sync");
+    }
+
+    // The connection's user, found when it connected.
+    protected User CurrentUser => (User)Context.Items["user"];
+
+    protected Bliss2Account Account => Bliss2Data.Of(CurrentUser);
+
+    public override async Task OnConnectedAsync()
+    {
+        var user = Bliss2Data.UserOf(Context.GetHttpContext());
+        Context.Items["user"] = user ?? throw new HubException("Unauthorized");
+        await Groups.AddToGroupAsync(Context.ConnectionId, user.Email);
+        await base.OnConnectedAsync();
+    }
+
+    public void InitRequest(InitMessage message)
+    {
+        Context.Items["client"] = message;
+    }
+
+    public async Task SyncRequest(SyncMessage message)
+    {
+        var account = Account;
+        var uploaded = !string.IsNullOrEmpty(message.ClientPayload);
+        string payload = null;
+        long version;
+        lock (account)
+        {
+            if (uploaded)
+            {
+                Merge(account, JsonSerializer.Deserialize<Bliss2Payload>(message.ClientPayload, Bliss2Data.Json));
+            }
+            version = account.SyncVersion;
+            if (uploaded || message.ClientSyncVersion < version)
+            {
+                payload = JsonSerializer.Serialize(new Bliss2Payload { Devices = account.Devices, Houses = account.Houses, Shares = account.Shares }, Bliss2Data.Json);
+            }
+        }
+
+        var reply = new SyncMessage
+        {
+            ClientId = message.ClientId,
+            ClientOperationId = message.ClientOperationId,
+            ClientOperationKey = message.ClientOperationKey,
+            ClientSyncVersion = message.ClientSyncVersion,
+            ServerSyncVersion = version,
+            ServerPayload = payload,
+            Stamp = DateTime.UtcNow.ToString("o"),
+            Status = payload != null ? "SYNC" : "DONE",
+        };
+        await Clients.Caller.SendAsync("SyncRequest", reply);
+        if (uploaded)
+        {
+            reply.ClientOperationId = Guid.Empty.ToString();
+            reply.ClientOperationKey = null;
+            await Clients.OthersInGroup(CurrentUser.Email).SendAsync("SyncRequest", reply);
+        }
+    }
+
+    public object SyncForecast()
+    {
+        var account = Account;
+        lock (account)
+        {
+            return new { status = "RECEIVED", devicesCount = account.Devices.Count(x => !x.IsDeleted) };
+        }
+    }
+
+    // What the app uploads replaces what is held, field by field; role, tz, gatewayHandle,
+    // lastUpdate, hardwareMode, secret and history are never uploaded and stay. A device the server
+    // does not hold is kept as the user's own. Every uploaded record takes the new sync version.
+    static void Merge(Bliss2Account account, Bliss2Payload upload)
+    {
+        var version = account.Changed();
+        foreach (var sent in upload.Devices ?? new List<HeldDevice>())
+        {
+            var held = account.Devices.FirstOrDefault(x => x.Handle == sent.Handle);
+            if (held == null)
+            {
+                account.Devices.Add(held = new HeldDevice { Handle = sent.Handle, Role = "OWNER" });
+            }
+            held.SerialNumber = sent.SerialNumber ?? held.SerialNumber;
+            held.Name = sent.Name ?? held.Name;
+            held.Pin = sent.Pin ?? held.Pin;
+            held.Settings = sent.Settings ?? held.Settings;
+            held.Measures = sent.Measures ?? held.Measures;
+            held.Schedules = sent.Schedules ?? held.Schedules;
+            held.HouseHandle = sent.HouseHandle ?? held.HouseHandle;
+            held.Tag = sent.Tag ?? held.Tag;
+            held.Channel = sent.Channel ?? held.Channel;
+            held.Status = sent.Status ?? held.Status;
+            held.IsDeleted = sent.IsDeleted;
+            held.SyncVersion = version;
+        }
+        account.Houses = upload.Houses ?? account.Houses;
+        account.Shares = upload.Shares ?? account.Shares;
+    }
+}
+
+// 004's SyncPayload as the hub reads and writes it.
+class Bliss2Payload
+{
+    public List<HeldDevice> Devices { get; set; }
+    public string Houses { get; set; }
+    public string Shares { get; set; }
+}
+
+// 006's Velravo.Sync messages.
+class InitMessage
+{
+    public Guid ClientId { get; set; }
+    public string Stamp { get; set; }
+    public string ClientPlatform { get; set; }
+    public string ClientModel { get; set; }
+    public string ClientBuild { get; set; }
+}
+
+class SyncMessage
+{
+    public Guid ClientId { get; set; }
+    public string ClientOperationId { get; set; }
+    public string ClientOperationKey { get; set; }
+    public long ClientSyncVersion { get; set; }
+    public long ServerSyncVersion { get; set; }
+    public string ClientPayload { get; set; }
+    public string ServerPayload { get; set; }
+    public string Stamp { get; set; }
+    public string Status { get; set; }
+}
