@@ -35,7 +35,7 @@ app.MapGet("/form", (HttpRequest req) =>
     {
         var json = JsonNode.Parse(File.ReadAllText(file)).AsObject();
         json["form"] = new JsonObject(req.Query.Select(x => new System.Collections.Generic.KeyValuePair<string, JsonNode>(x.Key, (string)x.Value)));
-        File.WriteAllText(file, json.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(file, json.ToJsonString(new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
     }
     return Page();
 });
