@@ -134,7 +134,7 @@ class JsonText : JsonConverter<string>
             return reader.GetString();
         }
         using var document = JsonDocument.ParseValue(ref reader);
-        return document.RootElement.GetRawText();
+        return JsonSerializer.Serialize(document.RootElement);
     }
 
     public override void Write(Utf8JsonWriter writer, string value, JsonSerializerOptions options)

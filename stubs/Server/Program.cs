@@ -23,6 +23,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -285,6 +286,82 @@ app.MapGet("/_api/v1/auth/mobile/user-info", (HttpRequest req) =>
             lastUpdate = user.LastUpdate,
         },
     });
+});
+
+// Bliss2's account register and password mail: JSON bodies, answers in the app's ApiResponse shape.
+app.MapPost("/_api/v1/auth/mobile/register", async (HttpRequest req) =>
+{
+    var f = await JsonSerializer.DeserializeAsync<Dictionary<string, string>>(req.Body, Bliss2Data.Json);
+    var email = f.GetValueOrDefault("email");
+    var password = f.GetValueOrDefault("password");
+    User user;
+    lock (gate)
+    {
+        if (string.IsNullOrEmpty(email) || string.IsNullOrEmpty(password))
+        {
+            return Results.Json(new { result = "ERROR", resultCode = "INVALID-DATA" });
+        }
+        if (FindUser(email) != null)
+        {
+            return Results.Json(new { result = "ERROR", resultCode = "EMAIL-ALREADY-REGISTERED" });
+        }
+        users.Add(user = new User
+        {
+            Id = users.Max(x => x.Id) + 1,
+            Email = email,
+            Password = password,
+            GivenName = f.GetValueOrDefault("givenName"),
+            FamilyName = f.GetValueOrDefault("lastName"),
+            SharingCode = Convert.ToHexString(RandomNumberGenerator.GetBytes(3)),
+            MobileToken = NewToken("mt"),
+            LastUpdate = DateTime.UtcNow,
+        });
+    }
+    return Results.Json(new { result = "OK", data = new { handle = user.Id.ToString() } });
+});
+
+// The mail itself goes nowhere: a known email is answered OK.
+app.MapPost("/_api/auth/send-password-update-email", async (HttpRequest req) =>
+{
+    var f = await JsonSerializer.DeserializeAsync<Dictionary<string, string>>(req.Body, Bliss2Data.Json);
+    return FindUser(f.GetValueOrDefault("email")) != null
+        ? Results.Json(new { result = "OK" })
+        : Results.Json(new { result = "ERROR", resultCode = "UNKNOWN-EMAIL" });
+});
+
+// A new house of the signed-in user (form HouseHandle, Name, Timezone), kept with its houses.
+app.MapPost("/_api/bliss/register-house", async (HttpRequest req) =>
+{
+    var user = BearerUser(req);
+    if (user == null)
+    {
+        return Results.Unauthorized();
+    }
+
+    var f = await Fields(req);
+    if (string.IsNullOrEmpty(f.GetValueOrDefault("Name")) || string.IsNullOrEmpty(f.GetValueOrDefault("Timezone")))
+    {
+        return Results.Json(new { result = "ERROR", resultCode = "INVALID-DATA" });
+    }
+    var house = new JsonObject
+    {
+        ["handle"] = string.IsNullOrEmpty(f.GetValueOrDefault("HouseHandle")) ? Guid.NewGuid().ToString() : f["HouseHandle"],
+        ["name"] = f["Name"],
+        ["timezone"] = f["Timezone"],
+    };
+    var account = Bliss2Data.Of(user);
+    lock (account)
+    {
+        var houses = JsonNode.Parse(account.Houses).AsArray();
+        foreach (var same in houses.Where(x => (string)x["handle"] == (string)house["handle"]).ToList())
+        {
+            houses.Remove(same);
+        }
+        houses.Add(house.DeepClone());
+        account.Houses = houses.ToJsonString();
+        account.Changed();
+    }
+    return Results.Json(new { result = "OK", data = house });
 });
 
 app.MapPost("/_api/v1/auth/generate-login-token", (HttpRequest req) =>
