@@ -27,7 +27,11 @@ namespace Bliss2.Tests
             var app = new AppHost("Bliss2");
             app.WaitFor("= 200 text/html http://localhost/?platform=android");
             if (signedIn)
+            {
+                // Signed in once the sign-in's sync has come down.
                 Call(app, "http://localhost/_command/v1/auth/signin" + D(new { method = "user-credentials", username = "marco@example.com", password = "marco-pass" }));
+                app.WaitFor("js: window.storeAction('platformUpdate', {\"status\":\"SYNCHED\"");
+            }
             return app;
         }
 
@@ -116,9 +120,7 @@ namespace Bliss2.Tests
 
             // Another phone of the user gets it with the sync.
             using var other = Start();
-            JsonNode thermostat = null;
-            for (var until = DateTime.UtcNow.AddSeconds(30); thermostat == null && DateTime.UtcNow < until; Thread.Sleep(500))
-                thermostat = Call(other, "http://localhost/_graph" + D(new { query = "{ devices { name serialNumber tag houseHandle } }" }))["data"]["devices"].AsArray().FirstOrDefault(x => (string)x["houseHandle"] == house);
+            var thermostat = Call(other, "http://localhost/_graph" + D(new { query = "{ devices { name serialNumber tag houseHandle } }" }))["data"]["devices"].AsArray().SingleOrDefault(x => (string)x["houseHandle"] == house);
             Assert.Equal("{\"name\":\"Studio\",\"serialNumber\":\"100234\",\"tag\":\"BLISS1\",\"houseHandle\":\"" + house + "\"}", thermostat?.ToJsonString());
         }
 
