@@ -5,6 +5,7 @@ using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.Common;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -46,6 +47,8 @@ namespace Bliss2
                 // The transaction field is overwritten on every Lock, so with dontBeginTransaction
                 // it may still hold the previous, already finished transaction.
                 transaction = db.BeginTransaction();
+                // The store's own work starts here, maybe inside a transaction its caller holds.
+                ((DbTransaction)transaction).Save("bliss2_store");
             }
         }
 
@@ -57,7 +60,8 @@ namespace Bliss2
         {
             if (isRollback)
             {
-                if (transaction != null) db.Rollback();
+                // Undoes the store's own work only: a caller's transaction goes on.
+                if (transaction != null) { ((DbTransaction)transaction).Rollback("bliss2_store"); db.Commit(); }
             }
             else
             {

@@ -13,8 +13,10 @@
 // settings, measures, history and schedules travel as JSON text too; in the file they may be
 // written as JSON or as text. A user missing from the file holds nothing.
 //
-// Each user has a server sync version: every change raises it, and a changed device takes the
-// new version as its syncVersion. Lock the account while reading or changing it.
+// Each user has a server sync version: every change raises it (Changed()), and a changed device
+// takes the new version as its syncVersion, changed houses or shares as HousesVersion or
+// SharesVersion; the hub hands a client what changed since the version it has. Lock the account
+// while reading or changing it.
 
 using System;
 using System.Collections.Generic;
@@ -42,7 +44,7 @@ static class Bliss2Data
         var loaded = JsonSerializer.Deserialize<Dictionary<string, Bliss2Account>>(File.ReadAllText(path), Json);
         foreach (var (email, account) in loaded)
         {
-            account.SyncVersion = Math.Max(1, account.Devices.Select(x => x.SyncVersion).DefaultIfEmpty().Max());
+            account.SyncVersion = account.HousesVersion = account.SharesVersion = Math.Max(1, account.Devices.Select(x => x.SyncVersion).DefaultIfEmpty().Max());
             foreach (var device in account.Devices.Where(x => x.SyncVersion == 0))
             {
                 device.SyncVersion = account.SyncVersion;
@@ -83,6 +85,11 @@ class Bliss2Account
     public string Shares { get; set; } = "[]";
     [JsonIgnore]
     public long SyncVersion { get; set; } = 1;
+    // The sync versions at which houses and shares last changed.
+    [JsonIgnore]
+    public long HousesVersion { get; set; } = 1;
+    [JsonIgnore]
+    public long SharesVersion { get; set; } = 1;
 
     // Raises the server sync version and returns the new one.
     public long Changed()

@@ -359,7 +359,7 @@ app.MapPost("/_api/bliss/register-house", async (HttpRequest req) =>
         }
         houses.Add(house.DeepClone());
         account.Houses = houses.ToJsonString();
-        account.Changed();
+        account.HousesVersion = account.Changed();
     }
     return Results.Json(new { result = "OK", data = house });
 });

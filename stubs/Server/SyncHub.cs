@@ -3,9 +3,9 @@
 // - InitRequest(InitMessage): the client names itself; kept for the connection.
 // - SyncRequest(SyncMessage): an upload ("ALL", 004's SyncPayload) is merged into the user's records,
 //   field by field: what the app sends replaces what is held, the rest stays. The caller gets a
-//   "SyncRequest" with its own clientOperationId: SYNC with the user's full records when it sent
-//   something or is behind the server's sync version, else DONE. The user's other connections get
-//   an upload's result as a SYNC on the check row (the all-zero id).
+//   "SyncRequest" with its own clientOperationId: SYNC with the user's records changed since its
+//   clientSyncVersion (all of them for a new client; an upload's records always), else DONE. A
+//   record the app changed meanwhile is thus not overwritten by one it did not ask for.
 // - SyncForecast(): {status, devicesCount} of the user's devices.
 // The user comes from the Bearer token (the access_token query on websockets); a request without a
 // valid one gets 401. Other parts of the hub live in SyncHub.*.cs.
@@ -44,7 +44,6 @@ partial class SyncHub : Hub
     {
         var user = Bliss2Data.UserOf(Context.GetHttpContext());
         Context.Items["user"] = user ?? throw new HubException("Unauthorized");
-        await Groups.AddToGroupAsync(Context.ConnectionId, user.Email);
         await base.OnConnectedAsync();
     }
 
@@ -66,9 +65,15 @@ partial class SyncHub : Hub
                 Merge(account, JsonSerializer.Deserialize<Bliss2Payload>(message.ClientPayload, Bliss2Data.Json));
             }
             version = account.SyncVersion;
-            if (uploaded || message.ClientSyncVersion < version)
+            if (message.ClientSyncVersion < version)
             {
-                payload = JsonSerializer.Serialize(new Bliss2Payload { Devices = account.Devices, Houses = account.Houses, Shares = account.Shares }, Bliss2Data.Json);
+                var since = message.ClientSyncVersion;
+                payload = JsonSerializer.Serialize(new Bliss2Payload
+                {
+                    Devices = account.Devices.Where(x => x.SyncVersion > since).ToList(),
+                    Houses = account.HousesVersion > since ? account.Houses : null,
+                    Shares = account.SharesVersion > since ? account.Shares : null,
+                }, Bliss2Data.Json);
             }
         }
 
@@ -84,12 +89,6 @@ partial class SyncHub : Hub
             Status = payload != null ? "SYNC" : "DONE",
         };
         await Clients.Caller.SendAsync("SyncRequest", reply);
-        if (uploaded)
-        {
-            reply.ClientOperationId = Guid.Empty.ToString();
-            reply.ClientOperationKey = null;
-            await Clients.OthersInGroup(CurrentUser.Email).SendAsync("SyncRequest", reply);
-        }
     }
 
     public object SyncForecast()
@@ -127,8 +126,16 @@ partial class SyncHub : Hub
             held.IsDeleted = sent.IsDeleted;
             held.SyncVersion = version;
         }
-        account.Houses = upload.Houses ?? account.Houses;
-        account.Shares = upload.Shares ?? account.Shares;
+        if (upload.Houses != null)
+        {
+            account.Houses = upload.Houses;
+            account.HousesVersion = version;
+        }
+        if (upload.Shares != null)
+        {
+            account.Shares = upload.Shares;
+            account.SharesVersion = version;
+        }
     }
 }
 

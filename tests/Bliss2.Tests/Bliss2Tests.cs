@@ -219,5 +219,36 @@ namespace Bliss2.Tests
             platform.PushSyncClientState(new SyncClientState(SyncClientState.State.Default, true));
             Assert.Equal("setSyncState", platform.Commits.Last().Item1);
         }
+
+        /// <summary>
+        /// A server payload that fails half-way is undone, and only that: the sync client's own
+        /// transaction, which holds it, still commits what it wrote.
+        /// </summary>
+        [Fact]
+        public async Task FailedPayloadIsUndoneInsideTheSyncTransaction()
+        {
+            await SignIn();
+            var payload = new SyncPayload
+            {
+                Devices = new[]
+                {
+                    new SyncDevice { Role = "OWNER", Handle = "d2", SerialNumber = "S2", Name = "Kitchen", Settings = "{}", HouseHandle = "h1", Tag = "BLISS2", SyncVersion = 3 },
+                    new SyncDevice { Role = "OWNER", SerialNumber = "S3", Name = "No handle", Settings = "{}", HouseHandle = "h1", Tag = "BLISS2", SyncVersion = 3 },
+                }
+            };
+
+            using (var scope = services.CreateScope())
+            {
+                var logic = scope.ServiceProvider.GetRequiredService<ClientSyncLogic>();
+                var db = scope.ServiceProvider.GetRequiredService<DatabaseContextAccessor>().Db;
+                db.BeginTransaction();
+                await db.InsertAsync(new SyncOperation { Id = "op-1", Status = "SYNC", Stamp = DateTime.UtcNow.ToString("o") });
+                await logic.ApplySyncOperation(new SyncMessage { ServerSyncVersion = 3, ServerPayload = JsonConvert.SerializeObject(payload) });
+                db.Commit();
+                Assert.NotNull(await db.LoadAsync<SyncOperation>("op-1"));
+            }
+
+            Assert.Empty((JArray)(await Graph("{ devices { handle } }"))["devices"]);
+        }
     }
 }
