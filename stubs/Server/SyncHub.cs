@@ -55,12 +55,11 @@ partial class SyncHub : Hub
     public async Task SyncRequest(SyncMessage message)
     {
         var account = Account;
-        var uploaded = !string.IsNullOrEmpty(message.ClientPayload);
         string payload = null;
         long version;
         lock (account)
         {
-            if (uploaded)
+            if (!string.IsNullOrEmpty(message.ClientPayload))
             {
                 Merge(account, JsonSerializer.Deserialize<Bliss2Payload>(message.ClientPayload, Bliss2Data.Json));
             }
