@@ -120,8 +120,9 @@ namespace Bliss2
                 // Disconnect all bluetooth connections
                 await bluetoothService.DisconnectAll();
 
-                // Rescan
-                using (var tokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(ConnectTimeoutSeconds)))
+                // Rescan. The timeout source is left undisposed: when it fires it also ends the
+                // awake advertising that Find started, which has no other end.
+                var tokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(ConnectTimeoutSeconds));
                 {
                     try
                     {

@@ -3,8 +3,12 @@
 // one (the runner's line `ble <file>`). A peripheral is plain: its advert and its GATT values, kept in
 // its file and saved back to it at each write:
 //   { "address": "C0:00:00:00:00:01", "advert": "<scan record hex>",
-//     "services": { "<service uuid>": { "<characteristic uuid>": "<value hex>" } } }
-// A scan reports the advert of each peripheral in range; what the phone advertises goes nowhere.
+//     "services": { "<service uuid>": { "<characteristic uuid>": "<value hex>" } },
+//     "reads": { "<characteristic uuid>": ["<value hex>", ...] } }
+// A read of a characteristic takes the next value of its "reads" list (the replies the run needs from the
+// device, in order); once the list is used up, reads give the value held in "services", which a write
+// replaces. A peripheral in range advertises every second while a scan runs; what the phone advertises
+// goes nowhere.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -290,7 +294,16 @@ namespace Android.Bluetooth
         public byte[] Read(string service, string uuid)
         {
             lock (json)
+            {
+                var reads = (json["reads"] as JsonObject)?.FirstOrDefault(x => string.Equals(x.Key, uuid, StringComparison.OrdinalIgnoreCase)).Value as JsonArray;
+                if (reads != null && reads.Count > 0)
+                {
+                    var next = (string)reads[0];
+                    reads.RemoveAt(0);
+                    return Convert.FromHexString(next ?? "");
+                }
                 return Convert.FromHexString((string)Service(service)[Key(Service(service), uuid)] ?? "");
+            }
         }
 
         public void Write(string service, string uuid, byte[] value)
@@ -372,16 +385,30 @@ namespace Android.Bluetooth.LE
         public virtual void OnScanFailed([GeneratedEnum] ScanFailure errorCode) { }
     }
 
+    /// <summary>Reports adverts to the running scans: at once, then every second while a scan runs.</summary>
     public sealed class BluetoothLeScanner : Java.Lang.Object
     {
+        private const int AdvertisingIntervalMs = 1000;
         private readonly List<ScanCallback> callbacks = new List<ScanCallback>();
+        private readonly System.Threading.Timer timer;
 
-        internal BluetoothLeScanner() { }
+        internal BluetoothLeScanner()
+        {
+            timer = new System.Threading.Timer(_ =>
+            {
+                foreach (var peripheral in BluetoothAdapter.DefaultAdapter.Peripherals)
+                    Report(peripheral);
+            });
+        }
 
         public void StartScan(IList<ScanFilter> filters, ScanSettings settings, ScanCallback callback)
         {
             lock (callbacks)
+            {
                 callbacks.Add(callback);
+                if (callbacks.Count == 1)
+                    timer.Change(AdvertisingIntervalMs, AdvertisingIntervalMs);
+            }
             foreach (var peripheral in BluetoothAdapter.DefaultAdapter.Peripherals)
                 Report(peripheral, callback);
         }
@@ -389,7 +416,8 @@ namespace Android.Bluetooth.LE
         public void StopScan(ScanCallback callback)
         {
             lock (callbacks)
-                callbacks.Remove(callback);
+                if (callbacks.Remove(callback) && callbacks.Count == 0)
+                    timer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
         }
 
         internal void Report(Peripheral peripheral)
