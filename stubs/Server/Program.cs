@@ -55,6 +55,7 @@ var getPost = new[] { "GET", "POST" };
 Bliss2Data.TokenUser = TokenUser;
 Bliss2Data.Load(Path.Combine(app.Environment.ContentRootPath, settings["DevicesFile"] ?? "devices.json"));
 SyncHub.Map(app);
+Bliss2Setup.Map(app);
 
 // OpenID discovery: IdentityModel wants the issuer to equal the authority the app is set to.
 app.MapGet("/.well-known/openid-configuration", (HttpRequest req) =>
