@@ -9,6 +9,10 @@
 // - POST /_api/bliss2/register/confirm-gateway-registration (form GatewayHandle): the gateway turns OWNER.
 // - POST /_api/bliss2/register/bliss2 (form SerialNumber, Name, Channel, GatewayHandle, Settings,
 //   Measures): holds the thermostat under the gateway, in its house; the app gets it at its next sync.
+// - POST /_api/bliss2/register/actuator (form SerialNumber, Name, HouseHandle, Settings): holds the
+//   actuator (tag 1321-8-230-S000) in the house, not yet under a gateway; answers its handle and settings.
+// - POST /_api/bliss2/pair/actuator (form Handle, GatewayHandle, Settings, Measures): the actuator goes
+//   under the gateway, on its channel, with the settings and measures sent; answers them.
 // - POST /_api/gateway/server-devices (form GatewayHandle): the devices held under the gateway; one
 //   deleted on the server is no longer paired.
 // Answers are 004's ApiResponse: {"result":"OK","data":...} or {"result":"ERROR","resultCode":...}.
@@ -31,6 +35,8 @@ static class Bliss2Setup
         request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
         return request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(10));
     });
+
+    const string ActuatorTag = "1321-8-230-S000";
 
     public static void Map(WebApplication app)
     {
@@ -127,6 +133,62 @@ static class Bliss2Setup
                 device.IsDeleted = false;
                 device.SyncVersion = account.Changed();
                 return Ok(new { handle = device.Handle });
+            }
+        });
+
+        app.MapPost("/_api/bliss2/register/actuator", async (HttpContext http) =>
+        {
+            var user = Bliss2Data.UserOf(http);
+            if (user == null)
+            {
+                return Results.Unauthorized();
+            }
+            var form = await http.Request.ReadFormAsync();
+            var account = Bliss2Data.Of(user);
+            lock (account)
+            {
+                var actuator = account.Devices.FirstOrDefault(x => x.SerialNumber == form["SerialNumber"] && x.Tag == ActuatorTag);
+                if (actuator == null)
+                {
+                    account.Devices.Add(actuator = new HeldDevice { Handle = Guid.NewGuid().ToString(), SerialNumber = form["SerialNumber"], Tag = ActuatorTag, Role = "OWNER" });
+                }
+                actuator.Name = form["Name"];
+                actuator.HouseHandle = form["HouseHandle"];
+                actuator.Settings = form["Settings"];
+                actuator.GatewayHandle = null;
+                actuator.IsDeleted = false;
+                actuator.LastUpdate = DateTime.UtcNow.ToString("o");
+                actuator.SyncVersion = account.Changed();
+                return Ok(new { handle = actuator.Handle, settings = actuator.Settings });
+            }
+        });
+
+        app.MapPost("/_api/bliss2/pair/actuator", async (HttpContext http) =>
+        {
+            var user = Bliss2Data.UserOf(http);
+            if (user == null)
+            {
+                return Results.Unauthorized();
+            }
+            var form = await http.Request.ReadFormAsync();
+            var account = Bliss2Data.Of(user);
+            lock (account)
+            {
+                var actuator = account.Devices.FirstOrDefault(x => x.Handle == form["Handle"] && x.Tag == ActuatorTag && !x.IsDeleted);
+                var gateway = account.Devices.FirstOrDefault(x => x.Handle == form["GatewayHandle"] && x.Tag == "GATEWAY" && !x.IsDeleted);
+                if (actuator == null || gateway == null)
+                {
+                    return Error("NOT-FOUND");
+                }
+                actuator.GatewayHandle = gateway.Handle;
+                actuator.Channel = gateway.Channel;
+                actuator.Tz = gateway.Tz;
+                actuator.Settings = form["Settings"];
+                actuator.Measures = form["Measures"];
+                actuator.Status = "SYNCHED";
+                actuator.LastUpdate = DateTime.UtcNow.ToString("o");
+                actuator.SyncVersion = account.Changed();
+                return Ok(new { handle = actuator.Handle, settings = actuator.Settings, measures = actuator.Measures });
             }
         });
 
