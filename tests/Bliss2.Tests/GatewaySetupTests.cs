@@ -11,8 +11,8 @@ namespace Bliss2.Tests
 {
     /// <summary>
     /// The gateway jobs of the Bliss2 app through the runner, signed in to the server stand-in, with
-    /// a gateway peripheral of stubs/AndroidHost/samples in range: B7 (bliss2-setup) and B10
-    /// (bliss2-gateway).
+    /// a gateway peripheral of stubs/AndroidHost/samples in range: B7 (bliss2-setup), B8
+    /// (bliss2-device) and B10 (bliss2-gateway).
     /// </summary>
     public class GatewaySetupTests : IClassFixture<ServerStandIn>
     {
@@ -109,6 +109,27 @@ namespace Bliss2.Tests
             var values = JsonNode.Parse(File.ReadAllText(peripheral))["services"]["d973f2e0-b19e-11e2-9e96-0800200c9a66"];
             Assert.Equal("Home-WiFi", Encoding.UTF8.GetString(Convert.FromHexString((string)values["d973f2e2-b19e-11e2-9e96-0800200c9a66"])));
             Assert.Equal("home-pass", Encoding.UTF8.GetString(Convert.FromHexString((string)values["d973f2e3-b19e-11e2-9e96-0800200c9a66"])));
+        }
+
+        [Fact]
+        public void ThermostatCommandsGoThroughHubThenBle()
+        {
+            const string bliss = "0E:0B:0A";
+            using var app = SignedIn();
+            app.Send("ble " + Peripheral(app, "gateway-commands.json"));
+            string Command(object body) => (string)Step(app, "bliss2-device", body)["resultCode"] ?? "OK";
+
+            Assert.Equal("OK", Command(new { step = "setup", serialNumber = bliss }));
+            // The gateway is on MQTT: the hub's gateway does the first command and reports a sub-GHz
+            // error on the second; then it answers no more, and the commands go over BLE.
+            Assert.Equal("OK", Command(new { step = "calibrate", serialNumber = bliss }));
+            Assert.Equal("GATEWAY-ERROR:MQTT", Command(new { step = "identification", serialNumber = bliss }));
+            Assert.Equal("OK", Command(new { step = "block", serialNumber = bliss, enabled = "true", isCelsius = "true", min = "150", max = "250" }));
+            Assert.Equal("OK", Command(new { step = "brightness", serialNumber = bliss, isAuto = "false", manualLevel = "5" }));
+            Assert.Equal("GATEWAY-ERROR:BLE", Command(new { step = "temperature-offset", serialNumber = bliss, temperatureOffset = "10" }));
+            Assert.Equal("OK", Command(new { step = "thermal-inertia", serialNumber = bliss, thermalInertia = "30" }));
+            Assert.Equal("OK", Command(new { step = "power-supply", serialNumber = bliss, powerSupply = "CABLE" }));
+            Assert.Equal("OK", Command(new { step = "exit", serialNumber = bliss }));
         }
     }
 }
