@@ -78,13 +78,15 @@ namespace GarlaVia.Android
             // ArgumentNullException is thrown.
             service = service ?? defaultService ?? throw new ArgumentNullException(nameof(service));
 
-            OperationCompletionSource = new TaskCompletionSource<BluetoothDeviceOperationResult>();
+            // Held here too: the result may come on another thread, which clears the field, before
+            // this returns.
+            var completion = OperationCompletionSource = new TaskCompletionSource<BluetoothDeviceOperationResult>();
 
             // If the request cannot be queued, the task completes at once with Error instead of
             // waiting for a broadcast.
             if (!binder.ReadCharacteristic(this, service.Value, characteristic, offset))
-                OperationCompletionSource.SetResult(new BluetoothDeviceOperationResult(characteristic, BluetoothDeviceOperationStatus.Failure, null));
-            return OperationCompletionSource.Task;
+                completion.SetResult(new BluetoothDeviceOperationResult(characteristic, BluetoothDeviceOperationStatus.Failure, null));
+            return completion.Task;
         }
 
         public Task<BluetoothDeviceOperationResult> WriteCharacteristic(Guid characteristic, byte[] data, bool isStreamWrite, Guid? service = null)
@@ -94,11 +96,13 @@ namespace GarlaVia.Android
 
             service = service ?? defaultService ?? throw new ArgumentNullException(nameof(service));
 
-            OperationCompletionSource = new TaskCompletionSource<BluetoothDeviceOperationResult>();
+            // Held here too: the result may come on another thread, which clears the field, before
+            // this returns.
+            var completion = OperationCompletionSource = new TaskCompletionSource<BluetoothDeviceOperationResult>();
 
             if (!binder.WriteCharacteristic(this, service.Value, characteristic, data, isStreamWrite))
-                OperationCompletionSource.SetResult(new BluetoothDeviceOperationResult(characteristic, BluetoothDeviceOperationStatus.Failure, null));
-            return OperationCompletionSource.Task;
+                completion.SetResult(new BluetoothDeviceOperationResult(characteristic, BluetoothDeviceOperationStatus.Failure, null));
+            return completion.Task;
         }
 
         internal void OnDisconnect()
