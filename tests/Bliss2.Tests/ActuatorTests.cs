@@ -32,7 +32,8 @@ namespace Bliss2.Tests
             using var app = new AppHost("Bliss2");
             app.WaitFor("= 200 text/html http://localhost/?platform=android");
             Call(app, Command + "auth/signin" + D(new { method = "user-credentials", username = "sara@example.com", password = "sara-pass" }));
-            app.WaitFor("{\"isSynched\":true,\"isConnected\":true");
+            for (var until = DateTime.UtcNow.AddSeconds(60); !Call(app, "http://localhost/_graph" + D(new { query = "{ devices { serialNumber } }" })).ToJsonString().Contains("C0:4B:00:00:00:02") && DateTime.UtcNow < until; )
+                System.Threading.Thread.Sleep(500);
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(dir.FullName, "Velravo.slnx")))
                 dir = dir.Parent;

@@ -20,13 +20,14 @@ namespace Bliss2.Tests
 
         static string D(object request) => "?d=" + Uri.EscapeDataString(JsonSerializer.Serialize(request));
 
-        /// <summary>The app started and signed in as the user who sets up gateways, once synched.</summary>
+        /// <summary>The app started and signed in as the user who sets up gateways, once her devices came.</summary>
         static AppHost SignedIn()
         {
             var app = new AppHost("Bliss2");
             app.WaitFor("= 200 text/html http://localhost/?platform=android");
             Call(app, Command + "auth/signin" + D(new { method = "user-credentials", username = "sara@example.com", password = "sara-pass" }));
-            app.WaitFor("{\"isSynched\":true,\"isConnected\":true");
+            for (var until = DateTime.UtcNow.AddSeconds(60); !Devices(app).Any(x => (string)x["serialNumber"] == "0E:0B:0A") && DateTime.UtcNow < until; )
+                System.Threading.Thread.Sleep(500);
             return app;
         }
 
