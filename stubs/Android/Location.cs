@@ -1,6 +1,7 @@
 // Stands in for Google Play Services location (Android.Gms.Location, Android.Gms.Tasks) and
-// Android.Locations: geofences are kept as the app registers them; the device's position only changes
-// when a run gives one, so no geofence triggers until then.
+// Android.Locations: geofences are kept as the app registers them; one triggers only when a run says
+// the device crossed it (the runner's `geofence <request id> enter|exit`), and the device is then
+// taken to be at the geofence's centre.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -133,6 +134,30 @@ namespace Android.Gms.Location
             lock (Registered)
                 Registered.RemoveAll(x => x.intent == pendingIntent);
             return new Android.Gms.Tasks.Task();
+        }
+
+        /// <summary>
+        /// The device crosses the geofence registered under the id (Geofence.GeofenceTransitionEnter or
+        /// Exit): when the geofence watches that transition its pending intent is sent with the event, as
+        /// Android sends it. False when no geofence has the id.
+        /// </summary>
+        internal static bool Trigger(string requestId, int transition)
+        {
+            (IGeofence geofence, PendingIntent intent) registered;
+            lock (Registered)
+                registered = Registered.FirstOrDefault(x => x.geofence.RequestId == requestId);
+            if (registered.geofence is not CircularGeofence geofence)
+                return false;
+            if ((geofence.TransitionTypes & transition) != 0)
+            {
+                var geofencingEvent = new GeofencingEvent
+                {
+                    TriggeringGeofences = new List<IGeofence> { geofence },
+                    TriggeringLocation = new Android.Locations.Location { Latitude = geofence.Latitude, Longitude = geofence.Longitude },
+                };
+                registered.intent.Send(new Intent().PutExtra(GeofencingEvent.Extra, geofencingEvent));
+            }
+            return true;
         }
     }
 

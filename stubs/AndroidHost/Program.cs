@@ -7,6 +7,8 @@
 //   ble <file>             a BLE peripheral comes in range: the peripheral file (see stubs/Android/Bluetooth.cs)
 //   back | pause | resume  the back key; the app going to the background and coming back
 //   boot                   the phone has started (the BOOT_COMPLETED broadcast)
+//   geofence <id> enter|exit  the phone enters or leaves the geofence the app registered under that
+//                          request id (see stubs/Android/Location.cs); an id not registered does nothing
 //   quit                   ends the run (so does the end of the input, once the requests have completed)
 // Intents to the app's own activities, services and receivers run in process; other intents are printed.
 using System;
@@ -107,6 +109,18 @@ namespace AndroidHost
                     {
                         ActivityThread.Print($"ble: {e.Message}");
                     }
+                }
+                else if (line.StartsWith("geofence "))
+                {
+                    var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    if (words.Length == 3 && (words[2] == "enter" || words[2] == "exit"))
+                        Run(() =>
+                        {
+                            if (!Android.Gms.Location.GeofencingClient.Trigger(words[1], words[2] == "enter" ? Android.Gms.Location.Geofence.GeofenceTransitionEnter : Android.Gms.Location.Geofence.GeofenceTransitionExit))
+                                ActivityThread.Print($"geofence: no geofence {words[1]}");
+                        });
+                    else
+                        ActivityThread.Print("geofence: geofence <request id> enter|exit");
                 }
                 else if (line == "back")
                     Run(() => system.Top?.OnBackPressed());

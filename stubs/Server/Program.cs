@@ -451,6 +451,9 @@ app.MapMethods("/device-configurations-shared", getPost, async (HttpRequest req)
     }
 });
 
+app.MapGraph(BearerUser);
+app.MapFirmware();
+
 app.Run();
 
 User FindUser(string email)
