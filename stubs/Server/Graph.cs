@@ -14,13 +14,13 @@ using Microsoft.Extensions.Logging;
 
 static class Graph
 {
-    public static void MapGraph(this WebApplication app, Func<HttpRequest, User> bearerUser)
+    public static void MapGraph(this WebApplication app)
     {
         var events = new List<GeofencingEvent>();
 
         app.MapPost("/_graph", async (HttpRequest req) =>
         {
-            var user = bearerUser(req);
+            var user = Bliss2Data.UserOf(req.HttpContext);
             if (user == null)
             {
                 return Results.Unauthorized();

@@ -457,7 +457,7 @@ app.MapMethods("/device-configurations-shared", getPost, async (HttpRequest req)
     }
 });
 
-app.MapGraph(BearerUser);
+app.MapGraph();
 app.MapFirmware();
 
 app.Run();
