@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
 using System.Threading;
 
 namespace Velravo.Tests
@@ -15,6 +16,7 @@ namespace Velravo.Tests
     {
         private readonly Process process;
         private readonly FileStream turn;
+        private readonly StringBuilder log = new StringBuilder();
 
         public ServerStandIn()
         {
@@ -34,13 +36,23 @@ namespace Velravo.Tests
             start.ArgumentList.Add(dll);
             var listening = new ManualResetEventSlim();
             process = new Process { StartInfo = start, EnableRaisingEvents = true };
-            process.OutputDataReceived += (_, e) => { if (e.Data?.Contains("Now listening on") == true) listening.Set(); };
+            process.OutputDataReceived += (_, e) =>
+            {
+                lock (log) log.AppendLine(e.Data);
+                if (e.Data?.Contains("Now listening on") == true) listening.Set();
+            };
             process.ErrorDataReceived += (_, e) => { };
             process.Exited += (_, _) => listening.Set();
             process.Start();
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             listening.Wait(TimeSpan.FromSeconds(60));
+        }
+
+        /// <summary>What the server has logged (nothing when one started by hand serves).</summary>
+        public string Output
+        {
+            get { lock (log) return log.ToString(); }
         }
 
         public void Dispose()

@@ -1,0 +1,97 @@
+using System;
+using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Threading;
+using Xunit;
+using Velravo.Tests;
+
+namespace Bliss2.Tests
+{
+    /// <summary>
+    /// B5 (history and gateway firmware through the hub and the firmware API) and B13's auto-away, through
+    /// the runner signed in as giulia@example.com against the server stand-in (stubs/Server/devices.json).
+    /// </summary>
+    public class HistoryFirmwareAutoAwayTests : IClassFixture<ServerStandIn>
+    {
+        const string Command = "http://localhost/_command/v1/";
+        const string Thermostat = "d5e7f9a1-4b6c-4d8e-a0f2-5f7b9c1d2e61";
+        const string Gateway = "8c4f6d21-3a5b-4e7c-9d2f-4e6a8b0c1d51";
+        const string GatewayNotConnected = "8c4f6d21-3a5b-4e7c-9d2f-4e6a8b0c1d52";
+
+        private readonly ServerStandIn server;
+
+        public HistoryFirmwareAutoAwayTests(ServerStandIn server)
+        {
+            this.server = server;
+        }
+
+        static string D(object request) => "?d=" + Uri.EscapeDataString(JsonSerializer.Serialize(request));
+
+        /// <summary>Signed in, once the hub has answered the sync forecast.</summary>
+        static AppHost SignedIn()
+        {
+            var app = new AppHost("Bliss2");
+            app.WaitFor("= 200 text/html http://localhost/?platform=android");
+            Call(app, Command + "auth/signin" + D(new { method = "user-credentials", username = "giulia@example.com", password = "giulia-pass" }));
+            app.WaitFor("window.storeCommit('setSyncForecast', {\"status\":\"RECEIVED\"");
+            return app;
+        }
+
+        static JsonNode Call(AppHost app, string url)
+        {
+            var output = app.Expect(url, "= 200 application/json " + url + "\n");
+            return JsonNode.Parse(output.Split("= 200 application/json " + url + "\n").Last().Split('\n')[0]);
+        }
+
+        [Fact]
+        public void HistoryAndGatewayFirmwareThroughTheHub()
+        {
+            using var app = SignedIn();
+
+            var history = Call(app, Command + "sync-history" + D(new { appDeviceHandle = Thermostat, selectedDate = "2026-12-02T00:00:00", delta = 1 }))["data"];
+            Assert.Equal(new[] { "2026-12-01T00:00:00", "2026-12-02T00:00:00" }, history["dailies"].AsArray().Select(x => (string)x["day"]));
+            Assert.Equal(new[] { 11, 12 }, history["monthlies"].AsArray().Select(x => (int)x["month"]));
+            Assert.Equal(395m, (decimal)history["dailies"][0]["relayOnMinutes"]);
+            var none = Call(app, Command + "sync-history" + D(new { appDeviceHandle = Thermostat, selectedDate = "2026-08-15T00:00:00", delta = 1 }));
+            Assert.Equal("{\"dailies\":[],\"monthlies\":[]}", none["data"].ToJsonString());
+
+            var firmware = Call(app, Command + "download-gateway-firmware" + D(new { gatewayHandle = Gateway }))["data"];
+            Assert.Equal(12, (int)firmware["firmwareVersion"]);
+            Assert.EndsWith("/_api/firmware/files/gateway-12.bin", (string)firmware["downloadUrl"]);
+            Assert.Equal("404", (string)Call(app, Command + "download-gateway-firmware" + D(new { gatewayHandle = Guid.NewGuid() }))["resultCode"]);
+
+            var updated = Call(app, Command + "update-gateway-firmware" + D(new { gatewayHandle = Gateway, downloadUrl = (string)firmware["downloadUrl"] }));
+            Assert.Equal("OK", (string)updated["result"]);
+            Assert.Contains("setProgressState', {\"key\":\"GW-FIRMWARE-UPDATE\",\"percentage\":100,\"state\":\"Rebooting\"})\njs: window.storeCommit('setProgressState', {\"key\":\"GW-FIRMWARE-UPDATE\",\"percentage\":100,\"state\":\"Connected\"})", app.Output);
+            Assert.Equal("ERROR", (string)Call(app, Command + "update-gateway-firmware" + D(new { gatewayHandle = GatewayNotConnected, downloadUrl = (string)firmware["downloadUrl"] }))["result"]);
+        }
+
+        [Fact]
+        public void GeofenceExitAndEnterReachTheServer()
+        {
+            var house = Guid.NewGuid().ToString();
+            var other = Guid.NewGuid().ToString();
+            using var app = SignedIn();
+
+            var houses = JsonSerializer.Serialize(new[] { house, other }.Select((handle, i) => new { handle, name = "House " + i, lat = 45.4 + i, lng = 9.1, autoAwayRange = 200.0, autoAwayEnabled = true }));
+            Call(app, "http://localhost/_graph" + D(new { query = "mutation ($h: String!) { updateHouses(userHouses: $h) }", variables = new { h = houses } }));
+            app.WaitFor($"added geofence {other}_exit");
+
+            app.Send($"geofence {house}_exit exit");
+            WaitForServer($"geofencingEvent giulia@example.com house {house} away");
+            app.Send($"geofence {house}_enter enter");
+            WaitForServer($"geofencingEvent giulia@example.com house {house} home");
+            Assert.True(server.Output.IndexOf($"{house} away") < server.Output.IndexOf($"{house} home"));
+
+            app.Expect("geofence not-registered_exit exit", "geofence: no geofence not-registered_exit");
+            Assert.DoesNotContain("not-registered", server.Output);
+        }
+
+        void WaitForServer(string text)
+        {
+            for (var until = DateTime.UtcNow.AddSeconds(30); !server.Output.Contains(text); Thread.Sleep(200))
+                Assert.True(DateTime.UtcNow < until, $"No \"{text}\" in the server's output:\n{server.Output}");
+        }
+    }
+}
