@@ -28,13 +28,13 @@ namespace Bliss2.Tests
 
         static string D(object request) => "?d=" + Uri.EscapeDataString(JsonSerializer.Serialize(request));
 
-        /// <summary>Signed in, once the hub has answered the sync forecast.</summary>
+        /// <summary>Signed in, once the first sync with the hub is done (the records it brings are applied).</summary>
         static AppHost SignedIn()
         {
             var app = new AppHost("Bliss2");
             app.WaitFor("= 200 text/html http://localhost/?platform=android");
             Call(app, Command + "auth/signin" + D(new { method = "user-credentials", username = "giulia@example.com", password = "giulia-pass" }));
-            app.WaitFor("window.storeCommit('setSyncForecast', {\"status\":\"RECEIVED\"");
+            app.WaitFor("window.storeCommit('setSyncState', {\"isSynched\":true,\"isConnected\":true");
             return app;
         }
 
@@ -63,7 +63,9 @@ namespace Bliss2.Tests
 
             var updated = Call(app, Command + "update-gateway-firmware" + D(new { gatewayHandle = Gateway, downloadUrl = (string)firmware["downloadUrl"] }));
             Assert.Equal("OK", (string)updated["result"]);
-            Assert.Contains("setProgressState', {\"key\":\"GW-FIRMWARE-UPDATE\",\"percentage\":100,\"state\":\"Rebooting\"})\njs: window.storeCommit('setProgressState', {\"key\":\"GW-FIRMWARE-UPDATE\",\"percentage\":100,\"state\":\"Connected\"})", app.Output);
+            // Progress reaches the page on the main thread, after the reply at times.
+            var output = app.WaitFor("{\"key\":\"GW-FIRMWARE-UPDATE\",\"percentage\":100,\"state\":\"Connected\"}");
+            Assert.InRange(output.IndexOf("{\"key\":\"GW-FIRMWARE-UPDATE\",\"percentage\":100,\"state\":\"Rebooting\"}"), 0, output.IndexOf("\"state\":\"Connected\""));
             Assert.Equal("ERROR", (string)Call(app, Command + "update-gateway-firmware" + D(new { gatewayHandle = GatewayNotConnected, downloadUrl = (string)firmware["downloadUrl"] }))["result"]);
         }
 
