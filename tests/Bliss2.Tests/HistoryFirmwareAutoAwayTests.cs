@@ -81,19 +81,19 @@ namespace Bliss2.Tests
             app.WaitFor($"added geofence {other}_exit");
 
             app.Send($"geofence {house}_exit exit");
-            WaitForServer($"geofencingEvent giulia@example.com house {house} away");
+            WaitForServer(app, $"geofencingEvent giulia@example.com house {house} away");
             app.Send($"geofence {house}_enter enter");
-            WaitForServer($"geofencingEvent giulia@example.com house {house} home");
+            WaitForServer(app, $"geofencingEvent giulia@example.com house {house} home");
             Assert.True(server.Output.IndexOf($"{house} away") < server.Output.IndexOf($"{house} home"));
 
             app.Expect("geofence not-registered_exit exit", "geofence: no geofence not-registered_exit");
             Assert.DoesNotContain("not-registered", server.Output);
         }
 
-        void WaitForServer(string text)
+        void WaitForServer(AppHost app, string text)
         {
             for (var until = DateTime.UtcNow.AddSeconds(30); !server.Output.Contains(text); Thread.Sleep(200))
-                Assert.True(DateTime.UtcNow < until, $"No \"{text}\" in the server's output:\n{server.Output}");
+                Assert.True(DateTime.UtcNow < until, $"No \"{text}\" in the server's output:\n{server.Output}\nThe app's:\n{app.Output}");
         }
     }
 }
