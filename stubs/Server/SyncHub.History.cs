@@ -5,10 +5,10 @@
 //   "history" in devices.json, {"dailies": [...], "monthlies": [...]}, laid out as 004's
 //   SyncDailyHistoryV2 and SyncMonthlyHistoryV2 (without appDeviceHandle, which the hub adds): the
 //   days from..to, and the months of from..to.
-// - UpdateGatewayFirmware(handle, downloadUrl): the gateway behind the hub (over MQTT) is a plain
-//   stand-in. A gateway whose "connected" is true reports, one by one, the states its
-//   "firmwareUpdate" lists ({state: Pending|Updating|Rebooting|Connected, percentage}), each stamped
-//   as it is sent, and keeps the address as its "downloadUrl"; a gateway not connected reports none.
+// - UpdateGatewayFirmware(handle, downloadUrl): a connected gateway behind the hub (SyncHub.Gateway.cs)
+//   keeps the address as its "downloadUrl" and reports, in order, the updates its "firmwareUpdate"
+//   lists (008's GatewayUpdate {state, percentage, timestamp}; state 0 Pending, 1 Updating,
+//   2 Rebooting, 3 Connected); a gateway not connected reports none.
 
 using System;
 using System.Collections.Generic;
@@ -16,7 +16,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
@@ -41,30 +40,27 @@ partial class SyncHub
         }));
     }
 
-    public async IAsyncEnumerable<GatewayUpdate> UpdateGatewayFirmware(Guid gatewayHandle, string downloadUrl, [EnumeratorCancellation] CancellationToken cancellationToken)
+    public async IAsyncEnumerable<JsonElement> UpdateGatewayFirmware(Guid gatewayHandle, string downloadUrl, [EnumeratorCancellation] CancellationToken cancellationToken)
     {
-        var updates = new List<GatewayUpdate>();
-        var account = Account;
-        lock (account)
+        var gateway = ConnectedGateway(gatewayHandle);
+        var updates = new List<JsonElement>();
+        if (gateway != null)
         {
-            var gateway = Held(gatewayHandle);
-            if (gateway?.Extra != null && gateway.Extra.TryGetValue("connected", out var connected) && connected.ValueKind == JsonValueKind.True)
+            lock (Account)
             {
                 gateway.Extra["downloadUrl"] = JsonSerializer.SerializeToElement(downloadUrl);
-                if (gateway.Extra.TryGetValue("firmwareUpdate", out var states))
+                if (gateway.Extra.TryGetValue("firmwareUpdate", out var states) && states.ValueKind == JsonValueKind.Array)
                 {
-                    updates = states.Deserialize<List<GatewayUpdate>>(new JsonSerializerOptions(Bliss2Data.Json) { Converters = { new JsonStringEnumConverter() } });
+                    updates = states.EnumerateArray().ToList();
                 }
             }
         }
-
         foreach (var update in updates)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            update.Timestamp = DateTime.UtcNow;
             yield return update;
-            await Task.Yield();
         }
+        await Task.CompletedTask;
     }
 
     // The user's device with the handle, when it is not deleted. Lock the account around it.
@@ -101,21 +97,4 @@ partial class SyncHub
             return entry;
         }).ToList();
     }
-}
-
-// The gateway's report of an update, as the app reads it (008's GatewayUpdate); the state is named
-// in devices.json and sent as its number.
-class GatewayUpdate
-{
-    public GatewayUpdateState State { get; set; }
-    public int Percentage { get; set; }
-    public DateTime Timestamp { get; set; }
-}
-
-enum GatewayUpdateState
-{
-    Pending = 0,
-    Updating = 1,
-    Rebooting = 2,
-    Connected = 3,
 }
