@@ -536,6 +536,9 @@ app.MapMethods("/device-configurations-shared", getPost, async (HttpRequest req)
     }
 });
 
+app.MapGraph();
+app.MapFirmware();
+
 app.Run();
 
 User FindUser(string email)
