@@ -48,7 +48,7 @@ namespace ToolboxNfc.Tests
             using var app = Start();
 
             var output = app.Expect(Command + "ask-nfc-enable", "intent: Intent { act=android.settings.NFC_SETTINGS }");
-            Assert.Contains("= 200 application/json " + Command + "ask-nfc-enable\n{\"result\":\"OK\"}", app.WaitFor("= 200 application/json " + Command + "ask-nfc-enable"));
+            Assert.Contains("= 200 application/json " + Command + "ask-nfc-enable\n{\"result\":\"OK\"}", app.WaitFor("= 200 application/json " + Command + "ask-nfc-enable\n"));
         }
 
         [Fact]
