@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -88,6 +89,38 @@ namespace Bliss2.Tests
 
             app.Expect("geofence not-registered_exit exit", "geofence: no geofence not-registered_exit");
             Assert.DoesNotContain("not-registered", server.Output);
+        }
+
+        [Fact]
+        public void FirmwareUpdatesOverBleForThermostatAndActuator()
+        {
+            const string BleGateway = "8c4f6d21-3a5b-4e7c-9d2f-4e6a8b0c1d53";
+            using var app = SignedIn();
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "Velravo.slnx")))
+                dir = dir.Parent;
+            var peripheral = Path.Combine(app.DataDir, "gateway-firmware.json");
+            File.Copy(Path.Combine(dir.FullName, "stubs", "AndroidHost", "samples", "gateway-firmware.json"), peripheral);
+
+            // The server offers 13 to 05:0B:0A, 12 (what it runs) to 06:0B:0A.
+            var newer = Call(app, Command + "bliss2-firmware-update" + D(new { step = "params", gatewayHandle = BleGateway, bliss2SerialNumber = "05:0B:0A" }))["data"];
+            Assert.Equal(13, (int)newer["firmwareVersion"]);
+            Assert.Equal(12, (int)Call(app, Command + "bliss2-firmware-update" + D(new { step = "params", gatewayHandle = BleGateway, bliss2SerialNumber = "06:0B:0A" }))["data"]["firmwareVersion"]);
+
+            var refused = new { step = "update", gatewayHandle = BleGateway, bliss2SerialNumber = "05:0B:0A", timezone = "Europe/Rome", downloadUrl = (string)newer["downloadUrl"] + ".missing", firmwareVersion = 13 };
+            Assert.Equal("GATEWAY-ERROR:FIRMWARE", (string)Call(app, Command + "bliss2-firmware-update" + D(refused))["resultCode"]);
+            app.Send("ble " + peripheral);
+            var update = new { step = "update", gatewayHandle = BleGateway, bliss2SerialNumber = "05:0B:0A", timezone = "Europe/Rome", downloadUrl = (string)newer["downloadUrl"], firmwareVersion = 13 };
+            Assert.Equal("OK", (string)Call(app, Command + "bliss2-firmware-update" + D(update))["result"]);
+            app.WaitFor("setProgressState', {\"key\":\"FIRMWARE-UPDATE\",\"percentage\":75,");
+
+            // The actuator's firmware goes through the same gateway.
+            Call(app, Command + "actuator" + D(new { step = "setup" }));
+            var actuator = Call(app, Command + "actuator" + D(new { step = "firmware-params", serialNumber = "07:0B:0A", gatewayHandle = BleGateway }))["data"];
+            Assert.Equal(10, (int)actuator["firmwareVersion"]);
+            var actuatorUpdate = new { step = "firmware-update", serialNumber = "07:0B:0A", gatewayHandle = BleGateway, downloadUrl = (string)actuator["downloadUrl"] + ".missing", firmwareVersion = 10 };
+            Assert.Equal("GATEWAY-ERROR:FIRMWARE", (string)Call(app, Command + "actuator" + D(actuatorUpdate))["resultCode"]);
+            Assert.Equal("OK", (string)Call(app, Command + "actuator" + D(actuatorUpdate with { downloadUrl = (string)actuator["downloadUrl"] }))["result"]);
         }
 
         void WaitForServer(AppHost app, string text)
