@@ -292,12 +292,14 @@ namespace GarlaVia.Android
             else
             {
                 Log.Debug(Tag, "{0}: Connect({1}/{2}): new device", this, scanDevice.Address, scanDevice.HwAddress);
+                // Tracked before the connection starts: its broadcasts can come before Connect returns.
+                device = new BluetoothServiceDevice(this, scanDevice);
+                devices.Add(device);
                 if (service.Connect(scanDevice))
                 {
-                    device = new BluetoothServiceDevice(this, scanDevice);
-                    devices.Add(device);
                     return device.ConnectCompletionSource.Task;
                 }
+                devices.Remove(device);
             }
 
             // Reached only when the service refuses to start the connection; no device is tracked
