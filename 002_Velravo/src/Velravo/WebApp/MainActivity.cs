@@ -668,6 +668,7 @@ namespace Velravo.WebApp
         private BluetoothServiceConnection bluetoothServiceConnection;
         private GarlaVia.Mobile.IBluetoothService bluetoothService;
         private TaskCompletionSource<GarlaVia.Mobile.IBluetoothService> bluetoothServiceCompletionSource;
+        private readonly object bluetoothServiceLock = new object();
 
         /// <summary>
         /// A cached service is returned only when no bind or permission request is pending.
@@ -678,19 +679,25 @@ namespace Velravo.WebApp
         {
             try
             {
-                if (this.bluetoothService != null && this.bluetoothServiceCompletionSource == null)
-                    return this.bluetoothService;
-
-                if (this.bluetoothServiceCompletionSource == null)
+                TaskCompletionSource<GarlaVia.Mobile.IBluetoothService> pending;
+                // The BLE loop asks from its own thread while the main thread does: one bind, one receiver.
+                lock (bluetoothServiceLock)
                 {
-                    this.bluetoothServiceCompletionSource = new TaskCompletionSource<GarlaVia.Mobile.IBluetoothService>();
-                    if (bluetoothServiceConnection == null)
-                        this.bluetoothServiceConnection = new BluetoothServiceConnection(this);
+                    pending = this.bluetoothServiceCompletionSource;
+                    if (this.bluetoothService != null && pending == null)
+                        return this.bluetoothService;
 
-                    BindService(new Intent(this, typeof(BluetoothService)), this.bluetoothServiceConnection, Bind.AutoCreate);
+                    if (pending == null)
+                    {
+                        pending = this.bluetoothServiceCompletionSource = new TaskCompletionSource<GarlaVia.Mobile.IBluetoothService>();
+                        if (bluetoothServiceConnection == null)
+                            this.bluetoothServiceConnection = new BluetoothServiceConnection(this);
+
+                        BindService(new Intent(this, typeof(BluetoothService)), this.bluetoothServiceConnection, Bind.AutoCreate);
+                    }
                 }
 
-                return await this.bluetoothServiceCompletionSource.Task;
+                return await pending.Task;
             }
             catch (Exception)
             {
