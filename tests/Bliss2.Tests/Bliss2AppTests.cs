@@ -35,7 +35,8 @@ namespace Bliss2.Tests
                     app.Expect(Command + "record-last-house" + D("{\"houseHandle\":\"9d6c1a2e\"}"), "= 200 application/octet-stream " + Command + "record-last-house");
                 }
                 using (var app = Start(data, "http://localhost/houses/9d6c1a2e?platform=android"))
-                    Assert.Contains("<!DOCTYPE html>", app.WaitFor("= 200 text/html http://localhost/houses/9d6c1a2e?"));
+                    // The page comes on the lines after the reply's own: wait for it, not for the reply.
+                    Assert.Matches(@"= 200 text/html http://localhost/houses/9d6c1a2e\?\S*\n<!DOCTYPE html>", app.WaitFor("<!DOCTYPE html>"));
             }
             finally
             {
