@@ -54,6 +54,7 @@ namespace GarlaVia.Android
         private LeScanCallback scanCallback;
         private BluetoothServiceLeScanMode scanMode = BluetoothServiceLeScanMode.Disabled;
         private int scanRequests;
+        private readonly object scanLock = new object();
 
         public BluetoothService()
         {
@@ -127,15 +128,18 @@ namespace GarlaVia.Android
         {
             if (adapter == null || mode == BluetoothServiceLeScanMode.Disabled)
                 return false;
-            Interlocked.Increment(ref scanRequests);
-            scanMode = mode;
-            if (scanCallback != null)
-                return true;
-            var scanner = adapter.BluetoothLeScanner;
-            if (scanner == null)
-                return false;
-            scanCallback = new LeScanCallback(this);
-            scanner.StartScan(null, new ScanSettings.Builder().SetScanMode(ScanMode.LowLatency).Build(), scanCallback);
+            lock (scanLock)
+            {
+                Interlocked.Increment(ref scanRequests);
+                scanMode = mode;
+                if (scanCallback != null)
+                    return true;
+                var scanner = adapter.BluetoothLeScanner;
+                if (scanner == null)
+                    return false;
+                scanCallback = new LeScanCallback(this);
+                scanner.StartScan(null, new ScanSettings.Builder().SetScanMode(ScanMode.LowLatency).Build(), scanCallback);
+            }
             Log.Debug(Tag, "{0}: EnableLeScan({1})", this, mode);
             return true;
         }
@@ -145,12 +149,16 @@ namespace GarlaVia.Android
         {
             var requests = scanRequests;
             await Task.Delay(delayMs);
-            var callback = scanCallback;
-            if (callback == null || requests != scanRequests)
-                return false;
-            scanCallback = null;
-            scanMode = BluetoothServiceLeScanMode.Disabled;
-            adapter?.BluetoothLeScanner?.StopScan(callback);
+            // Under the lock an EnableLeScan either came before (and keeps the scan) or comes after (and starts it again).
+            lock (scanLock)
+            {
+                var callback = scanCallback;
+                if (callback == null || requests != scanRequests)
+                    return false;
+                scanCallback = null;
+                scanMode = BluetoothServiceLeScanMode.Disabled;
+                adapter?.BluetoothLeScanner?.StopScan(callback);
+            }
             Log.Debug(Tag, "{0}: DisableLeScan()", this);
             return true;
         }
