@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Xunit;
 using Velravo.Tests;
+using static Velravo.Tests.AppHost;
 
 namespace Bliss2.Tests
 {
@@ -16,23 +17,13 @@ namespace Bliss2.Tests
     {
         const string Command = "http://localhost/_command/v1/";
 
-        static string D(object request) => "?d=" + Uri.EscapeDataString(JsonSerializer.Serialize(request));
-
-        static JsonNode Call(AppHost app, string url)
-        {
-            var replies = app.Output.Split("= 200 application/json " + url + "\n").Length - 1;
-            app.Send(url);
-            var output = app.WaitFor("= 200 application/json " + url + "\n", replies + 1);
-            return JsonNode.Parse(output.Split("= 200 application/json " + url + "\n").Last().Split('\n')[0]);
-        }
-
         [Fact]
         public void PairsActuatorOverBleThenRenamesAndEditsHumidity()
         {
             using var app = new AppHost("Bliss2");
             app.WaitFor("= 200 text/html http://localhost/?platform=android");
-            Call(app, Command + "auth/signin" + D(new { method = "user-credentials", username = "sara@example.com", password = "sara-pass" }));
-            for (var until = DateTime.UtcNow.AddSeconds(60); !Call(app, "http://localhost/_graph" + D(new { query = "{ devices { serialNumber } }" })).ToJsonString().Contains("C0:4B:00:00:00:02") && DateTime.UtcNow < until; )
+            app.Call(Command + "auth/signin" + D(new { method = "user-credentials", username = "sara@example.com", password = "sara-pass" }));
+            for (var until = DateTime.UtcNow.AddSeconds(60); !app.Call("http://localhost/_graph" + D(new { query = "{ devices { serialNumber } }" })).ToJsonString().Contains("C0:4B:00:00:00:02") && DateTime.UtcNow < until; )
                 System.Threading.Thread.Sleep(500);
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(dir.FullName, "Velravo.slnx")))
@@ -47,7 +38,7 @@ namespace Bliss2.Tests
                 var body = JsonSerializer.SerializeToNode(new { step, serialNumber = "81:11:22:33", homeHandle = "7a3e5c10-2b4d-4f6a-8c9e-1b3d5f7a9c21", gatewayHwAddress = "C0:4B:00:00:00:02", gatewayHandle = "5d8f2a64-3c1e-4b7d-9a2f-6e4c8b0d1f32", timezone = "Europe/Rome", addViaMqtt = "false" }).AsObject();
                 foreach (var (key, value) in JsonSerializer.SerializeToNode(more ?? new { }).AsObject().ToList())
                     body[key] = value?.DeepClone();
-                return Call(app, Command + "actuator" + D(body));
+                return app.Call(Command + "actuator" + D(body));
             }
 
             Assert.True((bool)Step("setup")["isOk"]);
@@ -59,7 +50,7 @@ namespace Bliss2.Tests
             Assert.True((bool)Step("humidity-edit", new { actuatorHandle = handle, settings = settings.Replace("70", "75") })["isOk"]);
             Assert.True((bool)Step("exit")["isOk"]);
 
-            var actuator = Call(app, "http://localhost/_graph" + D(new { query = "{ devices { handle name gatewayHandle settings measures } }" }))["data"]["devices"].AsArray()
+            var actuator = app.Call("http://localhost/_graph" + D(new { query = "{ devices { handle name gatewayHandle settings measures } }" }))["data"]["devices"].AsArray()
                 .Single(x => (string)x["handle"] == handle);
             Assert.Equal(("Bagno", "5d8f2a64-3c1e-4b7d-9a2f-6e4c8b0d1f32", settings), ((string)actuator["name"], (string)actuator["gatewayHandle"], (string)actuator["settings"]));
             Assert.Equal(55, (int)JsonNode.Parse((string)actuator["measures"])["humidity"]);

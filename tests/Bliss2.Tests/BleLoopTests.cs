@@ -15,20 +15,12 @@ namespace Bliss2.Tests
     /// </summary>
     public class BleLoopTests : IClassFixture<ServerStandIn>
     {
-        static JsonNode Call(AppHost app, string url)
-        {
-            var replies = app.Output.Split("= 200 application/json " + url + "\n").Length - 1;
-            app.Send(url);
-            var output = app.WaitFor("= 200 application/json " + url + "\n", replies + 1);
-            return JsonNode.Parse(output.Split("= 200 application/json " + url + "\n").Last().Split('\n')[0]);
-        }
-
         /// <summary>The devices, once they meet the condition (or after a minute).</summary>
         static JsonArray Devices(AppHost app, Func<JsonArray, bool> condition)
         {
             for (var until = DateTime.UtcNow.AddSeconds(60); ; Thread.Sleep(1000))
             {
-                var devices = Call(app, "http://localhost/_graph?d=" + Uri.EscapeDataString("{\"query\":\"{ devices { serialNumber measures settings } }\"}"))["data"]["devices"].AsArray();
+                var devices = app.Call("http://localhost/_graph?d=" + Uri.EscapeDataString("{\"query\":\"{ devices { serialNumber measures settings } }\"}"))["data"]["devices"].AsArray();
                 if (condition(devices) || DateTime.UtcNow > until)
                     return devices;
             }
@@ -39,7 +31,7 @@ namespace Bliss2.Tests
         {
             using var app = new AppHost("Bliss2");
             app.WaitFor("= 200 text/html http://localhost/?platform=android");
-            Call(app, "http://localhost/_command/v1/auth/signin?d=" + Uri.EscapeDataString(JsonSerializer.Serialize(new { method = "user-credentials", username = "luca@example.com", password = "luca-pass" })));
+            app.Call("http://localhost/_command/v1/auth/signin?d=" + Uri.EscapeDataString(JsonSerializer.Serialize(new { method = "user-credentials", username = "luca@example.com", password = "luca-pass" })));
             // The devices come with the first sync.
             Devices(app, x => x.Any(d => (string)d["serialNumber"] == "0F:0B:0A"));
             var dir = new DirectoryInfo(AppContext.BaseDirectory);

@@ -7,6 +7,7 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using Xunit;
 using Velravo.Tests;
+using static Velravo.Tests.AppHost;
 
 namespace Bliss2.Tests
 {
@@ -20,8 +21,6 @@ namespace Bliss2.Tests
     {
         const string Setup = "http://localhost/_command/v1/bliss1-setup";
 
-        static string D(object request) => "?d=" + Uri.EscapeDataString(JsonSerializer.Serialize(request));
-
         static AppHost Start(bool signedIn = true)
         {
             var app = new AppHost("Bliss2");
@@ -29,19 +28,10 @@ namespace Bliss2.Tests
             if (signedIn)
             {
                 // Signed in once the sign-in's sync has come down.
-                Call(app, "http://localhost/_command/v1/auth/signin" + D(new { method = "user-credentials", username = "marco@example.com", password = "marco-pass" }));
+                app.Call("http://localhost/_command/v1/auth/signin" + D(new { method = "user-credentials", username = "marco@example.com", password = "marco-pass" }));
                 app.WaitFor("js: window.storeAction('platformUpdate', {\"status\":\"SYNCHED\"");
             }
             return app;
-        }
-
-        /// <summary>Sends the page's request and gives its reply.</summary>
-        static JsonNode Call(AppHost app, string url)
-        {
-            var replies = app.Output.Split("= 200 application/json " + url + "\n").Length - 1;
-            app.Send(url);
-            var output = app.WaitFor("= 200 application/json " + url + "\n", replies + 1);
-            return JsonNode.Parse(output.Split("= 200 application/json " + url + "\n").Last().Split('\n')[0]);
         }
 
         /// <summary>The count-th platform state of that name pushed to the page.</summary>
@@ -65,7 +55,7 @@ namespace Bliss2.Tests
         {
             using var app = Start();
 
-            var reply = Call(app, Setup + D(new { step = "params" }));
+            var reply = app.Call(Setup + D(new { step = "params" }));
             Assert.Equal(("OK", "127.0.0.1", 1883), ((string)reply["result"], (string)reply["data"]["mqttHostAddress"], (int)reply["data"]["mqttHostPort"]));
         }
 
@@ -76,7 +66,7 @@ namespace Bliss2.Tests
             using var app = Start(signedIn: false);
 
             Wifi(app, "Home", "Bliss-Finder");
-            Call(app, Setup + D(new { step = "search" }));
+            app.Call(Setup + D(new { step = "search" }));
             Assert.Equal("700511", (string)State(app, "found")["data"]);
             Assert.Equal("Bliss-Finder", (string)State(app, "networks")["connection"]["ssid"]);
         }
@@ -87,7 +77,7 @@ namespace Bliss2.Tests
             using var app = Start(signedIn: false);
 
             Wifi(app, "Home", "Home-5G", "Home");
-            Call(app, Setup + D(new { step = "networks" }));
+            app.Call(Setup + D(new { step = "networks" }));
             var networks = State(app, "networks")["networks"].AsArray();
             Assert.Equal(new[] { "Home", "Home-5G" }, networks.Select(x => (string)x["ssid"]));
             Assert.Equal(("[WPA2-PSK-CCMP][ESS]", 2417, -50), ((string)networks[1]["capabilities"], (int)networks[1]["frequency"], (int)networks[1]["rssi"]));
@@ -99,8 +89,8 @@ namespace Bliss2.Tests
             using var app = Start();
             var handle = Guid.NewGuid().ToString();
 
-            Assert.Equal("OK", (string)Call(app, Setup + D(new { step = "create-house", houseHandle = handle, houseName = "Baita", timezone = "Europe/Rome" }))["result"]);
-            var houses = (string)Call(app, "http://localhost/_graph" + D(new { query = "{ houses }" }))["data"]["houses"];
+            Assert.Equal("OK", (string)app.Call(Setup + D(new { step = "create-house", houseHandle = handle, houseName = "Baita", timezone = "Europe/Rome" }))["result"]);
+            var houses = (string)app.Call("http://localhost/_graph" + D(new { query = "{ houses }" }))["data"]["houses"];
             Assert.Contains(handle, houses);
         }
 
@@ -112,7 +102,7 @@ namespace Bliss2.Tests
             var house = Guid.NewGuid().ToString();
             using (var app = Start())
             {
-                var reply = Call(app, Setup + D(new { step = "register", name = "Studio", houseHandle = house, serialNumber = "100234", timezone = "Europe/Rome", ssid = "Home", password = "p&ss word", mqttHostAddress = "127.0.0.1", mqttHostPort = 1883 }));
+                var reply = app.Call(Setup + D(new { step = "register", name = "Studio", houseHandle = house, serialNumber = "100234", timezone = "Europe/Rome", ssid = "Home", password = "p&ss word", mqttHostAddress = "127.0.0.1", mqttHostPort = 1883 }));
                 Assert.True((bool)reply["data"]["isConnected"]);
                 var form = device.Form;
                 Assert.Equal(("Home", "p&ss word", "127.0.0.1", "1883"), ((string)form["SSI"], (string)form["PWD"], (string)form["HOST"], (string)form["PORT"]));
@@ -120,7 +110,7 @@ namespace Bliss2.Tests
 
             // Another phone of the user gets it with the sync.
             using var other = Start();
-            var thermostat = Call(other, "http://localhost/_graph" + D(new { query = "{ devices { name serialNumber tag houseHandle } }" }))["data"]["devices"].AsArray().SingleOrDefault(x => (string)x["houseHandle"] == house);
+            var thermostat = other.Call("http://localhost/_graph" + D(new { query = "{ devices { name serialNumber tag houseHandle } }" }))["data"]["devices"].AsArray().SingleOrDefault(x => (string)x["houseHandle"] == house);
             Assert.Equal("{\"name\":\"Studio\",\"serialNumber\":\"100234\",\"tag\":\"BLISS1\",\"houseHandle\":\"" + house + "\"}", thermostat?.ToJsonString());
         }
 
@@ -130,9 +120,9 @@ namespace Bliss2.Tests
             using var app = Start(signedIn: false);
 
             Wifi(app, "Bliss-Finder");
-            Call(app, Setup + D(new { step = "search" }));
+            app.Call(Setup + D(new { step = "search" }));
             app.WaitFor("D/BLISS2: Looking for Bliss: not found", 3);
-            Call(app, Setup + D(new { step = "close" }));
+            app.Call(Setup + D(new { step = "close" }));
             Thread.Sleep(1000);
             var looked = app.Output.Split("D/BLISS2: Looking for Bliss at").Length;
 

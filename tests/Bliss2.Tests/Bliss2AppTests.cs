@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Xunit;
 using Velravo.Tests;
+using static Velravo.Tests.AppHost;
 
 namespace Bliss2.Tests
 {
@@ -12,8 +13,6 @@ namespace Bliss2.Tests
     public class Bliss2AppTests
     {
         const string Command = "http://localhost/_command/v1/";
-
-        static string D(string json) => "?d=" + Uri.EscapeDataString(json);
 
         /// <summary>The app is up once the activity's home URL has been served.</summary>
         static AppHost Start(string dataDir = null, string home = "http://localhost/?platform=android")

@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Xunit;
 using Velravo.Tests;
+using static Velravo.Tests.AppHost;
 
 namespace Bliss2.Tests
 {
@@ -18,32 +19,21 @@ namespace Bliss2.Tests
     {
         const string Command = "http://localhost/_command/v1/";
 
-        static string D(object request) => "?d=" + Uri.EscapeDataString(JsonSerializer.Serialize(request));
-
         /// <summary>The app started and signed in as the user who sets up gateways, once her devices came.</summary>
         static AppHost SignedIn()
         {
             var app = new AppHost("Bliss2");
             app.WaitFor("= 200 text/html http://localhost/?platform=android");
-            Call(app, Command + "auth/signin" + D(new { method = "user-credentials", username = "sara@example.com", password = "sara-pass" }));
+            app.Call(Command + "auth/signin" + D(new { method = "user-credentials", username = "sara@example.com", password = "sara-pass" }));
             for (var until = DateTime.UtcNow.AddSeconds(60); !Devices(app).Any(x => (string)x["serialNumber"] == "0E:0B:0A") && DateTime.UtcNow < until; )
                 System.Threading.Thread.Sleep(500);
             return app;
         }
 
-        /// <summary>Sends the page's request and gives its reply.</summary>
-        static JsonNode Call(AppHost app, string url)
-        {
-            var replies = app.Output.Split("= 200 application/json " + url + "\n").Length - 1;
-            app.Send(url);
-            var output = app.WaitFor("= 200 application/json " + url + "\n", replies + 1);
-            return JsonNode.Parse(output.Split("= 200 application/json " + url + "\n").Last().Split('\n')[0]);
-        }
-
-        static JsonNode Step(AppHost app, string route, object body) => Call(app, Command + route + D(body));
+        static JsonNode Step(AppHost app, string route, object body) => app.Call(Command + route + D(body));
 
         static JsonArray Devices(AppHost app) =>
-            Call(app, "http://localhost/_graph" + D(new { query = "{ devices { handle serialNumber tag gatewayHandle } }" }))["data"]["devices"].AsArray();
+            app.Call("http://localhost/_graph" + D(new { query = "{ devices { handle serialNumber tag gatewayHandle } }" }))["data"]["devices"].AsArray();
 
         /// <summary>A copy of a sample peripheral in the app's data folder: the run keeps what is written to it.</summary>
         static string Peripheral(AppHost app, string sample)

@@ -6,6 +6,7 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using Xunit;
 using Velravo.Tests;
+using static Velravo.Tests.AppHost;
 
 namespace Bliss2.Tests
 {
@@ -27,22 +28,14 @@ namespace Bliss2.Tests
             this.server = server;
         }
 
-        static string D(object request) => "?d=" + Uri.EscapeDataString(JsonSerializer.Serialize(request));
-
         /// <summary>Signed in, once the first sync with the hub is done (the records it brings are applied).</summary>
         static AppHost SignedIn()
         {
             var app = new AppHost("Bliss2");
             app.WaitFor("= 200 text/html http://localhost/?platform=android");
-            Call(app, Command + "auth/signin" + D(new { method = "user-credentials", username = "giulia@example.com", password = "giulia-pass" }));
+            app.Call(Command + "auth/signin" + D(new { method = "user-credentials", username = "giulia@example.com", password = "giulia-pass" }));
             app.WaitFor("window.storeCommit('setSyncState', {\"isSynched\":true,\"isConnected\":true");
             return app;
-        }
-
-        static JsonNode Call(AppHost app, string url)
-        {
-            var output = app.Expect(url, "= 200 application/json " + url + "\n");
-            return JsonNode.Parse(output.Split("= 200 application/json " + url + "\n").Last().Split('\n')[0]);
         }
 
         [Fact]
@@ -50,24 +43,24 @@ namespace Bliss2.Tests
         {
             using var app = SignedIn();
 
-            var history = Call(app, Command + "sync-history" + D(new { appDeviceHandle = Thermostat, selectedDate = "2026-12-02T00:00:00", delta = 1 }))["data"];
+            var history = app.Call(Command + "sync-history" + D(new { appDeviceHandle = Thermostat, selectedDate = "2026-12-02T00:00:00", delta = 1 }))["data"];
             Assert.Equal(new[] { "2026-12-01T00:00:00", "2026-12-02T00:00:00" }, history["dailies"].AsArray().Select(x => (string)x["day"]));
             Assert.Equal(new[] { 11, 12 }, history["monthlies"].AsArray().Select(x => (int)x["month"]));
             Assert.Equal(395m, (decimal)history["dailies"][0]["relayOnMinutes"]);
-            var none = Call(app, Command + "sync-history" + D(new { appDeviceHandle = Thermostat, selectedDate = "2026-08-15T00:00:00", delta = 1 }));
+            var none = app.Call(Command + "sync-history" + D(new { appDeviceHandle = Thermostat, selectedDate = "2026-08-15T00:00:00", delta = 1 }));
             Assert.Equal("{\"dailies\":[],\"monthlies\":[]}", none["data"].ToJsonString());
 
-            var firmware = Call(app, Command + "download-gateway-firmware" + D(new { gatewayHandle = Gateway }))["data"];
+            var firmware = app.Call(Command + "download-gateway-firmware" + D(new { gatewayHandle = Gateway }))["data"];
             Assert.Equal(12, (int)firmware["firmwareVersion"]);
             Assert.EndsWith("/_api/firmware/files/gateway-12.bin", (string)firmware["downloadUrl"]);
-            Assert.Equal("404", (string)Call(app, Command + "download-gateway-firmware" + D(new { gatewayHandle = Guid.NewGuid() }))["resultCode"]);
+            Assert.Equal("404", (string)app.Call(Command + "download-gateway-firmware" + D(new { gatewayHandle = Guid.NewGuid() }))["resultCode"]);
 
-            var updated = Call(app, Command + "update-gateway-firmware" + D(new { gatewayHandle = Gateway, downloadUrl = (string)firmware["downloadUrl"] }));
+            var updated = app.Call(Command + "update-gateway-firmware" + D(new { gatewayHandle = Gateway, downloadUrl = (string)firmware["downloadUrl"] }));
             Assert.Equal("OK", (string)updated["result"]);
             // Progress reaches the page on the main thread, after the reply at times.
             var output = app.WaitFor("{\"key\":\"GW-FIRMWARE-UPDATE\",\"percentage\":100,\"state\":\"Connected\"}");
             Assert.InRange(output.IndexOf("{\"key\":\"GW-FIRMWARE-UPDATE\",\"percentage\":100,\"state\":\"Rebooting\"}"), 0, output.IndexOf("\"state\":\"Connected\""));
-            Assert.Equal("ERROR", (string)Call(app, Command + "update-gateway-firmware" + D(new { gatewayHandle = GatewayNotConnected, downloadUrl = (string)firmware["downloadUrl"] }))["result"]);
+            Assert.Equal("ERROR", (string)app.Call(Command + "update-gateway-firmware" + D(new { gatewayHandle = GatewayNotConnected, downloadUrl = (string)firmware["downloadUrl"] }))["result"]);
         }
 
         [Fact]
@@ -78,7 +71,7 @@ namespace Bliss2.Tests
             using var app = SignedIn();
 
             var houses = JsonSerializer.Serialize(new[] { house, other }.Select((handle, i) => new { handle, name = "House " + i, lat = 45.4 + i, lng = 9.1, autoAwayRange = 200.0, autoAwayEnabled = true }));
-            Call(app, "http://localhost/_graph" + D(new { query = "mutation ($h: String!) { updateHouses(userHouses: $h) }", variables = new { h = houses } }));
+            app.Call("http://localhost/_graph" + D(new { query = "mutation ($h: String!) { updateHouses(userHouses: $h) }", variables = new { h = houses } }));
             app.WaitFor($"added geofence {other}_exit");
 
             app.Send($"geofence {house}_exit exit");
@@ -103,24 +96,24 @@ namespace Bliss2.Tests
             File.Copy(Path.Combine(dir.FullName, "stubs", "AndroidHost", "samples", "gateway-firmware.json"), peripheral);
 
             // The server offers 13 to 05:0B:0A, 12 (what it runs) to 06:0B:0A.
-            var newer = Call(app, Command + "bliss2-firmware-update" + D(new { step = "params", gatewayHandle = BleGateway, bliss2SerialNumber = "05:0B:0A" }))["data"];
+            var newer = app.Call(Command + "bliss2-firmware-update" + D(new { step = "params", gatewayHandle = BleGateway, bliss2SerialNumber = "05:0B:0A" }))["data"];
             Assert.Equal(13, (int)newer["firmwareVersion"]);
-            Assert.Equal(12, (int)Call(app, Command + "bliss2-firmware-update" + D(new { step = "params", gatewayHandle = BleGateway, bliss2SerialNumber = "06:0B:0A" }))["data"]["firmwareVersion"]);
+            Assert.Equal(12, (int)app.Call(Command + "bliss2-firmware-update" + D(new { step = "params", gatewayHandle = BleGateway, bliss2SerialNumber = "06:0B:0A" }))["data"]["firmwareVersion"]);
 
             var refused = new { step = "update", gatewayHandle = BleGateway, bliss2SerialNumber = "05:0B:0A", timezone = "Europe/Rome", downloadUrl = (string)newer["downloadUrl"] + ".missing", firmwareVersion = 13 };
-            Assert.Equal("GATEWAY-ERROR:FIRMWARE", (string)Call(app, Command + "bliss2-firmware-update" + D(refused))["resultCode"]);
+            Assert.Equal("GATEWAY-ERROR:FIRMWARE", (string)app.Call(Command + "bliss2-firmware-update" + D(refused))["resultCode"]);
             app.Send("ble " + peripheral);
             var update = new { step = "update", gatewayHandle = BleGateway, bliss2SerialNumber = "05:0B:0A", timezone = "Europe/Rome", downloadUrl = (string)newer["downloadUrl"], firmwareVersion = 13 };
-            Assert.Equal("OK", (string)Call(app, Command + "bliss2-firmware-update" + D(update))["result"]);
+            Assert.Equal("OK", (string)app.Call(Command + "bliss2-firmware-update" + D(update))["result"]);
             app.WaitFor("setProgressState', {\"key\":\"FIRMWARE-UPDATE\",\"percentage\":75,");
 
             // The actuator's firmware goes through the same gateway.
-            Call(app, Command + "actuator" + D(new { step = "setup" }));
-            var actuator = Call(app, Command + "actuator" + D(new { step = "firmware-params", serialNumber = "07:0B:0A", gatewayHandle = BleGateway }))["data"];
+            app.Call(Command + "actuator" + D(new { step = "setup" }));
+            var actuator = app.Call(Command + "actuator" + D(new { step = "firmware-params", serialNumber = "07:0B:0A", gatewayHandle = BleGateway }))["data"];
             Assert.Equal(10, (int)actuator["firmwareVersion"]);
             var actuatorUpdate = new { step = "firmware-update", serialNumber = "07:0B:0A", gatewayHandle = BleGateway, downloadUrl = (string)actuator["downloadUrl"] + ".missing", firmwareVersion = 10 };
-            Assert.Equal("GATEWAY-ERROR:FIRMWARE", (string)Call(app, Command + "actuator" + D(actuatorUpdate))["resultCode"]);
-            Assert.Equal("OK", (string)Call(app, Command + "actuator" + D(actuatorUpdate with { downloadUrl = (string)actuator["downloadUrl"] }))["result"]);
+            Assert.Equal("GATEWAY-ERROR:FIRMWARE", (string)app.Call(Command + "actuator" + D(actuatorUpdate))["resultCode"]);
+            Assert.Equal("OK", (string)app.Call(Command + "actuator" + D(actuatorUpdate with { downloadUrl = (string)actuator["downloadUrl"] }))["result"]);
         }
 
         void WaitForServer(AppHost app, string text)

@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 using Velravo.Tests;
+using static Velravo.Tests.AppHost;
 
 namespace Bliss2.Tests
 {
@@ -24,8 +25,6 @@ namespace Bliss2.Tests
 
         static readonly object Anna = new { method = "user-credentials", username = "anna@example.com", password = "anna-pass" };
 
-        static string D(object request) => "?d=" + Uri.EscapeDataString(request as string ?? JsonSerializer.Serialize(request));
-
         static AppHost Start()
         {
             var app = new AppHost("Bliss2");
@@ -33,22 +32,13 @@ namespace Bliss2.Tests
             return app;
         }
 
-        /// <summary>Sends the page's request and gives its reply.</summary>
-        static JsonNode Call(AppHost app, string url)
-        {
-            var replies = app.Output.Split("= 200 application/json " + url + "\n").Length - 1;
-            app.Send(url);
-            var output = app.WaitFor("= 200 application/json " + url + "\n", replies + 1);
-            return JsonNode.Parse(output.Split("= 200 application/json " + url + "\n").Last().Split('\n')[0]);
-        }
-
-        static JsonNode Graph(AppHost app, string query) => Call(app, "http://localhost/_graph" + D(new { query }))["data"];
+        static JsonNode Graph(AppHost app, string query) => app.Call("http://localhost/_graph" + D(new { query }))["data"];
 
         /// <summary>Signs in and waits until the server's records have been applied.</summary>
         static JsonNode SigninAndSync(AppHost app, object arguments)
         {
             var synched = Occurrences(app.Output, "platformUpdate', {\"status\":\"SYNCHED\"");
-            var data = Call(app, Command + "auth/signin" + D(arguments))["data"];
+            var data = app.Call(Command + "auth/signin" + D(arguments))["data"];
             app.WaitFor("platformUpdate', {\"status\":\"SYNCHED\"", synched + 1);
             return data;
         }
@@ -71,21 +61,21 @@ namespace Bliss2.Tests
             var email = $"new-{Guid.NewGuid():N}@example.com";
             var account = new { email, givenName = "Nuova", lastName = "Utente", password = "new-pass", lang = "it" };
 
-            Assert.Matches("^[0-9]+$", (string)Call(app, Command + "auth/register" + D(account))["data"]["handle"]);
-            var user = Call(app, Command + "auth/signin" + D(new { method = "user-credentials", username = email, password = "new-pass" }))["data"];
+            Assert.Matches("^[0-9]+$", (string)app.Call(Command + "auth/register" + D(account))["data"]["handle"]);
+            var user = app.Call(Command + "auth/signin" + D(new { method = "user-credentials", username = email, password = "new-pass" }))["data"];
             Assert.Equal((true, "Nuova Utente"), ((bool)user["valid"], (string)user["fullName"]));
-            Assert.Equal("ERROR", (string)Call(app, Command + "auth/register" + D(account))["result"]);
-            Assert.Equal("OK", (string)Call(app, Command + "auth/send-password-update-email" + D(new { email }))["result"]);
-            Assert.False((bool)Call(app, Command + "auth/signout" + D("{}"))["data"]["valid"]);
+            Assert.Equal("ERROR", (string)app.Call(Command + "auth/register" + D(account))["result"]);
+            Assert.Equal("OK", (string)app.Call(Command + "auth/send-password-update-email" + D(new { email }))["result"]);
+            Assert.False((bool)app.Call(Command + "auth/signout" + D("{}"))["data"]["valid"]);
 
             File.WriteAllText(Path.Combine(app.DataDir, "google-id-token"), "google:marco@example.com");
-            Assert.Equal("marco@example.com", (string)Call(app, Command + "auth/signin" + D(new { method = "oauth2-google" }))["data"]["email"]);
-            Call(app, Command + "auth/signout" + D("{}"));
+            Assert.Equal("marco@example.com", (string)app.Call(Command + "auth/signin" + D(new { method = "oauth2-google" }))["data"]["email"]);
+            app.Call(Command + "auth/signout" + D("{}"));
             File.WriteAllText(Path.Combine(app.DataDir, "facebook-access-token"), "facebook:anna@example.com");
-            Assert.Equal("anna@example.com", (string)Call(app, Command + "auth/signin" + D(new { method = "oauth2-facebook" }))["data"]["email"]);
-            Assert.Equal("anna@example.com", (string)Call(app, Command + "auth/check" + D("{}"))["data"]["email"]);
-            Call(app, Command + "auth/signout" + D("{}"));
-            Assert.False((bool)Call(app, Command + "auth/check" + D("{}"))["data"]["valid"]);
+            Assert.Equal("anna@example.com", (string)app.Call(Command + "auth/signin" + D(new { method = "oauth2-facebook" }))["data"]["email"]);
+            Assert.Equal("anna@example.com", (string)app.Call(Command + "auth/check" + D("{}"))["data"]["email"]);
+            app.Call(Command + "auth/signout" + D("{}"));
+            Assert.False((bool)app.Call(Command + "auth/check" + D("{}"))["data"]["valid"]);
         }
 
         [Fact]
@@ -104,7 +94,7 @@ namespace Bliss2.Tests
             Assert.Equal("Casa Anna", (string)JsonNode.Parse((string)data["houses"])[0]["name"]);
             Assert.Equal("[]", (string)data["shares"]);
 
-            Assert.Equal("OK", (string)Call(app, Command + "sync" + D("{}"))["result"]);
+            Assert.Equal("OK", (string)app.Call(Command + "sync" + D("{}"))["result"]);
             var forecasts = Occurrences(app.Output, "setSyncForecast', {\"status\":\"RECEIVED\"");
             app.Expect(Command + "retry-sync-forecast" + D("{}"), "setSyncForecast', {\"status\":\"RECEIVED\"", forecasts + 1);
 

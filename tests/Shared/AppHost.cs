@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Threading;
 
 namespace Velravo.Tests
@@ -57,6 +58,18 @@ namespace Velravo.Tests
         public string Output
         {
             get { lock (output) return string.Join("\n", output); }
+        }
+
+        /// <summary>The page's request argument: "?d=" and the request as JSON (a string is JSON already).</summary>
+        public static string D(object request) => "?d=" + Uri.EscapeDataString(request as string ?? JsonSerializer.Serialize(request));
+
+        /// <summary>Sends the page's request and gives its JSON reply, the next one to that URL.</summary>
+        public JsonNode Call(string url)
+        {
+            var replies = Output.Split("= 200 application/json " + url + "\n").Length - 1;
+            Send(url);
+            var output = WaitFor("= 200 application/json " + url + "\n", replies + 1);
+            return JsonNode.Parse(output.Split("= 200 application/json " + url + "\n").Last().Split('\n')[0]);
         }
 
         public void Send(string line)

@@ -1,6 +1,7 @@
 using System;
 using Xunit;
 using Velravo.Tests;
+using static Velravo.Tests.AppHost;
 
 namespace ToolboxNfc.Tests
 {
@@ -10,8 +11,6 @@ namespace ToolboxNfc.Tests
     public class JobTests
     {
         const string Command = "http://localhost/_command/v1/";
-
-        static string D(string json) => "?d=" + Uri.EscapeDataString(json);
 
         /// <summary>The app is up once MainActivity.OnResume has told the page to check its state.</summary>
         static AppHost Start()

@@ -7,6 +7,7 @@ using System.Threading;
 using GarlaVia;
 using Xunit;
 using Velravo.Tests;
+using static Velravo.Tests.AppHost;
 
 namespace ToolboxNfc.Tests
 {
@@ -17,8 +18,6 @@ namespace ToolboxNfc.Tests
     public class NfcTests
     {
         const string Command = "http://localhost/_command/v1/";
-
-        static string D(string json) => "?d=" + Uri.EscapeDataString(json);
 
         static readonly string Samples = Path.Combine(RepositoryRoot(), "stubs", "AndroidHost", "samples");
 

@@ -9,6 +9,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 using Velravo.Tests;
+using static Velravo.Tests.AppHost;
 
 namespace ToolboxNfc.Tests
 {
@@ -20,8 +21,6 @@ namespace ToolboxNfc.Tests
     {
         const string Command = "http://localhost/_command/v1/";
 
-        static string D(object request) => "?d=" + Uri.EscapeDataString(request as string ?? JsonSerializer.Serialize(request));
-
         static AppHost Start()
         {
             var app = new AppHost("ToolboxNfc");
@@ -29,18 +28,9 @@ namespace ToolboxNfc.Tests
             return app;
         }
 
-        /// <summary>Sends the page's request and gives its reply.</summary>
-        static JsonNode Call(AppHost app, string url)
-        {
-            var replies = app.Output.Split("= 200 application/json " + url + "\n").Length - 1;
-            app.Send(url);
-            var output = app.WaitFor("= 200 application/json " + url + "\n", replies + 1);
-            return JsonNode.Parse(output.Split("= 200 application/json " + url + "\n").Last().Split('\n')[0]);
-        }
+        static JsonNode Signin(AppHost app, object arguments) => app.Call(Command + "auth/signin" + D(arguments))["data"];
 
-        static JsonNode Signin(AppHost app, object arguments) => Call(app, Command + "auth/signin" + D(arguments))["data"];
-
-        static JsonNode Graph(AppHost app, string query) => Call(app, "http://localhost/_graph" + D(new { query }))["data"];
+        static JsonNode Graph(AppHost app, string query) => app.Call("http://localhost/_graph" + D(new { query }))["data"];
 
         /// <summary>
         /// A sign-in (or sign-up) in a page: the app opens the server's page, and each line is what the
@@ -72,24 +62,24 @@ namespace ToolboxNfc.Tests
         {
             using var app = Start();
 
-            Assert.False((bool)Call(app, Command + "auth/check" + D("{}"))["data"]["valid"]);
+            Assert.False((bool)app.Call(Command + "auth/check" + D("{}"))["data"]["valid"]);
             var wrong = Signin(app, new { method = "user-credentials", username = "anna@example.com", password = "wrong" });
             Assert.Equal("{\"valid\":false}", wrong.ToJsonString());
             var anna = Signin(app, new { method = "user-credentials", username = "anna@example.com", password = "anna-pass" });
             Assert.Equal(("anna@example.com", "Anna Rossi", "ANNA01"), ((string)anna["email"], (string)anna["name"], (string)anna["sharingCode"]));
-            Assert.Equal("ANNA01", (string)Call(app, Command + "auth/check" + D("{}"))["data"]["sharingCode"]);
+            Assert.Equal("ANNA01", (string)app.Call(Command + "auth/check" + D("{}"))["data"]["sharingCode"]);
 
             // The delete-account page opens in the browser, signed in by a one-time token.
             var intent = app.Expect(Command + "open-delete-user-external-page" + D("{}"), "intent: Intent { act=android.intent.action.VIEW dat=");
             var page = Regex.Match(intent, @"act=android.intent.action.VIEW dat=(\S+sign-in-with-token\S+) ").Groups[1].Value;
             using (var http = new HttpClient())
                 Assert.Contains("Signed in as Anna Rossi", http.GetStringAsync(page).Result);
-            Assert.Equal("OK", (string)Call(app, Command + "auth/send-password-recovery-email" + D(new { email = "anna@example.com" }))["result"]);
+            Assert.Equal("OK", (string)app.Call(Command + "auth/send-password-recovery-email" + D(new { email = "anna@example.com" }))["result"]);
 
             // The mock needs no server.
             Assert.Equal("test@example.com", (string)Signin(app, new { method = "mock" })["email"]);
-            Assert.False((bool)Call(app, Command + "auth/signout" + D("{}"))["data"]["valid"]);
-            Assert.False((bool)Call(app, Command + "auth/check" + D("{}"))["data"]["valid"]);
+            Assert.False((bool)app.Call(Command + "auth/signout" + D("{}"))["data"]["valid"]);
+            Assert.False((bool)app.Call(Command + "auth/check" + D("{}"))["data"]["valid"]);
 
             // Google and Facebook: backed out of with no account, then with the account the run gives.
             Assert.True((bool)Signin(app, new { method = "oauth2-google" })["abortedByUser"]);
@@ -97,7 +87,7 @@ namespace ToolboxNfc.Tests
             Assert.Equal("MARCO2", (string)Signin(app, new { method = "oauth2-google" })["sharingCode"]);
             File.WriteAllText(Path.Combine(app.DataDir, "facebook-access-token"), "facebook:anna@example.com");
             Assert.Equal("ANNA01", (string)Signin(app, new { method = "oauth2-facebook" })["sharingCode"]);
-            Assert.Equal("anna@example.com", (string)Call(app, Command + "auth/check" + D("{}"))["data"]["email"]);
+            Assert.Equal("anna@example.com", (string)app.Call(Command + "auth/check" + D("{}"))["data"]["email"]);
         }
 
         [Fact]
@@ -182,12 +172,12 @@ namespace ToolboxNfc.Tests
         {
             using var app = Start();
 
-            Assert.Equal("OK", (string)Call(app, Command + "sync" + D("{}"))["result"]);
+            Assert.Equal("OK", (string)app.Call(Command + "sync" + D("{}"))["result"]);
             var url = Command + "open-external-url" + D(new { url = "https://example.com/manual" });
             app.Expect(url, "= 200 application/octet-stream " + url);
             app.WaitFor("intent: Intent { act=android.intent.action.VIEW dat=https://example.com/manual }");
-            Assert.True((bool)Call(app, Command + "check-resource" + D(new { url = "webapp/index.html" }))["data"]);
-            Assert.False((bool)Call(app, Command + "check-resource" + D(new { url = "webapp/missing.js" }))["data"]);
+            Assert.True((bool)app.Call(Command + "check-resource" + D(new { url = "webapp/index.html" }))["data"]);
+            Assert.False((bool)app.Call(Command + "check-resource" + D(new { url = "webapp/missing.js" }))["data"]);
             url = Command + "configuration/share" + D(new { id = 1 });
             app.Expect(url, "= 200 application/octet-stream " + url);
         }
