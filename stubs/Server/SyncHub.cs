@@ -18,6 +18,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.SignalR;
+using Velravo.Sync;
 
 partial class SyncHub : Hub
 {
@@ -144,27 +145,4 @@ class Bliss2Payload
     public List<HeldDevice> Devices { get; set; }
     public string Houses { get; set; }
     public string Shares { get; set; }
-}
-
-// 006's Velravo.Sync messages.
-class InitMessage
-{
-    public Guid ClientId { get; set; }
-    public string Stamp { get; set; }
-    public string ClientPlatform { get; set; }
-    public string ClientModel { get; set; }
-    public string ClientBuild { get; set; }
-}
-
-class SyncMessage
-{
-    public Guid ClientId { get; set; }
-    public string ClientOperationId { get; set; }
-    public string ClientOperationKey { get; set; }
-    public long ClientSyncVersion { get; set; }
-    public long ServerSyncVersion { get; set; }
-    public string ClientPayload { get; set; }
-    public string ServerPayload { get; set; }
-    public string Stamp { get; set; }
-    public string Status { get; set; }
 }
