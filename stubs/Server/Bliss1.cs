@@ -28,33 +28,22 @@ static class Bliss1
         app.MapGet("/_api/bliss1/parameters", (HttpContext http) =>
             Bliss2Data.UserOf(http) == null ? Results.Unauthorized() : Results.Json(new { result = "OK", data = Read()["parameters"] }));
 
-        app.MapPost("/_api/bliss1/register", async (HttpContext http) =>
+        app.MapPost("/_api/bliss1/register", (HttpContext http) => Bliss2Data.FormOf(http, (form, account) =>
         {
-            var user = Bliss2Data.UserOf(http);
-            if (user == null)
+            var device = account.Devices.FirstOrDefault(x => x.Tag == "BLISS1" && x.SerialNumber == form["SerialNumber"]);
+            if (device == null)
             {
-                return Results.Unauthorized();
+                account.Devices.Add(device = new HeldDevice { Tag = "BLISS1", Role = "OWNER", Handle = Guid.NewGuid().ToString(), Settings = "{}" });
             }
-            var form = await http.Request.ReadFormAsync();
-            var account = Bliss2Data.Of(user);
-            HeldDevice device;
-            lock (account)
-            {
-                device = account.Devices.FirstOrDefault(x => x.Tag == "BLISS1" && x.SerialNumber == form["SerialNumber"]);
-                if (device == null)
-                {
-                    account.Devices.Add(device = new HeldDevice { Tag = "BLISS1", Role = "OWNER", Handle = Guid.NewGuid().ToString(), Settings = "{}" });
-                }
-                device.SerialNumber = form["SerialNumber"];
-                device.Name = form["Name"];
-                device.HouseHandle = form["HouseHandle"];
-                device.Tz = form["Timezone"];
-                device.LastUpdate = DateTime.UtcNow.ToString("o");
-                device.IsDeleted = false;
-                device.SyncVersion = account.Changed();
-            }
+            device.SerialNumber = form["SerialNumber"];
+            device.Name = form["Name"];
+            device.HouseHandle = form["HouseHandle"];
+            device.Tz = form["Timezone"];
+            device.LastUpdate = DateTime.UtcNow.ToString("o");
+            device.IsDeleted = false;
+            device.SyncVersion = account.Changed();
             return Results.Json(new { result = "OK", data = new { handle = device.Handle, isConnected = IsConnected(device.SerialNumber) } });
-        });
+        }));
 
         app.MapGet("/_api/bliss/{serialNumber}/check-connection", (HttpContext http, string serialNumber) =>
         {

@@ -24,6 +24,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 
 static class Bliss2Data
@@ -73,6 +74,26 @@ static class Bliss2Data
         var header = http.Request.Headers.Authorization.ToString();
         var token = header.StartsWith("Bearer ") ? header.Substring(7).Trim() : http.Request.Query["access_token"].ToString();
         return string.IsNullOrEmpty(token) ? null : TokenUser(token);
+    }
+
+    // The endpoint of a form the signed-in user posts (else 401), answered under the lock of the
+    // user's account.
+    public static async Task FormOf(HttpContext http, Func<IFormCollection, Bliss2Account, IResult> answer)
+    {
+        var user = UserOf(http);
+        if (user == null)
+        {
+            await Results.Unauthorized().ExecuteAsync(http);
+            return;
+        }
+        var form = await http.Request.ReadFormAsync();
+        var account = Of(user);
+        IResult result;
+        lock (account)
+        {
+            result = answer(form, account);
+        }
+        await result.ExecuteAsync(http);
     }
 }
 

@@ -45,168 +45,107 @@ static class Bliss2Setup
         app.MapGet("/_api/bliss2/parameters", (HttpContext http) =>
             Bliss2Data.UserOf(http) == null ? Results.Unauthorized() : Ok(JsonDocument.Parse(File.ReadAllText(parametersFile)).RootElement));
 
-        app.MapPost("/_api/bliss2/register/gateway", async (HttpContext http) =>
+        app.MapPost("/_api/bliss2/register/gateway", (HttpContext http) => Bliss2Data.FormOf(http, (form, account) =>
         {
-            var user = Bliss2Data.UserOf(http);
-            if (user == null)
-            {
-                return Results.Unauthorized();
-            }
-            var form = await http.Request.ReadFormAsync();
             var serialNumber = ((string)form["SerialNumber"]).ToUpperInvariant();
-            var account = Bliss2Data.Of(user);
-            HeldDevice gateway;
-            lock (account)
+            var gateway = account.Devices.FirstOrDefault(x => x.SerialNumber == serialNumber && x.Tag == "GATEWAY" && !x.IsDeleted);
+            if (gateway == null)
             {
-                gateway = account.Devices.FirstOrDefault(x => x.SerialNumber == serialNumber && x.Tag == "GATEWAY" && !x.IsDeleted);
-                if (gateway == null)
-                {
-                    account.Devices.Add(gateway = new HeldDevice { Handle = Guid.NewGuid().ToString(), SerialNumber = serialNumber, Tag = "GATEWAY" });
-                }
-                gateway.Role = gateway.Role == "OWNER" ? "OWNER" : "REGISTER";
-                gateway.Name = form["Name"];
-                gateway.HouseHandle = form["HouseHandle"];
-                gateway.Tz = form["TimeZone"];
-                gateway.Channel = form["Channel"];
-                gateway.Secret = form["Secret"];
-                gateway.Measures = JsonSerializer.Serialize(new { firmwareVersion = int.Parse(form["FirmwareVersion"]) });
-                gateway.LastUpdate = DateTime.UtcNow.ToString("o");
-                gateway.Settings = JsonSerializer.Serialize(GatewaySettings(gateway), Bliss2Data.Json);
-                gateway.SyncVersion = account.Changed();
+                account.Devices.Add(gateway = new HeldDevice { Handle = Guid.NewGuid().ToString(), SerialNumber = serialNumber, Tag = "GATEWAY" });
             }
+            gateway.Role = gateway.Role == "OWNER" ? "OWNER" : "REGISTER";
+            gateway.Name = form["Name"];
+            gateway.HouseHandle = form["HouseHandle"];
+            gateway.Tz = form["TimeZone"];
+            gateway.Channel = form["Channel"];
+            gateway.Secret = form["Secret"];
+            gateway.Measures = JsonSerializer.Serialize(new { firmwareVersion = int.Parse(form["FirmwareVersion"]) });
+            gateway.LastUpdate = DateTime.UtcNow.ToString("o");
+            gateway.Settings = JsonSerializer.Serialize(GatewaySettings(gateway), Bliss2Data.Json);
+            gateway.SyncVersion = account.Changed();
             return Ok(new { handle = gateway.Handle, secret = gateway.Secret, settings = JsonDocument.Parse(gateway.Settings).RootElement });
-        });
+        }));
 
-        app.MapPost("/_api/bliss2/register/confirm-gateway-registration", async (HttpContext http) =>
+        app.MapPost("/_api/bliss2/register/confirm-gateway-registration", (HttpContext http) => Bliss2Data.FormOf(http, (form, account) =>
         {
-            var user = Bliss2Data.UserOf(http);
-            if (user == null)
+            var gateway = account.Devices.FirstOrDefault(x => x.Handle == form["GatewayHandle"] && x.Tag == "GATEWAY" && !x.IsDeleted);
+            if (gateway == null)
             {
-                return Results.Unauthorized();
+                return Error("NOT-FOUND");
             }
-            var form = await http.Request.ReadFormAsync();
-            var account = Bliss2Data.Of(user);
-            lock (account)
-            {
-                var gateway = account.Devices.FirstOrDefault(x => x.Handle == form["GatewayHandle"] && x.Tag == "GATEWAY" && !x.IsDeleted);
-                if (gateway == null)
-                {
-                    return Error("NOT-FOUND");
-                }
-                gateway.Role = "OWNER";
-                gateway.SyncVersion = account.Changed();
-            }
+            gateway.Role = "OWNER";
+            gateway.SyncVersion = account.Changed();
             return Results.Json(new { result = "OK" });
-        });
+        }));
 
-        app.MapPost("/_api/bliss2/register/bliss2", async (HttpContext http) =>
+        app.MapPost("/_api/bliss2/register/bliss2", (HttpContext http) => Bliss2Data.FormOf(http, (form, account) =>
         {
-            var user = Bliss2Data.UserOf(http);
-            if (user == null)
+            var gateway = account.Devices.FirstOrDefault(x => x.Handle == form["GatewayHandle"] && x.Tag == "GATEWAY" && !x.IsDeleted);
+            if (gateway == null)
             {
-                return Results.Unauthorized();
+                return Error("GATEWAY-NOT-FOUND");
             }
-            var form = await http.Request.ReadFormAsync();
-            var account = Bliss2Data.Of(user);
-            lock (account)
+            var device = account.Devices.FirstOrDefault(x => x.SerialNumber == form["SerialNumber"] && x.Tag == "BLISS2");
+            if (device == null)
             {
-                var gateway = account.Devices.FirstOrDefault(x => x.Handle == form["GatewayHandle"] && x.Tag == "GATEWAY" && !x.IsDeleted);
-                if (gateway == null)
-                {
-                    return Error("GATEWAY-NOT-FOUND");
-                }
-                var device = account.Devices.FirstOrDefault(x => x.SerialNumber == form["SerialNumber"] && x.Tag == "BLISS2");
-                if (device == null)
-                {
-                    account.Devices.Add(device = new HeldDevice { Handle = Guid.NewGuid().ToString(), SerialNumber = form["SerialNumber"], Tag = "BLISS2", Role = "OWNER" });
-                }
-                device.Name = form["Name"];
-                device.Channel = form["Channel"];
-                device.GatewayHandle = gateway.Handle;
-                device.HouseHandle = gateway.HouseHandle;
-                device.Tz = gateway.Tz;
-                device.Settings = form["Settings"];
-                device.Measures = form["Measures"];
-                device.Status = "SYNCHED";
-                device.HardwareMode = "ON";
-                device.LastUpdate = DateTime.UtcNow.ToString("o");
-                device.IsDeleted = false;
-                device.SyncVersion = account.Changed();
-                return Ok(new { handle = device.Handle });
+                account.Devices.Add(device = new HeldDevice { Handle = Guid.NewGuid().ToString(), SerialNumber = form["SerialNumber"], Tag = "BLISS2", Role = "OWNER" });
             }
-        });
+            device.Name = form["Name"];
+            device.Channel = form["Channel"];
+            device.GatewayHandle = gateway.Handle;
+            device.HouseHandle = gateway.HouseHandle;
+            device.Tz = gateway.Tz;
+            device.Settings = form["Settings"];
+            device.Measures = form["Measures"];
+            device.Status = "SYNCHED";
+            device.HardwareMode = "ON";
+            device.LastUpdate = DateTime.UtcNow.ToString("o");
+            device.IsDeleted = false;
+            device.SyncVersion = account.Changed();
+            return Ok(new { handle = device.Handle });
+        }));
 
-        app.MapPost("/_api/bliss2/register/actuator", async (HttpContext http) =>
+        app.MapPost("/_api/bliss2/register/actuator", (HttpContext http) => Bliss2Data.FormOf(http, (form, account) =>
         {
-            var user = Bliss2Data.UserOf(http);
-            if (user == null)
+            var actuator = account.Devices.FirstOrDefault(x => x.SerialNumber == form["SerialNumber"] && x.Tag == ActuatorTag);
+            if (actuator == null)
             {
-                return Results.Unauthorized();
+                account.Devices.Add(actuator = new HeldDevice { Handle = Guid.NewGuid().ToString(), SerialNumber = form["SerialNumber"], Tag = ActuatorTag, Role = "OWNER" });
             }
-            var form = await http.Request.ReadFormAsync();
-            var account = Bliss2Data.Of(user);
-            lock (account)
-            {
-                var actuator = account.Devices.FirstOrDefault(x => x.SerialNumber == form["SerialNumber"] && x.Tag == ActuatorTag);
-                if (actuator == null)
-                {
-                    account.Devices.Add(actuator = new HeldDevice { Handle = Guid.NewGuid().ToString(), SerialNumber = form["SerialNumber"], Tag = ActuatorTag, Role = "OWNER" });
-                }
-                actuator.Name = form["Name"];
-                actuator.HouseHandle = form["HouseHandle"];
-                actuator.Settings = form["Settings"];
-                actuator.GatewayHandle = null;
-                actuator.IsDeleted = false;
-                actuator.LastUpdate = DateTime.UtcNow.ToString("o");
-                actuator.SyncVersion = account.Changed();
-                return Ok(new { handle = actuator.Handle, settings = actuator.Settings });
-            }
-        });
+            actuator.Name = form["Name"];
+            actuator.HouseHandle = form["HouseHandle"];
+            actuator.Settings = form["Settings"];
+            actuator.GatewayHandle = null;
+            actuator.IsDeleted = false;
+            actuator.LastUpdate = DateTime.UtcNow.ToString("o");
+            actuator.SyncVersion = account.Changed();
+            return Ok(new { handle = actuator.Handle, settings = actuator.Settings });
+        }));
 
-        app.MapPost("/_api/bliss2/pair/actuator", async (HttpContext http) =>
+        app.MapPost("/_api/bliss2/pair/actuator", (HttpContext http) => Bliss2Data.FormOf(http, (form, account) =>
         {
-            var user = Bliss2Data.UserOf(http);
-            if (user == null)
+            var actuator = account.Devices.FirstOrDefault(x => x.Handle == form["Handle"] && x.Tag == ActuatorTag && !x.IsDeleted);
+            var gateway = account.Devices.FirstOrDefault(x => x.Handle == form["GatewayHandle"] && x.Tag == "GATEWAY" && !x.IsDeleted);
+            if (actuator == null || gateway == null)
             {
-                return Results.Unauthorized();
+                return Error("NOT-FOUND");
             }
-            var form = await http.Request.ReadFormAsync();
-            var account = Bliss2Data.Of(user);
-            lock (account)
-            {
-                var actuator = account.Devices.FirstOrDefault(x => x.Handle == form["Handle"] && x.Tag == ActuatorTag && !x.IsDeleted);
-                var gateway = account.Devices.FirstOrDefault(x => x.Handle == form["GatewayHandle"] && x.Tag == "GATEWAY" && !x.IsDeleted);
-                if (actuator == null || gateway == null)
-                {
-                    return Error("NOT-FOUND");
-                }
-                actuator.GatewayHandle = gateway.Handle;
-                actuator.Channel = gateway.Channel;
-                actuator.Tz = gateway.Tz;
-                actuator.Settings = form["Settings"];
-                actuator.Measures = form["Measures"];
-                actuator.Status = "SYNCHED";
-                actuator.LastUpdate = DateTime.UtcNow.ToString("o");
-                actuator.SyncVersion = account.Changed();
-                return Ok(new { handle = actuator.Handle, settings = actuator.Settings, measures = actuator.Measures });
-            }
-        });
+            actuator.GatewayHandle = gateway.Handle;
+            actuator.Channel = gateway.Channel;
+            actuator.Tz = gateway.Tz;
+            actuator.Settings = form["Settings"];
+            actuator.Measures = form["Measures"];
+            actuator.Status = "SYNCHED";
+            actuator.LastUpdate = DateTime.UtcNow.ToString("o");
+            actuator.SyncVersion = account.Changed();
+            return Ok(new { handle = actuator.Handle, settings = actuator.Settings, measures = actuator.Measures });
+        }));
 
-        app.MapPost("/_api/gateway/server-devices", async (HttpContext http) =>
+        app.MapPost("/_api/gateway/server-devices", (HttpContext http) => Bliss2Data.FormOf(http, (form, account) =>
         {
-            var user = Bliss2Data.UserOf(http);
-            if (user == null)
-            {
-                return Results.Unauthorized();
-            }
-            var form = await http.Request.ReadFormAsync();
-            var account = Bliss2Data.Of(user);
-            lock (account)
-            {
-                return Ok(account.Devices.Where(x => x.GatewayHandle != null && x.GatewayHandle == form["GatewayHandle"])
-                    .Select(x => new { serialNumber = x.SerialNumber, tag = x.Tag, isPaired = !x.IsDeleted }).ToList());
-            }
-        });
+            return Ok(account.Devices.Where(x => x.GatewayHandle != null && x.GatewayHandle == form["GatewayHandle"])
+                .Select(x => new { serialNumber = x.SerialNumber, tag = x.Tag, isPaired = !x.IsDeleted }).ToList());
+        }));
     }
 
     // 008's GatewaySettings for the gateway: its handles, and an MQTT client certificate of its own.
