@@ -644,6 +644,7 @@ namespace Velravo.Sync.Client
                 // the row already PENDING. If sending throws, the enclosing transaction rolls this
                 // back and the row stays ACTIVE.
                 operation.Status = "PENDING";
+                operation.Stamp = DateTime.UtcNow.ToString("o");
                 await db.UpdateAsync(operation);
 
                 logger.LogDebug("Sending operation {SyncVersion}/{OperationId} to server: size = {Size}",
@@ -780,9 +781,14 @@ namespace Velravo.Sync.Client
 
                 logger.LogDebug(@"Received valid sync operation {ClientOperationId} response: Status = {Status}",
                     message.ClientOperationId, message.Status);
-                // An empty reply to the check row ends here, but still commits below, so the check
+                // An empty reply to the check row ends here, but still commits first, so the check
                 // row's DONE status and server version are kept.
-                if (operation == null) return;
+                if (operation == null)
+                {
+                    db.Commit();
+                    transaction = null;
+                    return;
+                }
 
                 operation.ServerPayload = message.ServerPayload;
                 operation.ServerSyncVersion = message.ServerSyncVersion;
