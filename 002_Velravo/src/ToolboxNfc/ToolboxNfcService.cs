@@ -68,12 +68,13 @@ namespace ToolboxNfc
                 return NfcResult.NoCommandFound;
             }
 
-            // An invalid command is marked Error only in memory; this early return skips the
-            // finally block, so the status is not saved.
+            // An invalid command is marked Error; this early return skips the finally block, so
+            // the status is saved here.
             if (command.Validate() == false)
             {
                 command.Status = Command.CommandStatus.Error.ToString();
                 logger.LogError("Command is not valid. Aborting NFC operation.");
+                await db.UpdateAsync(command);
                 return NfcResult.InvalidCommand;
             }
 
@@ -118,6 +119,7 @@ namespace ToolboxNfc
                 }
                 catch(Exception ex)
                 {
+                    command.Status = Command.CommandStatus.Error.ToString();
                     logger.LogWarning($"Error reading InfoData: {ex.Message}");
                     return result = NfcResult.ErrorRead;
                 }
@@ -239,16 +241,18 @@ namespace ToolboxNfc
             catch (Exception ex)
             {
                 logger.LogError(ex, "Unexpected exception in NFC service");
-                // InstallAndWrite and any other type fall through, so the method returns the
-                // result value current when the exception was thrown.
+                command.Status = Command.CommandStatus.Error.ToString();
+                // Any other type falls through, so the method returns the result value current
+                // when the exception was thrown.
                 switch (commandType)
                 {
                     case Command.CommandType.Read:
-                        return NfcResult.ErrorRead;
+                        return result = NfcResult.ErrorRead;
 
                     case Command.CommandType.Write:
                     case Command.CommandType.WriteTime:
-                        return NfcResult.ErrorWrite;
+                    case Command.CommandType.InstallAndWrite:
+                        return result = NfcResult.ErrorWrite;
 
                     default:
                         break;
