@@ -22,7 +22,7 @@ namespace Velravo.WebApp
             var exists = directories != null && directories.Length != 0;
 
             var subpaths = exists
-                           ? directories.Select(x => $"{subpath}/{x}").ToArray()
+                           ? directories.Select(x => subpath.Length == 0 ? x : $"{subpath}/{x}").ToArray()
                            : null;
 
             return new DirectoryContents(exists, subpaths);
