@@ -172,6 +172,8 @@ namespace Android.Gms.Location
 
         public IList<IGeofence> TriggeringGeofences { get; internal set; } = new List<IGeofence>();
         public Android.Locations.Location TriggeringLocation { get; internal set; }
+        public bool HasError => ErrorCode != 0;
+        public int ErrorCode { get; internal set; }
 
         /// <summary>The event a geofence's pending intent carries; an intent with none carries no geofence.</summary>
         public static GeofencingEvent FromIntent(Intent intent) => intent.GetParcelableExtra(Extra) as GeofencingEvent ?? new GeofencingEvent();

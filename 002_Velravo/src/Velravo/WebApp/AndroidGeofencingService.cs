@@ -30,8 +30,8 @@ namespace Velravo.WebApp
         private ILogger<AndroidGeofencingService> logger;
         private PendingIntent pendingIntent;
         /// <summary>
-        /// Completed by the permission callback; it is replaced before the second request because a
-        /// completed source cannot be reused.
+        /// Completed by the permission callback; once completed it is replaced before the next request
+        /// because a completed source cannot be reused.
         /// </summary>
         private TaskCompletionSource<bool> accessLocationPermissionGranted = new TaskCompletionSource<bool>();
         /// <summary>
@@ -209,6 +209,11 @@ namespace Velravo.WebApp
                 MainActivity mainActivity = this.activityAccessor.CurrentActivity as MainActivity;
                  
   
+                // A source completed by an earlier request (a denial) is replaced, so the user is asked again.
+                if (accessLocationPermissionGranted.Task.IsCompleted)
+                {
+                    accessLocationPermissionGranted = new TaskCompletionSource<bool>();
+                }
                 mainActivity.CheckPermission(Manifest.Permission.AccessFineLocation, AccessLocationPermissionGrantedCallback);
                 // Fine location must be granted before background location is requested.
                 if( ! await accessLocationPermissionGranted.Task)
@@ -233,7 +238,7 @@ namespace Velravo.WebApp
         
         /// <summary>
         /// Returns false for permissions it does not handle; for a denied location permission it
-        /// never completes the awaiting task.
+        /// completes the awaiting task with false.
         /// </summary>
         private bool AccessLocationPermissionGrantedCallback(string permission, Android.Content.PM.Permission grantResult)
         {
@@ -247,6 +252,10 @@ namespace Velravo.WebApp
             if (grantResult == Android.Content.PM.Permission.Granted)
             {
                 accessLocationPermissionGranted.TrySetResult(true);
+            }
+            else
+            {
+                accessLocationPermissionGranted.TrySetResult(false);
             }
             return true;
         }
@@ -299,6 +308,11 @@ namespace Velravo.WebApp
             IGeofencingService geofencingService = (context.ApplicationContext as MainApplication).ServiceProvider.GetRequiredService<IGeofencingService>();
 
             GeofencingEvent geofencingEvent = GeofencingEvent.FromIntent(intent);
+            if (geofencingEvent.HasError)
+            {
+                Log.Warn("WEBAPP", $"Geofencing event error code: {geofencingEvent.ErrorCode}");
+                return;
+            }
             foreach (IGeofence geofence in geofencingEvent.TriggeringGeofences)
             {
                 // The request id has the form "handle_enter" or "handle_exit"; a handle containing
