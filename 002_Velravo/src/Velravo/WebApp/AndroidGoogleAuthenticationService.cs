@@ -31,7 +31,7 @@ namespace Velravo.WebApp
             this.options = options.Value ?? throw new ArgumentNullException(nameof(options));
         }
 
-        protected override Task<SigninResult> SigninWithArgsAsync(SigninArguments args)
+        protected override async Task<SigninResult> SigninWithArgsAsync(SigninArguments args)
         {
             // The result is completed later from the activity-result callback, so callers await a
             // task that only finishes once the Google sign-in activity returns.
@@ -54,8 +54,8 @@ namespace Velravo.WebApp
             }
 
             // Signing out of Google first makes the picker show again instead of reusing the last
-            // account. This blocks the calling thread until the sign-out finishes.
-            GoogleSignOutAsync(googleApiClient).Wait();
+            // account. The sign-in intent is started only after the sign-out finishes.
+            await GoogleSignOutAsync(googleApiClient);
 
             var signInIntent = Auth.GoogleSignInApi.GetSignInIntent(googleApiClient);
 
@@ -65,7 +65,7 @@ namespace Velravo.WebApp
                 _ = HandleGoogleSignin(data, resultCode, args.Scope ?? options.Scope, tcs);
             });
 
-            return tcs.Task;
+            return await tcs.Task;
         }
 
         /// <summary>
@@ -191,9 +191,9 @@ namespace Velravo.WebApp
 
         private async Task GoogleSignOutAsync(GoogleApiClient googleApiClient)
         {
-            // Sign-out needs a connected client. If Connect has not finished yet, the Google
-            // sign-out is skipped.
-            googleApiClient.Connect();
+            // Sign-out needs a connected client; the connection is awaited off the UI thread, so
+            // IsConnected reflects its outcome.
+            await Task.Run(() => googleApiClient.BlockingConnect());
 
             if (googleApiClient.IsConnected)
             {
