@@ -271,8 +271,8 @@ namespace Velravo.WebApp
 
 			var config = new WifiConfiguration
 			{
-				Ssid = connectSsid,
-				PreSharedKey = connectSecret,
+				Ssid = $"\"{connectSsid?.Trim('"')}\"",
+				PreSharedKey = connectSecret is null ? null : $"\"{connectSecret}\"",
 			};
 
             try
@@ -292,11 +292,12 @@ namespace Velravo.WebApp
                 {
                     networkId = wifiManager.AddNetwork(config);
                 }
+                if (networkId < 0) return;
                 
                 wifiManager.Disconnect();
                 // Passing true for the second argument disables other networks, so the device does
                 // not roam back to a previous one.
-                wifiManager.EnableNetwork(networkId.Value, true);
+                if (!wifiManager.EnableNetwork(networkId.Value, true)) return;
                 wifiManager.Reconnect();
                 // Set only after the calls succeed, so a failed attempt can be retried on the next
                 // scan.
