@@ -164,7 +164,7 @@ namespace Velravo.WebApp
                 try
                 {
                     var done = await SaveConfiguration(savedConfiguration);
-                    // A false result, meaning no user info, an error status or a caught exception,
+                    // A false result, meaning no user info or an error status,
                     // marks the row as an error, which takes it out of the pending query above.
                     savedConfiguration.Status = done ? ConfigurationStatus.Done : ConfigurationStatus.Error;
                 }
@@ -252,7 +252,7 @@ namespace Velravo.WebApp
             catch (Exception ex)
             {
                 logger.LogError(ex, "Unexpected error while saving configuration for user {1}", userInfo.Id);
-                return false;
+                throw;
             }
 
             return true;
@@ -303,7 +303,7 @@ namespace Velravo.WebApp
             catch (Exception ex)
             {
                 logger.LogError(ex, "Unexpected error while saving shared configuration for user {1}", userInfo.Id);
-                return false;
+                throw;
             }
 
             return true;
@@ -350,6 +350,11 @@ namespace Velravo.WebApp
 
                     if (localConf != null)
                     {
+                        if (localConf.Status == ConfigurationStatus.Pending)
+                        {
+                            continue;
+                        }
+
                         // If the local conf already exists, we update it
                         localConf.IsDeleted = false;
                         localConf.DeviceTag = serverConf.Tag;
@@ -430,6 +435,11 @@ namespace Velravo.WebApp
 
                     if (localConf != null)
                     {
+                        if (localConf.Status == ConfigurationStatus.Pending)
+                        {
+                            continue;
+                        }
+
                         // If the local conf already exists, we update it
                         localConf.IsUserDeleted = serverConf.IsUserDeleted;
                         localConf.IsRecipientDeleted = serverConf.IsRecipientDeleted;
