@@ -31,13 +31,13 @@ namespace Velravo.WebApp
         }
 
         /// <summary>
-        /// Every editor in this web view reports itself as a password field. The keyboard therefore
-        /// treats typed text as a password, which usually turns off suggestions and learning.
+        /// Every editor in this web view keeps the input type the base class set and adds the
+        /// no-suggestions flag, so the keyboard offers no suggestions.
         /// </summary>
         public override IInputConnection OnCreateInputConnection(EditorInfo outAttrs)
         {
             var connection = base.OnCreateInputConnection(outAttrs);
-            outAttrs.InputType = InputTypes.TextVariationPassword;
+            outAttrs.InputType |= InputTypes.TextFlagNoSuggestions;
             return connection;
         }
     }
