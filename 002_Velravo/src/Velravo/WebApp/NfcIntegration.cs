@@ -39,7 +39,7 @@ namespace Velravo.WebApp
             this.pendingIntent = PendingIntent.GetActivity(
                                     activity, 0,
                                     new Intent(activity, activity.GetType()).AddFlags(ActivityFlags.SingleTop),
-                                    PendingIntentFlags.Immutable);
+                                    PendingIntentFlags.Mutable);
 
             // Register at least one IntentFilter for each code type supported by the device.
             // https://developer.android.com/reference/android/nfc/NfcAdapter#enableForegroundDispatch(android.app.Activity,%20android.app.PendingIntent,%20android.content.IntentFilter[],%20java.lang.String[][])
