@@ -216,9 +216,9 @@ namespace GarlaVia.Android
             if (service.IsInitialized) return true;
 
             string[] missingPermissions = null;
-            // Permissions are checked only on the first call; later calls reuse the count, and
-            // missingPermissions stays null then.
-            if (missingPermissionsCount == -1)
+            // Permissions are checked until none are missing; once the count is zero later calls
+            // reuse it.
+            if (missingPermissionsCount != 0)
             {
                 // Android 12 (API 31, S) and later need the new Bluetooth permissions; older
                 // versions need location and Bluetooth admin.
@@ -245,7 +245,7 @@ namespace GarlaVia.Android
             if (Looper.MyLooper() != Looper.MainLooper)
                 throw new InvalidOperationException("Initialize should be called from main loop");
 
-            if (permissions is null) return null;
+            if (permissions is null || grantResults.Length == 0) return null;
             if (grantResults.All(a => a == Permission.Granted))
                 return service.Initialize();
             else
@@ -281,8 +281,9 @@ namespace GarlaVia.Android
                 throw new InvalidOperationException("Cannot connect to a ScanDevice with null HwAddress");
 
             // Upper-casing makes lookups match the addresses that come back in broadcasts, for
-            // example "aa:bb" and "AA:BB".
+            // example "aa:bb" and "AA:BB"; the device is stored with it too.
             var hwAddress = scanDevice.HwAddress.ToUpperInvariant();
+            scanDevice.HwAddress = hwAddress;
 
             if (TryGetDeviceByHwAddress(hwAddress, out var device))
             {
