@@ -110,12 +110,19 @@ namespace Bliss2
                 }
             ";
             // Leaving the fence marks the house as away; any other event type sends away as false.
-            var variables = new Dictionary<string, object>
+            try
             {
-                { "event", new { handle = args.Handle, clientId = await authenticationService.GetClientIdAsync(), latitude = args.Lat, longitude = args.Lng,
-                      away = args.Type == AlertTriggeredEventType.Exit } }
-            };
-            await graphQLClient.ExecuteGraphQL<GraphQLResponseData>(query, variables);
+                var variables = new Dictionary<string, object>
+                {
+                    { "event", new { handle = args.Handle, clientId = await authenticationService.GetClientIdAsync(), latitude = args.Lat, longitude = args.Lng,
+                          away = args.Type == AlertTriggeredEventType.Exit } }
+                };
+                await graphQLClient.ExecuteGraphQL<GraphQLResponseData>(query, variables);
+            }
+            catch (Exception ex)
+            {
+                logger.LogError(ex, "Geofencing event: sending graphQL mutation failed for House={Handle}", args.Handle);
+            }
         }
 
         /// <summary>
