@@ -71,6 +71,7 @@ namespace Bliss2
                             // A fresh list per scan, so gateways seen in an earlier scan are not
                             // shown again.
                             deviceScanResults = new List<ScanDevice>();
+                            deviceScanServiceStopHandle?.Dispose();
                             deviceScanServiceStopHandle = deviceScanService.Scan(HandleScanResult, "GATEWAY", true);
                         });
                         break;
