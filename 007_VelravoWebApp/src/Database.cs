@@ -79,10 +79,13 @@ namespace Velravo.WebApp
                         catch (Exception e)
                         {
                             logger?.LogError(e, "Error in database SQL upgrade script {Name}, version = {Version}", filename, version);
+                            // Later scripts are not run either, so no higher version is recorded
+                            // past the failed one.
+                            return;
                         }
 
-                        // The version row is inserted even when the script failed, so a failed
-                        // script is not retried on the next start.
+                        // The version row is inserted only when the script succeeded, so a failed
+                        // script is retried on the next start.
                         await db.InsertAsync(new Model.Version { Id = version.ToString(CultureInfo.InvariantCulture), Filename = filename });
                     }
                 }
