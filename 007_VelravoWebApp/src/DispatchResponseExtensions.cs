@@ -48,7 +48,11 @@ namespace Velravo.WebApp
             {
                 // The body is written before the MIME type is set, so a write failure leaves the
                 // headers unset.
-                res.SetBody(content);
+                var bytes = (encoding == null ? Encoding.UTF8 : Encoding.GetEncoding(encoding)).GetBytes(content);
+                using (var body = res.Body)
+                {
+                    body.Write(bytes, 0, bytes.Length);
+                }
                 res.MimeType = mimeType;
                 res.Encoding = encoding;
             }
