@@ -40,8 +40,8 @@ namespace GarlaVia
         {
             if (array == null)
                 throw new ArgumentNullException("array");
-            if (array.Length < offset + 4)
-                throw new ArgumentException("Array is too short (length < offset + 4)");
+            if (array.Length < offset + 3)
+                throw new ArgumentException("Array is too short (length < offset + 3)");
 
             array[offset + 0] = (byte)((value & 0x00FF0000) >> 16);
             array[offset + 1] = (byte)((value & 0x0000FF00) >> 8);
