@@ -93,6 +93,17 @@ namespace GarlaVia
                 tmp[6] = 0;
                 tmp[7] = 0;
             }
+            else if (BitConverter.IsLittleEndian)
+            {
+                tmp[5] = array[offset + 0];
+                tmp[4] = array[offset + 1];
+                tmp[3] = array[offset + 2];
+                tmp[2] = array[offset + 3];
+                tmp[1] = array[offset + 4];
+                tmp[0] = array[offset + 5];
+                tmp[6] = 0;
+                tmp[7] = 0;
+            }
             else
             {
                 tmp[7] = array[offset + 0];
