@@ -133,8 +133,8 @@ namespace GarlaVia
         }
 
         /// <summary>
-        /// The on flag and set point tolerate a null ManualSchedule, but the Start and Stop reads
-        /// below do not.
+        /// A null ManualSchedule writes an off flag, set point 0 and the current time for Start and
+        /// Stop.
         /// </summary>
         public void WriteManualSchedule(BinaryWriter writer, string timeZone)
         {
@@ -143,12 +143,12 @@ namespace GarlaVia
             WriteWord16(writer, settings.ManualSchedule?.SetPoint ?? 0);
             // Start and Stop are written without conversion; a missing one is replaced by the
             // current time in timeZone.
-            if (settings.ManualSchedule.Start != null)
+            if (settings.ManualSchedule?.Start != null)
                 WriteTimestamp(writer, TzSupport.ExtractUnspecifiedDateTime(settings.ManualSchedule.Start));
             else
                 WriteTimestamp(writer, DateTime.UtcNow, timeZone);
 
-            if (settings.ManualSchedule.Stop != null)
+            if (settings.ManualSchedule?.Stop != null)
                 WriteTimestamp(writer, TzSupport.ExtractUnspecifiedDateTime(settings.ManualSchedule.Stop));
             else
                 WriteTimestamp(writer, DateTime.UtcNow, timeZone);
@@ -191,13 +191,17 @@ namespace GarlaVia
 
             for (int hour = 0; hour < 24; hour++)
             {
-                // Advances at most one entry per hour, so entries that share an hour are never
-                // reached.
-                if (nextHour < hour && hasNext)
+                // Advances past every entry of an earlier hour; the last of those becomes the
+                // active set point.
+                while (nextHour < hour && hasNext)
                 {
                     hasNext = seqEnum.MoveNext();
                     if (hasNext)
+                    {
                         nextHour = seqEnum.Current.Hour;
+                        if (nextHour < hour)
+                            setpoint = seqEnum.Current.SetPoint;
+                    }
                 }
 
                 if (nextHour == hour)
