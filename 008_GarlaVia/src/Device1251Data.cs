@@ -75,17 +75,17 @@ namespace GarlaVia
         }
 
         /// <summary>
-        /// Rejects duplicate days; a null Day counts as Sunday (0), so null and Sunday collide. A
+        /// Rejects duplicate days; a null Day is kept apart from Sunday, so the two do not collide. A
         /// null program throws and is caught, giving false. Interval contents are not checked.
         /// </summary>
         private bool CheckIntervals(ChronoProgram[] programs)
         {
-            var count = new List<DayOfWeek>();
+            var count = new List<DayOfWeek?>();
             try
             {
                 foreach (var prog in programs)
                 {
-                    count.Add(prog.Day ?? 0);
+                    count.Add(prog.Day);
                 }
             }
             catch (Exception)
