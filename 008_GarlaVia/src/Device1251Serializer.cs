@@ -34,9 +34,9 @@ namespace GarlaVia
                 throw new InvalidOperationException("Device1251Data is not valid.");
 
             // serialize generic information
-            var buffer = base.Serialize(data, command, pin, null, false, null);
+            var buffer = base.Serialize(data, command, pin, startingBuffer, toInnerRepresentation, logger);
 
-            // UpdateCalendar keeps whatever calendar bytes the base buffer holds.
+            // UpdateCalendar sends only the ten header and clock bytes of the base buffer.
             if (command != NfcCommand.UpdateCalendar)
             {
                 // serialize calendar configuration
