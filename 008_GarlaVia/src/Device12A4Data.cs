@@ -41,7 +41,7 @@ namespace GarlaVia
                 return false;
             }
 
-            // In the LatLng case, return true exits before the step-count limit is checked.
+            // In the LatLng case, break continues on to the step-count limit check.
             switch (LocationType)
             {
                 case CoordinateType.LatLng:
@@ -49,7 +49,7 @@ namespace GarlaVia
                     {
                         return false;
                     }
-                    return true;
+                    break;
                 case CoordinateType.ZipCode:
                     if(Country == null)
                     {
@@ -80,9 +80,8 @@ namespace GarlaVia
                     break;
             }
 
-            // If either array is null the sum is null and the comparison is false, so the limit is
-            // not applied.
-            int? numSteps = AstroEvents?.Length + PwmEvents?.Length;
+            // A null array counts as zero steps toward the limit.
+            int? numSteps = (AstroEvents?.Length ?? 0) + (PwmEvents?.Length ?? 0);
             if (numSteps > MAX_STEPS)
             {
                 return false;
