@@ -96,7 +96,8 @@ namespace GarlaVia
             var offset = castedData.TimezoneOffset;
             // Names in USA, Mexico or Canada are resolved to coordinates, and country is cleared
             // so byte 10 becomes the custom marker 16.
-            if (castedData.Country == CountryType.Usa || castedData.Country == CountryType.Mexico || castedData.Country == CountryType.Canada)
+            if (locationType != CoordinateType.LatLng &&
+                (castedData.Country == CountryType.Usa || castedData.Country == CountryType.Mexico || castedData.Country == CountryType.Canada))
             {
                 var cityObj = DeviceGeoUtilities.GetCityByName((CountryType)castedData.Country, castedData.CityState, castedData.City);
                 locationType = CoordinateType.LatLng;
@@ -114,7 +115,7 @@ namespace GarlaVia
                 int resize = 17 + 5 + steps.Count * 4;
                 Array.Resize(ref config, resize);
 
-                config[10] = (byte)(country != null ? (byte)country : 16); // country selection
+                config[10] = (byte)(locationType != CoordinateType.LatLng && country != null ? (byte)country : 16); // country selection
                 if (locationType == CoordinateType.LatLng)
                 {
                     config[11] = 100; // custom LAT/LNG
