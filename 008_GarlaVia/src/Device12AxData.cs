@@ -80,9 +80,8 @@ namespace GarlaVia
                     break;
             }
 
-            // If any of the three arrays is null the total is null, and the limit check does not
-            // apply.
-            int? numSteps = ClockEvents?.Length + AstroEvents?.Length + PulseEvents?.Length;
+            // A null array counts as zero steps toward the shared limit.
+            int? numSteps = (ClockEvents?.Length ?? 0) + (AstroEvents?.Length ?? 0) + (PulseEvents?.Length ?? 0);
             if (numSteps > MAX_STEPS)
             {
                 return false;
