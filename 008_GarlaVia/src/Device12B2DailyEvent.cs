@@ -20,7 +20,7 @@ namespace GarlaVia
         public DateTime Date { get; set; }
 
         /// <summary>
-        /// The year is fixed at 1970 since only day and month are stored; a zero or out-of-range
+        /// The year is fixed at 1970 (1972 for February 29) since only day and month are stored; a zero or out-of-range
         /// byte makes the DateTime constructor throw.
         /// </summary>
         public static Device12B2DailyEvent FromBuffer(byte[] config, int offset)
@@ -28,7 +28,9 @@ namespace GarlaVia
             return new Device12B2DailyEvent
             {
                 Event = Device12B2EventParams.FromBuffer(config, offset).ToDevice12B2Event(),
-                Date = new DateTime(1970, config[offset + Device12B2EventParams.Size + 1], config[offset + Device12B2EventParams.Size])
+                Date = new DateTime(
+                    config[offset + Device12B2EventParams.Size + 1] == 2 && config[offset + Device12B2EventParams.Size] == 29 ? 1972 : 1970,
+                    config[offset + Device12B2EventParams.Size + 1], config[offset + Device12B2EventParams.Size])
             };
         }
 
