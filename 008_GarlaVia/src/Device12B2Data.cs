@@ -63,10 +63,9 @@ namespace GarlaVia
             switch (LocationType)
             {
                 case CoordinateType.LatLng:
-                    // && binds tighter than ||, so a missing longitude is rejected only when the
-                    // offset is also missing. The ranges apply to Latitude in -179..179 and
-                    // Longitude in -55..75 as written.
-                    if (Latitude == null || Longitude == null && TimezoneOffset == null ||
+                    // A missing latitude or longitude is rejected. The ranges apply to Latitude
+                    // in -179..179 and Longitude in -55..75 as written.
+                    if (Latitude == null || Longitude == null ||
                         Latitude.Value < -179 || Latitude.Value > 179 ||
                         Longitude.Value < -55 || Longitude.Value > 75)
                     {
@@ -98,7 +97,7 @@ namespace GarlaVia
                             return false;
                         }
                     }
-                    else if (ZipCode == null || (byte.Parse(ZipCode) < 0 || byte.Parse(ZipCode) > 120))
+                    else if (ZipCode == null || !int.TryParse(ZipCode, out var zip) || zip < 0 || zip > 120)
                     {
                         logger?.LogWarning("12B2 invalid zip code: {ZipCode}", ZipCode);
                         return false;
