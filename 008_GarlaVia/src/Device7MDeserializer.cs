@@ -20,14 +20,14 @@ namespace GarlaVia
             infoBlock.SerialNumber = DeviceDataSupport.GetPaddedString(bytes, 32, 8);
             infoBlock.SoftwareReference = T1(new Span<byte>(bytes, 40, 2));
             infoBlock.HardwareReference = DeviceDataSupport.GetPaddedString(bytes, 42, 2);
-            // Byte 50 is skipped, and the result is hyphen-separated hex such as "C0-A8-01-0A"
+            // Bytes 48 to 51 are read, and the result is hyphen-separated hex such as "C0-A8-01-0A"
             // rather than dotted decimal.
             infoBlock.IpAddress = BitConverter.ToString(new []
             {
                 bytes[48],
                 bytes[49],
-                bytes[51],
-                bytes[52]
+                bytes[50],
+                bytes[51]
             });
             return infoBlock;
         }
