@@ -512,9 +512,9 @@ namespace GarlaVia
                 throw new ArgumentException("data.Length for Limit12 should be 4", nameof(data));
 
             T1_8b(data.Slice(0, 1), limit.Parameter);
-            // data[1] is read before it is written, so any bits left from the starting buffer are
-            // merged in.
-            byte tmp = data[1];
+            // data[1] is read before it is written, so any bits left from the starting buffer,
+            // other than the function and relay flags, are merged in.
+            byte tmp = (byte)(data[1] & ~0x50);
             tmp |= LimitFunctionToInt(limit.Function);
             tmp |= limit.SwitchOnRelay ? (byte)0x10 : (byte)0x00;
             T1_8b(data.Slice(1, 1), tmp);
