@@ -35,7 +35,7 @@ namespace GarlaVia
                 valid &= SuperiorThreshold >= 3;
                 // Example: superior 160 and hysteresis 1 give 157 as the largest inferior value; a
                 // null hysteresis makes the inferior check fail.
-                var maxInferiorSoglia = Math.Max((int)(SuperiorThreshold - (2 * Hysteresis) - 1), 0.5);
+                var maxInferiorSoglia = Hysteresis.HasValue ? Math.Max(SuperiorThreshold - (2 * Hysteresis.Value) - 1, 0.5) : (double?)null;
                 valid &= InferiorThreshold <= maxInferiorSoglia;
             }
             else
