@@ -22,7 +22,10 @@ namespace GarlaVia.Habitat
         public void StartTest(int seconds, string description, string plantHandle, System.Action testEndedCallback)
         {
             var test = new MeasurePlantTest(description, plantHandle);
-            tests.Add(test);
+            lock (tests)
+            {
+                tests.Add(test);
+            }
 
             // The delay and continuation are not awaited, so StartTest returns at once and the
             // callback runs later on a pool thread.
@@ -30,7 +33,10 @@ namespace GarlaVia.Habitat
                 .ContinueWith(async _ =>
                 {
                     // Removed before posting so no further events reach a finished test.
-                    this.tests.Remove(test);
+                    lock (this.tests)
+                    {
+                        this.tests.Remove(test);
+                    }
                     await apiService.PostToTestServer(test.GetMeasure());
                     // The callback runs only after the post completes; a failed post skips it.
                     testEndedCallback?.Invoke();
@@ -39,9 +45,12 @@ namespace GarlaVia.Habitat
 
         public void AddEvent(MeasureEvent eventData)
         {
-            foreach (var test in tests)
+            lock (tests)
             {
-                test.AddEvent(eventData);
+                foreach (var test in tests)
+                {
+                    test.AddEvent(eventData);
+                }
             }
         }
     }
