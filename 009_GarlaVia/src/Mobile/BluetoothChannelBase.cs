@@ -116,14 +116,13 @@ namespace GarlaVia.Mobile {
             }
 
             /// <summary>
-            /// async void, because it is an event handler. An exception from Connect is not seen by
+            /// async void, because it is an event handler. An exception from Connect is passed to
             /// the awaiting caller.
             /// </summary>
             public async void HandleScanResultReceived(object sender, ScanResultEventArgs args) {
-                // With a null deviceTag, a device whose Tag is null also matches, whatever its
-                // address.
+                // With a null deviceTag, only the address is matched.
                 if (string.Equals(args.Device.Address, this.address, StringComparison.OrdinalIgnoreCase) ||
-                    args.Device.Tag == deviceTag) {
+                    (deviceTag != null && args.Device.Tag == deviceTag)) {
                     if (this.logger != null) this.logger.LogTrace("Received adv from device for {ScanDevice}", args.Device);
 
 
@@ -134,7 +133,14 @@ namespace GarlaVia.Mobile {
                         // arrive during Connect cannot start a second connect.
                         this.tcs = null;
 
-                        var device = await this.bt.Connect(args.Device);
+                        IBluetoothDevice device;
+                        try {
+                            device = await this.bt.Connect(args.Device);
+                        } catch (Exception ex) {
+                            localTcs.TrySetException(ex);
+                            this.cts.Cancel();
+                            return;
+                        }
                         if (device != null && device.IsConnected) {
                             localTcs.TrySetResult(device);
                             this.cts.Cancel();
@@ -179,9 +185,9 @@ namespace GarlaVia.Mobile {
             }
 
             public void HandleScanResultReceived(object sender, ScanResultEventArgs args) {
-                // The outer check is an exact match, so the case-insensitive inner check is always
-                // true once it is reached.
-                if (args.Device.Address == address) {
+                // The outer check is case-insensitive too, so the inner check is always true once
+                // it is reached.
+                if (string.Equals(args.Device.Address, this.address, StringComparison.OrdinalIgnoreCase)) {
                     if (this.logger != null) this.logger.LogTrace("Received adv from device for {ScanDevice}", args.Device);
 
                     if (string.Equals(args.Device.Address, this.address, StringComparison.OrdinalIgnoreCase))
