@@ -603,6 +603,7 @@ namespace GarlaVia.Mobile
                 data => data != null && data.Length >= 4 && data[3] == 0xFF,
                 data =>
                 {
+                    if (data == null || data.Length < 3) return false;
                     int p = data[2] / 2 + 50;
                     if (p >= 50 && p <= 100) progress.Report("FIRMWARE-UPDATE", p);
                     return data != null && data.Length >= 4 && ((data[3] >= 1 && data[3] <= 9) || data[3] == 0xFF);
