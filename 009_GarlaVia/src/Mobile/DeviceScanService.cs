@@ -102,6 +102,7 @@ namespace GarlaVia.Mobile
         {
             private readonly DeviceScanService service;
             private readonly CancellationTokenSource awakeCancellationTokenSource;
+            private int disposed;
 
             public ScanHandle(DeviceScanService service, CancellationTokenSource awakeCancellationTokenSource)
             {
@@ -111,9 +112,8 @@ namespace GarlaVia.Mobile
 
             public void Dispose()
             {
-                // Guards against a second Dispose, and against a caller token that already
-                // cancelled, so DisableLeScan runs at most once for each handle.
-                if (!this.awakeCancellationTokenSource.IsCancellationRequested)
+                // Guards against a second Dispose, so DisableLeScan runs at most once for each handle.
+                if (Interlocked.Exchange(ref this.disposed, 1) == 0)
                 {
                     this.awakeCancellationTokenSource.Cancel();
                     this.service.bt.DisableLeScan(200);
