@@ -63,8 +63,8 @@ namespace GarlaVia.Mobile
             existing.Status = "IMPORT";
             await database.UpdatePlant(existing);
 
-            // A failure while importing children is logged and swallowed. The plant still ends up
-            // ACTIVE with whatever was written before the exception.
+            // A failure while importing children is logged and rethrown. The plant stays in
+            // IMPORT with whatever was written before the exception.
             if (plantData != null)
             {
                 try
@@ -104,6 +104,7 @@ namespace GarlaVia.Mobile
                 catch (Exception ex)
                 {
                     platform.Error(ex, "Exception while importing plant {0}", plant.Handle);
+                    throw;
                 }
             }
 
