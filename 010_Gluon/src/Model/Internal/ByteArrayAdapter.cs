@@ -26,8 +26,8 @@ namespace Gluon.Model.Internal
 
 		public void WriteToParameter(object value, IDataParameter parameter)
 		{
-			// DbType.Object leaves the choice of binary type to the provider.
-			parameter.DbType = DbType.Object;
+			// DbType.Binary marks the value as binary data for the provider.
+			parameter.DbType = DbType.Binary;
 			parameter.Value  = value ?? DBNull.Value;
 		}
 	}
