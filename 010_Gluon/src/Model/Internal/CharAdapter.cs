@@ -40,12 +40,11 @@ namespace Gluon.Model.Internal
 		public void WriteToParameter(object value, IDataParameter parameter)
 		{
 			parameter.DbType = DbType.String;
-			// A value of '\0' is written the same way as null, using a plain null rather than
-			// DBNull.
+			// A value of '\0' is written the same way as null, using DBNull.
 			if (value != null && (char)value != 0)
 				parameter.Value = value.ToString();
 			else
-				parameter.Value = null;
+				parameter.Value = DBNull.Value;
 		}
 	}
 }
