@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 
 namespace Gluon.Model.Internal {
 
@@ -37,9 +38,9 @@ namespace Gluon.Model.Internal {
 				case TypeCode.Int64:
 					return record.GetInt64(index);
 				case TypeCode.String:
-					// Convert.ToDecimal uses the current culture, so "1,5" reads as 1.5 or as 15
-					// depending on the thread culture; null or unparsable text throws.
-					return Convert.ToDecimal(record.GetString(index));
+					// Parsed with the invariant culture, so the stored text reads the same
+					// whatever the thread culture; null or unparsable text throws.
+					return Convert.ToDecimal(record.GetString(index), CultureInfo.InvariantCulture);
 			}
 			throw new InvalidCastException($"can't convert column {index} to Decimal: {record.GetFieldType(index)}");
 		}
