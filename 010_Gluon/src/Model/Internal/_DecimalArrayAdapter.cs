@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 
 namespace Gluon.Model.Internal {
@@ -21,9 +22,9 @@ namespace Gluon.Model.Internal {
 				case decimal[] array:
 					return array;
 				case string str:
-					// decimal.Parse uses the current culture; with a comma as separator, "1,5"
+					// decimal.Parse uses the invariant culture; with a comma as separator, "1,5"
 					// splits into the two items 1 and 5. An empty item throws.
-					return str.Split(arraySplitChars).Select(i => decimal.Parse(i)).ToArray();
+					return str.Split(arraySplitChars).Select(i => decimal.Parse(i, CultureInfo.InvariantCulture)).ToArray();
 			}
 			throw new InvalidCastException($"can't convert column {index} to DecimalArray: {record.GetFieldType(index)}");
 		}
