@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 
 namespace Gluon.Model.Internal {
 
@@ -37,9 +38,9 @@ namespace Gluon.Model.Internal {
 					// Int64 values above 2^53 lose precision when widened to double.
 					return record.GetInt64(index);
 				case TypeCode.String:
-					// Parsed with the current culture, so the decimal separator depends on the
-					// thread culture.
-					return Convert.ToDouble(record.GetString(index));
+					// Parsed with the invariant culture, so the decimal separator does not depend
+					// on the thread culture.
+					return Convert.ToDouble(record.GetString(index), CultureInfo.InvariantCulture);
 			}
 			throw new InvalidCastException($"can't convert column {index} to Double: {record.GetFieldType(index)}");
 		}
