@@ -212,13 +212,13 @@ namespace Gluon.Model
             if (property == null)
                 throw new ArgumentNullException(nameof(property));
 
-            // Properties declared on a base type are rejected even when EntityType inherits them.
-            if (property.DeclaringType != EntityType)
+            // Properties declared on EntityType or inherited from one of its base types are accepted.
+            if (!property.DeclaringType.GetTypeInfo().IsAssignableFrom(EntityType.GetTypeInfo()))
                 throw new ArgumentException($"property '{property.Name}' doesn't belong to type {EntityType}");
 
             // SingleOrDefault throws if one property has two builders; this method keeps it to one
             // builder per property.
-            var builder = propertyBuilders.SingleOrDefault(x => x.Property == property);
+            var builder = propertyBuilders.SingleOrDefault(x => x.Property.Name == property.Name && property.DeclaringType.GetTypeInfo().IsAssignableFrom(x.Property.DeclaringType.GetTypeInfo()));
 
             if (builder == null)
             {
