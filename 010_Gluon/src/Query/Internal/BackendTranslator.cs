@@ -24,11 +24,12 @@ namespace Gluon.Query.Internal
 
         public BackendTranslateResult Translate(Expression expression)
         {
-            // Only the text buffer is reset here. The parameter list keeps growing across calls,
-            // so a reused translator returns parameters from earlier queries too.
+            // The text buffer and parameter list are reset here, and each result gets its own copy
+            // of the parameters.
             b.Clear();
+            parameters.Clear();
 
-            return new BackendTranslateResult(Visit(expression), parameters, b.ToString());
+            return new BackendTranslateResult(Visit(expression), parameters.ToArray(), b.ToString());
         }
 
         protected override Expression VisitUnary(UnaryExpression node)
@@ -70,9 +71,11 @@ namespace Gluon.Query.Internal
             switch (node.NodeType)
             {
                 case ExpressionType.And:
+                case ExpressionType.AndAlso:
                     b.Append(" AND ");
                     break;
                 case ExpressionType.Or:
+                case ExpressionType.OrElse:
                     b.Append(" OR ");
                     break;
                 case ExpressionType.Equal:
@@ -210,10 +213,10 @@ namespace Gluon.Query.Internal
 
         protected internal override Expression VisitTable(TableExpression node)
         {
-            // The quoted text is built as Name.NameSpace, with the name first and the namespace
+            // The quoted text is built as NameSpace.Name, with the namespace first and the name
             // second.
             if (node.NameSpace != null)
-                b.Append(backend.QuoteTableName($"{node.Name}.{node.NameSpace}"));
+                b.Append(backend.QuoteTableName($"{node.NameSpace}.{node.Name}"));
             else
                 b.Append(backend.QuoteTableName(node.Name));
 
