@@ -137,6 +137,8 @@ namespace Gluon.Query.Internal
             {
                 case ExpressionType.And:
                 case ExpressionType.Or:
+                case ExpressionType.AndAlso:
+                case ExpressionType.OrElse:
                 case ExpressionType.Equal:
                 case ExpressionType.NotEqual:
                 case ExpressionType.LessThan:
