@@ -5,8 +5,8 @@ using System.Linq.Expressions;
 namespace Gluon.Query.Internal
 {
     /// <summary>
-    /// Meant to mark subtrees whose every node passes the predicate. The flag is cleared on the
-    /// first failing node and not set back.
+    /// Marks subtrees whose every node passes the predicate. The flag is cleared on the
+    /// first failing node, and that also clears it for every ancestor.
     /// </summary>
     public class SubtreeNominator : ExpressionVisitor
     {
@@ -37,12 +37,17 @@ namespace Gluon.Query.Internal
 
         public override Expression Visit(Expression node)
         {
+            if (node == null)
+                return node;
+
+            bool parentIsCandidate = isCandidate;
+            isCandidate = true;
+
             // Children are visited first, so a node is judged only after all its descendants have
             // been.
             base.Visit(node);
 
-            // isCandidate starts as false and is only ever cleared, never set to true, so with
-            // this flow no node is added.
+            // isCandidate is still true here only if every descendant passed the predicate.
             if (isCandidate)
             {
                 if (predicate(node))
@@ -55,6 +60,7 @@ namespace Gluon.Query.Internal
                 }
             }
 
+            isCandidate &= parentIsCandidate;
             return node;
         }
     }
