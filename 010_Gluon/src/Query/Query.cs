@@ -48,9 +48,8 @@ namespace Gluon.Query
         /// <summary>Gets the element type.</summary>
         public Type ElementType
         {
-            // This returns the expression's type, e.g. the Query type itself for a root query, not
-            // TEntity.
-            get { return Expression.Type; }
+            // This returns the entity type, TEntity.
+            get { return typeof(TEntity); }
         }
 
         /// <summary>Returns an enumerator that iterates through this instance.</summary>
