@@ -114,9 +114,11 @@ namespace Gluon.Schema
             var info = database;
 
             var tables = await GetTablesAsync(context, database, includeSystemObjects, cancellationToken);
+            var views = await GetViewsAsync(context, database, includeSystemObjects, cancellationToken);
+            var functions = await GetFunctionsAsync(context, database, includeSystemObjects, cancellationToken);
 
-            // Only tables are loaded; views and functions are always empty in the returned schema.
-            return new SchemaDatabase(info, tables, SchemaCollection<SchemaView>.Empty, SchemaCollection<SchemaFunction>.Empty);
+            // Tables, views and functions are loaded into the returned schema.
+            return new SchemaDatabase(info, tables, views, functions);
         }
 
     }
