@@ -72,9 +72,8 @@ namespace Gluon.Schema
         {
             get
             {
-                // For an unqualified name this returns the whole name, e.g. "T" yields "T", not
-                // null.
-                return this.QualifiedName.Split('.')[0];
+                // For an unqualified name this returns null, e.g. "T" yields null.
+                return this.QualifiedName.IndexOf('.') >= 0 ? this.QualifiedName.Split('.')[0] : null;
             }
         }
 
