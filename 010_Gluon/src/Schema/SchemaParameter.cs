@@ -22,8 +22,8 @@ namespace Gluon.Schema
         {
             get
             {
-                // Length is never appended here, unlike the StringBuilder Append extension for
-                // ISchemaType.
+                // Length is appended only when neither a precision nor a scale qualifier is
+                // present.
                 var sb = new StringBuilder(DataType);
 
                 // A scale without precision adds nothing, e.g. decimal with scale 2 and no
@@ -38,6 +38,10 @@ namespace Gluon.Schema
                 else if (Precision != default(int?))
                 {
                     sb.AppendFormat("({0})", Precision.Value);
+                }
+                else if (Length > 0)
+                {
+                    sb.AppendFormat("({0})", Length.Value);
                 }
 
                 return sb.ToString();
