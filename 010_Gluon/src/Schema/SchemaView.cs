@@ -12,6 +12,7 @@ namespace Gluon.Schema
             // Columns are wrapped in a new collection, so the view keeps its own instance.
             this.IsSystemObject = isSystemObject;
             this.Columns = new SchemaCollection<SchemaColumn>(columns);
+            this.Constraints = new SchemaCollection<SchemaConstraint>(new SchemaConstraint[0]);
         }
 
         /// <summary>Gets a flag indicating if this is a system view or user defined view.</summary>
