@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 using Gluon.Model;
 using JetBrains.Annotations;
@@ -132,20 +133,20 @@ namespace Gluon.Support.NewtonsoftJson
                         }
                         else
                         {
-                            result.Append(reader.Value);
+                            result.Append(Convert.ToString(reader.Value, CultureInfo.InvariantCulture));
                         }
 
                         previousTokenWasValueToken = true;
                         break;
                     // Dates reach here only if the reader parses date strings, and are appended
-                    // with their unquoted ToString form.
+                    // as quoted ISO strings.
                     case JsonToken.Date:
                         if (previousTokenWasValueToken)
                         {
                             result.Append(',');
                         }
 
-                        result.Append(reader.Value);
+                        result.Append(JsonConvert.ToString(reader.Value));
                         previousTokenWasValueToken = true;
                         break;
                     case JsonToken.Null:
