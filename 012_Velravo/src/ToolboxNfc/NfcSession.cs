@@ -79,14 +79,15 @@ namespace ToolboxNfc
             lock (mutex)
             {
                 logger.LogDebug("StopSession");
-                // Nothing in this class clears isActive once SetTag has set it, so a later stop
-                // passes this check again.
+                // SetTag sets isActive and this method clears it, so a second stop fails this
+                // check.
                 if (!isActive)
                 {
                     logger.LogWarning("Error: session is not active.");
                     return Task.FromResult(false);
                 }
 
+                isActive = false;
                 TaskCompletionSource<bool> res = new TaskCompletionSource<bool>();
                 res.TrySetResult(true);                               // never fails, since there is only one stop.
                 tcs?.TrySetResult(null);                              // fails at the second and subsequent call. ignore the failure.
@@ -318,12 +319,9 @@ namespace ToolboxNfc
             }
             catch (System.Exception ex)
             {
-                if (ndefTech == null)
-                {
-                    logger.LogWarning(ex, "Error reading NDEF tag.");
-                    tcs.TrySetResult(null);
-                    return;
-                }
+                logger.LogWarning(ex, "Error reading NDEF tag.");
+                tcs.TrySetResult(null);
+                return;
             }
 
             // ndefData consists of:
