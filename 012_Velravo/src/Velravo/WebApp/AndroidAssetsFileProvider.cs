@@ -15,8 +15,8 @@ public class AndroidAssetsFileProvider : IFileProvider {
     // means a non-empty directory.
     var files = Application.Context.Assets!.List(subpath);
     var exists = files != null && files.Length > 0;
-    // Child paths are built as "subpath/name"; with the root ("") this yields "/name".
-    var subpaths = exists ? files!.Select(x => $"{subpath}/{x}").ToArray() : null;
+    // Child paths are built as "subpath/name"; with the root ("") this yields just "name".
+    var subpaths = exists ? files!.Select(x => subpath.Length == 0 ? x : $"{subpath}/{x}").ToArray() : null;
     return new DirectoryContents(exists, subpaths);
   }
 
