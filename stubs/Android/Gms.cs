@@ -28,6 +28,7 @@ namespace Android.Gms.Common.Apis
 
         public bool IsConnected { get; private set; }
         public void Connect() => IsConnected = true;
+        public void BlockingConnect() => Connect();
         public void Disconnect() => IsConnected = false;
 
         public class Builder : Java.Lang.Object

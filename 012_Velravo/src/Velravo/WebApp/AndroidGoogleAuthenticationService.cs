@@ -55,7 +55,7 @@ namespace Velravo.WebApp
         /// Performs a sign in with args.
         /// </summary>
         /// <param name="args">The sign in arguments.</param>
-        protected override Task<SigninResult> SigninWithArgsAsync(SigninArguments args)
+        protected override async Task<SigninResult> SigninWithArgsAsync(SigninArguments args)
         {
             // Completed by HandleGoogleSignin when the sign-in activity returns.
             var tcs = new TaskCompletionSource<SigninResult>();
@@ -80,7 +80,7 @@ namespace Velravo.WebApp
             }
 
             // Perform a sign out to force user select.
-            GoogleSignOutAsync(googleApiClient).Wait();
+            await GoogleSignOutAsync(googleApiClient);
 
             // Begin Google login.
             Intent signInIntent = Auth.GoogleSignInApi.GetSignInIntent(googleApiClient);
@@ -95,7 +95,7 @@ namespace Velravo.WebApp
                     HandleGoogleSignin(data, resultCode, args.Scope ?? options.Scope, tcs);
                 });
 
-            return tcs.Task;
+            return await tcs.Task;
         }
 
         /// <summary>
@@ -235,9 +235,8 @@ namespace Velravo.WebApp
 
         private async Task GoogleSignOutAsync(GoogleApiClient googleApiClient)
         {
-            // Connect is called without waiting for completion, so IsConnected may still be false
-            // and the sign-out is then skipped.
-            googleApiClient.Connect();
+            // The connection is awaited off the UI thread, so IsConnected reflects its outcome.
+            await Task.Run(() => googleApiClient.BlockingConnect());
             if (googleApiClient.IsConnected)
             {
                 await Auth.GoogleSignInApi.SignOut(googleApiClient);
