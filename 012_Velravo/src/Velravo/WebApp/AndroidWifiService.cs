@@ -263,8 +263,8 @@ namespace Velravo.WebApp
 
             var config = new WifiConfiguration
             {
-                Ssid = connectSsid,
-                PreSharedKey = connectSecret
+                Ssid = "\"" + connectSsid?.Trim('"') + "\"",
+                PreSharedKey = connectSecret != null ? "\"" + connectSecret + "\"" : null
             };
 
             try
@@ -282,6 +282,10 @@ namespace Velravo.WebApp
                 if (networkId == null)
                 {
                     networkId = wifiManager.AddNetwork(config);
+                    if (networkId == -1)
+                    {
+                        return; // Was rejected, wait for retry when scan results arrive
+                    }
                 }
 
                 wifiManager.Disconnect();
