@@ -257,6 +257,7 @@ namespace Android.Text
     {
         Null = 0,
         TextVariationPassword = 0x80,
+        TextFlagNoSuggestions = 0x80000,
     }
 }
 

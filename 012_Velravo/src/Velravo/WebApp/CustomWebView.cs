@@ -33,9 +33,9 @@ namespace Velravo.WebApp
         {
             var inputConnection = base.OnCreateInputConnection(outAttrs);
 
-            // Marks every field as a password variation so the keyboard offers no suggestions.
-            // This replaces the input type the base class set.
-            outAttrs.InputType = InputTypes.TextVariationPassword;
+            // Marks every field with the no-suggestions flag so the keyboard offers no suggestions.
+            // This keeps the input type the base class set.
+            outAttrs.InputType |= InputTypes.TextFlagNoSuggestions;
 
             return inputConnection;
         }
