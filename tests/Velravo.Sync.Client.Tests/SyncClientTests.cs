@@ -55,6 +55,20 @@ namespace Velravo.Sync.Client.Tests
     }
 
     /// <summary>
+    /// Takes each SyncRequest and has not answered yet, as a slow server.
+    /// </summary>
+    public class SlowSyncHub : Hub
+    {
+        readonly Probe probe;
+
+        public SlowSyncHub(Probe probe) => this.probe = probe;
+
+        public void InitRequest(InitMessage message) => probe.Init = message;
+
+        public void SyncRequest(SyncMessage message) => probe.Sent = message;
+    }
+
+    /// <summary>
     /// Applies the server payload inside its own Gluon transaction, as the apps' delegates do
     /// under their store lock.
     /// </summary>
@@ -104,13 +118,13 @@ namespace Velravo.Sync.Client.Tests
             File.Delete(path);
         }
 
-        ISyncClient CreateClient(string endPoint)
+        ISyncClient CreateClient(string endPoint, int timeout = 60)
         {
             services = new ServiceCollection()
                 .AddLogging()
                 .AddSingleton(probe)
                 .AddDatabaseContext(o => o.AddModel<SyncClientModel>(m => m.ConfigureEntities()).UseSqlite("Filename=" + path))
-                .Configure<SyncClientOptions>(o => o.EndPoint = endPoint)
+                .Configure<SyncClientOptions>(o => { o.EndPoint = endPoint; o.Timeout = timeout; })
                 .AddSyncClient<TestSyncDelegate>()
                 .BuildServiceProvider();
             Db(@"CREATE TABLE sync_operations (id TEXT PRIMARY KEY, operation_key TEXT, client_sync_version INTEGER NOT NULL,
@@ -163,6 +177,34 @@ namespace Velravo.Sync.Client.Tests
             Assert.Equal((operationId, "DONE", 7L), (row.Id, row.Status, row.ServerSyncVersion));
             using var scope = services.CreateScope();
             Assert.Equal(new[] { "{\"houses\":\"[]\"}" }, await scope.ServiceProvider.GetRequiredService<DatabaseContext>().ExecuteQueryAsync<string>("SELECT payload FROM applied"));
+        }
+
+        [Fact]
+        public async Task OperationQueuedLongAgoIsNotTimedOutAtOnceAfterSending()
+        {
+            var builder = WebApplication.CreateSlimBuilder();
+            builder.WebHost.UseUrls("http://127.0.0.1:0");
+            builder.Logging.ClearProviders();
+            builder.Services.AddSignalR();
+            builder.Services.AddSingleton(probe);
+            await using var app = builder.Build();
+            app.MapHub<SlowSyncHub>("/sync");
+            await app.StartAsync();
+
+            // Queued a minute ago while offline; passes run every second.
+            var client = CreateClient(app.Urls.First() + "/sync", timeout: 1);
+            Db($"INSERT INTO sync_operations (id, operation_key, client_sync_version, client_payload, stamp, status) VALUES ('a', 'ALL', 0, 'p', '{DateTime.UtcNow.AddMinutes(-1):o}', 'ACTIVE')");
+
+            var run = client.Start(stop.Token);
+            await client.Connect(false);
+            while (probe.Sent == null) await Task.Delay(50, stop.Token);
+            // Later passes, well within the 5 s pending timeout counted from the send.
+            await Task.Delay(2500);
+            stop.Cancel();
+            await run;
+
+            var row = Assert.Single(Operations());
+            Assert.Equal(("a", "PENDING"), (row.Id, row.Status));
         }
 
         [Fact]
