@@ -50,5 +50,26 @@ namespace Velravo.WebApp.Tests
                 File.Delete(path);
             }
         }
+
+        [Fact]
+        public async Task FailedUpgradeScriptRunsAgainOnNextStart()
+        {
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+            var create = Script("upgrade-01-create.sql", "CREATE TABLE versions (id INTEGER PRIMARY KEY, filename TEXT); CREATE TABLE notes (text TEXT);");
+            try
+            {
+                // The first start ships a script that fails; the next start ships it fixed.
+                await Database.EnsureDatabaseExists(null, path, new[] { create, Script("upgrade-02-note.sql", "INSERT INTO note VALUES ('first');") });
+                await Database.EnsureDatabaseExists(null, path, new[] { create, Script("upgrade-02-note.sql", "INSERT INTO notes VALUES ('first');") });
+
+                Assert.Equal(1, Scalar(path, "SELECT COUNT(*) FROM notes"));
+                Assert.Equal(2, Scalar(path, "SELECT COUNT(*) FROM versions"));
+            }
+            finally
+            {
+                SqliteConnection.ClearAllPools();
+                File.Delete(path);
+            }
+        }
     }
 }
