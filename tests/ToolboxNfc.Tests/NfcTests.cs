@@ -183,5 +183,16 @@ namespace ToolboxNfc.Tests
             Assert.Equal("ErrorRead", Nfc(app, "nfc/read", new { deviceTag = "7M2482300110", configuration = MeterConfiguration("7M24") }, tag).result);
             Assert.Equal(before, File.ReadAllText(tag));
         }
+
+        /// <summary>A write the page sends without a configuration is refused, and its command is kept as an error.</summary>
+        [Fact]
+        public void RefusedCommandIsKeptAsAnError()
+        {
+            using var app = Start();
+
+            var reply = app.Call(Command + "nfc/write" + D(new { deviceTag = "1281", configuration = (string)null, commandType = "Write", pin = (string)null }));
+            Assert.Equal("InvalidCommand", (string)reply["data"]["result"]);
+            Assert.Equal("Error", (string)GraphCommand(app, (int)reply["data"]["id"])["status"]);
+        }
     }
 }
