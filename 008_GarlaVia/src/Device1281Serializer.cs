@@ -65,7 +65,8 @@ namespace GarlaVia
             // Names are turned into coordinates and offset here, and country is cleared so that
             // byte 10 becomes 16, the LatLng marker. GetCityByName is assumed to return a city for
             // input that passed IsValid.
-            if (castedData.Country == CountryType.Usa || castedData.Country == CountryType.Mexico || castedData.Country == CountryType.Canada)
+            if (locationType != CoordinateType.LatLng &&
+                (castedData.Country == CountryType.Usa || castedData.Country == CountryType.Mexico || castedData.Country == CountryType.Canada))
             {
                 var cityObj = DeviceGeoUtilities.GetCityByName((CountryType)castedData.Country, castedData.CityState, castedData.City);
                 locationType = CoordinateType.LatLng;
@@ -79,7 +80,7 @@ namespace GarlaVia
             {
                 // The value 16 means custom coordinates; Deserialize uses the same value to choose
                 // LatLng.
-                config[10] = (byte)(country != null ? (byte)country : 16); // country selection
+                config[10] = (byte)(locationType != CoordinateType.LatLng && country != null ? (byte)country : 16); // country selection
                 if(locationType == CoordinateType.LatLng)
                 {
                     config[11] = 100; // custom LAT/LNG
