@@ -69,7 +69,8 @@ namespace GarlaVia
             // For these countries the device only gets coordinates: the city lookup supplies
             // latitude, longitude and offset, and country becomes null so byte 10 is written as
             // 0x10 (custom location).
-            if (castedData.Country == CountryType.Usa || castedData.Country == CountryType.Mexico || castedData.Country == CountryType.Canada)
+            if (locationType != CoordinateType.LatLng &&
+                (castedData.Country == CountryType.Usa || castedData.Country == CountryType.Mexico || castedData.Country == CountryType.Canada))
             {
                 var city = DeviceGeoUtilities.GetCityByName(castedData.Country.Value, castedData.CityState, castedData.City);
                 locationType = CoordinateType.LatLng;
@@ -93,7 +94,7 @@ namespace GarlaVia
                 Array.Resize(ref buffer, required);
 
                 // fill with values
-                buffer[10] = (byte)(country.HasValue ? (int)country.Value : 0x10);
+                buffer[10] = (byte)(locationType != CoordinateType.LatLng && country.HasValue ? (int)country.Value : 0x10);
                 // 0x64 is written for coordinate locations and the region code is used otherwise;
                 // a ZIP code that is short or not numeric leaves byte 11 as the base serializer
                 // left it.
