@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using GarlaVia;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace GarlaVia.Tests
@@ -91,6 +92,28 @@ namespace GarlaVia.Tests
             // the info block of a meter is the device's own.
             var skip = is7M ? Enumerable.Range(0, 64) : read is DeviceNfcData ? Enumerable.Range(2, 8) : Enumerable.Empty<int>();
             Assert.Equal(memory.Where((b, i) => !skip.Contains(i)), again.Where((b, i) => !skip.Contains(i)));
+        }
+
+        /// <summary>
+        /// Coordinates the user typed go to the tag as custom coordinates, whatever country the
+        /// page still has selected, and read back as the same coordinates and offset.
+        /// </summary>
+        [Theory]
+        [InlineData("12A4", "{'locationType':'LatLng','country':'Canada','latitude':45,'longitude':-75,'timezoneOffset':-5.0," +
+            "'astroEvents':[{'type':'On','offset':10,'pwm':80,'weekDays':['Tuesday']}],'pwmEvents':[]}")]
+        [InlineData("12A1", "{'locationType':'LatLng','country':'Italy','latitude':45,'longitude':9,'timezoneOffset':1.0," +
+            "'astroEvents':[{'type':'Off','offset':-15,'weekDays':['Saturday']}],'clockEvents':[],'pulseEvents':[]}")]
+        [InlineData("1281", "{'timezone':'Europe','locationType':'LatLng','country':'Usa','latitude':40,'longitude':-80,'timezoneOffset':-5.0,'offsetDawn':-30,'offsetDusk':30}")]
+        public void LatLngWithCountryKeepsCoordinates(string tag, string payload)
+        {
+            var serializer = CreateFactory().GetSerializer(tag);
+            var data = serializer.JsonToData(payload.Replace('\'', '"'));
+            var memory = serializer.Serialize(data, (serializer as DeviceNfcFinderSerializer).GetNfcCommand(data), null);
+
+            var sent = JObject.FromObject(data);
+            var read = JObject.FromObject(serializer.Deserialize(memory, tag));
+            foreach (var name in new[] { "LocationType", "Latitude", "Longitude", "TimezoneOffset" })
+                Assert.Equal(sent[name].ToString(), read[name].ToString());
         }
 
         private static byte[] MeterInfo(string model)
