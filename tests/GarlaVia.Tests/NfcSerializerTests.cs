@@ -116,6 +116,26 @@ namespace GarlaVia.Tests
                 Assert.Equal(sent[name].ToString(), read[name].ToString());
         }
 
+        /// <summary>
+        /// A weekly 1251 program may carry the daily information as an entry with no day; it is
+        /// written, not refused as a second Sunday.
+        /// </summary>
+        [Fact]
+        public void WeeklyProgramWithDailyEntryIsWritten()
+        {
+            var serializer = CreateFactory().GetSerializer("1251");
+            var data = serializer.JsonToData(("{'programType':'Weekly','timezone':'Europe','weeklyProgram':[{'intervals':[{'from':'06:00','to':'08:30'}]}," +
+                "{'day':'Saturday','intervals':[]},{'day':'Sunday','intervals':[{'from':'09:00','to':'10:00'}]},{'day':'Monday','intervals':[]}," +
+                "{'day':'Tuesday','intervals':[]},{'day':'Wednesday','intervals':[]},{'day':'Thursday','intervals':[]},{'day':'Friday','intervals':[]}]}").Replace('\'', '"'));
+
+            var memory = serializer.Serialize(data, NfcCommand.UpdateProgWeekly, null);
+
+            var read = (Device1251Data)serializer.Deserialize(memory, "1251");
+            Assert.Equal(ChronoProgramType.Weekly, read.ProgramType);
+            var sunday = read.WeeklyProgram.Single(p => p.Day == DayOfWeek.Sunday).Intervals.Single();
+            Assert.Equal((TimeSpan.FromHours(9), TimeSpan.FromHours(10)), (sunday.From, sunday.To));
+        }
+
         private static byte[] MeterInfo(string model)
         {
             var info = new byte[64];
