@@ -122,8 +122,12 @@ namespace GarlaVia
             {
                 Event = Device12B2EventParams.FromBuffer(config, offset).ToDevice12B2Event(),
                 Model = (Device12B2ModelType)config[offset + Device12B2EventParams.Size],
-                StartDate = new DateTime(1970, config[offset + Device12B2EventParams.Size + 2], config[offset + Device12B2EventParams.Size + 1]),
-                EndDate = new DateTime(1970, config[offset + Device12B2EventParams.Size + 4], config[offset + Device12B2EventParams.Size + 3]),
+                StartDate = new DateTime(
+                    config[offset + Device12B2EventParams.Size + 2] == 2 && config[offset + Device12B2EventParams.Size + 1] == 29 ? 1972 : 1970,
+                    config[offset + Device12B2EventParams.Size + 2], config[offset + Device12B2EventParams.Size + 1]),
+                EndDate = new DateTime(
+                    config[offset + Device12B2EventParams.Size + 4] == 2 && config[offset + Device12B2EventParams.Size + 3] == 29 ? 1972 : 1970,
+                    config[offset + Device12B2EventParams.Size + 4], config[offset + Device12B2EventParams.Size + 3]),
             };
         }
 
