@@ -31,9 +31,8 @@ namespace GarlaVia
         public override bool IsValid(ILogger logger = null)
         {
             if (!base.IsValid()) return false;
-            // If either array is null the sum is null and the comparison is false, so the check
-            // passes.
-            if ((ClockEvents?.Length + PulseEvents?.Length) > MAX_STEPS)
+            // A null array counts as zero steps toward the limit.
+            if (((ClockEvents?.Length ?? 0) + (PulseEvents?.Length ?? 0)) > MAX_STEPS)
             {
                 return false;
             }
