@@ -148,5 +148,45 @@ namespace GarlaVia.Tests
             Assert.Equal(1234, BitUtils.GetInt16(header, 2, true));
             Assert.Equal(3, encoder.Decode12B2Header(header).PayloadLength);
         }
+
+        /// <summary>
+        /// A 12B2 holding a daily event and a yearly period on February 29 reads back from its
+        /// configuration.
+        /// </summary>
+        [Fact]
+        public void Device12B2FebruaryTwentyNinthReadsBack()
+        {
+            var data = new Device12B2Data
+            {
+                LocationType = CoordinateType.LatLng,
+                Latitude = 9,
+                Longitude = 45,
+                TimezoneOffset = 1,
+                DailyEvents = new[]
+                {
+                    new Device12B2DailyEvent
+                    {
+                        Event = new Device12B2ClockEvent { Type = EventType.On, Time = new TimeSpan(7, 0, 0), Channel = Channel12B2.A },
+                        Date = new DateTime(2024, 2, 29),
+                    },
+                },
+                YearlyEvents = new[]
+                {
+                    new Device12B2YearlyEvent
+                    {
+                        Event = new Device12B2ClockEvent { Type = EventType.Off, Time = new TimeSpan(20, 0, 0), Channel = Channel12B2.A },
+                        StartDate = new DateTime(2024, 2, 1),
+                        EndDate = new DateTime(2024, 2, 29),
+                    },
+                },
+            };
+            var serializer = new Device12B2Serializer();
+            var read = serializer.Deserialize(serializer.Serialize(data, null));
+            var daily = read.DailyEvents.Single().Date;
+            Assert.Equal((2, 29), (daily.Month, daily.Day));
+            var yearly = read.YearlyEvents.Single();
+            Assert.Equal((2, 1), (yearly.StartDate.Month, yearly.StartDate.Day));
+            Assert.Equal((2, 29), (yearly.EndDate.Month, yearly.EndDate.Day));
+        }
     }
 }
