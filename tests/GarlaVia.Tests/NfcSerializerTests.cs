@@ -136,6 +136,17 @@ namespace GarlaVia.Tests
             Assert.Equal((TimeSpan.FromHours(9), TimeSpan.FromHours(10)), (sunday.From, sunday.To));
         }
 
+        /// <summary>
+        /// A meter's info block gives its IP address from its four bytes at 48 to 51.
+        /// </summary>
+        [Fact]
+        public void MeterInfoBlockGivesIpAddress()
+        {
+            var info = MeterInfo("7M.24.8.230.0110");
+            new byte[] { 0xC0, 0xA8, 0x01, 0x0A, 0x55 }.CopyTo(info, 48);
+            Assert.Equal("C0-A8-01-0A", Device7MDeserializer.DeserializeInfoBlock(info).IpAddress);
+        }
+
         private static byte[] MeterInfo(string model)
         {
             var info = new byte[64];
