@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 
 namespace Gluon.Model.Internal {
 
@@ -39,8 +40,9 @@ namespace Gluon.Model.Internal {
 					// instead of throwing.
 					return (float)record.GetDouble(index);
 				case TypeCode.String:
-					// Convert.ToSingle uses the current culture for the decimal separator.
-					return Convert.ToSingle(record.GetString(index));
+					// Parsed with the invariant culture, so the decimal separator does not depend
+					// on the thread culture.
+					return Convert.ToSingle(record.GetString(index), CultureInfo.InvariantCulture);
 			}
 			throw new InvalidCastException($"can't convert column {index} to Single: {record.GetFieldType(index)}");
 		}
