@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -16,6 +17,13 @@ namespace Gluon.Tests
 		public bool Done { get; set; }
 	}
 
+	public class Reading
+	{
+		public long? Id { get; set; }
+		public decimal Value { get; set; }
+		public char Mark { get; set; }
+	}
+
 	public class NotesModel : ModelBuilder
 	{
 		public NotesModel ConfigureEntities()
@@ -27,6 +35,7 @@ namespace Gluon.Tests
 				b.Property(x => x.Text).BackendName("text");
 				b.Property(x => x.Done).BackendName("done");
 			});
+			ConfigureEntity<Reading>(b => b.BackendName("readings").PrimaryKey(x => x.Id).Property(x => x.Id).BackendGenerated());
 			return this;
 		}
 	}
@@ -46,6 +55,7 @@ namespace Gluon.Tests
 			scope = services.CreateScope();
 			db = scope.ServiceProvider.GetRequiredService<DatabaseContext>();
 			db.ExecuteNonQueryAsync("CREATE TABLE notes (id INTEGER PRIMARY KEY AUTOINCREMENT, text TEXT, done INTEGER NOT NULL)").Wait();
+			db.ExecuteNonQueryAsync("CREATE TABLE readings (Id INTEGER PRIMARY KEY AUTOINCREMENT, Value TEXT NOT NULL, Mark TEXT)").Wait();
 		}
 
 		public void Dispose()
@@ -110,6 +120,23 @@ namespace Gluon.Tests
 
 			var found = db.Query<Note>().Where(x => x.Text == "b").ToList();
 			Assert.Equal(2, Assert.Single(found).Id);
+		}
+
+		[Fact]
+		public async Task DecimalReadsBackUnderCommaDecimalCulture()
+		{
+			var culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				var reading = new Reading { Value = 1.5m, Mark = 'x' };
+				await db.InsertAsync(reading);
+				Assert.Equal(1.5m, (await db.LoadAsync<Reading>(reading.Id)).Value);
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
 		}
 	}
 }
