@@ -138,5 +138,14 @@ namespace Gluon.Tests
 				CultureInfo.CurrentCulture = culture;
 			}
 		}
+
+		[Fact]
+		public async Task UnsetCharIsStoredAsNull()
+		{
+			var reading = new Reading { Value = 1m };
+			await db.InsertAsync(reading);
+			Assert.Equal(1L, await db.ExecuteScalarAsync("SELECT COUNT(*) FROM readings WHERE Mark IS NULL"));
+			Assert.Equal('\0', (await db.LoadAsync<Reading>(reading.Id)).Mark);
+		}
 	}
 }
