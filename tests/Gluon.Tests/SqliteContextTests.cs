@@ -24,6 +24,17 @@ namespace Gluon.Tests
 		public char Mark { get; set; }
 	}
 
+	public class Entry
+	{
+		public long? Id { get; set; }
+		public virtual string Tag { get; set; }
+	}
+
+	public class TaggedEntry : Entry
+	{
+		public override string Tag { get; set; }
+	}
+
 	public class NotesModel : ModelBuilder
 	{
 		public NotesModel ConfigureEntities()
@@ -146,6 +157,17 @@ namespace Gluon.Tests
 			await db.InsertAsync(reading);
 			Assert.Equal(1L, await db.ExecuteScalarAsync("SELECT COUNT(*) FROM readings WHERE Mark IS NULL"));
 			Assert.Equal('\0', (await db.LoadAsync<Reading>(reading.Id)).Mark);
+		}
+
+		[Fact]
+		public void InheritedPropertiesCanBeConfigured()
+		{
+			var builder = new MetaEntityBuilder<TaggedEntry>().PrimaryKey(x => x.Id);
+			builder.Property(x => x.Tag).BackendName("tag");
+			var entity = builder.Build(new ModelBuildOptions { PropertyAdapterRepository = Gluon.Sqlite.SqlitePropertyAdapterRepository.CreateDefaultPropertyAdapterRepository() });
+
+			Assert.Equal("Id", Assert.Single(entity.PrimaryKey.Properties).Name);
+			Assert.Equal(new[] { "Id", "tag" }, entity.Properties.Select(x => x.BackendName).OrderBy(x => x));
 		}
 	}
 }
