@@ -169,5 +169,16 @@ namespace Gluon.Tests
 			Assert.Equal("Id", Assert.Single(entity.PrimaryKey.Properties).Name);
 			Assert.Equal(new[] { "Id", "tag" }, entity.Properties.Select(x => x.BackendName).OrderBy(x => x));
 		}
+
+		[Fact]
+		public async Task LinqWhereCombinesConditionsWithAndAlsoOrElse()
+		{
+			await db.InsertAsync(new Note { Text = "a", Done = true });
+			await db.InsertAsync(new Note { Text = "b" });
+			await db.InsertAsync(new Note { Text = "c" });
+
+			var found = db.Query<Note>().Where(x => (x.Text == "a" || x.Text == "b") && !x.Done).ToList();
+			Assert.Equal("b", Assert.Single(found).Text);
+		}
 	}
 }
