@@ -49,6 +49,7 @@ namespace GarlaVia.Mobile.Tests
 	class FakeBluetoothService : IBluetoothService
 	{
 		public FakeGateway Gateway { get; } = new FakeGateway();
+		public ScanDevice Stranger { get; set; }
 		public string AwakenAddress { get; private set; }
 		public event EventHandler<ScanResultEventArgs> ScanResultReceived;
 		public event EventHandler<BluetoothServiceStateChangedEventArgs> StateChanged;
@@ -59,6 +60,7 @@ namespace GarlaVia.Mobile.Tests
 			return Task.Run(async () =>
 			{
 				await Task.Delay(50);
+				if (Stranger != null) ScanResultReceived?.Invoke(this, new ScanResultEventArgs(null, Stranger));
 				ScanResultReceived?.Invoke(this, new ScanResultEventArgs(null, Gateway.ScanDevice));
 			});
 		}
@@ -98,6 +100,17 @@ namespace GarlaVia.Mobile.Tests
 			var sent = Assert.IsType<ActuatorSettings>(command.Command);
 			Assert.Equal(ActuatorMode.Heating, sent.Mode);
 			Assert.Equal("0A:0B:0C", sent.BlissSerialNumber);
+		}
+
+		[Fact]
+		public async Task AwakeAndConnectSkipsAnUntaggedAdvertFromAnotherAddress()
+		{
+			var bt = new FakeBluetoothService { Stranger = new ScanDevice { Address = "0F:0E:0D:0C:0B:0A", HwAddress = "66:77:88:99:AA:BB" } };
+			var channel = new DeviceGatewayChannel(bt, NullLogger.Instance);
+
+			var gateway = await channel.AwakeAndConnect("A1:B2:C3:D4:E5:F6", false, new CancellationTokenSource(5000).Token);
+
+			Assert.Same(bt.Gateway, gateway);
 		}
 
 		[Fact]
