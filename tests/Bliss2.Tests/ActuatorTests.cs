@@ -10,7 +10,7 @@ using static Velravo.Tests.AppHost;
 namespace Bliss2.Tests
 {
     /// <summary>
-    /// The actuator job of the Bliss2 app (B9) through the runner, signed in to the server stand-in,
+    /// The actuator job of the Bliss2 app through the runner, signed in to the server stand-in,
     /// on the gateway set up before, whose peripheral has the replies of a pairing.
     /// </summary>
     public class ActuatorTests : IClassFixture<ServerStandIn>

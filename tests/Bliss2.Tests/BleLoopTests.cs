@@ -10,7 +10,7 @@ using Velravo.Tests;
 namespace Bliss2.Tests
 {
     /// <summary>
-    /// The BLE loop of the Bliss2 app (B13) through the runner, signed in to the server stand-in as a
+    /// The BLE loop of the Bliss2 app through the runner, signed in to the server stand-in as a
     /// user whose gateway and thermostat are on BLE, with the gateway's peripheral in range.
     /// </summary>
     public class BleLoopTests : IClassFixture<ServerStandIn>

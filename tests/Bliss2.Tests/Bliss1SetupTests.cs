@@ -12,7 +12,7 @@ using static Velravo.Tests.AppHost;
 namespace Bliss2.Tests
 {
     /// <summary>
-    /// The B12 job of the Bliss2 app (`bliss1-setup`, a Bliss1 thermostat set up over Wi-Fi) through the
+    /// The `bliss1-setup` job of the Bliss2 app (a Bliss1 thermostat set up over Wi-Fi) through the
     /// runner, against the server stand-in and the thermostat's web form (stubs/Bliss1Device) where the
     /// head's settings point. The tests of this class run one after another: one thermostat at a time
     /// has the form's address.

@@ -7,7 +7,7 @@ using static Velravo.Tests.AppHost;
 namespace Bliss2.Tests
 {
     /// <summary>
-    /// The start jobs of the Bliss2 app (B1, with sysinfo and the graph on a new database), each through
+    /// The start jobs of the Bliss2 app (with sysinfo and the graph on a new database), each through
     /// the runner as a user starts it.
     /// </summary>
     public class Bliss2AppTests

@@ -12,8 +12,8 @@ namespace Bliss2.Tests
 {
     /// <summary>
     /// The gateway jobs of the Bliss2 app through the runner, signed in to the server stand-in, with
-    /// a gateway peripheral of stubs/AndroidHost/samples in range: B7 (bliss2-setup), B8
-    /// (bliss2-device) and B10 (bliss2-gateway).
+    /// a gateway peripheral of stubs/AndroidHost/samples in range: bliss2-setup, bliss2-device
+    /// and bliss2-gateway.
     /// </summary>
     public class GatewaySetupTests : IClassFixture<ServerStandIn>
     {

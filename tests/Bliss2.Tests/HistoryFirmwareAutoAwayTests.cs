@@ -11,7 +11,7 @@ using static Velravo.Tests.AppHost;
 namespace Bliss2.Tests
 {
     /// <summary>
-    /// B5 (history and gateway firmware through the hub and the firmware API) and B13's auto-away, through
+    /// History and gateway firmware (through the hub and the firmware API) and auto-away, through
     /// the runner signed in as giulia@example.com against the server stand-in (stubs/Server/devices.json).
     /// </summary>
     public class HistoryFirmwareAutoAwayTests : IClassFixture<ServerStandIn>

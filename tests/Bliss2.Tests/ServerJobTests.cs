@@ -12,14 +12,14 @@ using static Velravo.Tests.AppHost;
 namespace Bliss2.Tests
 {
     /// <summary>
-    /// The B2, B3 and B4 jobs of the Bliss2 app through the runner, against the server stand-in
+    /// The graph, sign-in and sync jobs of the Bliss2 app through the runner, against the server stand-in
     /// (stubs/Server), where anna@example.com holds a gateway and two thermostats (devices.json).
     /// </summary>
     public class ServerJobTests : IClassFixture<ServerStandIn>
     {
         const string Command = "http://localhost/_command/v1/";
         const string Gateway = "9b2d6e40-1f7a-4c3b-8e5d-2a4c6e8f0a21";
-        /// <summary>Anna's second thermostat, which the B2 test renames and deletes.</summary>
+        /// <summary>Anna's second thermostat, which the graph test renames and deletes.</summary>
         const string Camera = "e5f6a7b8-9c0d-4e1f-a2b3-c4d5e6f7a841";
         const string Synched = "window.storeCommit('setSyncState', {\"isSynched\":true,\"isConnected\":true";
 

@@ -6,7 +6,7 @@ using static Velravo.Tests.AppHost;
 namespace ToolboxNfc.Tests
 {
     /// <summary>
-    /// The T1 jobs of the ToolboxNfc app, each through the runner as a user starts it.
+    /// The start jobs of the ToolboxNfc app, each through the runner as a user starts it.
     /// </summary>
     public class JobTests
     {

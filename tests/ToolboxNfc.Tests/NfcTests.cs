@@ -12,7 +12,7 @@ using static Velravo.Tests.AppHost;
 namespace ToolboxNfc.Tests
 {
     /// <summary>
-    /// The T4 jobs of the ToolboxNfc app through the runner: the page asks to read or write, then a tag
+    /// The NFC jobs of the ToolboxNfc app through the runner: the page asks to read or write, then a tag
     /// (a copy of a sample of stubs/AndroidHost/samples) comes near.
     /// </summary>
     public class NfcTests

@@ -14,8 +14,8 @@ using static Velravo.Tests.AppHost;
 namespace ToolboxNfc.Tests
 {
     /// <summary>
-    /// The T2, T3 and T5 jobs of the ToolboxNfc app through the runner, against the server stand-in
-    /// (stubs/Server) where the head's settings point.
+    /// The graph, sign-in and server-backed jobs of the ToolboxNfc app through the runner, against the
+    /// server stand-in (stubs/Server) where the head's settings point.
     /// </summary>
     public class ServerJobTests : IClassFixture<ServerStandIn>
     {
