@@ -216,7 +216,7 @@ namespace Bliss2
 						logger.LogWarning("Unknown actuator step: {Step}", step);
 						// Unknown steps are answered with a null JSON body rather than an error
 						// code.
-						res.SetHandled((string)null, "application/json", "utf-8");
+						res.SetHandled(null, "application/json", "utf-8");
 						break;
 				}
 			}

@@ -33,7 +33,7 @@ namespace GarlaVia
                     BlissSerialNumber = new Bliss2Address(Bliss2DeviceType.Thermostat, state.Slice(8, 3)).ToString(),
                     Humidity = mode == ActuatorMode.Dehumidifier || mode == ActuatorMode.Humidifier
                         ? new ActuatorHumiditySettings { SupThreshold = state[11], InfThreshold = state[12] }
-                        : (ActuatorHumiditySettings?)null,
+                        : null,
                 },
                 Measures = new ActuatorValues
                 {

@@ -162,9 +162,9 @@ namespace GarlaVia
         /// <returns>Returns a hexadecimal string representation of the address. Adding a separated tag in front</returns>
         public override string ToString()
         {
-            int bl = (int)((Address & 0x000000FF) >> 0);
-            int bh = (int)((Address & 0x0000FF00) >> 8);
-            int sl = (int)((Address & 0x00FF0000) >> 16);
+            int bl = (Address & 0x000000FF) >> 0;
+            int bh = (Address & 0x0000FF00) >> 8;
+            int sl = (Address & 0x00FF0000) >> 16;
 
             // Bytes are shown low byte first, matching the order Parse reads them, so ToString and
             // Parse round-trip.

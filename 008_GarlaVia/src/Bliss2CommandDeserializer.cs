@@ -266,13 +266,13 @@ namespace GarlaVia
 
             // The remaining length shows bytes left after decoding, which also helps find length
             // mismatches.
-            result.BytesNotParsed = payload == null ? (int?)null : payload.Length;
+            result.BytesNotParsed = payload == null ? null : payload.Length;
         }
 
         private DateTime DecodeEpoch(Span<byte> payload)
         {
             // A 5-byte big-endian Unix time in seconds; the DateTime result is Unspecified.
-            var epoch = ((long)payload[0] << 32) + ((long)payload[1] << 24) + ((long)payload[2] << 16) + ((long)payload[3] << 8) + (long)payload[4];
+            var epoch = ((long)payload[0] << 32) + ((long)payload[1] << 24) + ((long)payload[2] << 16) + ((long)payload[3] << 8) + payload[4];
 
             return DateTimeOffset.FromUnixTimeSeconds(epoch).DateTime;
         }

@@ -114,7 +114,7 @@ namespace GarlaVia
                 },
                 TemperatureOffset = Bliss2Temperature.Parse(data.Slice(50, 2)).Temperature,
                 ThermalInertia = data[52],
-                Brightness = new Bliss2Brightness { IsAuto = data[53] == 0, ManualLevel = data[53] == 0 ? (ushort?)null : data[53] },
+                Brightness = new Bliss2Brightness { IsAuto = data[53] == 0, ManualLevel = data[53] == 0 ? null : data[53] },
                 PowerSupplySet = (Bliss2PowerSupply)data[54],
                 Block = data[55] == 1 ? new Bliss2BlockParameters
                 {

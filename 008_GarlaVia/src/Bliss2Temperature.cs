@@ -134,7 +134,7 @@ namespace GarlaVia
 
 		public override string ToString()
 		{
-			return string.Format("{0} {1} P{2}", Temperature, ((int)UnitOfMeasure == 0) ? "C" : "F", Preset);
+			return string.Format("{0} {1} P{2}", Temperature, (UnitOfMeasure == 0) ? "C" : "F", Preset);
 		}
 		
 		public static bool operator ==(Bliss2Temperature lhs, Bliss2Temperature rhs)

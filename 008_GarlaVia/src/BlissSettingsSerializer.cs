@@ -233,7 +233,7 @@ namespace GarlaVia
             writer.Write((byte)((value & 0xFF00) >> 8));
             writer.Write((byte)((value & 0xFF0000) >> 16));
             // The cast to long keeps the top byte from sign-extending the mask.
-            writer.Write((byte)(((long)value & 0xFF000000) >> 24));
+            writer.Write((byte)((value & 0xFF000000) >> 24));
         }
 
         /// <summary>

@@ -126,23 +126,23 @@ namespace GarlaVia
             var progs = new List<ChronoProgram>();
 
             // deserialize calendar configuration (7 weekdays + 1 daily program => 8 programs)
-            temp = config[10] | (config[11] & 0xFFL) << 8 | ((config[12] & 0xFFL) << 16) | ((config[13] & 0xFFL) << 24) | ((config[14] & 0xFFL) << 32) | (((long)config[15] & 0xFFL) << 40);
+            temp = config[10] | (config[11] & 0xFFL) << 8 | ((config[12] & 0xFFL) << 16) | ((config[13] & 0xFFL) << 24) | ((config[14] & 0xFFL) << 32) | ((config[15] & 0xFFL) << 40);
             progs.Add(new ChronoProgram { Day = DayOfWeek.Saturday, Intervals = LongToIntervals(temp) });
-            temp = config[16] | (config[17] & 0xFFL) << 8 | ((config[18] & 0xFFL) << 16) | ((config[19] & 0xFFL) << 24) | ((config[20] & 0xFFL) << 32) | (((long)config[21] & 0xFFL) << 40);
+            temp = config[16] | (config[17] & 0xFFL) << 8 | ((config[18] & 0xFFL) << 16) | ((config[19] & 0xFFL) << 24) | ((config[20] & 0xFFL) << 32) | ((config[21] & 0xFFL) << 40);
             progs.Add(new ChronoProgram { Day = DayOfWeek.Sunday, Intervals = LongToIntervals(temp) });
-            temp = config[22] | (config[23] & 0xFFL) << 8 | ((config[24] & 0xFFL) << 16) | ((config[25] & 0xFFL) << 24) | ((config[26] & 0xFFL) << 32) | (((long)config[27] & 0xFFL) << 40);
+            temp = config[22] | (config[23] & 0xFFL) << 8 | ((config[24] & 0xFFL) << 16) | ((config[25] & 0xFFL) << 24) | ((config[26] & 0xFFL) << 32) | ((config[27] & 0xFFL) << 40);
             progs.Add(new ChronoProgram { Day = DayOfWeek.Monday, Intervals = LongToIntervals(temp) });
-            temp = config[28] | (config[29] & 0xFFL) << 8 | ((config[30] & 0xFFL) << 16) | ((config[31] & 0xFFL) << 24) | ((config[32] & 0xFFL) << 32) | (((long)config[33] & 0xFFL) << 40);
+            temp = config[28] | (config[29] & 0xFFL) << 8 | ((config[30] & 0xFFL) << 16) | ((config[31] & 0xFFL) << 24) | ((config[32] & 0xFFL) << 32) | ((config[33] & 0xFFL) << 40);
             progs.Add(new ChronoProgram { Day = DayOfWeek.Tuesday, Intervals = LongToIntervals(temp) });
-            temp = config[34] | (config[35] & 0xFFL) << 8 | ((config[36] & 0xFFL) << 16) | ((config[37] & 0xFFL) << 24) | ((config[38] & 0xFFL) << 32) | (((long)config[39] & 0xFFL) << 40);
+            temp = config[34] | (config[35] & 0xFFL) << 8 | ((config[36] & 0xFFL) << 16) | ((config[37] & 0xFFL) << 24) | ((config[38] & 0xFFL) << 32) | ((config[39] & 0xFFL) << 40);
             progs.Add(new ChronoProgram { Day = DayOfWeek.Wednesday, Intervals = LongToIntervals(temp) });
-            temp = config[40] | (config[41] & 0xFFL) << 8 | ((config[42] & 0xFFL) << 16) | ((config[43] & 0xFFL) << 24) | ((config[44] & 0xFFL) << 32) | (((long)config[45] & 0xFFL) << 40);
+            temp = config[40] | (config[41] & 0xFFL) << 8 | ((config[42] & 0xFFL) << 16) | ((config[43] & 0xFFL) << 24) | ((config[44] & 0xFFL) << 32) | ((config[45] & 0xFFL) << 40);
             progs.Add(new ChronoProgram { Day = DayOfWeek.Thursday, Intervals = LongToIntervals(temp) });
-            temp = config[46] | (config[47] & 0xFFL) << 8 | ((config[48] & 0xFFL) << 16) | ((config[49] & 0xFFL) << 24) | ((config[50] & 0xFFL) << 32) | (((long)config[51] & 0xFFL) << 40);
+            temp = config[46] | (config[47] & 0xFFL) << 8 | ((config[48] & 0xFFL) << 16) | ((config[49] & 0xFFL) << 24) | ((config[50] & 0xFFL) << 32) | ((config[51] & 0xFFL) << 40);
             progs.Add(new ChronoProgram { Day = DayOfWeek.Friday, Intervals = LongToIntervals(temp) });
             data.WeeklyProgram = progs.ToArray();
 
-            temp = config[52] | (config[53] & 0xFFL) << 8 | ((config[54] & 0xFFL) << 16) | ((config[55] & 0xFFL) << 24) | ((config[56] & 0xFFL) << 32) | (((long)config[57] & 0xFFL) << 40);
+            temp = config[52] | (config[53] & 0xFFL) << 8 | ((config[54] & 0xFFL) << 16) | ((config[55] & 0xFFL) << 24) | ((config[56] & 0xFFL) << 32) | ((config[57] & 0xFFL) << 40);
             // The daily program has a null Day, as ChronoProgram expects.
             data.DailyProgram = new ChronoProgram { Intervals = LongToIntervals(temp) };
 

@@ -132,8 +132,8 @@ namespace GarlaVia
 
                 // Coordinates are truncated to whole units and stored as 16-bit values at bytes
                 // 13-16.
-                BitUtils.PutInt16((int)(latitude ?? 0), buffer, 13, false);
-                BitUtils.PutInt16((int)(longitude ?? 0), buffer, 15, false);
+                BitUtils.PutInt16(latitude ?? 0, buffer, 13, false);
+                BitUtils.PutInt16(longitude ?? 0, buffer, 15, false);
 
                 if (castedData.Holiday != null)
                 {

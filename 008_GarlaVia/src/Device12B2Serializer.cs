@@ -497,7 +497,7 @@ namespace GarlaVia
             var hourStop = new TimeSpan(HourStop, MinuteStop, 0);
             // The pulse is null only when both bytes are zero. Pulse and Cyclic functions then
             // throw on .Value, and astro pulse functions throw below.
-            TimeSpan? pulseDuration = PulseDurationMin + PulseDurationSec != 0 ? (TimeSpan?) new TimeSpan(0, PulseDurationMin, PulseDurationSec) : null;
+            TimeSpan? pulseDuration = PulseDurationMin + PulseDurationSec != 0 ? new TimeSpan(0, PulseDurationMin, PulseDurationSec) : null;
 
 
             if (funcType == Device12B2Function.Off || funcType == Device12B2Function.On)
@@ -532,8 +532,8 @@ namespace GarlaVia
                            funcType == Device12B2Function.SunsetCorrection
                         ? EventType.Off
                         : EventType.On,
-                    Offset = MinAstro == 0 ? (int?) null : MinAstro,
-                    AstroCorrection = MinAstroCorrection == 0 ? (int?) null : MinAstroCorrection,
+                    Offset = MinAstro == 0 ? null : MinAstro,
+                    AstroCorrection = MinAstroCorrection == 0 ? null : MinAstroCorrection,
                     PulseDuration = pulseDuration,
                 };
             }

@@ -347,7 +347,7 @@ namespace GarlaVia
 
         private static double RescaleRange(int min, int max, int a, int b, int x)
         {
-            return (((double)((b - a) * (x - min))) / ((double)(max - min))) + a;
+            return ((b - a) * (x - min) / ((double)(max - min))) + a;
         }
 
     }

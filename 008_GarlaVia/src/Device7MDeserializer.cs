@@ -183,8 +183,8 @@ namespace GarlaVia
             }
             return
             (
-                BacklightIntensity: (int)data[0],
-                BacklightTimeOff: (int)data[1]
+                BacklightIntensity: data[0],
+                BacklightTimeOff: data[1]
             );
         }
 
@@ -570,7 +570,7 @@ namespace GarlaVia
         /// </summary>
         protected static int T2_8b(Span<byte> data)
         {
-            return (int)(sbyte)data[0];
+            return (sbyte)data[0];
         }
 
         /// <summary>
@@ -584,7 +584,7 @@ namespace GarlaVia
 
         protected static int T1_8b(Span<byte> data)
         {
-            return (int)data[0];
+            return data[0];
         }
 
         private static string T_Str4(Span<byte> data)

@@ -75,7 +75,7 @@ public class TimerStep
                select new ClockEvent
                {
                    Type = s.Type == TimerStepType.On ? EventType.On : EventType.Off,
-                   Channel = ignoreChannel ? null : (Channel?)s.Channel,
+                   Channel = ignoreChannel ? null : s.Channel,
                    Time = TimeSpan.FromMinutes(s.Minutes),
                    WeekDays = FromDaysFlags(s.Days)
                };
@@ -88,7 +88,7 @@ public class TimerStep
                select new PulseEvent
                {
                    Duration = s.Duration,
-                   Channel = ignoreChannel ? null : (Channel?)s.Channel,
+                   Channel = ignoreChannel ? null : s.Channel,
                    Time = TimeSpan.FromMinutes(s.Minutes),
                    WeekDays = FromDaysFlags(s.Days)
                };
@@ -101,7 +101,7 @@ public class TimerStep
                select new AstroEvent
                {
                    Type = s.Type == TimerStepType.AstroOn ? EventType.On : EventType.Off,
-                   Channel = ignoreChannel ? null : (Channel?)s.Channel,
+                   Channel = ignoreChannel ? null : s.Channel,
                    Offset = s.Offset,
                    WeekDays = FromDaysFlags(s.Days)
                };
@@ -116,7 +116,7 @@ public class TimerStep
                select new AstroPwmEvent
                {
                    Type = s.Type == TimerStepType.AstroOn ? EventType.On : EventType.Off,
-                   Channel = ignoreChannel ? null : (Channel?)s.Channel,
+                   Channel = ignoreChannel ? null : s.Channel,
                    Pwm = s.Pwm,
                    Offset = s.Offset,
                    WeekDays = FromDaysFlags(s.Days)
@@ -129,7 +129,7 @@ public class TimerStep
                where s.Type == TimerStepType.Pulse
                select new PwmEvent
                {
-                   Channel = ignoreChannel ? null : (Channel?)s.Channel,
+                   Channel = ignoreChannel ? null : s.Channel,
                    Pwm = s.Pwm,
                    Time = TimeSpan.FromMinutes(s.Minutes),
                    WeekDays = FromDaysFlags(s.Days)

@@ -22,17 +22,17 @@ namespace Gluon.Schema
                 if (match.Groups.Count > 2 && !string.IsNullOrEmpty(match.Groups[2].Value))
                     precision = int.Parse(match.Groups[2].Value);
                 else
-                    precision = null as int?;
+                    precision = null;
 
                 if (match.Groups.Count > 3 && !string.IsNullOrEmpty(match.Groups[3].Value))
                     scale = int.Parse(match.Groups[3].Value);
                 else
-                    scale = null as int?;
+                    scale = null;
             }
             else
             {
                 type = definition;
-                scale = precision = null as int?;
+                scale = precision = null;
             }
 
             // For non-numeric types the single number is a length, e.g. "varchar(50)" with length
@@ -40,7 +40,7 @@ namespace Gluon.Schema
             if (length == 0 && precision != null && !backend.IsNumericType(type))
             {
                 length = precision.Value;
-                scale = precision = null as int?;
+                scale = precision = null;
             }
 
             // A failed match still fills the out values, with the whole definition as type and no

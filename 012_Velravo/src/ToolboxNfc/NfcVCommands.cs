@@ -114,17 +114,17 @@ namespace ToolboxNfc
                 int high = (address[0] * 256 + address[1] + (i / 4)) / 256;
                 int low = (address[1] + (i / 4)) % 256;
                 int nofretry = 0;
-                while (singleResponse == null || (singleResponse[0] == (byte)0x01 && nofretry <= 2))
+                while (singleResponse == null || (singleResponse[0] == 0x01 && nofretry <= 2))
                 {
                     singleResponse = SendReadSingleBlock(tag, new byte[] { (byte)high, (byte)low }, addressOnTwoBytes, logger);
-                    if (singleResponse[0] == (byte)0x01)
+                    if (singleResponse[0] == 0x01)
                     {
                         nofretry++;
                         System.Threading.Thread.Sleep(10 * nofretry);
                     }
                 }
 
-                if (singleResponse[0] != (byte)0x00)
+                if (singleResponse[0] != 0x00)
                 {
                     if (logger != null)
                         logger.LogWarning("SendReadMultipleBlocks() failed; see exception above");
@@ -154,8 +154,8 @@ namespace ToolboxNfc
             {
                 command = new byte[]
                 {
-                        (byte)0x0A, // flags indicate addresssing
-                        (byte)0x21, // command: Write Single Block
+                        0x0A, // flags indicate addresssing
+                        0x21, // command: Write Single Block
                         address[1], address[0], // address of block to write
                         data[0], data[1], data[2], data[3]
                 };
@@ -164,8 +164,8 @@ namespace ToolboxNfc
             {
                 command = new byte[]
                 {
-                        (byte)0x02, // flags indicate addressing
-                        (byte)0x21, // command: Write Single Block
+                        0x02, // flags indicate addressing
+                        0x21, // command: Write Single Block
                         address[1], // address of block to write
                         data[0], data[1], data[2], data[3]
                 };

@@ -266,7 +266,7 @@ namespace Velravo.WebApp
         {
             var uri = Uri.Parse(url);
             var browserIntent = new Intent(Intent.ActionView, uri);
-            (activityAccessor.MainActivity as Context).StartActivity(browserIntent);
+            activityAccessor.MainActivity.StartActivity(browserIntent);
             return Task.CompletedTask;
         }
 	}

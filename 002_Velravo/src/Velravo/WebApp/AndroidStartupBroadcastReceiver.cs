@@ -30,7 +30,7 @@ namespace Velravo.WebApp
 
                 var autoAwayService = mApplication.ServiceProvider.GetRequiredService<Bliss2.AutoAwayService>();
                 // Passing null asks the service to check houses without a supplied list.
-                autoAwayService.CheckHousesAutoaway((Bliss2.Model.UserHouses)null);
+                autoAwayService.CheckHousesAutoaway(null);
             }
             catch (Exception e) {
                 Log.Warn("WEBAPP", "Exception AndroidStartupBroadcastReceiver: " + e.ToString());

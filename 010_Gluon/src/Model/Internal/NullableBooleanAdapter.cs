@@ -11,7 +11,7 @@ namespace Gluon.Model.Internal
 		public bool? ReadFromBackend(IDataReader record, int index)
 		{
 			// NULL stays null, unlike the non-nullable adapter, which returns false.
-			return record.IsDBNull(index) ? null : (bool?)BooleanAdapter.ReadValue(record, index);
+			return record.IsDBNull(index) ? null : BooleanAdapter.ReadValue(record, index);
 		}
 
 		public void WriteToParameter(object value, IDataParameter parameter)

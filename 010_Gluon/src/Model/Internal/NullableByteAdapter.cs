@@ -11,7 +11,7 @@ namespace Gluon.Model.Internal
 		public byte? ReadFromBackend(IDataReader record, int index)
 		{
 			// NULL stays null; other values use ByteAdapter's conversion.
-			return record.IsDBNull(index) ? null : (byte?)ByteAdapter.ReadValue(record, index);
+			return record.IsDBNull(index) ? null : ByteAdapter.ReadValue(record, index);
 		}
 
 		public void WriteToParameter(object value, IDataParameter parameter)

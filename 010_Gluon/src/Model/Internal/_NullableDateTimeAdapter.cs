@@ -13,7 +13,7 @@ namespace Gluon.Model.Internal {
 		public DateTime? ReadFromBackend(IDataReader record, int index) {
 			// A database NULL becomes a null property, never DateTime.MinValue; every other value
 			// goes through DateTimeAdapter.ReadValue, so its accepted stored types apply here too.
-			return record.IsDBNull(index) ? null : (DateTime?)DateTimeAdapter.ReadValue(record, index);
+			return record.IsDBNull(index) ? null : DateTimeAdapter.ReadValue(record, index);
 		}
 
 		public void WriteToParameter(object value, IDataParameter parameter) {

@@ -13,7 +13,7 @@ namespace Gluon.Model.Internal {
 		public DateTimeOffset? ReadFromBackend(IDataReader record, int index) {
 			// NULL becomes null; all other values use the same conversions as
 			// DateTimeOffsetAdapter.ReadValue.
-			return record.IsDBNull(index) ? null : (DateTimeOffset?)DateTimeOffsetAdapter.ReadValue(record, index);
+			return record.IsDBNull(index) ? null : DateTimeOffsetAdapter.ReadValue(record, index);
 		}
 
 		public void WriteToParameter(object value, IDataParameter parameter) {

@@ -13,7 +13,7 @@ namespace Gluon.Model.Internal {
 		public decimal? ReadFromBackend(IDataReader record, int index) {
 			// NULL becomes null rather than zero; other values convert as in
 			// DecimalAdapter.ReadValue.
-			return record.IsDBNull(index) ? null : (decimal?)DecimalAdapter.ReadValue(record, index);
+			return record.IsDBNull(index) ? null : DecimalAdapter.ReadValue(record, index);
 		}
 
 		public void WriteToParameter(object value, IDataParameter parameter) {

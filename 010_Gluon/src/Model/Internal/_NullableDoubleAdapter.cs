@@ -12,7 +12,7 @@ namespace Gluon.Model.Internal {
 
 		public double? ReadFromBackend(IDataReader record, int index) {
 			// NULL becomes null; other values are read by DoubleAdapter.ReadValue.
-			return record.IsDBNull(index) ? null : (double?)DoubleAdapter.ReadValue(record, index);
+			return record.IsDBNull(index) ? null : DoubleAdapter.ReadValue(record, index);
 		}
 
 		public void WriteToParameter(object value, IDataParameter parameter) {

@@ -12,7 +12,7 @@ namespace Gluon.Model.Internal {
 
 		public Guid? ReadFromBackend(IDataReader record, int index) {
 			// NULL becomes null; other values convert as in GuidAdapter.ReadValue.
-			return record.IsDBNull(index) ? null : (Guid?)GuidAdapter.ReadValue(record, index);
+			return record.IsDBNull(index) ? null : GuidAdapter.ReadValue(record, index);
 		}
 
 		public void WriteToParameter(object value, IDataParameter parameter) {

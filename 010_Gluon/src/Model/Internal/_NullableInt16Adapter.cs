@@ -12,7 +12,7 @@ namespace Gluon.Model.Internal {
 
 		public short? ReadFromBackend(IDataReader record, int index) {
 			// NULL becomes null; other values convert as in Int16Adapter.ReadValue.
-			return record.IsDBNull(index) ? null : (short?)Int16Adapter.ReadValue(record, index);
+			return record.IsDBNull(index) ? null : Int16Adapter.ReadValue(record, index);
 		}
 
 		public void WriteToParameter(object value, IDataParameter parameter) {

@@ -12,7 +12,7 @@ namespace Gluon.Model.Internal {
 
 		public int? ReadFromBackend(IDataReader record, int index) {
 			// NULL becomes null; other values convert as in Int32Adapter.ReadValue.
-			return record.IsDBNull(index) ? null : (int?)Int32Adapter.ReadValue(record, index);
+			return record.IsDBNull(index) ? null : Int32Adapter.ReadValue(record, index);
 		}
 
 		public void WriteToParameter(object value, IDataParameter parameter) {

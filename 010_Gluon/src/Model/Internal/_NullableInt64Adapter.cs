@@ -12,7 +12,7 @@ namespace Gluon.Model.Internal {
 
 		public long? ReadFromBackend(IDataReader record, int index) {
 			// NULL becomes null; other values convert as in Int64Adapter.ReadValue.
-			return record.IsDBNull(index) ? null : (long?)Int64Adapter.ReadValue(record, index);
+			return record.IsDBNull(index) ? null : Int64Adapter.ReadValue(record, index);
 		}
 
 		public void WriteToParameter(object value, IDataParameter parameter) {

@@ -12,7 +12,7 @@ namespace Gluon.Model.Internal {
 
 		public float? ReadFromBackend(IDataReader record, int index) {
 			// NULL becomes null; other values convert as in SingleAdapter.ReadValue.
-			return record.IsDBNull(index) ? null : (float?)SingleAdapter.ReadValue(record, index);
+			return record.IsDBNull(index) ? null : SingleAdapter.ReadValue(record, index);
 		}
 
 		public void WriteToParameter(object value, IDataParameter parameter) {

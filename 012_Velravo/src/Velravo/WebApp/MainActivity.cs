@@ -500,9 +500,9 @@ namespace Velravo.WebApp {
     WindowInsetsCompat IOnApplyWindowInsetsListener.OnApplyWindowInsets(View v, WindowInsetsCompat insets) {
       WindowInsetsCompat defaultInsets = insets;
       if (safeAreaTop == -1)
-        safeAreaTop = (int)((float)insets.SystemWindowInsetTop / Resources!.DisplayMetrics!.Density + 0.5f);
+        safeAreaTop = (int)(insets.SystemWindowInsetTop / Resources!.DisplayMetrics!.Density + 0.5f);
       if (safeAreaBottom == -1)
-        safeAreaBottom = (int)((float)insets.SystemWindowInsetBottom / Resources!.DisplayMetrics!.Density + 0.5f);
+        safeAreaBottom = (int)(insets.SystemWindowInsetBottom / Resources!.DisplayMetrics!.Density + 0.5f);
       return defaultInsets;
     }
     #endregion

@@ -38,10 +38,10 @@ namespace Velravo.AspNetCore.Services
                // Up to 10 restarts; the post-decrement means the logged count is what remains,
                // reaching 0 on the last restart.
                if (maxRestartCount-- > 0)
-                  this.service.Logger.LogError(ex, "Unexpected exception while hosting {ServiceName}: restarting ({Count} restarts available)", (object)this.service.GetType().Name, (object)maxRestartCount);
+                  this.service.Logger.LogError(ex, "Unexpected exception while hosting {ServiceName}: restarting ({Count} restarts available)", this.service.GetType().Name, maxRestartCount);
                else
                {
-                  this.service.Logger.LogCritical(ex, "Unexpected exception while hosting {ServiceName}: service failed too many times, bailing out", (object)this.service.GetType().Name);
+                  this.service.Logger.LogCritical(ex, "Unexpected exception while hosting {ServiceName}: service failed too many times, bailing out", this.service.GetType().Name);
                   break;
                }
             }
@@ -117,7 +117,7 @@ namespace Velravo.AspNetCore.Services
       {
          this.Logger?.LogTrace("Received wake-up request");
          lock (this.wakeupTaskCompletionSource)
-            this.wakeupTaskCompletionSource.TrySetResult((object)null);
+            this.wakeupTaskCompletionSource.TrySetResult(null);
       }
    }
 }
