@@ -69,26 +69,26 @@ namespace GarlaVia.Mobile
             byte[] data = new byte[24];
             data[16] = (byte)channel;
             data[19] = (byte)deviceData.GetFunction(channel).Code;
-            byte[] array = await encoder.EncodeCommand(16, data, 32);
-            if (!BleDeviceEncoder.IsValidChannel(device.ScanDevice.Tag, device.ScanDevice.FirmwareVersion, 0, array, channel))
+            byte[] command = await encoder.EncodeCommand(16, data, 32);
+            if (!BleDeviceEncoder.IsValidChannel(device.ScanDevice.Tag, device.ScanDevice.FirmwareVersion, 0, command, channel))
             {
                 // This logs the plain payload, not the encoded frame that failed the check.
                 Logger.LogError("Data not valid: {Data}", string.Join(" ", data.Select((byte s) => s.ToString("X2"))));
                 return false;
             }
-            Logger.LogTrace("Writing data: {Data} on channel {Channel}", string.Join(" ", array.Select((byte s) => s.ToString("X2"))), channel);
-            (int _, int _, int item, int _) = BleDeviceSupport.GetDeviceDelays(device.ScanDevice.Tag);
-            if (!await WriteCharacteristic(device, DorririaDeviceData.UuidCommands, array, item))
+            Logger.LogTrace("Writing data: {Data} on channel {Channel}", string.Join(" ", command.Select((byte s) => s.ToString("X2"))), channel);
+            (int _, int _, int writeDelay, int _) = BleDeviceSupport.GetDeviceDelays(device.ScanDevice.Tag);
+            if (!await WriteCharacteristic(device, DorririaDeviceData.UuidCommands, command, writeDelay))
             {
                 Logger.LogError("Error writing characteristic on channel {Channel}", channel);
                 return false;
             }
             // A write that the transport accepts can still be refused by the device; a non-zero
             // status code is treated as failure and logged.
-            int num = await CheckWriteCharacteristic(device, DorririaDeviceData.UuidCommands);
-            if (num != 0)
+            int errorCode = await CheckWriteCharacteristic(device, DorririaDeviceData.UuidCommands);
+            if (errorCode != 0)
             {
-                Logger.LogError("Error writing configuration on channel {Channel}. Error code: {Code}.", channel, num);
+                Logger.LogError("Error writing configuration on channel {Channel}. Error code: {Code}.", channel, errorCode);
                 return false;
             }
             return true;

@@ -42,29 +42,29 @@ namespace GarlaVia.Mobile
             }
             device.SetDefaultService(DorririaDeviceData.UuidDevice);
             BleDeviceEncoder bleDeviceEncoder = BleDeviceEncoder.CreateWithKey(device.ScanDevice.ToDevice(), masterKey, null);
-            byte[] array = new byte[19];
-            Array.Copy(slaveKey.Secret, array, slaveKey.Secret.Length);
-            array[16] = 0;
-            array[17] = 0;
+            byte[] payload = new byte[19];
+            Array.Copy(slaveKey.Secret, payload, slaveKey.Secret.Length);
+            payload[16] = 0;
+            payload[17] = 0;
             // The index is cast to a byte, so values above 255 wrap around.
-            array[18] = (byte)slaveKeyIndex;
-            byte[] array2 = await bleDeviceEncoder.EncodeCommand(81, array, 32);
+            payload[18] = (byte)slaveKeyIndex;
+            byte[] command = await bleDeviceEncoder.EncodeCommand(81, payload, 32);
             // Unlike channel writes, a failed frame check here is only logged, and the command is
             // still sent.
-            if (!BleDeviceEncoder.IsValidCommand(device.ScanDevice.Tag, device.ScanDevice.FirmwareVersion, 0, array2))
+            if (!BleDeviceEncoder.IsValidCommand(device.ScanDevice.Tag, device.ScanDevice.FirmwareVersion, 0, command))
             {
-                Logger.LogError("Data not valid: {Data}", string.Join(" ", array2.Select((byte s) => s.ToString("X2"))));
+                Logger.LogError("Data not valid: {Data}", string.Join(" ", command.Select((byte s) => s.ToString("X2"))));
             }
-            (int _, int _, int item, int _) = BleDeviceSupport.GetDeviceDelays(device.ScanDevice.Tag);
-            if (!await WriteCharacteristic(device, DorririaDeviceData.UuidCommands, array2, item))
+            (int _, int _, int writeDelay, int _) = BleDeviceSupport.GetDeviceDelays(device.ScanDevice.Tag);
+            if (!await WriteCharacteristic(device, DorririaDeviceData.UuidCommands, command, writeDelay))
             {
                 Logger.LogError("Error writing slave key on device {Device}", device.ScanDevice.Tag);
                 return false;
             }
-            int num = await CheckWriteCharacteristic(device, DorririaDeviceData.UuidCommands);
-            if (num != 0)
+            int errorCode = await CheckWriteCharacteristic(device, DorririaDeviceData.UuidCommands);
+            if (errorCode != 0)
             {
-                Logger.LogError("Error writing slave key on device {Device}. Error code: {Code}.", device.ScanDevice.Tag, num);
+                Logger.LogError("Error writing slave key on device {Device}. Error code: {Code}.", device.ScanDevice.Tag, errorCode);
                 return false;
             }
             return true;
@@ -108,22 +108,21 @@ namespace GarlaVia.Mobile
                 data[18] = (byte)buttonIndex;
                 data[19] = (byte)(isAutoPair ? 1 : 0);
             }
-            byte[] array2 = await encoder.EncodeCommand(96, data, 32);
-            if (!BleDeviceEncoder.IsValidCommand(device.ScanDevice.Tag, device.ScanDevice.FirmwareVersion, 0, array2))
+            byte[] command = await encoder.EncodeCommand(96, data, 32);
+            if (!BleDeviceEncoder.IsValidCommand(device.ScanDevice.Tag, device.ScanDevice.FirmwareVersion, 0, command))
             {
-                Logger.LogError("Data not valid: {Data}", string.Join(" ", array2.Select((byte s) => s.ToString("X2"))));
+                Logger.LogError("Data not valid: {Data}", string.Join(" ", command.Select((byte s) => s.ToString("X2"))));
             }
-            (int _, int _, int item, int _) = BleDeviceSupport.GetDeviceDelays(device.ScanDevice.Tag);
-            int writeDelay = item;
-            if (!await WriteCharacteristic(device, DorririaDeviceData.UuidCommands, array2, writeDelay))
+            (int _, int _, int writeDelay, int _) = BleDeviceSupport.GetDeviceDelays(device.ScanDevice.Tag);
+            if (!await WriteCharacteristic(device, DorririaDeviceData.UuidCommands, command, writeDelay))
             {
                 Logger.LogError("Error associating button on device {Device}.", device.ScanDevice.Tag);
                 return false;
             }
-            int num = await CheckWriteCharacteristic(device, DorririaDeviceData.UuidCommands);
-            if (num != 0)
+            int errorCode = await CheckWriteCharacteristic(device, DorririaDeviceData.UuidCommands);
+            if (errorCode != 0)
             {
-                Logger.LogError("Error associating button on device {Device}. Error code: {Code}.", device.ScanDevice.Tag, num);
+                Logger.LogError("Error associating button on device {Device}. Error code: {Code}.", device.ScanDevice.Tag, errorCode);
                 return false;
             }
             // Auto-pair registers a second entry for the next button, after the first write is
@@ -136,16 +135,16 @@ namespace GarlaVia.Mobile
                 data[18] = (byte)(buttonIndex + 1);
                 // The frame is re-encoded rather than reused, because the payload changed. This
                 // second frame is not run through the validity check.
-                array2 = await encoder.EncodeCommand(96, data, 32);
-                if (!await WriteCharacteristic(device, DorririaDeviceData.UuidCommands, array2, writeDelay))
+                command = await encoder.EncodeCommand(96, data, 32);
+                if (!await WriteCharacteristic(device, DorririaDeviceData.UuidCommands, command, writeDelay))
                 {
                     Logger.LogError("Error associating button on device {Device}.", device.ScanDevice.Tag);
                     return false;
                 }
-                num = await CheckWriteCharacteristic(device, DorririaDeviceData.UuidCommands);
-                if (num != 0)
+                errorCode = await CheckWriteCharacteristic(device, DorririaDeviceData.UuidCommands);
+                if (errorCode != 0)
                 {
-                    Logger.LogError("Error associating button on device {Device}. Error code: {Code}.", device.ScanDevice.Tag, num);
+                    Logger.LogError("Error associating button on device {Device}. Error code: {Code}.", device.ScanDevice.Tag, errorCode);
                     return false;
                 }
             }
@@ -168,25 +167,25 @@ namespace GarlaVia.Mobile
             }
             device.SetDefaultService(DorririaDeviceData.UuidDevice);
             BleDeviceEncoder bleDeviceEncoder = BleDeviceEncoder.CreateWithKey(device.ScanDevice.ToDevice(), masterKey, null);
-            byte[] array = new byte[19];
-            array[16] = (byte)channel;
-            array[17] = 0;
-            array[18] = (byte)keyIndex;
-            byte[] array2 = await bleDeviceEncoder.EncodeCommand(97, array, 32);
-            if (!BleDeviceEncoder.IsValidCommand(device.ScanDevice.Tag, device.ScanDevice.FirmwareVersion, 0, array2))
+            byte[] payload = new byte[19];
+            payload[16] = (byte)channel;
+            payload[17] = 0;
+            payload[18] = (byte)keyIndex;
+            byte[] command = await bleDeviceEncoder.EncodeCommand(97, payload, 32);
+            if (!BleDeviceEncoder.IsValidCommand(device.ScanDevice.Tag, device.ScanDevice.FirmwareVersion, 0, command))
             {
-                Logger.LogError("Data not valid: {Data}", string.Join(" ", array2.Select((byte s) => s.ToString("X2"))));
+                Logger.LogError("Data not valid: {Data}", string.Join(" ", command.Select((byte s) => s.ToString("X2"))));
             }
-            (int _, int _, int item, int _) = BleDeviceSupport.GetDeviceDelays(device.ScanDevice.Tag);
-            if (!await WriteCharacteristic(device, DorririaDeviceData.UuidCommands, array2, item))
+            (int _, int _, int writeDelay, int _) = BleDeviceSupport.GetDeviceDelays(device.ScanDevice.Tag);
+            if (!await WriteCharacteristic(device, DorririaDeviceData.UuidCommands, command, writeDelay))
             {
                 Logger.LogError("Error clearing button from device {Device}", device.ScanDevice.Tag);
                 return false;
             }
-            int num = await CheckWriteCharacteristic(device, DorririaDeviceData.UuidCommands);
-            if (num != 0)
+            int errorCode = await CheckWriteCharacteristic(device, DorririaDeviceData.UuidCommands);
+            if (errorCode != 0)
             {
-                Logger.LogError("Error clearing button from device {Device}. Error code: {Code}.", device.ScanDevice.Tag, num);
+                Logger.LogError("Error clearing button from device {Device}. Error code: {Code}.", device.ScanDevice.Tag, errorCode);
                 return false;
             }
             return true;
@@ -212,27 +211,27 @@ namespace GarlaVia.Mobile
                 throw new ArgumentNullException("virtualButtonSecret");
             }
             device.SetDefaultService(DorririaDeviceData.UuidDevice);
-            byte[] array = new byte[24];
-            Array.Copy(virtualButtonSecret, array, virtualButtonSecret.Length);
-            array[20] = (byte)scenarioIndex;
+            byte[] payload = new byte[24];
+            Array.Copy(virtualButtonSecret, payload, virtualButtonSecret.Length);
+            payload[20] = (byte)scenarioIndex;
             // This must run after the secret copy, because bytes 21 and 22 would be overwritten by
             // a secret longer than 21 bytes.
-            PopulateScenarioData(device, ch1Value, ch2Value, array);
-            byte[] array2 = await BleDeviceEncoder.CreateWithKey(device.ScanDevice.ToDevice(), masterKey, null).EncodeCommand(99, array, 32);
-            if (!BleDeviceEncoder.IsValidCommand(device.ScanDevice.Tag, device.ScanDevice.FirmwareVersion, 0, array2))
+            PopulateScenarioData(device, ch1Value, ch2Value, payload);
+            byte[] command = await BleDeviceEncoder.CreateWithKey(device.ScanDevice.ToDevice(), masterKey, null).EncodeCommand(99, payload, 32);
+            if (!BleDeviceEncoder.IsValidCommand(device.ScanDevice.Tag, device.ScanDevice.FirmwareVersion, 0, command))
             {
-                Logger.LogError("Data not valid: {Data}", string.Join(" ", array2.Select((byte s) => s.ToString("X2"))));
+                Logger.LogError("Data not valid: {Data}", string.Join(" ", command.Select((byte s) => s.ToString("X2"))));
             }
-            (int _, int _, int item, int _) = BleDeviceSupport.GetDeviceDelays(device.ScanDevice.Tag);
-            if (!await WriteCharacteristic(device, DorririaDeviceData.UuidCommands, array2, item))
+            (int _, int _, int writeDelay, int _) = BleDeviceSupport.GetDeviceDelays(device.ScanDevice.Tag);
+            if (!await WriteCharacteristic(device, DorririaDeviceData.UuidCommands, command, writeDelay))
             {
                 Logger.LogError("Error associating scenario on device {Device}", device.ScanDevice.Tag);
                 return false;
             }
-            int num = await CheckWriteCharacteristic(device, DorririaDeviceData.UuidCommands);
-            if (num != 0)
+            int errorCode = await CheckWriteCharacteristic(device, DorririaDeviceData.UuidCommands);
+            if (errorCode != 0)
             {
-                Logger.LogError("Error associating scenario on device {Device}. Error code: {Code}.", device.ScanDevice.Tag, num);
+                Logger.LogError("Error associating scenario on device {Device}. Error code: {Code}.", device.ScanDevice.Tag, errorCode);
                 return false;
             }
             return true;
@@ -253,23 +252,23 @@ namespace GarlaVia.Mobile
                 throw new ArgumentNullException("masterKey");
             }
             device.SetDefaultService(DorririaDeviceData.UuidDevice);
-            byte[] array = new byte[21];
-            array[20] = (byte)scenarioIndex;
-            byte[] array2 = await BleDeviceEncoder.CreateWithKey(device.ScanDevice.ToDevice(), masterKey, null).EncodeCommand(100, array, 32);
-            if (!BleDeviceEncoder.IsValidCommand(device.ScanDevice.Tag, device.ScanDevice.FirmwareVersion, 0, array2))
+            byte[] payload = new byte[21];
+            payload[20] = (byte)scenarioIndex;
+            byte[] command = await BleDeviceEncoder.CreateWithKey(device.ScanDevice.ToDevice(), masterKey, null).EncodeCommand(100, payload, 32);
+            if (!BleDeviceEncoder.IsValidCommand(device.ScanDevice.Tag, device.ScanDevice.FirmwareVersion, 0, command))
             {
-                Logger.LogError("Data not valid: {Data}", string.Join(" ", array2.Select((byte s) => s.ToString("X2"))));
+                Logger.LogError("Data not valid: {Data}", string.Join(" ", command.Select((byte s) => s.ToString("X2"))));
             }
-            (int _, int _, int item, int _) = BleDeviceSupport.GetDeviceDelays(device.ScanDevice.Tag);
-            if (!await WriteCharacteristic(device, DorririaDeviceData.UuidCommands, array2, item))
+            (int _, int _, int writeDelay, int _) = BleDeviceSupport.GetDeviceDelays(device.ScanDevice.Tag);
+            if (!await WriteCharacteristic(device, DorririaDeviceData.UuidCommands, command, writeDelay))
             {
                 Logger.LogError("Error clearing scenario with index {Index} from device {Device}", scenarioIndex, device.ScanDevice.Tag);
                 return false;
             }
-            int num = await CheckWriteCharacteristic(device, DorririaDeviceData.UuidCommands);
-            if (num != 0)
+            int errorCode = await CheckWriteCharacteristic(device, DorririaDeviceData.UuidCommands);
+            if (errorCode != 0)
             {
-                Logger.LogError("Error clearing scenario with index {Index} from device {Device}. Error code: {Code}.", scenarioIndex, device.ScanDevice.Tag, num);
+                Logger.LogError("Error clearing scenario with index {Index} from device {Device}. Error code: {Code}.", scenarioIndex, device.ScanDevice.Tag, errorCode);
                 return false;
             }
             return true;
@@ -304,25 +303,25 @@ namespace GarlaVia.Mobile
             }
             device.SetDefaultService(DorririaDeviceData.UuidDevice);
             Guid channelUuid = DorririaChannelBase<TDeviceData, TDeviceEncoder>.GetChannelUuid(channel);
-            byte[] array = await BleDeviceEncoder.CreateWithKey(device.ScanDevice.ToDevice(), key, keyStore).EncodeCommand(1, deviceData.GetChannelBytes(device.ScanDevice.Tag, channel), 32);
+            byte[] command = await BleDeviceEncoder.CreateWithKey(device.ScanDevice.ToDevice(), key, keyStore).EncodeCommand(1, deviceData.GetChannelBytes(device.ScanDevice.Tag, channel), 32);
             // An invalid channel frame is never sent, unlike the other commands in this class,
             // which only log.
-            if (!BleDeviceEncoder.IsValidChannel(device.ScanDevice.Tag, device.ScanDevice.FirmwareVersion, 0, array, channel))
+            if (!BleDeviceEncoder.IsValidChannel(device.ScanDevice.Tag, device.ScanDevice.FirmwareVersion, 0, command, channel))
             {
-                Logger.LogError("Data not valid: {Data}", string.Join(" ", array.Select((byte s) => s.ToString("X2"))));
+                Logger.LogError("Data not valid: {Data}", string.Join(" ", command.Select((byte s) => s.ToString("X2"))));
                 return false;
             }
-            Logger.LogTrace("Writing data: {Data} on channel {Channel}", string.Join(" ", array.Select((byte s) => s.ToString("X2"))), channel);
-            (int _, int _, int item, int _) = BleDeviceSupport.GetDeviceDelays(device.ScanDevice.Tag);
-            if (!await WriteCharacteristic(device, channelUuid, array, item))
+            Logger.LogTrace("Writing data: {Data} on channel {Channel}", string.Join(" ", command.Select((byte s) => s.ToString("X2"))), channel);
+            (int _, int _, int writeDelay, int _) = BleDeviceSupport.GetDeviceDelays(device.ScanDevice.Tag);
+            if (!await WriteCharacteristic(device, channelUuid, command, writeDelay))
             {
                 Logger.LogError("Error writing characteristic on channel {Channel}", channel);
                 return false;
             }
-            int num = await CheckWriteCharacteristic(device, channelUuid);
-            if (num != 0)
+            int errorCode = await CheckWriteCharacteristic(device, channelUuid);
+            if (errorCode != 0)
             {
-                Logger.LogError("Error writing configuration on channel {Channel}. Error code: {Code}.", channel, num);
+                Logger.LogError("Error writing configuration on channel {Channel}. Error code: {Code}.", channel, errorCode);
                 return false;
             }
             return true;
