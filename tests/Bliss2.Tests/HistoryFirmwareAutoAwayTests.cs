@@ -34,7 +34,7 @@ namespace Bliss2.Tests
             var app = new AppHost("Bliss2");
             app.WaitFor("= 200 text/html http://localhost/?platform=android");
             app.Call(Command + "auth/signin" + D(new { method = "user-credentials", username = "giulia@example.com", password = "giulia-pass" }));
-            app.WaitFor("window.storeCommit('setSyncState', {\"isSynched\":true,\"isConnected\":true");
+            app.WaitFor("js: window.storeAction('platformUpdate', {\"status\":\"SYNCHED\"");
             return app;
         }
 
