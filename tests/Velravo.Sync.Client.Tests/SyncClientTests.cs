@@ -118,6 +118,20 @@ namespace Velravo.Sync.Client.Tests
             File.Delete(path);
         }
 
+        /// <summary>A hub of type THub at /sync on a free local port, sharing the probe.</summary>
+        async Task<WebApplication> StartHub<THub>() where THub : Hub
+        {
+            var builder = WebApplication.CreateSlimBuilder();
+            builder.WebHost.UseUrls("http://127.0.0.1:0");
+            builder.Logging.ClearProviders();
+            builder.Services.AddSignalR();
+            builder.Services.AddSingleton(probe);
+            var app = builder.Build();
+            app.MapHub<THub>("/sync");
+            await app.StartAsync();
+            return app;
+        }
+
         ISyncClient CreateClient(string endPoint, int timeout = 60)
         {
             services = new ServiceCollection()
@@ -150,14 +164,7 @@ namespace Velravo.Sync.Client.Tests
         [Fact]
         public async Task SendsQueuedOperationToHubAndAppliesSyncReply()
         {
-            var builder = WebApplication.CreateSlimBuilder();
-            builder.WebHost.UseUrls("http://127.0.0.1:0");
-            builder.Logging.ClearProviders();
-            builder.Services.AddSignalR();
-            builder.Services.AddSingleton(probe);
-            await using var app = builder.Build();
-            app.MapHub<SyncHub>("/sync");
-            await app.StartAsync();
+            await using var app = await StartHub<SyncHub>();
 
             var client = CreateClient(app.Urls.First() + "/sync");
             var operationId = Guid.NewGuid().ToString();
@@ -182,14 +189,7 @@ namespace Velravo.Sync.Client.Tests
         [Fact]
         public async Task OperationQueuedLongAgoIsNotTimedOutAtOnceAfterSending()
         {
-            var builder = WebApplication.CreateSlimBuilder();
-            builder.WebHost.UseUrls("http://127.0.0.1:0");
-            builder.Logging.ClearProviders();
-            builder.Services.AddSignalR();
-            builder.Services.AddSingleton(probe);
-            await using var app = builder.Build();
-            app.MapHub<SlowSyncHub>("/sync");
-            await app.StartAsync();
+            await using var app = await StartHub<SlowSyncHub>();
 
             // Queued a minute ago while offline; passes run every second.
             var client = CreateClient(app.Urls.First() + "/sync", timeout: 1);
