@@ -134,10 +134,9 @@ namespace Gluon
         /// <returns>The <see cref="IDbTransaction"/> within which to perform database requests.</returns>
         public IDbTransaction BeginTransaction(IsolationLevel isolationLevel, CancellationToken cancellationToken = default)
         {
+            semaphore.Wait(cancellationToken);
             try
             {
-                semaphore.Wait(cancellationToken);
-
                 transactionsCount++;
                 // Only the outermost call opens a real database transaction. Nested calls only
                 // raise the count and get back the same transaction object. For example, Begin,
@@ -156,6 +155,12 @@ namespace Gluon
                 // applies to the whole unit.
                 return transaction;
             }
+            catch
+            {
+                // A begin that failed opened nothing, so it is not counted.
+                transactionsCount--;
+                throw;
+            }
             finally
             {
                 semaphore.Release();
@@ -169,10 +174,9 @@ namespace Gluon
         
         public async Task<IDbTransaction> BeginTransactionAsync(IsolationLevel isolationLevel, CancellationToken cancellationToken = default)
         {
+            await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
-                await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
-
                 transactionsCount++;
                 // This follows the same nesting rule as the synchronous overload: only the first
                 // level opens a database transaction on the connection.
@@ -186,6 +190,11 @@ namespace Gluon
 
                 logger.LogTrace("BeginTransaction: {IsolationLevel} (count = {TransactionsCount})", isolationLevel, transactionsCount);
                 return transaction;
+            }
+            catch
+            {
+                transactionsCount--;
+                throw;
             }
             finally
             {
@@ -307,9 +316,9 @@ namespace Gluon
             DbCommand command = null;
             DbDataReader reader = null;
 
+            await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
-                await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
                 stopwatch.Restart();
 
                 logger.LogTrace("Load<{TYPE}>({KEY}): ensuring connection to {CONNECTION}", typeof(T), primaryKey, ConnectionString);
@@ -344,7 +353,7 @@ namespace Gluon
             catch (Exception ex)
             {
                 // Errors are wrapped with the SQL dump only once a command text has been built.
-                // Earlier failures, such as cancellation while waiting, are rethrown unchanged.
+                // Earlier failures, such as a connection that can't open, are rethrown unchanged.
                 if (command != null && !string.IsNullOrEmpty(command.CommandText))
                     throw new DataException($"Error while executing query:{Environment.NewLine}{command.Dump()}", ex);
 
@@ -406,9 +415,9 @@ namespace Gluon
             DbCommand commandReadback = null;
             DbDataReader reader = null;
 
+            await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
-                await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
                 stopwatch.Restart();
 
                 logger.LogTrace("Insert<{TYPE}>({INSTANCE}): ensuring connection to {CONNECTION}", typeof(T), instance, ConnectionString);
@@ -535,9 +544,9 @@ namespace Gluon
             int result = 0;
             DbCommand command = null;
 
+            await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
-                await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
                 stopwatch.Restart();
 
                 logger.LogTrace("Update<{TYPE}>({INSTANCE}): ensuring connection to {CONNECTION}", typeof(T), instance, ConnectionString);
@@ -623,9 +632,9 @@ namespace Gluon
             int result = 0;
             DbCommand command = null;
 
+            await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
-                await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
                 var connection = await GetConnectionAsync(cancellationToken).ConfigureAwait(false);
 
                 var meta = GetEntityManager<T>().GetMeta();
@@ -683,10 +692,9 @@ namespace Gluon
             DbCommand command = null;
             DbDataReader reader = null;
 
+            await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
-                await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
-
                 command = await CreateCommandAsync(query, cancellationToken, parameters).ConfigureAwait(false);
 
                 if (logger.IsEnabled(LogLevel.Debug))
@@ -735,10 +743,9 @@ namespace Gluon
             DbCommand command = null;
             DbDataReader reader = null;
 
+            await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
-                await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
-
                 command = await CreateCommandAsync(query, cancellationToken, parameters).ConfigureAwait(false);
 
                 if (logger.IsEnabled(LogLevel.Debug))
@@ -810,10 +817,9 @@ namespace Gluon
 
             DbCommand command = null;
 
+            await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
-                await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
-
                 command = await CreateCommandAsync(query, cancellationToken, parameters).ConfigureAwait(false);
 
                 if (logger.IsEnabled(LogLevel.Debug))
@@ -878,10 +884,9 @@ namespace Gluon
             
             DbCommand command = null;
 
+            await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
-                await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
-
                 command = await CreateCommandAsync(query, cancellationToken, parameters).ConfigureAwait(false);
 
                 if (logger.IsEnabled(LogLevel.Debug))

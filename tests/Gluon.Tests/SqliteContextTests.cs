@@ -1,7 +1,9 @@
 using System;
+using System.Data;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Gluon;
 using Gluon.Model;
@@ -121,6 +123,22 @@ namespace Gluon.Tests
 			db.Rollback();
 
 			Assert.Equal(new[] { "kept" }, await db.ExecuteQueryAsync<string>("SELECT text FROM notes"));
+		}
+
+		/// <summary>
+		/// A call cancelled before it has the connection, and an outermost begin that the backend
+		/// refuses, leave the context as they found it: the next begin opens a real transaction.
+		/// </summary>
+		[Fact]
+		public async Task CancelledOrRefusedCallLeavesTheContextUsable()
+		{
+			await Assert.ThrowsAnyAsync<OperationCanceledException>(() => db.LoadAsync<Note>(1L, new CancellationToken(true)));
+			Assert.ThrowsAny<ArgumentException>(() => db.BeginTransaction(IsolationLevel.Chaos));
+
+			Assert.NotNull(db.BeginTransaction());
+			await db.InsertAsync(new Note { Text = "dropped" });
+			db.Rollback();
+			Assert.Empty(await db.ExecuteQueryAsync<string>("SELECT text FROM notes"));
 		}
 
 		[Fact]
