@@ -107,6 +107,8 @@ namespace ToolboxNfc.Tests
             // A new account on Finder's register page, then signed in with.
             var email = $"new-{Guid.NewGuid():N}@example.com";
             SigninInPage(app, "auth/signup", "oauth2-finder", $"&email={email}&password=new-pass&given_name=Nuova&family_name=Utente");
+            // Google has no sign-up of its own: the page is told so.
+            Assert.Equal("ERROR", (string)app.Call(Command + "auth/signup" + D(new { method = "oauth2-google" }))["result"]);
             var user = Signin(app, new { method = "user-credentials", username = email, password = "new-pass" });
             Assert.Equal((true, "Nuova Utente"), ((bool)user["valid"], (string)user["name"]));
             Assert.Matches("^[0-9A-F]{6}$", (string)user["sharingCode"]);

@@ -103,7 +103,8 @@ namespace ToolboxNfc
         public async Task<ApiResponse> Signup(SigninArguments args)
         {
             var signupResult = await authenticationService.SignupAsync(args);
-            return ApiResponse.Ok();
+            // A method with no sign-up of its own, or none registered, gives no result.
+            return signupResult == null ? ApiResponse.Error() : ApiResponse.Ok();
         }
 
         public async Task<ApiResponse> Signout()
