@@ -225,8 +225,8 @@ namespace Bliss2
             }
 
             // A gateway channel change is pushed to every device that references this gateway, and
-            // each of them is marked for resync.
-            if (device.Tag == "GATEWAY" && device.Channel != deviceInput.Channel)
+            // each of them is marked for resync. An input with no channel changes none.
+            if (device.Tag == "GATEWAY" && deviceInput.Channel != null && device.Channel != deviceInput.Channel)
             {
                 device.Channel = deviceInput.Channel;
 

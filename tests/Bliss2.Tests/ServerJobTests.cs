@@ -120,6 +120,9 @@ namespace Bliss2.Tests
                 Assert.Equal((name, 0), ((string)updated["name"], (int)updated["syncVersion"]));
                 var device = Synced(app, Camera);
                 Assert.Equal((name, "{\"season\":\"SUMMER\"}"), ((string)device["name"], (string)device["settings"]));
+                // A gateway renamed with no channel keeps its own and its thermostats'.
+                Assert.Equal("MQTT", (string)Graph(app, $"mutation {{ updateDevice(device: {{handle: \"{Gateway}\", name: \"Gateway\", tz: \"Europe/Rome\"}}) {{ channel }} }}")["updateDevice"]["channel"]);
+                Assert.Equal("MQTT", (string)Graph(app, $"{{ device(handle: \"{Camera}\") {{ channel }} }}")["device"]["channel"]);
 
                 houses.Single(x => (string)x["handle"] == house)["name"] = "Mare d'inverno";
                 Graph(app, $"mutation {{ updateHouses(userHouses: {JsonSerializer.Serialize(houses.ToJsonString())}) }}");
