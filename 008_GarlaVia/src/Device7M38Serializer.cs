@@ -22,8 +22,15 @@ namespace GarlaVia
             // Four bytes from 284, but the deserializer reads the contrast at 286 and the touch
             // flag at 287, which are slices 2 and 3 here.
             BacklightControl(data, buffer.Slice(284, 4));
+            for (var i = 0; i < 4; i++)
+            {
+                Limit12(buffer.Slice(352 + i * 4, 4), data.Settings.LimitGroup3.Limits[i]);
+                Limit12(buffer.Slice(368 + i * 4, 4), data.Settings.LimitGroup4.Limits[i]);
+            }
             DelayAndHysteresis(data, buffer.Slice(392, 8));
             LogicFunction(buffer.Slice(416, 8), data.Settings.LogicFunction3);
+            AlarmEnableFlags(buffer.Slice(430, 1), data.Settings.LimitGroup3);
+            AlarmEnableFlags(buffer.Slice(431, 1), data.Settings.LimitGroup4);
             Installation(data, buffer.Slice(496, 1));
         }
 

@@ -144,6 +144,12 @@ namespace GarlaVia
             LcdScrollParameters(data, buffer.Slice(272, 8));
             LcdReturnMode(data, buffer.Slice(280, 4));
             BacklightControl(data, buffer.Slice(284, 4));
+            // Four limits of four bytes for each group, where the deserializer reads them.
+            for (var i = 0; i < 4; i++)
+            {
+                Limit12(buffer.Slice(320 + i * 4, 4), data.Settings.LimitGroup1.Limits[i]);
+                Limit12(buffer.Slice(336 + i * 4, 4), data.Settings.LimitGroup2.Limits[i]);
+            }
             DelayAndHysteresis(data, buffer.Slice(384, 8));
             LogicFunction(buffer.Slice(400, 8), data.Settings.LogicFunction1);
             LogicFunction(buffer.Slice(408, 8), data.Settings.LogicFunction2);

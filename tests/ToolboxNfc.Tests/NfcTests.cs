@@ -139,7 +139,9 @@ namespace ToolboxNfc.Tests
         {
             using var app = Start();
             var tag = Tag(family);
-            configuration = configuration?.Replace('\'', '"') ?? MeterConfiguration(family).Replace("\"modbusAddress\":3", "\"modbusAddress\":7");
+            // On a meter, the first limit of each disabled group (2, and 3 and 4 on a 7M38) is enabled and set.
+            configuration = configuration?.Replace('\'', '"') ?? MeterConfiguration(family).Replace("\"modbusAddress\":3", "\"modbusAddress\":7")
+                .Replace("\"isEnabled\":false,\"index\":1,\"parameter\":0,\"function\":\"LT\",\"compareValue\":0.0,\"switchOnRelay\":false", "\"isEnabled\":true,\"index\":1,\"parameter\":5,\"function\":\"GT\",\"compareValue\":230.0,\"switchOnRelay\":true");
 
             var (id, result) = Nfc(app, "nfc/write", new { deviceTag, configuration, commandType = "Write", pin = (string)null }, tag);
 
