@@ -271,7 +271,8 @@ public class TimerStep
                 break;
             case TimerStepType.Pulse:
                 ts.Minutes = ParseMinutes((byte)(data[offset] & 0x0F), data[offset + 1]);
-                int d = ParseByte(data[offset + 3]);
+                // Unsigned: a long pulse is stored past 127.
+                int d = data[offset + 3];
                 ts.Pwm = d;
                 // Reverses the GetData duration encoding: a byte of 61 becomes 120.
                 ts.Duration = d <= 60 ? d : (d - 59) * 60;

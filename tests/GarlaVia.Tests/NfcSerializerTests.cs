@@ -40,9 +40,10 @@ namespace GarlaVia.Tests
                 "{'programType':'Weekly','timezone':'Europe','dailyProgram':{'intervals':[{'from':'06:00','to':'08:30'}]},'weeklyProgram':[" +
                 "{'day':'Saturday','intervals':[]},{'day':'Sunday','intervals':[]},{'day':'Monday','intervals':[{'from':'07:00','to':'09:00'},{'from':'22:00','to':'02:00'}]}," +
                 "{'day':'Tuesday','intervals':[]},{'day':'Wednesday','intervals':[]},{'day':'Thursday','intervals':[]},{'day':'Friday','intervals':[]}]}" },
+            // A pulse of two hours is past a signed byte on the tag.
             { "1261", FinderInfo(31, 0x61), typeof(Device126xSerializer),
                 "{'timezone':'Brazil','holiday':{'dayOn':10,'dayOff':1,'monthOn':8,'monthOff':8}," +
-                "'clockEvents':[{'type':'On','time':'07:30','weekDays':['Monday','Friday']}],'pulseEvents':[{'duration':120,'time':'12:00','weekDays':['Sunday']}]}" },
+                "'clockEvents':[{'type':'On','time':'07:30','weekDays':['Monday','Friday']}],'pulseEvents':[{'duration':120,'time':'12:00','weekDays':['Sunday']},{'duration':7200,'time':'13:00','weekDays':['Sunday']}]}" },
             // Dusk 150 minutes is past a signed byte once multiplied: it reads back only when the byte is taken as signed first.
             { "1281", FinderInfo(27, 0x81), typeof(Device1281Serializer),
                 "{'timezone':'Europe','locationType':'ZipCode','country':'Italy','zipCode':'20','offsetDawn':-30,'offsetDusk':150}" },
