@@ -271,8 +271,13 @@ namespace GarlaVia
         {
             var res = new byte[1 + 6];
             res[0] = (byte) Device12B2Field.AstroSettings;
+            // A city in the USA, Mexico or Canada goes as its coordinates, which the parser turns
+            // back into the city; the USA's own code is the coordinates marker.
+            var city = data.LocationType != CoordinateType.LatLng && (data.Country == CountryType.Usa || data.Country == CountryType.Mexico || data.Country == CountryType.Canada)
+                ? DeviceGeoUtilities.GetCityByName(data.Country.Value, data.CityState, data.City)
+                : null;
 
-            if (data.LocationType == CoordinateType.LatLng)
+            if (data.LocationType == CoordinateType.LatLng || city != null)
             {
                 // This marker tells the parser to read coordinates instead of a country. It must
                 // equal COORDINATES_VALUE.
@@ -280,8 +285,8 @@ namespace GarlaVia
                 res[2] = 0x00;
                 // Longitude takes a single byte and latitude a 16-bit value at bytes 4 and 5,
                 // which are the positions ParseAstroSettings reads them from.
-                res[3] = (byte) data.Longitude.Value;
-                BitUtils.PutInt16(data.Latitude.Value, res, 4, true);
+                res[3] = (byte) (city?.Longitude ?? data.Longitude.Value);
+                BitUtils.PutInt16(city?.Latitude ?? data.Latitude.Value, res, 4, true);
             }
             else
             {
@@ -529,7 +534,7 @@ namespace GarlaVia
                 res = new Device12B2AstroEvent
                 {
                     Type = funcType == Device12B2Function.AstroOff || funcType == Device12B2Function.Off ||
-                           funcType == Device12B2Function.SunsetCorrection
+                           funcType == Device12B2Function.AstroOffPulse || funcType == Device12B2Function.SunsetCorrection
                         ? EventType.Off
                         : EventType.On,
                     Offset = MinAstro == 0 ? null : MinAstro,

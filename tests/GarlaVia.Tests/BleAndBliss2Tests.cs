@@ -150,6 +150,34 @@ namespace GarlaVia.Tests
         }
 
         /// <summary>
+        /// A 12B2 set to a US city and holding an astro-off pulse reads back with that city and an
+        /// off event.
+        /// </summary>
+        [Fact]
+        public void Device12B2CityAndAstroOffPulseReadBack()
+        {
+            var data = new Device12B2Data
+            {
+                LocationType = CoordinateType.ZipCode,
+                Country = CountryType.Usa,
+                CityState = "NY",
+                City = "New York",
+                WeeklyEvents = new[]
+                {
+                    new Device12B2WeeklyEvent
+                    {
+                        Event = new Device12B2AstroEvent { Type = EventType.Off, PulseDuration = TimeSpan.FromMinutes(2), Channel = Channel12B2.A },
+                        WeekDays = new[] { WeekDay.Monday },
+                    },
+                },
+            };
+            var serializer = new Device12B2Serializer();
+            var read = serializer.Deserialize(serializer.Serialize(data, null));
+            Assert.Equal((CountryType.Usa, "NY", "New York"), (read.Country.Value, read.CityState, read.City));
+            Assert.Equal(EventType.Off, Assert.IsType<Device12B2AstroEvent>(read.WeeklyEvents.Single().Event).Type);
+        }
+
+        /// <summary>
         /// A 12B2 holding a daily event and a yearly period on February 29 reads back from its
         /// configuration.
         /// </summary>
