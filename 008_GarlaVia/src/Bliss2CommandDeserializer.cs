@@ -119,14 +119,12 @@ namespace GarlaVia
                         break;
 
                     case Bliss2CommandType.SetUnitOfMeasure:
-                        // The value is read at index 1 but only one byte is consumed; the thermal
-                        // difference case does the same.
-                        result.Command = ((Bliss2TemperatureUnitOfMeasure)payload[1]);
+                        result.Command = ((Bliss2TemperatureUnitOfMeasure)payload[0]);
                         payload = payload.Slice(1);
                         break;
 
                     case Bliss2CommandType.SetThermalDifference:
-                        result.Command = Bliss2Temperature.ParseDifferential(payload[1]);
+                        result.Command = Bliss2Temperature.ParseDifferential(payload[0]);
                         payload = payload.Slice(1);
                         break;
 

@@ -52,9 +52,9 @@ namespace GarlaVia
 
         public byte[] CreateSeasonCommand(Bliss2Address address, Bliss2Season season) => Create(address, Bliss2CommandType.SetSeason, (byte)season);
 
-        public byte[] CreateUnitOfMeasureCommand(Bliss2Address address, Bliss2TemperatureUnitOfMeasure unit) => Create(address, Bliss2CommandType.SetUnitOfMeasure, 0, (byte)unit);
+        public byte[] CreateUnitOfMeasureCommand(Bliss2Address address, Bliss2TemperatureUnitOfMeasure unit) => Create(address, Bliss2CommandType.SetUnitOfMeasure, (byte)unit);
 
-        public byte[] CreateThermalDifferentialCommand(Bliss2Address address, Bliss2Temperature differential) => Create(address, Bliss2CommandType.SetThermalDifference, 0, (byte)((differential.Temperature & 0x7F) | ((int)differential.UnitOfMeasure << 7)));
+        public byte[] CreateThermalDifferentialCommand(Bliss2Address address, Bliss2Temperature differential) => Create(address, Bliss2CommandType.SetThermalDifference, (byte)((differential.Temperature & 0x7F) | ((int)differential.UnitOfMeasure << 7)));
 
         public byte[] CreateAntiFreezeCommand(Bliss2Address address, Bliss2Temperature temperature) => Create(address, Bliss2CommandType.SetOffTemperature, temperature.Byte1, temperature.Byte2);
 

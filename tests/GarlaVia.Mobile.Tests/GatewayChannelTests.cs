@@ -159,6 +159,8 @@ namespace GarlaVia.Mobile.Tests
 			Assert.Equal("END", frames.Last().Command);
 			// The deserializer reads no block or power supply payload; every other command decodes.
 			Assert.All(frames.Where(f => f.CommandCode != Bliss2CommandType.SetBlock && f.CommandCode != Bliss2CommandType.SetPowerSupply), f => Assert.NotEqual("PARSING-ERROR", f.Command));
+			Assert.Equal(settings.UnitOfMeasure, frames.Single(f => f.CommandCode == Bliss2CommandType.SetUnitOfMeasure).Command);
+			Assert.All(frames.Where(f => f.CommandCode == Bliss2CommandType.SetUnitOfMeasure || f.CommandCode == Bliss2CommandType.SetThermalDifference), f => Assert.Equal(0, f.BytesNotParsed));
 			var schedule = Assert.IsType<Bliss2AutomaticSchedule>(frames.Single(f => f.CommandCode == Bliss2CommandType.SetSchedule).Command);
 			Assert.True(settings.AutomaticSchedule.Equals(schedule));
 
