@@ -53,6 +53,7 @@ namespace GarlaVia.Mobile.Tests
 		public string AwakenAddress { get; private set; }
 		public event EventHandler<ScanResultEventArgs> ScanResultReceived;
 		public event EventHandler<BluetoothServiceStateChangedEventArgs> StateChanged;
+		public bool Listened => ScanResultReceived != null;
 
 		public Task SendAwake(string deviceAddress, byte? broadcastId, byte duration, int intervalMs, int timeoutMs = -1, CancellationToken cancellationToken = default)
 		{
@@ -111,6 +112,24 @@ namespace GarlaVia.Mobile.Tests
 			var gateway = await channel.AwakeAndConnect("A1:B2:C3:D4:E5:F6", false, new CancellationTokenSource(5000).Token);
 
 			Assert.Same(bt.Gateway, gateway);
+		}
+
+		/// <summary>
+		/// A connect that gets no device, a find that finds and a scan that is disposed each stop
+		/// listening to the radio (the first two just after their task ends).
+		/// </summary>
+		[Fact]
+		public async Task ScansStopListeningWhenTheyEnd()
+		{
+			var bt = new FakeBluetoothService { Stranger = new ScanDevice { Tag = "GATEWAY", Address = "0F:0E:0D:0C:0B:0A", HwAddress = "66:77:88:99:AA:BB" } };
+			Assert.Null(await new DeviceGatewayChannel(bt, NullLogger.Instance).AwakeAndConnect("A1:B2:C3:D4:E5:F6", false, CancellationToken.None, deviceTag: "GATEWAY"));
+			Assert.True(SpinWait.SpinUntil(() => !bt.Listened, 2000));
+
+			var scans = new DeviceScanService(bt, NullLogger.Instance);
+			Assert.Same(bt.Gateway.ScanDevice, await scans.Find("A1:B2:C3:D4:E5:F6", "GATEWAY", CancellationToken.None));
+			Assert.True(SpinWait.SpinUntil(() => !bt.Listened, 2000));
+			scans.Scan(_ => { }, "GATEWAY").Dispose();
+			Assert.False(bt.Listened);
 		}
 
 		[Fact]

@@ -145,10 +145,10 @@ namespace GarlaVia.Mobile {
                             localTcs.TrySetResult(device);
                             this.cts.Cancel();
                         } else {
-                            // A failed connect completes with null and leaves cts uncancelled.
-                            // Scanning and the subscription then continue until the caller's token
-                            // is cancelled.
+                            // A failed connect completes with null, and the scan ends as after a
+                            // success.
                             localTcs.TrySetResult(null);
+                            this.cts.Cancel();
                         }
                     }
                 }

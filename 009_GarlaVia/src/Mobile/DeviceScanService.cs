@@ -7,7 +7,7 @@ namespace GarlaVia.Mobile
 {
     /// <summary>
     /// Wakes devices over BLE, then scans for them. Each Scan or Find call adds its own handler to
-    /// ScanResultReceived, and this class never removes it.
+    /// ScanResultReceived, and removes it when the scan is disposed or the find ends.
     /// </summary>
     public class DeviceScanService
     {
@@ -45,17 +45,18 @@ namespace GarlaVia.Mobile
 
             bt.EnableLeScan(BluetoothServiceLeScanMode.Default);
 
-            bt.ScanResultReceived += (sender, args) =>
+            EventHandler<ScanResultEventArgs> handler = (sender, args) =>
             {
                 if (this.logger != null) this.logger.LogTrace("Received adv for {ScanDevice}", args.Device);
 
-                // The handler stays attached after disposal, so this check is the only thing that
-                // stops late advertisements from reaching the callback.
+                // An advertisement already being delivered when the scan is disposed stops here.
                 if (!awakeCancellationTokenSource.IsCancellationRequested)
                 {
                     callback(args.Device);
                 }
             };
+            bt.ScanResultReceived += handler;
+            awakeCancellationTokenSource.Token.Register(() => bt.ScanResultReceived -= handler);
 
             return new ScanHandle(this, awakeCancellationTokenSource);
         }
@@ -85,7 +86,7 @@ namespace GarlaVia.Mobile
             bt.SendAwake(address, s, 2, 10000, cancellationToken: awakeCancellationTokenSource.Token);
             bt.EnableLeScan(BluetoothServiceLeScanMode.Default);
 
-            bt.ScanResultReceived += (sender, args) =>
+            EventHandler<ScanResultEventArgs> handler = (sender, args) =>
             {
                 if (this.logger != null) this.logger.LogTrace("Received adv for {ScanDevice} while looking for {desiredDevice}", args.Device, address);
 
@@ -94,6 +95,13 @@ namespace GarlaVia.Mobile
                     tcs.TrySetResult(args.Device);
                 }
             };
+            bt.ScanResultReceived += handler;
+            // Found or cancelled, the find stops listening and scanning when its task ends.
+            tcs.Task.ContinueWith(_ =>
+            {
+                bt.ScanResultReceived -= handler;
+                bt.DisableLeScan(200);
+            }, TaskContinuationOptions.ExecuteSynchronously);
 
             return tcs.Task;
         }
