@@ -767,11 +767,11 @@ namespace GarlaVia
         {
             if (plantHandle == null) throw new ArgumentNullException(nameof(plantHandle));
 
-            // The virtual button handles are matched against device_handle, as written.
+            // A remote is the plant's through its device or through its virtual button.
             await db.ExecuteNonQueryAsync(@"
                         DELETE FROM remotes WHERE device_handle IN (
-                            SELECT handle FROM devices WHERE plant_handle = {0}
-                             UNION
+                            SELECT handle FROM devices WHERE plant_handle = {0})
+                           OR virtual_button_handle IN (
                             SELECT handle FROM virtual_buttons WHERE plant_handle = {0})", plantHandle);
         }
 
