@@ -19,7 +19,7 @@ namespace GarlaVia.Habitat
             this.apiService = apiService ?? throw new ArgumentNullException(nameof(apiService));
         }
 
-        public void StartTest(int seconds, string description, string plantHandle, System.Action testEndedCallback)
+        public Task StartTest(int seconds, string description, string plantHandle, System.Action testEndedCallback)
         {
             var test = new MeasurePlantTest(description, plantHandle);
             lock (tests)
@@ -27,9 +27,9 @@ namespace GarlaVia.Habitat
                 tests.Add(test);
             }
 
-            // The delay and continuation are not awaited, so StartTest returns at once and the
-            // callback runs later on a pool thread.
-            Task.Delay(seconds * 1000)
+            // StartTest returns at once and the callback runs later on a pool thread; the task it
+            // gives ends with the post, and fails with it.
+            return Task.Delay(seconds * 1000)
                 .ContinueWith(async _ =>
                 {
                     // Removed before posting so no further events reach a finished test.
@@ -40,7 +40,7 @@ namespace GarlaVia.Habitat
                     await apiService.PostToTestServer(test.GetMeasure());
                     // The callback runs only after the post completes; a failed post skips it.
                     testEndedCallback?.Invoke();
-                });
+                }).Unwrap();
         }
 
         public void AddEvent(MeasureEvent eventData)
